@@ -26,7 +26,7 @@ sealed class PresentRate
         var is32 = (Marshal.ReadInt16(rec, 4) & 0x20) != 0; // 32 bit başlık: yükteki işaretçi 4 bayt
         // Aynı süreçteki farklı takas zincirlerini ayırmak için yükün ilk işaretçisini anahtara katıyoruz.
         var cbSz = (ushort)Marshal.ReadInt16(rec, 86);
-        var data = Marshal.ReadIntPtr(rec, 96);
+        nint data = Marshal.ReadIntPtr(rec, 96);
         // With no payload or a payload too short for a pointer, ctx is 0, so all such events share
         // one chain per process.
         var ctx = (ulong)(data == 0 ? 0 : is32
