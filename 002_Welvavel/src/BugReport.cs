@@ -18,8 +18,8 @@ internal static class BugReport
 
     static int retrying;
 
-    /// <summary>Raporların gönderildiği Apps Script dağıtım adresi.</summary>
-    static string Endpoint => "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
+    /// <summary>Raporların gönderildiği Apps Script dağıtım adresi; WELVAVEL_REPORT_URL başka bir adrese yöneltir.</summary>
+    static string Endpoint => Environment.GetEnvironmentVariable("WELVAVEL_REPORT_URL") is { Length: > 0 } u ? u : "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
 
     static string Outbox => Paths.Of("bildirimler");
 

@@ -47,7 +47,7 @@ static partial class CloudSync
         // Only note and clip paths are accepted; ".." and drive colons are refused before the full
         // path is resolved.
         if (!(rel.StartsWith("notlar/") || rel.StartsWith("pano/")) || rel.Contains("..") || rel.Contains(':')) return null;
-        var p = Path.GetFullPath(Path.Combine(Paths.Data, rel.Replace('/', '\\')));
+        var p = Path.GetFullPath(Path.Combine(Paths.Data, rel.Replace('/', Path.DirectorySeparatorChar)));
         var root = Path.GetFullPath(Paths.Data);
         // The resolved path must still lie under the data root; anything else returns null and is
         // skipped by callers.
@@ -84,7 +84,7 @@ static partial class CloudSync
         // result, so callers must check for gaps.
         foreach (var part in names.Chunk(40))
         {
-            using var res = await SendAsync(HttpMethod.Post, "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents:batchGet", new JsonObject { ["documents"] = new JsonArray(part.Select(n => (JsonNode)n).ToArray()) }, ct);
+            using var res = await SendAsync(HttpMethod.Post, Api + Project + ":batchGet", new JsonObject { ["documents"] = new JsonArray(part.Select(n => (JsonNode)n).ToArray()) }, ct);
             await Check(res, "yedek okunamadı");
             foreach (var item in JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsArray())
                 if (item?["found"] is JsonObject f) all[f["name"]!.GetValue<string>()] = f["fields"]!.AsObject();
@@ -95,7 +95,7 @@ static partial class CloudSync
     static async Task CommitAsync(JsonArray writes)
     {
         if (writes.Count == 0) return;
-        using var res = await SendAsync(HttpMethod.Post, "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents:commit", new JsonObject { ["writes"] = writes });
+        using var res = await SendAsync(HttpMethod.Post, Api + Project + ":commit", new JsonObject { ["writes"] = writes });
         // A 409, or a 400 whose body says FAILED_PRECONDITION, means the manifest changed since it
         // was read; it is marked Conflict so the caller can retry.
         if (res.StatusCode == HttpStatusCode.Conflict || (res.StatusCode == HttpStatusCode.BadRequest && (await res.Content.ReadAsStringAsync()).Contains("FAILED_PRECONDITION"))) throw new CloudException("özet aynı anda değişti", true);

@@ -11,7 +11,8 @@ namespace Welvavel;
 static partial class CloudSync
 {
     const string Project = "projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents";
-    const string Api = "https://firestore.googleapis.com/v1/";
+    /// <summary>WELVAVEL_FIRESTORE_URL points the document store at another address (a local stand-in).</summary>
+    static readonly string Api = Environment.GetEnvironmentVariable("WELVAVEL_FIRESTORE_URL") is { Length: > 0 } u ? u : "https://firestore.googleapis.com/v1/";
     /// <summary>
     /// Firestore caps a document near 1 MiB and stores bytes as base64, so each part stays below
     /// that limit; a 2.5 MB gzip becomes three parts of 960000, 960000 and 580000 bytes.
@@ -207,10 +208,11 @@ static partial class CloudSync
         if (VideoExt.Contains(Path.GetExtension(copy))) return true;
         if (string.IsNullOrEmpty(original) || Path.GetDirectoryName(original) is not { Length: > 0 } dir) return false;
         var s = SettingsStore.Current;
-        // A trailing backslash is added to both sides so that a folder like "Welvavel2" is not taken
+        // A trailing separator is added to both sides so that a folder like "Welvavel2" is not taken
         // to be inside "Welvavel".
+        var sep = Path.DirectorySeparatorChar;
         return new[] { s.ShotsFolder, s.ClipsFolder, Pics("Welvavel"), Vids("Welvavel"), Pics("Screenshots"), Vids("Captures") }
-            .Where(d => !string.IsNullOrWhiteSpace(d)).Any(d => (dir + "\\").StartsWith(d.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+            .Where(d => !string.IsNullOrWhiteSpace(d)).Any(d => (dir + sep).StartsWith(d.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase));
     }
 
     // Notlar bilgisayara göre yolları değişen ekler taşıyor; buluta yalnızca oradaki adları gidiyor.
@@ -227,7 +229,7 @@ static partial class CloudSync
             {
                 var copy = f?["copy"]?.GetValue<string>();
                 if (string.IsNullOrEmpty(copy)) continue;
-                var name = Path.GetFileName(copy.Replace('/', '\\'));
+                var name = Path.GetFileName(copy.Replace('\\', '/'));
                 // For the cloud, the path is relative with forward slashes; when written back, it
                 // becomes an absolute path under this device's data folder.
                 f!["copy"] = toCloud ? "notlar/" + id + "/" + name : Path.Combine(Paths.Data, "notlar", id, name);
@@ -258,7 +260,7 @@ static partial class CloudSync
         // summary without its parts.
         for (var i = 0; i < parts.Count; i++) writes.Add(Put($"pano/p{i}", new JsonObject { ["data"] = Bytes(parts[i]) }));
         writes.Add(Put("pano/son", new JsonObject(plain.Select(p => KeyValuePair.Create(p.Key, (JsonNode?)Fs(p.Value))))));
-        using var res = await SendAsync(HttpMethod.Post, "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents:commit", new JsonObject { ["writes"] = writes });
+        using var res = await SendAsync(HttpMethod.Post, Api + Project + ":commit", new JsonObject { ["writes"] = writes });
         await Check(res, "pano yazılamadı");
     }
     public static async Task<JsonObject?> ClipGetAsync()

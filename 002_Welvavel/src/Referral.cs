@@ -16,7 +16,8 @@ static class Referral
     public static string LinkBase => Flavor.Rooms
         ? "https://invite.example/rooms?ref="
         : "https://invite.example/?ref=";
-    const string Script = "https://script.google.com/macros/s/SCRIPT_DEPLOYMENT_ID/exec";
+    /// <summary>WELVAVEL_SCRIPT_URL points the account script at another address (a local stand-in).</summary>
+    static readonly string Script = Environment.GetEnvironmentVariable("WELVAVEL_SCRIPT_URL") is { Length: > 0 } u ? u : "https://script.google.com/macros/s/SCRIPT_DEPLOYMENT_ID/exec";
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(40) };
 
     // Sunucunun kabul ettiği kazanım kaynakları.
