@@ -27,6 +27,11 @@ namespace Welvavel
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
         }
+
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+        }
     }
 }
 

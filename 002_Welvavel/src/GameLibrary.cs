@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using Welvavel.Settings;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -74,6 +74,12 @@ static class Json
     /// non-number values give 0.
     /// </summary>
     public static long Num(this JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? (long)v.GetDouble() : 0;
+    /// <summary>Eksik ya da sayı olmayan değerde <paramref name="fallback"/>; kesirli değer sıfıra doğru kırpılır.</summary>
+    public static int Num(this JsonElement e, string name, int fallback) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? (int)v.GetDouble() : fallback;
+    /// <summary>Eksik, dize olmayan ya da boş değerde <paramref name="fallback"/>.</summary>
+    public static string Str(this JsonElement e, string name, string fallback) => e.Str(name) is { Length: > 0 } v ? v : fallback;
+    /// <summary>Dizinin elemanları; eksik ya da dizi olmayan değerde boş dizi.</summary>
+    public static JsonElement[] Arr(this JsonElement e, string name) => e.Obj(name) is { ValueKind: JsonValueKind.Array } v ? v.EnumerateArray().ToArray() : [];
     public static double Dbl(this JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
     public static bool Bool(this JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
     public static bool Has(this JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out _);

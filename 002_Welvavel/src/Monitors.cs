@@ -45,6 +45,15 @@ internal static class Monitors
             ?? all.First();
     }
 
+    /// <summary>Sırası (Info.Index) verilen ekranı seçer: kimliği ve adı kaydedilir. Böyle bir
+    /// ekran yoksa seçim değişmez.</summary>
+    public static void Pick(int index)
+    {
+        var m = List().FirstOrDefault(x => x.Index == index);
+        if (m == null) return;
+        SettingsStore.Update(s => { s.MonitorId = m.Id; s.MonitorName = m.Name; });
+    }
+
     /// <summary>Windows'un her ekran için verdiği ad ve donanım yolu, GDI aygıt adına göre.
     /// Adı boş gelen gömülü panel "Dahili ekran" olarak adlandırılır.</summary>
     private static Dictionary<string, (string Name, string Path)> FriendlyNames()

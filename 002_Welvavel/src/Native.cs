@@ -93,7 +93,7 @@ static class Native
     }
 
     // SetWindowPos için en üst Z-sırası.
-    public static readonly nint HWND_TOPMOST = new nint(-1);
+    public static readonly nint HWND_TOPMOST = (nint)(-1);
 
 
     [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vKey);
@@ -290,6 +290,8 @@ static class Native
 
     // Genel kısayollar ve pano dinleyicisi.
     public const int WM_HOTKEY = 0x0312, WM_CLIPBOARDUPDATE = 0x031D;
+    // Pencere taşıma/boyutlandırma bitti.
+    public const int WM_EXITSIZEMOVE = 0x0232;
     public const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
     [DllImport("user32.dll")] public static extern bool RegisterHotKey(nint hwnd, int id, uint mods, uint vk);
     [DllImport("user32.dll")] public static extern bool UnregisterHotKey(nint hwnd, int id);

@@ -325,6 +325,45 @@ sealed class WelvavelSettings
     public string? LastMissYouLine { get; set; }
 
     /// <summary>
+    /// Dock look: icon layout, labels, style and frame names, corner radius, shadow, glow and the
+    /// distance from the top edge; a peek shows the dock for PeekSeconds and may expand it.
+    /// </summary>
+    public string IconLayout { get; set; } = "";
+    public bool ShowLabels { get; set; }
+    public string DockStyle { get; set; } = "";
+    public string DockFrame { get; set; } = "";
+    public int DockRadius { get; set; } = 22;
+    public bool DockShadow { get; set; }
+    public bool DockGlow { get; set; }
+    public int DockOffsetTop { get; set; }
+    public bool PeekExpand { get; set; }
+    public int PeekSeconds { get; set; } = 15;
+    public bool Gradient { get; set; }
+    public bool Ambient { get; set; }
+    public bool HideContactNames { get; set; }
+
+    /// <summary>
+    /// AI helpers: copilot and createx (a level; the page sends it as on/off), the hallucination
+    /// guard with its strength, the screen mirror (reading own screen, blurring), skill scanning and
+    /// cloud keywords.
+    /// </summary>
+    public bool Copilot { get; set; }
+    public int Createx { get; set; }
+    public bool Guard { get; set; }
+    public int GuardStrength { get; set; }
+    public bool Mirror { get; set; }
+    public bool MirrorSelf { get; set; }
+    public bool MirrorBlur { get; set; }
+    public bool SkillScan { get; set; }
+    public bool CloudKeywords { get; set; }
+
+    /// <summary>
+    /// Coordinates of the place the user named when asked for a city.
+    /// </summary>
+    public double? WeatherLat { get; set; }
+    public double? WeatherLon { get; set; }
+
+    /// <summary>
     /// Returns the stored model for a provider, or a fallback when none is stored; for ollama, a
     /// stored model that is no longer installed also counts as missing.
     /// </summary>
@@ -348,6 +387,12 @@ sealed class WelvavelSettings
         }
         return m;
     }
+    /// <summary>
+    /// Stores the model the current provider resolves to now, so a later change of the model list
+    /// or of the fallback does not change the user's choice.
+    /// </summary>
+    public void RememberModelNow() => AiModels[AiProvider] = ModelFor(AiProvider) ?? "";
+
     /// <summary>
     /// Keys are stored protected and are unprotected on each call; providers without a key field
     /// pass null.
@@ -381,6 +426,19 @@ sealed class PinnedApp
     public List<PinnedApp>? Items { get; set; }
     public string? Color { get; set; }
     public string Id { get; set; } = Guid.NewGuid().ToString("N").Substring(0, 10);
+    public string Name { get; set; } = "";
+    public string Path { get; set; } = "";
+}
+
+/// <summary>A model a provider offers: its id and the label shown for it.</summary>
+sealed record ModelInfo(string Id, string Name);
+
+/// <summary>
+/// An app that game mode closes: exe file name, shown name and full path (for its icon).
+/// </summary>
+sealed class QuitApp
+{
+    public string Exe { get; set; } = "";
     public string Name { get; set; } = "";
     public string Path { get; set; } = "";
 }

@@ -622,3 +622,11 @@ internal static class TextShortcuts
 
 	#endregion
 }
+
+/// <summary>Bir kısayol: yazılınca <see cref="Text"/> ile değiştirilen tetikleyici.</summary>
+internal sealed class Snippet
+{
+	public string Id { get; set; } = "";
+	public string Trigger { get; set; } = "";
+	public string Text { get; set; } = "";
+}

@@ -64,7 +64,7 @@ sealed partial class WelvavelContext : ApplicationContext
                 loc.Value.how ?? "", src, Time.Now, "");
             Log.Write("hava", $"efekt: {(kind.Length > 0 ? kind + " " + level : "yağış yok")} (kod {kod}, {src})");
             // Keys missing from "current" read as 0.
-            double dmr(string key) => Json.Num(cur, key, 0);
+            double dmr(string key) => Json.Dbl(cur, key);
         }
         catch (Exception x)
         {

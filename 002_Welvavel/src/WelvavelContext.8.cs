@@ -274,10 +274,8 @@ sealed partial class WelvavelContext : ApplicationContext
         {
             if (Json.Has(a, "display"))
             {
-                // The monitor is picked before the index is stored, with the same fallback value
-                // that is written next.
-                Monitors.Pick(Json.Num(a, "display", s.DisplayMonitor));
-                s.DisplayMonitor = Json.Num(a, "display", s.DisplayMonitor);
+                // The monitor is picked by its index; a missing index keeps the selected one.
+                Monitors.Pick(Json.Num(a, "display", Monitors.Selected().Index));
                 placeAgain = true;
             }
             if (Json.Has(a, "offsetTop")) { s.DockOffsetTop = Json.Num(a, "offsetTop", 0); placeAgain = true; }
@@ -334,11 +332,11 @@ sealed partial class WelvavelContext : ApplicationContext
                 if (!s.SkillScan) { Access.Remove("agent/.ayna-net"); Access.Remove("agent/ornek.jsonl"); }
             }
             if (Json.Has(a, "mirrorBlur")) { s.MirrorBlur = Json.Bool(a, "mirrorBlur"); }
-            if (Json.Has(a, "provider")) s.Provider = Premium.AiOrFallback(Json.Str(a, "provider", "claude"));
+            if (Json.Has(a, "provider")) s.AiProvider = Premium.AiOrFallback(Json.Str(a, "provider", "claude"));
             // A Gemini model id with a colon queues a one-time login before the model is stored.
             if (Json.Has(a, "geminiModel") && Json.Str(a, "geminiModel").Contains(':')) AgentTools.GeminiQueueLoginOnce();
-            if (Json.Has(a, "geminiModel")) s.GeminiModel = Json.Str(a, "geminiModel", "gemini-2.5-flash");
-            if (Json.Has(a, "openaiModel")) s.OpenAiModel = Json.Str(a, "openaiModel", "gpt-4.1-mini");
+            if (Json.Has(a, "geminiModel")) s.AiModels[ModelKey("gemini")] = Json.Str(a, "geminiModel", "gemini-2.5-flash");
+            if (Json.Has(a, "openaiModel")) s.AiModels[ModelKey("openai")] = Json.Str(a, "openaiModel", "gpt-4.1-mini");
             if (Json.Has(a, "geminiKey")) s.GeminiKey = Json.Str(a, "geminiKey").Trim();
             if (Json.Has(a, "openaiKey")) s.OpenAiKey = Json.Str(a, "openaiKey").Trim();
             // The current provider and model pair is recorded whenever either one arrives in the
@@ -354,7 +352,7 @@ sealed partial class WelvavelContext : ApplicationContext
         });
         if (replayChanged) ReplaySettingsChanged();
         // Sağlayıcı elle değiştirilince Ollama buna uysun
-        if (Json.Has(a, "aiProvider")) OllamaFollowProvider("başka yapay zekâ seçildi");
+        if (Json.Has(a, "provider")) OllamaFollowProvider("başka yapay zekâ seçildi");
         if (Json.Has(a, "dnd")) SetDnd(Json.Bool(a, "dnd"));
         // Only listed personalities are accepted, and the free tier may only choose "standart".
         // Both chats restart so the new personality takes effect.

@@ -25,6 +25,21 @@ public class JsonTests
     }
 
     [Fact]
+    public void Fallback_forms_used_by_settings()
+    {
+        var e = Parse("""{"n":22.7,"s":"x","e":"","a":[1,2],"o":{}}""");
+        Assert.Equal(22, e.Num("n", 15));      // int, kırpılır
+        Assert.Equal(15, e.Num("s", 15));      // sayı değil → yedek
+        Assert.Equal(15, e.Num("yok", 15));
+        Assert.Equal("x", e.Str("s", "claude"));
+        Assert.Equal("claude", e.Str("e", "claude")); // boş → yedek
+        Assert.Equal("claude", e.Str("n", "claude"));
+        Assert.Equal(2, e.Arr("a").Length);
+        Assert.Empty(e.Arr("o"));
+        Assert.Empty(e.Arr("yok"));
+    }
+
+    [Fact]
     public void WellFormed_replaces_only_lone_surrogates()
     {
         var plain = "abc";
