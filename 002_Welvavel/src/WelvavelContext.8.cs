@@ -337,8 +337,8 @@ sealed partial class WelvavelContext : ApplicationContext
             if (Json.Has(a, "geminiModel") && Json.Str(a, "geminiModel").Contains(':')) AgentTools.GeminiQueueLoginOnce();
             if (Json.Has(a, "geminiModel")) s.AiModels[ModelKey("gemini")] = Json.Str(a, "geminiModel", "gemini-2.5-flash");
             if (Json.Has(a, "openaiModel")) s.AiModels[ModelKey("openai")] = Json.Str(a, "openaiModel", "gpt-4.1-mini");
-            if (Json.Has(a, "geminiKey")) s.GeminiKey = Json.Str(a, "geminiKey").Trim();
-            if (Json.Has(a, "openaiKey")) s.OpenAiKey = Json.Str(a, "openaiKey").Trim();
+            if (Json.Has(a, "geminiKey")) s.GeminiKey = Json.Str(a, "geminiKey").Trim() is { Length: > 0 } gk ? Secret.Protect(gk) : null;
+            if (Json.Has(a, "openaiKey")) s.OpenAiKey = Json.Str(a, "openaiKey").Trim() is { Length: > 0 } ok ? Secret.Protect(ok) : null;
             // The current provider and model pair is recorded whenever either one arrives in the
             // payload.
             if (Json.Has(a, "provider") || Json.Has(a, "model")) s.RememberModelNow();
