@@ -52,17 +52,6 @@ static class ScreenTime
         if (unsaved >= 60) Flush();
     }
 
-    /// <summary>Biten bir odak turu (dakika).</summary>
-    public static void Tour(int minutes)
-    {
-        lock (gate)
-        {
-            var d = Days.TryGetValue(Key(DateTime.Today), out var x) ? x : Days[Key(DateTime.Today)] = new Day();
-            d.Tours++; d.TourMin += minutes;
-        }
-        Flush();
-    }
-
     static string Label(uint pid)
     {
         if (pid == 0) return "Windows";

@@ -24,10 +24,6 @@ static class SpeedTest
     /// <summary>Metin hız testi başlatma isteği mi ("hız testi yap", "run a speed test").</summary>
     public static bool Asked(string raw) => AskRx.IsMatch(raw.Trim().TrimEnd('.', '!'));
 
-    /// <summary>Sayfanın bildirdiği sonuç (Mbps, ms).</summary>
-    public static void Record(double down, double up, double ping)
-        => Store.Save(File, new Result { Down = down, Up = up, Ping = ping, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
-
     public static string ForAi()
     {
         if (!Store.TryLoad<Result>(File, out var r) || r.At == 0)
