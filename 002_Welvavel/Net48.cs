@@ -32,6 +32,56 @@ namespace Welvavel
         {
             public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
         }
+
+        extension(GC)
+        {
+            /// <summary>Bilgisayarın toplam belleği (net48'de GC bunu bilmez); okunamazsa 0.</summary>
+            public static (long TotalAvailableMemoryBytes, long HighMemoryLoadThresholdBytes) GetGCMemoryInfo()
+            {
+                long total = 0;
+                try { total = (long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory; } catch { }
+                return (total, total * 9 / 10);
+            }
+        }
+
+        extension(string s)
+        {
+            /// <summary>Karşılaştırma kuralıyla her geçişi değiştirir; net48'de bu biçim yok.</summary>
+            public string Replace(string oldValue, string? newValue, StringComparison comparison)
+            {
+                var sb = new System.Text.StringBuilder();
+                int at = 0, i;
+                while ((i = s.IndexOf(oldValue, at, comparison)) >= 0) { sb.Append(s, at, i - at).Append(newValue); at = i + oldValue.Length; }
+                return at == 0 ? s : sb.Append(s, at, s.Length - at).ToString();
+            }
+        }
+
+        extension(System.Runtime.InteropServices.Marshal)
+        {
+            /// <summary>Sıfırla biten UTF-8 metni okur; net48'de yok.</summary>
+            public static string? PtrToStringUTF8(nint p)
+            {
+                if (p == 0) return null;
+                int n = 0;
+                while (System.Runtime.InteropServices.Marshal.ReadByte(p, n) != 0) n++;
+                var b = new byte[n];
+                System.Runtime.InteropServices.Marshal.Copy(p, b, 0, n);
+                return System.Text.Encoding.UTF8.GetString(b);
+            }
+        }
+
+        extension(System.Security.Cryptography.ECDsa ec)
+        {
+            /// <summary>P-256 açık anahtarının SubjectPublicKeyInfo (DER) biçimi; net48'de yok.</summary>
+            public byte[] ExportSubjectPublicKeyInfo()
+            {
+                var q = ec.ExportParameters(false).Q;
+                if (ec.KeySize != 256) throw new NotSupportedException("only P-256");
+                // SEQUENCE { SEQUENCE { id-ecPublicKey, prime256v1 }, BIT STRING 04||X||Y }
+                byte[] head = [0x30, 0x59, 0x30, 0x13, 0x06, 0x07, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x02, 0x01, 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07, 0x03, 0x42, 0x00, 0x04];
+                return [.. head, .. q.X!, .. q.Y!];
+            }
+        }
     }
 }
 
@@ -51,6 +101,30 @@ namespace System.Runtime.CompilerServices
             var result = new T[length];
             Array.Copy(array, start, result, 0, length);
             return result;
+        }
+    }
+}
+
+namespace System.Runtime.InteropServices
+{
+    /// <summary>Yerel kitaplık yükleme (net48'de NativeLibrary yok): Windows'ta LoadLibrary/GetProcAddress.</summary>
+    static class NativeLibrary
+    {
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern nint LoadLibrary(string path);
+        [DllImport("kernel32.dll", CharSet = CharSet.Ansi)] static extern nint GetProcAddress(nint lib, string name);
+
+        public static bool TryLoad(string path, out nint handle)
+        {
+            try { handle = File.Exists(path) ? LoadLibrary(path) : 0; }
+            catch (DllNotFoundException) { handle = 0; }
+            return handle != 0;
+        }
+
+        public static bool TryGetExport(nint handle, string name, out nint address)
+        {
+            try { address = handle != 0 ? GetProcAddress(handle, name) : 0; }
+            catch (DllNotFoundException) { address = 0; }
+            return address != 0;
         }
     }
 }

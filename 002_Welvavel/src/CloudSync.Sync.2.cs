@@ -128,7 +128,7 @@ static partial class CloudSync
         var message = res.StatusCode switch
         {
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => L.T("Bulut yedeğine erişilemedi (izin yok).", "Couldn't access the cloud backup (no permission)."),
-            HttpStatusCode.TooManyRequests => L.T("Bulut şu an çok yoğun; biraz sonra yeniden denerim.", "The cloud is busy right now; I'll try again shortly."),
+            (HttpStatusCode)429 => L.T("Bulut şu an çok yoğun; biraz sonra yeniden denerim.", "The cloud is busy right now; I'll try again shortly."),
             _ => L.T($"Bulut yedeği yazılamadı ({(int)res.StatusCode}).", $"Couldn't write the cloud backup ({(int)res.StatusCode})."),
         };
         throw new CloudException(message);

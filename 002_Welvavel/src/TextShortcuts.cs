@@ -234,7 +234,7 @@ internal static class TextShortcuts
 		typed.Clear();
 	}
 
-	private static IntPtr OnHook(int code, IntPtr wParam, IntPtr lParam)
+	private static nint OnHook(int code, nint wParam, IntPtr lParam)
 	{
 		try
 		{
