@@ -51,7 +51,11 @@ public sealed partial class CloudServer : IDisposable
         }
     }
 
-    sealed record Reply(int Status, JsonNode? Body);
+    sealed class Reply(int status, JsonNode? body)
+    {
+        public int Status => status;
+        public JsonNode? Body => body;
+    }
 
     static Reply Error(int status, string code, string message) =>
         new(status, new JsonObject { ["error"] = new JsonObject { ["code"] = status, ["message"] = message, ["status"] = code } });
@@ -67,7 +71,7 @@ public sealed partial class CloudServer : IDisposable
             var query = Query(c.Request.Url.Query);
             var method = c.Request.HttpMethod;
             lock (gate)
-                r = path.StartsWith("v1/projects/") ? Firestore(method, path["v1/".Length..], query, body, c.Request.Headers["Authorization"])
+                r = path.StartsWith("v1/projects/") ? Firestore(method, path.Substring("v1/".Length), query, body, c.Request.Headers["Authorization"])
                     : path == "v1/token" ? Refresh(Form(body))
                     : path == "v1/accounts:signInWithPassword" ? SignInReply(JsonNode.Parse(body) as JsonObject)
                     : path.StartsWith("macros/") && method == "POST" ? Script(path, JsonNode.Parse(body) as JsonObject)

@@ -10,7 +10,7 @@ public sealed partial class CloudServer
     sealed class Doc
     {
         public JsonObject Fields = [];
-        public required string Created;
+        public string Created = "";
         public string Updated = "";
     }
 
@@ -32,8 +32,8 @@ public sealed partial class CloudServer
     {
         var at = path.IndexOf("/documents", StringComparison.Ordinal);
         if (at < 0) return Error(404, "NOT_FOUND", "no documents root");
-        var root = path[..(at + "/documents".Length)];
-        var rest = path[root.Length..];
+        var root = path.Substring(0, at + "/documents".Length);
+        var rest = path.Substring(root.Length);
         if (Verify(auth) is not { } uid) return Error(401, "UNAUTHENTICATED", "Request had invalid authentication credentials.");
         bool Allowed(string name) => name.StartsWith(root + "/users/" + uid + "/", StringComparison.Ordinal) || name == root + "/users/" + uid;
         var req = body.Length > 0 ? JsonNode.Parse(body) as JsonObject : null;
@@ -145,7 +145,7 @@ public sealed partial class CloudServer
     static JsonObject Json(string name, Doc d, List<string>? mask) => new()
     {
         ["name"] = name,
-        ["fields"] = mask is null ? d.Fields.DeepClone() : new JsonObject(d.Fields.Where(p => mask.Contains(p.Key)).Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone()))),
+        ["fields"] = mask is null ? d.Fields.DeepClone() : new JsonObject(d.Fields.Where(p => mask.Contains(p.Key)).Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value?.DeepClone()))),
         ["createTime"] = d.Created,
         ["updateTime"] = d.Updated,
     };

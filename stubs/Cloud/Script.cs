@@ -41,7 +41,7 @@ public sealed partial class CloudServer
                 return new(200, new JsonObject
                 {
                     ["ok"] = true, ["code"] = mine, ["joined"] = joined, ["earned"] = 0, ["max"] = 3,
-                    ["used"] = redeemed.GetValueOrDefault(uid) ?? "", ["canRedeem"] = !redeemed.ContainsKey(uid),
+                    ["used"] = redeemed.TryGetValue(uid, out var used) ? used : "", ["canRedeem"] = !redeemed.ContainsKey(uid),
                 });
             case "refRedeem":
                 var code = req["code"]?.GetValue<string>() ?? "";
@@ -55,5 +55,5 @@ public sealed partial class CloudServer
         return new(200, Fail("action"));
     }
 
-    static string CodeOf(string uid) => new string(uid.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray())[..8];
+    static string CodeOf(string uid) => new string(uid.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray()).Substring(0, 8);
 }

@@ -13,7 +13,7 @@ public sealed partial class CloudServer
 {
     internal sealed class User
     {
-        public required string Uid, Email, Name, Refresh;
+        public string Uid = "", Email = "", Name = "", Refresh = "";
         public string Plan = "none";
         public long? Until;
     }
@@ -30,7 +30,7 @@ public sealed partial class CloudServer
         {
             if (!users.TryGetValue(email, out var u))
             {
-                var uid = B64u(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(email.ToLowerInvariant())))[..28];
+                var uid = B64u(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(email.ToLowerInvariant()))).Substring(0, 28);
                 u = users[email] = new User { Uid = uid, Email = email, Name = email.Split('@')[0], Refresh = NewRefresh() };
                 refreshTokens[u.Refresh] = u;
             }
@@ -50,7 +50,7 @@ public sealed partial class CloudServer
     Reply SignInReply(JsonObject? req)
     {
         var email = req?["email"]?.GetValue<string>();
-        if (string.IsNullOrWhiteSpace(email) || !email!.Contains('@')) return Error(400, "INVALID_ARGUMENT", "INVALID_EMAIL");
+        if (string.IsNullOrWhiteSpace(email) || !email!.Contains("@")) return Error(400, "INVALID_ARGUMENT", "INVALID_EMAIL");
         // SignIn kilidi yeniden alır; Monitor aynı iş parçacığında yeniden girişe izin verir.
         var u = SignIn(email);
         return new(200, new JsonObject
@@ -62,8 +62,8 @@ public sealed partial class CloudServer
 
     Reply Refresh(Dictionary<string, string> form)
     {
-        if (form.GetValueOrDefault("grant_type") != "refresh_token") return Error(400, "INVALID_ARGUMENT", "INVALID_GRANT_TYPE");
-        if (!refreshTokens.TryGetValue(form.GetValueOrDefault("refresh_token") ?? "", out var u)) return Error(400, "INVALID_ARGUMENT", "INVALID_REFRESH_TOKEN");
+        if (!form.TryGetValue("grant_type", out var grant) || grant != "refresh_token") return Error(400, "INVALID_ARGUMENT", "INVALID_GRANT_TYPE");
+        if (!refreshTokens.TryGetValue(form.TryGetValue("refresh_token", out var r) ? r : "", out var u)) return Error(400, "INVALID_ARGUMENT", "INVALID_REFRESH_TOKEN");
         return new(200, new JsonObject
         {
             ["id_token"] = Token(u), ["refresh_token"] = u.Refresh, ["user_id"] = u.Uid, ["project_id"] = "local",
@@ -91,7 +91,7 @@ public sealed partial class CloudServer
     string? Verify(string? bearer)
     {
         if (bearer is null || !bearer.StartsWith("Bearer ")) return null;
-        var parts = bearer["Bearer ".Length..].Split('.');
+        var parts = bearer.Substring("Bearer ".Length).Split('.');
         if (parts.Length != 3 || parts[2] != B64u(new HMACSHA256(key).ComputeHash(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1])))) return null;
         var p = JsonNode.Parse(Encoding.UTF8.GetString(FromB64u(parts[1])))!;
         return p["exp"]!.GetValue<long>() > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? p["user_id"]!.GetValue<string>() : null;
