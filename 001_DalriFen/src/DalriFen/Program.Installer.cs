@@ -36,17 +36,20 @@ static class Installer
         var code = Program.Elevated() ? Wait(Program.Setup) : WaitElevated();
         if (code == 0) Dialog(T("done"), T("doneBody"), Info);
         else if (code == 3010) Dialog(T("done"), T("reboot"), Info);
-        else Dialog(T("fail"), code switch
-        {
-            5 => T("e5"),
-            20 => T("e20"),
-            21 => T("e21"),
-            22 => T("e22"),
-            30 => T("e30"),
-            _ => string.Format(T("code"), code),
-        }, Error);
+        else Dialog(T("fail"), Failure(code), Error);
         return code;
     }
+
+    /// <summary>The failure dialog's text for a setup exit code.</summary>
+    internal static string Failure(int code) => code switch
+    {
+        5 => T("e5"),
+        20 => T("e20"),
+        21 => T("e21"),
+        22 => T("e22"),
+        30 => T("e30"),
+        _ => string.Format(T("code"), code),
+    };
 
     static int WaitElevated()
     {
@@ -72,7 +75,7 @@ static class Installer
         // The work starts before the dialog opens and runs on the thread pool, because
         // TaskDialogIndirect blocks this thread until the dialog closes.
         var task = Task.Run(work);
-        Dialog(T("working"), T("workingBody"), nint.Zero, progress: task);
+        Dialog(T("working"), T("workingBody"), IntPtr.Zero, progress: task);
         // The dialog only closes after the task completed, so this returns at once. Any exception
         // thrown by the work surfaces here, unwrapped.
         return task.GetAwaiter().GetResult();
