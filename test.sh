@@ -1,8 +1,11 @@
 #!/usr/bin/env bash
-# Builds Welvavel (and what it references) and runs the tests under Mono.
+# Builds Welvavel and DalriFen (and what they reference) and runs the tests under Mono.
 # Usage: bash test.sh      (results: tests/Welvavel.Tests/bin/results.xml)
 set -euo pipefail
 cd "$(dirname "$0")"
+# The native Win32 stand-in that the programs' .exe.config dllmap entries name.
+gcc -shared -fPIC -O2 -o stubs/native/libwin32.so stubs/native/win32.c
+dotnet build 001_DalriFen/DalriFen.csproj -nologo -v:q
 dotnet build tests/Welvavel.Tests -nologo -v:q
 runner="$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)"
 mono "$runner" tests/Welvavel.Tests/bin/Debug/net48/Welvavel.Tests.dll -noshadow -xml tests/Welvavel.Tests/bin/results.xml
