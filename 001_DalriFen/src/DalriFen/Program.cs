@@ -18,8 +18,8 @@ static class Program
     /// CPU temperature for Welvavel's SensorHelper.Read: offset 0 the reading in °C as a double,
     /// offset 8 the Unix time in ms of that reading (a reader drops an old one, as with FpsShared).
     /// </summary>
-    public const string TempMap = @"Global\WelvavelTemp";
-    public const int TempSize = 16;
+    const string TempMap = @"Global\WelvavelTemp";
+    const int TempSize = 16;
 
     public static string InstalledExe => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DalriFen", "DalriFen.exe");
     static string LogFile => Path.Combine(Path.GetTempPath(), "DalriFen.log");
