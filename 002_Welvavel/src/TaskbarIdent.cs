@@ -34,7 +34,7 @@ static class TaskbarIdent
         try
         {
             var iid = typeof(IPropertyStore).GUID;
-            if (SHGetPropertyStoreForWindow(hwnd, ref iid, out var store) != 0) return;
+            if (SHGetPropertyStoreForWindow(hwnd, ref iid, out var store) != 0 || store is null) return;
             try
             {
                 var key = new PropertyKey { Fmtid = new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), Pid = 5 }; // PKEY_AppUserModel_ID
