@@ -29,7 +29,7 @@ static class Account
     static long expiresAt;
     static JsonObject? claims;
 
-    /// <summary>Giriş, çıkış ya da hesap bilgisi (doğrulama) değişince.</summary>
+    /// <summary>Giriş, çıkış ya da hesap bilgisi (doğrulama) değişince; arayüz iş parçacığında.</summary>
     public static event Action? Changed;
 
     public static bool SignedIn => !string.IsNullOrEmpty(SettingsStore.Current.AccountId) && !string.IsNullOrEmpty(SettingsStore.Current.AccountRefresh);
@@ -99,7 +99,7 @@ static class Account
         finally
         {
             gate.Release();
-            if (changed) Changed?.Invoke();
+            if (changed) Ui.Post(() => Changed?.Invoke());
         }
     }
 

@@ -16,7 +16,7 @@ static class Premium
     static long checkedAt;
     static readonly SemaphoreSlim gate = new(1, 1);
 
-    /// <summary>Her yoklamadan sonra (değişmese de) ve Steam sahipliği değişince.</summary>
+    /// <summary>Her yoklamadan sonra (değişmese de) ve Steam sahipliği değişince; arayüz iş parçacığında.</summary>
     public static event Action? Changed;
 
     public static bool Active => account || store || SteamApi.PremiumOwned;
@@ -34,7 +34,7 @@ static class Premium
         started = true;
         if (SettingsStore.Current.PremiumFirstSeen == 0) SettingsStore.Update(s => s.PremiumFirstSeen = Time.NowMs);
         Account.Changed += () => _ = RefreshQuietAsync(true);
-        SteamApi.Changed += () => Changed?.Invoke();
+        SteamApi.Changed += () => Ui.Post(() => Changed?.Invoke());
         _ = RefreshQuietAsync(false);
     }
 
@@ -60,7 +60,7 @@ static class Premium
             Log.Write("premium", Active ? "açık" : "kapalı");
         }
         finally { gate.Release(); }
-        Changed?.Invoke();
+        Ui.Post(() => Changed?.Invoke());
     }
 
     static async Task<bool> FromAccountAsync()
