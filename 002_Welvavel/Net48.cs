@@ -26,6 +26,26 @@ namespace Welvavel
         extension(MatchCollection m)
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
+            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
+        }
+
+        extension(FileAttributes)
+        {
+            public static FileAttributes None => 0;
+        }
+
+        extension(BinaryWriter w)
+        {
+            public void Write(ReadOnlySpan<byte> b) => w.Write(b.ToArray());
+        }
+
+        extension(System.Security.Cryptography.HMACSHA256)
+        {
+            public static byte[] HashData(byte[] key, byte[] source)
+            {
+                using var h = new System.Security.Cryptography.HMACSHA256(key);
+                return h.ComputeHash(source);
+            }
         }
     }
 }

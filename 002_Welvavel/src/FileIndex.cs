@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.IO.Enumeration;
+using Microsoft.IO.Enumeration; using EnumerationOptions = Microsoft.IO.EnumerationOptions;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -311,7 +311,7 @@ internal sealed partial class FileIndex : IDisposable {
 
   /// <summary>Results + how many candidates matched (total, before the cap).</summary>
   public (List<Hit> Hits, int Matched) Search(string query, int max = 60) {
-    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0)
       .Select(Lower).Distinct().ToArray();
     if (terms.Length == 0) return ([], 0);
     var primary = terms.OrderByDescending(t => t.Length).First();

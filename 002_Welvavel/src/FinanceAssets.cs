@@ -11,6 +11,11 @@ internal static class FinanceAssets
 {
     private static readonly HttpClient http = Client();
 
+    /// <summary>WELVAVEL_PRICES_URL doluysa bütün kur/fiyat istekleri aynı yol ve sorguyla oraya gider (yerel deneme sunucusu);
+    /// boşsa her istek kendi servisine.</summary>
+    private static readonly string? PricesUrl = Environment.GetEnvironmentVariable("WELVAVEL_PRICES_URL") is { Length: > 0 } u ? u.TrimEnd('/') : null;
+    internal static string At(string url) => PricesUrl == null ? url : PricesUrl + new Uri(url).PathAndQuery;
+
     private static HttpClient Client()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
@@ -48,7 +53,7 @@ internal static class FinanceAssets
         var r = new Dictionary<string, decimal> { [cur] = 1m };
         try
         {
-            using var d = JsonDocument.Parse(await http.GetStringAsync($"https://api.frankfurter.app/latest?from={cur}"));
+            using var d = JsonDocument.Parse(await http.GetStringAsync(At($"https://api.frankfurter.app/latest?from={cur}")));
             foreach (var p in d.RootElement.GetProperty("rates").EnumerateObject())
                 if (p.Value.GetDecimal() > 0) r[p.Name] = 1m / p.Value.GetDecimal();
         }
@@ -59,7 +64,7 @@ internal static class FinanceAssets
         if (r.Count < 5 || (need != null && !r.ContainsKey(need)))
             try
             {
-                using var d = JsonDocument.Parse(await http.GetStringAsync($"https://open.er-api.com/v6/latest/{cur}"));
+                using var d = JsonDocument.Parse(await http.GetStringAsync(At($"https://open.er-api.com/v6/latest/{cur}")));
                 foreach (var p in d.RootElement.GetProperty("rates").EnumerateObject())
                     if (p.Value.GetDecimal() > 0) r.TryAdd(p.Name, 1m / p.Value.GetDecimal());
             }
@@ -124,7 +129,7 @@ internal static class FinanceAssets
                 result = (await BinanceUsd(code), "USD");          // kripto fiyatı Binance'tan, USD
                 break;
             case "stock":
-                using (var d = JsonDocument.Parse(await http.GetStringAsync($"https://query1.finance.yahoo.com/v8/finance/chart/{Uri.EscapeDataString(code)}?range=1d&interval=1d")))
+                using (var d = JsonDocument.Parse(await http.GetStringAsync(At($"https://query1.finance.yahoo.com/v8/finance/chart/{Uri.EscapeDataString(code)}?range=1d&interval=1d"))))
                 {
                     var meta = d.RootElement.GetProperty("chart").GetProperty("result")[0].GetProperty("meta");
                     var price = meta.GetProperty("regularMarketPrice").GetDecimal();
@@ -155,7 +160,7 @@ internal static class FinanceAssets
     private static async Task<decimal> BinanceUsd(string asset)
     {
         if (asset is "USDT" or "USDC" or "FDUSD") return 1m;
-        using var d = JsonDocument.Parse(await http.GetStringAsync($"https://api.binance.com/api/v3/ticker/price?symbol={asset}USDT"));
+        using var d = JsonDocument.Parse(await http.GetStringAsync(At($"https://api.binance.com/api/v3/ticker/price?symbol={asset}USDT")));
         return decimal.Parse(d.RootElement.GetProperty("price").GetString()!, CultureInfo.InvariantCulture);
     }
 
@@ -366,7 +371,7 @@ internal static class FinanceAssets
         {
             // Yahoo's FROMTO=X price is how many "to" one "from" is worth. The fallback
             // RatesAsync(to, from) returns r[from] in the same sense, so both paths agree.
-            using var d = JsonDocument.Parse((await http.GetStringAsync($"https://query1.finance.yahoo.com/v8/finance/chart/{from}{to}=X?range=1d&interval=1d")));
+            using var d = JsonDocument.Parse((await http.GetStringAsync(At($"https://query1.finance.yahoo.com/v8/finance/chart/{from}{to}=X?range=1d&interval=1d"))));
             rate = d.RootElement.GetProperty("chart").GetProperty("result")[0].GetProperty("meta").GetProperty("regularMarketPrice").GetDecimal();
             if (rate <= 0) throw new Exception();
         }

@@ -99,6 +99,24 @@ internal static class MeetingWatch
 /// <summary>One timestamped line of a meeting transcript. At is the line's audio position.</summary>
 internal sealed class MeetLine { public double At { get; set; } public string Text { get; set; } = ""; }
 
+/// <summary>A saved meeting note. Started/Updated are Unix seconds; Folder is a MeetFolder id, empty at the top level.</summary>
+internal sealed class MeetNote
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public long Started { get; set; }
+    public long Updated { get; set; }
+    public int Minutes { get; set; }
+    public string App { get; set; } = "";
+    public string Folder { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public List<string> Todos { get; set; } = new();
+    public List<MeetLine> Lines { get; set; } = new();
+}
+
+/// <summary>A folder of meeting notes. Created is Unix seconds.</summary>
+internal sealed class MeetFolder { public string Id { get; set; } = ""; public string Name { get; set; } = ""; public long Created { get; set; } }
+
 internal sealed class MeetData
 {
     public List<MeetFolder> Folders { get; set; } = new();

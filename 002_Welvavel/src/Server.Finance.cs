@@ -587,7 +587,7 @@ internal static class Finance
         var sig = Convert.ToHexString(System.Security.Cryptography.HMACSHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(secret), System.Text.Encoding.UTF8.GetBytes(q))).ToLowerInvariant();
         using var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,
-            $"{BinanceApi}{path}?{q}&signature={sig}");
+            FinanceAssets.At($"{BinanceApi}{path}?{q}&signature={sig}"));
         req.Headers.Add("X-MBX-APIKEY", key);
         using var res = await http.SendAsync(req);
         string body = await res.Content.ReadAsStringAsync();
@@ -652,7 +652,7 @@ internal static class Finance
                 Amount: decimal.Parse(Json.Str(b, "free"), System.Globalization.CultureInfo.InvariantCulture)
                       + decimal.Parse(Json.Str(b, "locked"), System.Globalization.CultureInfo.InvariantCulture)))
             .Where(b => b.Amount > 0).ToList();
-        using var t = JsonDocument.Parse(await http.GetStringAsync("https://api.binance.com/api/v3/ticker/price"));
+        using var t = JsonDocument.Parse(await http.GetStringAsync(FinanceAssets.At(BinanceApi + "/api/v3/ticker/price")));
         var price = t.RootElement.EnumerateArray().ToDictionary(x => Json.Str(x, "symbol"),
             x => decimal.Parse(Json.Str(x, "price"), System.Globalization.CultureInfo.InvariantCulture));
         var rows = balances.Select(b => new { asset = b.Asset, amount = b.Amount,

@@ -163,7 +163,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             : L.T($"{Finance.Fmt(amount)}, {Finance.CatName(cat)} gideri olarak kaydedildi.", $"Saved {Finance.Fmt(amount)} as an expense: {Finance.CatName(cat)}.");
         if (kind == "out" && Finance.Data.Budgets.TryGetValue(cat, out decimal lim))
         {
-            decimal spent = Finance.Sums(DateTime.Today.ToString("yyyy-MM")).Cats.GetValueOrDefault(cat);
+            decimal spent = Finance.Sums(DateTime.Today.ToString("yyyy-MM")).Spent.GetValueOrDefault(cat);
             reply += " " + L.T($"{Finance.CatName(cat)} bütçesi: {Finance.Fmt(spent)} / {Finance.Fmt(lim)}.", $"{Finance.CatName(cat)} budget: {Finance.Fmt(spent)} / {Finance.Fmt(lim)}.");
         }
         return new(reply, []);

@@ -119,3 +119,9 @@ internal static class Lyrics
         return list.OrderBy(l => l.T).ToList();
     }
 }
+
+/// <summary>One synced lyric line; T is its time in seconds.</summary>
+internal sealed record LyricLine(double T, string Text);
+
+/// <summary>Lyrics of one song: Key is "artist|title" lowercased; Synced and Plain are null when LRCLIB has none.</summary>
+internal sealed record LyricsInfo(string Key, List<LyricLine>? Synced, string? Plain, bool Instrumental);
