@@ -58,15 +58,15 @@ internal static class Achievements
     // the achievements are a handful of plain counters plus which ids are open
     private sealed class AchvData
     {
-        public Dictionary<string, long> N = new();
-        public Dictionary<string, long> Unlocked = new();
+        public Dictionary<string, long> N { get; set; } = new();
+        public Dictionary<string, long> Unlocked { get; set; } = new();
         // distinct-value sets ("hangi günlerde açtım"): oturum içi HashSet<string>
         // hangi gün/panel olduğunu düşürüyordu, sayılar aynı kalıyordu
-        public Dictionary<string, List<string>> Sets = new();
+        public Dictionary<string, List<string>> Sets { get; set; } = new();
         /// <summary>
         /// Persisted with the rest, so seeding survives restarts.
         /// </summary>
-        public bool Seeded;
+        public bool Seeded { get; set; }
     }
 
     static AchvData data;
