@@ -9,4 +9,5 @@ if [ -z "${DISPLAY:-}" ] && [ -z "${WV_XVFB:-}" ] && command -v xvfb-run >/dev/n
 gcc -shared -fPIC -O2 -o stubs/native/libwin32io.so stubs/native/win32io.c
 dotnet build tests/Welvavel.Tests -nologo -v:q
 runner="$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)"
+export WELVAVEL_DATA_DIR="${WELVAVEL_DATA_DIR:-$(mktemp -d)}"   # test verisi geçici klasörde
 mono "$runner" tests/Welvavel.Tests/bin/Debug/net48/Welvavel.Tests.dll -noshadow -xml tests/Welvavel.Tests/bin/results.xml

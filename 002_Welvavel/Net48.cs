@@ -47,6 +47,11 @@ namespace Welvavel
                 return h.ComputeHash(source);
             }
         }
+
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+        }
     }
 }
 

@@ -2,8 +2,6 @@ namespace Welvavel.Tests;
 
 public class AchievementsTests
 {
-    public AchievementsTests() => StoreData.Use();
-
     [Fact]
     public void Counters_and_distinct_sets_unlock_once_and_are_saved()
     {

@@ -4,8 +4,6 @@ namespace Welvavel.Tests;
 
 public class ClipHistoryTests
 {
-    public ClipHistoryTests() => StoreData.Use();
-
     static void Copy(string text)
     {
         Exception? error = null;

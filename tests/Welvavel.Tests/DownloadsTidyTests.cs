@@ -2,8 +2,6 @@ namespace Welvavel.Tests;
 
 public class DownloadsTidyTests
 {
-    public DownloadsTidyTests() => StoreData.Use();
-
     [Fact]
     public void Scan_finds_old_installers_copies_and_partials_and_organize_can_be_undone()
     {

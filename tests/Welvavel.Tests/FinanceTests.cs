@@ -5,7 +5,6 @@ namespace Welvavel.Tests;
 
 public class FinanceTests
 {
-    public FinanceTests() => StoreData.Use();
     static FinAccount Acc(string name) => Finance.Data.Accounts.Single(a => a.Name == name);
 
     [Fact]

@@ -4,8 +4,6 @@ namespace Welvavel.Tests;
 
 public class MeetStoreTests
 {
-    public MeetStoreTests() => StoreData.Use();
-
     static MeetNote Note(string title, params string[] lines) => MeetStore.Add(new MeetNote
     {
         Title = title, Started = Time.Now, Minutes = 30, App = "Zoom",

@@ -2,8 +2,6 @@ namespace Welvavel.Tests;
 
 public class NoteStoreTests
 {
-    public NoteStoreTests() => StoreData.Use();
-
     [Fact]
     public void Save_keeps_used_attachments_cleans_html_and_delete_removes_files()
     {

@@ -2,7 +2,6 @@ namespace Welvavel.Tests;
 
 public class TodosTests
 {
-    public TodosTests() => StoreData.Use();
     static string Day(int add) => DateTime.Today.AddDays(add).ToString("yyyy-MM-dd");
 
     [Fact]
