@@ -190,9 +190,9 @@ internal sealed partial class FileIndex : IDisposable {
   // no per-node serializer overhead.
   static readonly string Dir = Path.Combine(Paths.Local, "dizin");
   /// <summary>
-  /// A root such as C:\ becomes file name C.dizin.
+  /// A root such as C:\ becomes file name C.dizin; the Linux root / becomes .dizin in the same folder.
   /// </summary>
-  static string FileFor(string root) => Path.Combine(Dir, root.TrimEnd('\\', ':') + ".dizin");
+  static string FileFor(string root) => Path.Combine(Dir, root.TrimEnd('\\', ':', '/') + ".dizin");
   const int Magic = 0x44415645, FormatVersion = 1;
 
   static void SaveAll(Volume[] vols) {

@@ -83,7 +83,8 @@ static class AppInfo
     {
         var result = new Dictionary<uint, (string Name, string Type)>();
         if (!File.Exists(path) || wanted.Count == 0) return result;
-        using var r = new BinaryReader(File.OpenRead(path));
+        // Steam dosyayı açık tutarken de okunabilsin.
+        using var r = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         uint magic = r.ReadUInt32();
         r.ReadUInt32(); // universe
         if (magic is not (0x07564427 or 0x07564428 or 0x07564429))
