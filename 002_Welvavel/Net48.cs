@@ -26,7 +26,6 @@ namespace Welvavel
         extension(MatchCollection m)
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
-            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
         }
 
         extension(FileAttributes)
