@@ -13,8 +13,8 @@ internal static class FinanceAssets
 
     /// <summary>WELVAVEL_PRICES_URL doluysa bütün kur/fiyat istekleri aynı yol ve sorguyla oraya gider (yerel deneme sunucusu);
     /// boşsa her istek kendi servisine.</summary>
-    private static readonly string? PricesUrl = Environment.GetEnvironmentVariable("WELVAVEL_PRICES_URL") is { Length: > 0 } u ? u.TrimEnd('/') : null;
-    internal static string At(string url) => PricesUrl == null ? url : PricesUrl + new Uri(url).PathAndQuery;
+    internal static string At(string url) =>
+        Environment.GetEnvironmentVariable("WELVAVEL_PRICES_URL") is { Length: > 0 } u ? u.TrimEnd('/') + new Uri(url).PathAndQuery : url;
 
     private static HttpClient Client()
     {
