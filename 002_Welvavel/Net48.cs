@@ -28,6 +28,25 @@ namespace Welvavel
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
         }
 
+        extension(FileAttributes)
+        {
+            public static FileAttributes None => 0;
+        }
+
+        extension(BinaryWriter w)
+        {
+            public void Write(ReadOnlySpan<byte> b) => w.Write(b.ToArray());
+        }
+
+        extension(System.Security.Cryptography.HMACSHA256)
+        {
+            public static byte[] HashData(byte[] key, byte[] source)
+            {
+                using var h = new System.Security.Cryptography.HMACSHA256(key);
+                return h.ComputeHash(source);
+            }
+        }
+
         extension(System.Net.HttpStatusCode)
         {
             public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.IO.Enumeration;
+using Microsoft.IO.Enumeration; using EnumerationOptions = Microsoft.IO.EnumerationOptions;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -190,9 +190,9 @@ internal sealed partial class FileIndex : IDisposable {
   // no per-node serializer overhead.
   static readonly string Dir = Path.Combine(Paths.Local, "dizin");
   /// <summary>
-  /// A root such as C:\ becomes file name C.dizin.
+  /// A root such as C:\ becomes file name C.dizin; the Linux root / becomes .dizin in the same folder.
   /// </summary>
-  static string FileFor(string root) => Path.Combine(Dir, root.TrimEnd('\\', ':') + ".dizin");
+  static string FileFor(string root) => Path.Combine(Dir, root.TrimEnd('\\', ':', '/') + ".dizin");
   const int Magic = 0x44415645, FormatVersion = 1;
 
   static void SaveAll(Volume[] vols) {
@@ -311,7 +311,7 @@ internal sealed partial class FileIndex : IDisposable {
 
   /// <summary>Results + how many candidates matched (total, before the cap).</summary>
   public (List<Hit> Hits, int Matched) Search(string query, int max = 60) {
-    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0)
       .Select(Lower).Distinct().ToArray();
     if (terms.Length == 0) return ([], 0);
     var primary = terms.OrderByDescending(t => t.Length).First();
