@@ -27,6 +27,12 @@ namespace Welvavel
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
         }
+
+        extension(HttpRequestException e)
+        {
+            /// <summary>net48'de yok: EnsureSuccessStatusCode'un iletisindeki "404 (Not Found)" kodu; yoksa null.</summary>
+            public System.Net.HttpStatusCode? StatusCode => Regex.Match(e.Message, @"\b([1-5]\d\d) \(") is { Success: true } m ? (System.Net.HttpStatusCode)int.Parse(m.Groups[1].Value) : null;
+        }
     }
 }
 

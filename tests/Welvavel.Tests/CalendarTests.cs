@@ -65,7 +65,7 @@ public class CalendarTests : IDisposable
     public async Task Feed_gives_the_days_events_all_day_first_within_the_window()
     {
         var all = await Serve(
-            Ev("meet", $"DTSTART:{Utc(Today.AddHours(10))}", $"DTEND:{Utc(Today.AddHours(11))}", "SUMMARY:Plan\\, review", " with  team", "LOCATION:Oda\\; 2"),
+            Ev("meet", $"DTSTART:{Utc(Today.AddHours(10))}", $"DTEND:{Utc(Today.AddHours(11))}", "SUMMARY:Plan\\, review", "  with  team", "LOCATION:Oda\\; 2"),
             Ev("day", $"DTSTART;VALUE=DATE:{Day(Today)}", $"DTEND;VALUE=DATE:{Day(Today.AddDays(1))}", "SUMMARY:Bayram"),
             Ev("late", $"DTSTART:{Utc(Today.AddDays(25).AddHours(9))}", "SUMMARY:Later"),
             Ev("old", $"DTSTART:{Utc(Today.AddDays(-3).AddHours(9))}", $"DTEND:{Utc(Today.AddDays(-3).AddHours(10))}", "SUMMARY:Past"));
@@ -148,14 +148,20 @@ public class CalendarTests : IDisposable
         status = 404;
         var afterMissing = await Serve(Ev("b", $"DTSTART:{Utc(Today.AddDays(1).AddHours(9))}"));
         Assert.Equal(["a"], afterMissing.Select(e => e.Uid));
+        Assert.Contains(L.T("geçerli değil", "no longer valid"), Error());
         status = 200;
         body = "<html>giriş yap</html>";
         await hub.RefreshAsync();
         Assert.Equal(["a"], hub.Events(DateTime.MinValue, DateTime.MaxValue).Select(e => e.Uid));
+        Assert.Contains(L.T("geçerli bir takvim değil", "not a valid calendar"), Error());
+    }
+
+    string? Error()
+    {
         using var snap = JsonDocument.Parse(JsonSerializer.Serialize(hub.Snapshot()));
         var f = snap.RootElement.GetProperty("feeds")[0];
         Assert.True(f.GetProperty("ok").GetBoolean());
-        Assert.False(string.IsNullOrEmpty(f.GetProperty("error").GetString()));
+        return f.GetProperty("error").GetString();
     }
 
     [Fact]
