@@ -19,7 +19,7 @@ public sealed class Calendar
         int depth = 0; // components open inside the current VEVENT
         foreach (var line in ContentLines.Read(text))
         {
-            var what = line.Value.Trim().ToUpperInvariant();
+            var what = line.Name is "BEGIN" or "END" ? line.Value.Trim().ToUpperInvariant() : "";
             if (line.Name == "BEGIN")
             {
                 if (ev != null) depth++;

@@ -6,7 +6,7 @@ namespace Ical.Net.DataTypes;
 /// ("UTC", a TZID, or none for floating local time).</summary>
 public sealed class CalDateTime
 {
-    private readonly TimeZoneInfo? zone;
+    private readonly TimeZoneInfo zone;
 
     public CalDateTime(DateTime value, bool hasTime) : this(value, hasTime, value.Kind == DateTimeKind.Utc ? "UTC" : null) { }
 
@@ -23,7 +23,7 @@ public sealed class CalDateTime
     public string? TzId { get; }
 
     /// <summary>The same instant in UTC; a date is taken as local midnight.</summary>
-    public DateTime AsUtc => DateTime.SpecifyKind(Value - zone!.GetUtcOffset(DateTime.SpecifyKind(Value, DateTimeKind.Unspecified)), DateTimeKind.Utc);
+    public DateTime AsUtc => DateTime.SpecifyKind(Value - zone.GetUtcOffset(DateTime.SpecifyKind(Value, DateTimeKind.Unspecified)), DateTimeKind.Utc);
 
     /// <summary>Another wall-clock value in the same zone.</summary>
     internal CalDateTime With(DateTime value) => new(value, HasTime, TzId);
