@@ -45,6 +45,10 @@ namespace Welvavel
                 using var h = new System.Security.Cryptography.HMACSHA256(key);
                 return h.ComputeHash(source);
             }
+        extension(HttpRequestException e)
+        {
+            /// <summary>net48'de yok: EnsureSuccessStatusCode'un iletisindeki "404 (Not Found)" kodu; yoksa null.</summary>
+            public System.Net.HttpStatusCode? StatusCode => Regex.Match(e.Message, @"\b([1-5]\d\d) \(") is { Success: true } m ? (System.Net.HttpStatusCode)int.Parse(m.Groups[1].Value) : null;
         }
 
         extension(System.Net.HttpStatusCode)
