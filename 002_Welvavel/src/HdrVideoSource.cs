@@ -172,7 +172,7 @@ internal sealed partial class HdrVideoSource : IDisposable
             if (GetDisplayConfigBufferSizes(2, out var np, out var nm) != 0) return 80;
             var paths = new DISPLAYCONFIG_PATH_INFO[np];
             var modes = new DISPLAYCONFIG_MODE_INFO[nm];
-            if (QueryDisplayConfig(2, ref np, paths, ref nm, modes, 0) != 0) return 80;
+            if (QueryDisplayConfig(2, ref np, paths, ref nm, modes, IntPtr.Zero) != 0) return 80;
             for (var i = 0; i < np; i++)
             {
                 var src = new DISPLAYCONFIG_SOURCE_DEVICE_NAME
@@ -420,6 +420,47 @@ internal sealed partial class HdrVideoSource : IDisposable
         Log.Write("yakala", $"HDR ekran: SDR beyazı {SdrWhite:0} nit, tepe {Peak:0} nit; görüntü 16 bit alınıp SDR'ye çevriliyor ({Width}×{Height} {Fps} FPS)");
     }
 
+    /// ffmpeg boruya bağlanınca her 1/Fps saniyede bir NV12 kare yazar: yeni kare yoksa sonuncusu
+    /// yinelenir, böylece ffmpeg sabit kare hızını duvar saatiyle aynı tutar.
+    private void Run()
+    {
+        var timer = IntPtr.Zero;
+        // 2 = CREATE_WAITABLE_TIMER_HIGH_RESOLUTION, 0x1F0003 = TIMER_ALL_ACCESS; yoksa Wait uyur.
+        try { timer = CreateWaitableTimerExW(IntPtr.Zero, IntPtr.Zero, 2, 0x1F0003); } catch { }
+        try
+        {
+            pipe!.WaitForConnectionAsync(cts.Token).GetAwaiter().GetResult();
+            ran.Start();
+            var buf = new byte[Width * Height * 3 / 2];
+            // Grab'deki gibi: 80 nitlik SDR beyazı doğrusal 1'e, tepe parlaklık beyaz noktasına.
+            float scale = 80f / SdrWhite, white = Math.Clamp(Peak / SdrWhite, 2f, 16f);
+            bool have = false;
+            for (long n = 0; !stop; n++)
+            {
+                Wait(timer, n / (double)Fps - ran.Elapsed.TotalSeconds);
+                bool got;
+                lock (gate)
+                {
+                    if (conv is null) break;
+                    if (fresh && latestView is not null)
+                    {
+                        // Halka doluysa ekran kartı geride kalmıştır; kare bir sonraki tura kalır.
+                        if (conv.CanPush) { conv.Push(latestView, (int)latest!.Description.Width, scale, white); fresh = false; }
+                        else waited++;
+                    }
+                    got = conv.Pull(buf);
+                }
+                if (got) { frames++; have = true; }
+                else if (have) dupes++;
+                else continue;   // ilk kare gelene dek boruya bir şey yazılmaz
+                pipe.Write(buf, 0, buf.Length);
+            }
+        }
+        catch (Exception ex) when (!stop) { Log.Write("yakala", "HDR kayıt akışı durdu: " + ex.Message); }
+        catch { }
+        finally { if (timer != IntPtr.Zero) CloseHandle(timer); }
+    }
+
     private void OnFrame(Direct3D11CaptureFramePool sender, object args)
     {
         try
@@ -477,7 +518,7 @@ internal sealed partial class HdrVideoSource : IDisposable
         // A negative due time means relative to now, in 100 ns units. For example, 0.004 s becomes
         // -40 000.
         var due = -(long)(seconds * 10_000_000);
-        if (timer != IntPtr.Zero && SetWaitableTimer(timer, in due, 0, 0, 0, false))
+        if (timer != IntPtr.Zero && SetWaitableTimer(timer, in due, 0, IntPtr.Zero, IntPtr.Zero, false))
         {
             // The 1 s cap keeps a stuck timer from blocking the caller forever.
             WaitForSingleObject(timer, 1000);
