@@ -8,7 +8,7 @@ namespace Windows.ApplicationModel
 {
     public struct PackageVersion
     {
-        public ushort Major, Minor, Build, Revision;
+        public ushort Major, Minor, Build;
     }
 
     public sealed class PackageId
@@ -33,7 +33,7 @@ namespace Windows.ApplicationModel
             new("The process has no package identity. (0x80073D54)");
     }
 
-    public enum StartupTaskState { Disabled = 0, DisabledByUser = 1, Enabled = 2, DisabledByPolicy = 3, EnabledByPolicy = 4 }
+    public enum StartupTaskState { Disabled = 0, Enabled = 2, EnabledByPolicy = 4 }
 
     public sealed class StartupTask
     {

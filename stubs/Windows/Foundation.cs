@@ -7,12 +7,11 @@ using System.Runtime.CompilerServices;
 namespace Windows.Foundation
 {
     public interface IAsyncAction { }
-    public interface IAsyncOperation<TResult> { TResult GetResults(); }
+    public interface IAsyncOperation<TResult> { }
     public interface IAsyncActionWithProgress<TProgress> { AsyncActionProgressHandler<TProgress>? Progress { get; set; } }
     public interface IAsyncOperationWithProgress<TResult, TProgress>
     {
         AsyncOperationProgressHandler<TResult, TProgress>? Progress { get; set; }
-        TResult GetResults();
     }
 
     public delegate void AsyncActionProgressHandler<TProgress>(IAsyncActionWithProgress<TProgress> asyncInfo, TProgress progressInfo);
@@ -21,14 +20,12 @@ namespace Windows.Foundation
 
     public struct Size
     {
-        public Size(double width, double height) { Width = width; Height = height; }
         public double Width { get; set; }
         public double Height { get; set; }
     }
 
     public struct Rect
     {
-        public Rect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
         public double X { get; set; }
         public double Y { get; set; }
         public double Width { get; set; }
@@ -43,7 +40,6 @@ namespace Windows.Foundation
         internal readonly Task<T> Work;
         internal AsyncOp(Task<T> work) => Work = work;
         public Task Task => Work;
-        public T GetResults() => Work.GetAwaiter().GetResult();
     }
 
     sealed class ProgressOp<T, P> : AsyncOp<T>, IAsyncActionWithProgress<P>, IAsyncOperationWithProgress<T, P>

@@ -25,17 +25,14 @@ namespace Windows.Services.Store
 
     public sealed class StoreLicense
     {
-        internal StoreLicense(string skuStoreId, bool active) { SkuStoreId = skuStoreId; IsActive = active; }
-        public string SkuStoreId { get; }
+        internal StoreLicense(bool active) => IsActive = active;
         public bool IsActive { get; }
     }
 
     public sealed class StoreAppLicense
     {
-        internal StoreAppLicense(bool active, bool trial, IReadOnlyDictionary<string, StoreLicense> addOns)
-        { IsActive = active; IsTrial = trial; AddOnLicenses = addOns; }
-        public bool IsActive { get; }
-        public bool IsTrial { get; }
+        internal StoreAppLicense(IReadOnlyDictionary<string, StoreLicense> addOns) => AddOnLicenses = addOns;
+        /// <summary>Eklenti (add-on) Store kimliğine göre lisanslar; satın alınmamışsa boş.</summary>
         public IReadOnlyDictionary<string, StoreLicense> AddOnLicenses { get; }
     }
 
@@ -44,7 +41,7 @@ namespace Windows.Services.Store
         // Yalnızca testler değiştirir (InternalsVisibleTo Welvavel.Tests); program hep varsayılanı görür.
         internal static IReadOnlyList<StorePackageUpdate> TestUpdates = Array.Empty<StorePackageUpdate>();
         internal static StorePackageUpdateState TestInstallState = StorePackageUpdateState.Canceled;
-        internal static StoreAppLicense TestLicense = new(false, false, new Dictionary<string, StoreLicense>());
+        internal static Dictionary<string, StoreLicense> TestAddOnLicenses = new();
 
         StoreContext() { }
 
@@ -55,7 +52,8 @@ namespace Windows.Services.Store
 
         public IAsyncOperation<IReadOnlyList<StorePackageUpdate>> GetAppAndOptionalStorePackageUpdatesAsync() => Async.Done(TestUpdates);
 
-        public IAsyncOperation<StoreAppLicense> GetAppLicenseAsync() => Async.Done(TestLicense);
+        public IAsyncOperation<StoreAppLicense> GetAppLicenseAsync() =>
+            Async.Done(new StoreAppLicense(new Dictionary<string, StoreLicense>(TestAddOnLicenses)));
 
         public IAsyncOperationWithProgress<StorePackageUpdateResult, StorePackageUpdateStatus> TrySilentDownloadStorePackageUpdatesAsync(IEnumerable<StorePackageUpdate> storePackageUpdates) =>
             Finish(TestInstallState);
