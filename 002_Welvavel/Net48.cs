@@ -62,6 +62,11 @@ namespace Welvavel
         {
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
         }
+
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+        }
     }
 }
 
