@@ -28,7 +28,7 @@ Z(D3DKMTQueryAdapterInfo) Z(D3DKMTSetProcessSchedulingPriorityClass) Z(DeleteObj
 Z(GetObject)
 /* kernel32 */
 Z(CloseHandle) Z(ClosePseudoConsole) Z(CreatePipe) Z(CreateProcess) Z(CreatePseudoConsole)
-Z(CreateWaitableTimerExW) Z(DeleteProcThreadAttributeList) Z(GetCurrentPackageFullName)
+Z(CreateWaitableTimerExW) Z(DeleteProcThreadAttributeList)
 Z(GetCurrentThreadId) Z(GetModuleHandle) Z(GlobalMemoryStatusEx)
 Z(InitializeProcThreadAttributeList) Z(OpenProcess) Z(QueryDosDevice) Z(RegisterApplicationRestart)
 Z(SetWaitableTimer) Z(UnregisterApplicationRestart) Z(UpdateProcThreadAttribute)
@@ -58,3 +58,6 @@ Z(RemoveClipboardFormatListener) Z(SendInput) Z(SendMessageW) Z(SetForegroundWin
 Z(SetWindowDisplayAffinity) Z(SetWindowPos) Z(SetWindowRgn) Z(SetWindowsHookEx) Z(ShowWindow)
 Z(ShowWindowAsync) Z(ToUnicodeEx) Z(UnhookWindowsHookEx) Z(UnregisterHotKey) Z(WindowFromPoint)
 Z(keybd_event)
+/* kernel32: not 0 (ERROR_SUCCESS would mean "packaged"); an unpackaged process gets
+ * APPMODEL_ERROR_NO_PACKAGE, as AppPackage.IsPackaged expects. */
+int GetCurrentPackageFullName(void) { return 15700; }
