@@ -27,6 +27,27 @@ namespace Welvavel
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
         }
+
+        extension(MatchCollection m)
+        {
+            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
+        }
+
+        extension(nint)
+        {
+            public static int Size => IntPtr.Size;
+        }
+
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+        }
+
+        extension(ProcessStartInfo psi)
+        {
+            /// <summary>net48'de yok: standart girişin kodlaması süreç başlamadan seçilemez (Mono'da UTF-8).</summary>
+            public System.Text.Encoding? StandardInputEncoding { get => null; set { } }
+        }
     }
 }
 
@@ -47,5 +68,18 @@ namespace System.Runtime.CompilerServices
             Array.Copy(array, start, result, 0, length);
             return result;
         }
+    }
+}
+
+namespace System.Text.RegularExpressions
+{
+    /// <summary>
+    /// net48'de <c>[GeneratedRegex]</c> ve kaynak üreteci yok: öznitelik yalnızca işaret olarak durur,
+    /// yöntemin gövdesi dosyanın yanındaki parçada (ör. ClaudeService.Regex.cs) aynı desenle yazılır.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    sealed class GeneratedRegexAttribute(string pattern) : Attribute
+    {
+        public string Pattern { get; } = pattern;
     }
 }

@@ -8,6 +8,9 @@ namespace Welvavel;
 
 internal sealed class ApiChatService
 {
+    // The API addresses; a run points them at this machine with WELVAVEL_OPENAI_URL / WELVAVEL_GEMINI_URL.
+    internal static readonly string OpenAiUrl = Environment.GetEnvironmentVariable("WELVAVEL_OPENAI_URL") is { Length: > 0 } o ? o.TrimEnd('/') : "https://api.openai.com";
+    internal static readonly string GeminiUrl = Environment.GetEnvironmentVariable("WELVAVEL_GEMINI_URL") is { Length: > 0 } g ? g.TrimEnd('/') : "https://generativelanguage.googleapis.com";
     private int generation;
     private CancellationTokenSource? cts;
     // Last few exchanges, sent along with new questions.
@@ -29,8 +32,8 @@ internal sealed class ApiChatService
     {
         Cancel();
         int my = ++generation;
-        // Only the last few exchanges are sent.
-        history = previous.TakeLast(40).ToList();
+        // Only the last few exchanges are sent, each as the user's turn and the answer's turn.
+        history = previous.TakeLast(40).SelectMany(p => new[] { ("user", p.Q), ("assistant", p.A) }).ToList();
         // Pictures are cleared before the new ones are read, so a previous question's screenshots
         // are never sent again.
         shots = new();
@@ -47,24 +50,7 @@ internal sealed class ApiChatService
         Log.Write(provider, $"soru gönderildi ({model}, {question.Length} karakter)");
         try
         {
-            if (provider == "gemini")
-            {
-                // If the model rejects a parameter, retry without the thinking
-                // settings, then without searching as well.
-                try { await Gemini(model, key, question, context, true, true, text, emit, my, token); }
-                catch (HttpBadRequest) when (text.Length == 0)
-                { try { await Gemini(model, key, question, context, true, false, text, emit, my, token); }
-                  catch (HttpBadRequest) when (text.Length == 0)
-                  { await Gemini(model, key, question, context, false, false, text, emit, my, token); } }
-            }
-            else
-            {
-                // Low reasoning effort first; drop it only when the chosen
-                // model rejects it.
-                try { await OpenAi(model, key, question, context, true, text, emit, my, token); }
-                catch (HttpBadRequest) when (text.Length == 0)
-                { await OpenAi(model, key, question, context, false, text, emit, my, token); }
-            }
+            await Send(provider, model, key, question, context, text, emit, my, token);
         }
         catch (OperationCanceledException)
         {
@@ -88,6 +74,47 @@ internal sealed class ApiChatService
         var finalAnswer = text.ToString().Trim();
         Log.Write(provider, $"cevap geldi ({(DateTime.UtcNow - started).TotalSeconds:0.0} sn, {finalAnswer.Length} karakter)");
         emit("done", finalAnswer);
+    }
+
+    private async Task Send(string provider, string model, string key, string question, string context,
+        StringBuilder text, Action<string, object?> emit, int my, CancellationToken token)
+    {
+        if (provider == "gemini")
+        {
+            // If the model rejects a parameter, retry without the thinking
+            // settings, then without searching as well.
+            try { await Gemini(model, key, question, context, true, true, text, emit, my, token); }
+            catch (HttpBadRequest) when (text.Length == 0)
+            { try { await Gemini(model, key, question, context, true, false, text, emit, my, token); }
+              catch (HttpBadRequest) when (text.Length == 0)
+              { await Gemini(model, key, question, context, false, false, text, emit, my, token); } }
+        }
+        else
+        {
+            // Low reasoning effort first; drop it only when the chosen
+            // model rejects it.
+            try { await OpenAi(model, key, question, context, true, text, emit, my, token); }
+            catch (HttpBadRequest) when (text.Length == 0)
+            { await OpenAi(model, key, question, context, false, text, emit, my, token); }
+        }
+    }
+
+    /// <summary>
+    /// GeminiApi ve OpenAiApi için: sohbete kaydolmayan tek soru, aynı akışla. Hata istisna olarak
+    /// döner; parçalar <paramref name="delta"/>'ya, biten cevap <paramref name="done"/>'a gider.
+    /// </summary>
+    internal async Task SendAsync(string provider, string model, string key, string question, string context,
+        List<ChatMsg> previous, List<(string Mime, string Data)> images, Action<ChatMsg> done, Action<string> delta,
+        CancellationToken ct = default)
+    {
+        int my = ++generation;
+        history = previous.TakeLast(80).Select(m => (m.Role, m.Text)).ToList();
+        shots = images;
+        var text = new StringBuilder();
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        limit.CancelAfter(TimeSpan.FromMinutes(4));
+        await Send(provider, model, key, question, context, text, (kind, data) => { if (kind == "delta") delta((string)data!); }, my, limit.Token);
+        done(new ChatMsg("assistant", text.ToString().Trim()));
     }
 
     // Models that accept a reasoning_effort setting.
@@ -135,7 +162,7 @@ internal sealed class ApiChatService
                         image_url = new { url = "data:" + x.Mime + ";base64," + x.Data }
                     })).ToArray()
             });
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/chat/completions")
+        using var req = new HttpRequestMessage(HttpMethod.Post, OpenAiUrl + "/v1/chat/completions")
         {
             Content = new StringContent(fast && OpenAiReasons(model)
                 ? JsonSerializer.Serialize(new { model, stream = true, messages, reasoning_effort = "low" })
@@ -195,7 +222,7 @@ internal sealed class ApiChatService
                 body["generationConfig"] = new { thinkingConfig = thinking };
         }
         using var req = new HttpRequestMessage(HttpMethod.Post,
-            "https://generativelanguage.googleapis.com/v1beta/models/" +
+            GeminiUrl + "/v1beta/models/" +
             Uri.EscapeDataString(model) + ":streamGenerateContent?alt=sse")
         {
             Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
