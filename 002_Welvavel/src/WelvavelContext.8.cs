@@ -509,14 +509,14 @@ sealed partial class WelvavelContext : ApplicationContext
                 try
                 {
                     if (provider == "gemini")
-                        await GeminiApi.SendAsync(key, model, new List<ChatMsg>(), question, context, meta => full.Append(meta.Text), OnDelta, none);
+                        await GeminiApi.SendAsync(key, model, new List<ChatMsg>(), question, context, _ => { }, OnDelta, none);
                     else
                     {
                         var kind = AiCatalog.SystemKindOf(model);
                         // These model kinds go through the media call, which takes no context or
                         // personality and writes its output straight into the builder.
                         if (kind is "web" or "image" or "video") await OpenAiApi.MediaAsync(key, kind, question, new List<ChatMsg>(), full);
-                        else await OpenAiApi.SendAsync(key, model, new List<ChatMsg>(), question, context, SettingsStore.Current.Personality, meta => full.Append(meta.Text), OnDelta, none);
+                        else await OpenAiApi.SendAsync(key, model, new List<ChatMsg>(), question, context, _ => { }, OnDelta, none);
                     }
                     tcs.TrySetResult(full.ToString());
                 }
