@@ -11,7 +11,7 @@ namespace Welvavel;
 /// ajanlarının (claude, gemini, codex, agy) yeri ve oturumu, sohbete kaydolmayan tek soruluk çağrılar.
 /// Tek soruluk çağrılar sohbet servislerinin kendisini kullanır; protokol bir kez yazılıdır.
 /// </summary>
-static class AgentTools
+static partial class AgentTools
 {
     /// <summary>Ajanın okuyabildiği dosyaların klasörü (ekler, ekran görüntüleri).</summary>
     public static string Work
@@ -203,9 +203,6 @@ static class AgentTools
     public static Task<string> ClaudeOnceAsync(List<(string Q, string A)> history, string question, string context) =>
         Collect(emit => new ClaudeService { KeepWarm = false }.AskAsync(question, context, null, Recap(history), emit));
 
-    public static Task<string> OllamaAsync(string question, string context, string model) =>
-        Collect(emit => new OllamaChatService().AskAsync(model, question, context, new(), emit));
-
     public static Task<string> GeminiAsync(List<(string Q, string A)> history, string question, string context, string model) =>
         Collect(emit => new CliChatService().AskAsync("gemini", model, question, context, history, emit));
 
@@ -213,7 +210,7 @@ static class AgentTools
         Collect(emit => new CliChatService().AskAsync("openai", model, question, context, history, emit));
 
     /// <summary>Bir sohbet servisinin olaylarından son cevabı alır; hata olayı istisna olur.</summary>
-    static async Task<string> Collect(Func<Action<string, object?>, Task> ask)
+    internal static async Task<string> Collect(Func<Action<string, object?>, Task> ask)
     {
         string? answer = null, error = null;
         await ask((kind, data) =>
