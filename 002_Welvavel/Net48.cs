@@ -82,6 +82,14 @@ namespace Welvavel
         extension(Array)
         {
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        extension(MatchCollection m)
+        {
+            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
+        }
+
+        extension(nint)
+        {
+            public static int Size => IntPtr.Size;
         }
 
         extension(System.Net.HttpStatusCode)
@@ -137,6 +145,10 @@ namespace Welvavel
                 byte[] head = [0x30, 0x59, 0x30, 0x13, 0x06, 0x07, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x02, 0x01, 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07, 0x03, 0x42, 0x00, 0x04];
                 return [.. head, .. q.X!, .. q.Y!];
             }
+        extension(ProcessStartInfo psi)
+        {
+            /// <summary>net48'de yok: standart girişin kodlaması süreç başlamadan seçilemez (Mono'da UTF-8).</summary>
+            public System.Text.Encoding? StandardInputEncoding { get => null; set { } }
         }
     }
 }
@@ -211,5 +223,15 @@ namespace System
             if (rest > half || (rest == half && (q & 1) != 0)) q++;                                     // taşan elde üsse geçer
             return new(sign | (he <= 0 ? q : (he << 10) + q));
         }
+namespace System.Text.RegularExpressions
+{
+    /// <summary>
+    /// net48'de <c>[GeneratedRegex]</c> ve kaynak üreteci yok: öznitelik yalnızca işaret olarak durur,
+    /// yöntemin gövdesi dosyanın yanındaki parçada (ör. ClaudeService.Regex.cs) aynı desenle yazılır.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    sealed class GeneratedRegexAttribute(string pattern) : Attribute
+    {
+        public string Pattern { get; } = pattern;
     }
 }
