@@ -45,10 +45,14 @@ namespace Welvavel
                 using var h = new System.Security.Cryptography.HMACSHA256(key);
                 return h.ComputeHash(source);
             }
+        }
+
         extension(HttpRequestException e)
         {
             /// <summary>net48'de yok: EnsureSuccessStatusCode'un iletisindeki "404 (Not Found)" kodu; yoksa null.</summary>
             public System.Net.HttpStatusCode? StatusCode => Regex.Match(e.Message, @"\b([1-5]\d\d) \(") is { Success: true } m ? (System.Net.HttpStatusCode)int.Parse(m.Groups[1].Value) : null;
+        }
+
         extension(Math)
         {
             /// <summary>İkinin tam kuvvetlerinde tam sonuç verir (mip sayısı Floor ile alınır).</summary>
@@ -82,6 +86,8 @@ namespace Welvavel
         extension(Array)
         {
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+
         extension(MatchCollection m)
         {
             public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
@@ -145,6 +151,8 @@ namespace Welvavel
                 byte[] head = [0x30, 0x59, 0x30, 0x13, 0x06, 0x07, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x02, 0x01, 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07, 0x03, 0x42, 0x00, 0x04];
                 return [.. head, .. q.X!, .. q.Y!];
             }
+        }
+
         extension(ProcessStartInfo psi)
         {
             /// <summary>net48'de yok: standart girişin kodlaması süreç başlamadan seçilemez (Mono'da UTF-8).</summary>
@@ -193,6 +201,10 @@ namespace System.Runtime.InteropServices
             try { address = handle != 0 ? GetProcAddress(handle, name) : 0; }
             catch (DllNotFoundException) { address = 0; }
             return address != 0;
+        }
+    }
+}
+
 namespace System
 {
     /// <summary>IEEE 754 yarım duyarlıklı sayı (16 bit); net48'de yok. Dönüşüm en yakına, eşitlikte çifte yuvarlar.</summary>
@@ -223,6 +235,9 @@ namespace System
             if (rest > half || (rest == half && (q & 1) != 0)) q++;                                     // taşan elde üsse geçer
             return new(sign | (he <= 0 ? q : (he << 10) + q));
         }
+    }
+}
+
 namespace System.Text.RegularExpressions
 {
     /// <summary>
