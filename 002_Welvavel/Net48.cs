@@ -4,6 +4,16 @@ using System.Text.RegularExpressions;
 
 namespace Welvavel
 {
+    /// <summary>.NET 6+ WinForms'un ürettiği başlangıç ayarları; net48'de üreteç yok.</summary>
+    static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
     /// <summary>net48'de olmayan, Polyfill'in de getirmediği birkaç üye (Mono'da çalışmak için).</summary>
     static class Net48
     {
@@ -16,6 +26,23 @@ namespace Welvavel
         extension(nint)
         {
             public static nint Zero => IntPtr.Zero;
+        }
+
+        extension(StringSplitOptions)
+        {
+            public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+        }
+
+        extension(string s)
+        {
+            /// <summary>net48'in Split'i TrimEntries'i tanımaz: parçalar burada kırpılır (Polyfill'inkinden önce bulunur).</summary>
+            public string[] Split(char separator, StringSplitOptions options)
+            {
+                var parts = s.Split([separator], options & StringSplitOptions.RemoveEmptyEntries);
+                if ((options & StringSplitOptions.TrimEntries) == 0) return parts;
+                var trimmed = parts.Select(p => p.Trim());
+                return ((options & StringSplitOptions.RemoveEmptyEntries) != 0 ? trimmed.Where(p => p.Length > 0) : trimmed).ToArray();
+            }
         }
 
         extension(CompressionLevel)
@@ -161,6 +188,17 @@ namespace Welvavel
     }
 }
 
+namespace System.Collections.Generic
+{
+    /// <summary>Nesneleri kimliğiyle karşılaştırır; net48'de yok.</summary>
+    sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object? o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
+    }
+}
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>Dizi aralıkları (<c>a[i..j]</c>) için derleyicinin istediği üye; net48'de yok.</summary>
@@ -170,6 +208,9 @@ namespace System.Runtime.CompilerServices
         static readonly int offset = (int)typeof(object).Assembly.GetType("System.Runtime.CompilerServices.RuntimeHelpers")!
             .GetProperty("OffsetToStringData")!.GetValue(null)!;
         public static int OffsetToStringData => offset;
+        public static int GetHashCode(object? o) => o == null ? 0 : identityHash(o);
+        static readonly Func<object, int> identityHash = (Func<object, int>)Delegate.CreateDelegate(typeof(Func<object, int>),
+            typeof(object).Assembly.GetType("System.Runtime.CompilerServices.RuntimeHelpers")!.GetMethod("GetHashCode", [typeof(object)])!);
 
         public static T[] GetSubArray<T>(T[] array, Range range)
         {

@@ -190,8 +190,8 @@ internal static class FpsHelper
             var t = new Thread(() => ProcessTrace([trace], 1, nint.Zero, nint.Zero)) { IsBackground = true };
             t.Start();
 
-            using var mmf = MemoryMappedFile.CreateOrOpen(LocalMap, Size);
-            using var view = mmf.CreateViewAccessor(0, Size);
+            using var mmf = MemoryMappedFile.CreateOrOpen(LocalMap, FpsShared.Size);
+            using var view = mmf.CreateViewAccessor(0, FpsShared.Size);
             // The view handle points at the aligned start of the view; PointerOffset moves to the
             // requested offset.
             var basePtr = view.SafeMemoryMappedViewHandle.DangerousGetHandle() + (nint)view.PointerOffset;

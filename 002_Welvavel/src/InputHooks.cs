@@ -258,7 +258,7 @@ static class InputHooks
 
     // --- Fare ----------------------------------------------------------------
 
-    static IntPtr OnMouse(int code, IntPtr wParam, IntPtr lParam)
+    static nint OnMouse(int code, nint wParam, nint lParam)
     {
         try
         {
@@ -584,7 +584,7 @@ static class InputHooks
 
     // --- Klavye --------------------------------------------------------------
 
-    static IntPtr OnKey(int code, IntPtr wParam, IntPtr lParam)
+    static nint OnKey(int code, nint wParam, nint lParam)
     {
         try
         {

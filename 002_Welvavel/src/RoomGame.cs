@@ -43,7 +43,7 @@ internal static class RoomGame
                 // A Pid of 0 marks a game taken from Steam, so it stays current while Steam
                 // reports the same app. A process game also needs its image path to match, so a
                 // reused PID for another program ends it.
-                bool alive = cur.Pid == 0 ? GameLibrary.SteamRunning()?.app == cur.App
+                bool alive = cur.Pid == 0 ? GameLibrary.SteamRunning()?.Id == cur.App
                                           : GameDetect.Alive(cur.Pid) && (curNt.Length == 0 || GameDetect.ImagePath(cur.Pid) == curNt);
                 if (alive) return cur;
             }
@@ -60,19 +60,19 @@ internal static class RoomGame
                 if (nt.Length > 0)
                 {
                     var lib = GameLibrary.GameAt(nt);
-                    string? game = lib?.name ?? ExeName(dos);
+                    string? game = lib?.Name ?? ExeName(dos);
                     if (!string.IsNullOrWhiteSpace(game))
                     {
                         curNt = nt;
                         // A game not in the library gets App 0 and an empty Src.
-                        return cur = new Playing(game.Trim(), lib?.app ?? 0, lib?.src ?? "", Icon(dos), Time.NowMs, pid);
+                        return cur = new Playing(game.Trim(), lib?.Id ?? 0, lib?.Source ?? "", Icon(dos), Time.NowMs, pid);
                     }
                 }
             }
             // A Steam game is stored with Pid 0, which routes the next liveness check through
             // SteamRunning.
             if (GameLibrary.SteamRunning() is var sr && sr != null)
-                return cur = new Playing(sr.Value.name, sr.Value.app, "steam", null, Time.NowMs, 0);
+                return cur = new Playing(sr.Value.Name, sr.Value.Id, "steam", null, Time.NowMs, 0);
         }
         catch (Exception ex) { Log.Write("odalar", "oynanan oyun bulunamadı: " + ex.Message); }
         // After an exception this returns whatever cur holds, which is null if it was cleared
