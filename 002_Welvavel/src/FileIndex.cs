@@ -311,7 +311,7 @@ internal sealed partial class FileIndex : IDisposable {
 
   /// <summary>Results + how many candidates matched (total, before the cap).</summary>
   public (List<Hit> Hits, int Matched) Search(string query, int max = 60) {
-    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0)
+    var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
       .Select(Lower).Distinct().ToArray();
     if (terms.Length == 0) return ([], 0);
     var primary = terms.OrderByDescending(t => t.Length).First();
