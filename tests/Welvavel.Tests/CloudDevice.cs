@@ -51,6 +51,13 @@ public sealed class CloudDevice : MarshalByRefObject
 
     public void Write(string file, string text) { Directory.CreateDirectory(Path.GetDirectoryName(Paths.Of(file))!); File.WriteAllText(Paths.Of(file), text); }
     public string? Read(string file) => File.Exists(Paths.Of(file)) ? File.ReadAllText(Paths.Of(file)) : null;
+    /// <summary>Arkada yazılan bir dosyayı (en çok 5 sn) bekler; yazılırken açılamıyorsa yeniden dener.</summary>
+    public string? ReadSoon(string file)
+    {
+        for (int i = 0; i < 50; i++, Thread.Sleep(100))
+            try { if (Read(file) is { } text) return text; } catch (IOException) { }
+        return null;
+    }
     public void Settings(string json) { File.WriteAllText(Paths.Of("settings.json"), json); SettingsStore.Load(); }
     public string Setting(string name) => JsonNode.Parse(File.ReadAllText(Paths.Of("settings.json")))![name]?.ToString() ?? "null";
 

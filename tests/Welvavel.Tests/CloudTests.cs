@@ -25,8 +25,7 @@ public class CloudTests
         Assert.Equal("B ekranı", b.Setting("monitorName"));  // bilgisayara özel ayar kalır
         var copy = JsonNode.Parse(b.Read("notlar.json")!)![0]!["files"]![0]!["copy"]!.GetValue<string>();
         Assert.Equal(Path.Combine(b.Dir, "notlar", "n1", "liste.txt"), copy);
-        for (int i = 0; i < 50 && b.Read("notlar/n1/liste.txt") == null; i++) Thread.Sleep(100);
-        Assert.Equal("ek dosya", b.Read("notlar/n1/liste.txt"));  // ek, arkadan indirilir
+        Assert.Equal("ek dosya", b.ReadSoon("notlar/n1/liste.txt"));  // ek, arkadan indirilir
 
         b.BackUp();
         Assert.Null(b.CloudError);
