@@ -26,12 +26,19 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
 
+        /// <summary>The engine's NavigationCompleted, passed on as the real control does.</summary>
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+
         /// <summary>Completes at once; with no environment a default one is made.</summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            CoreWebView2 ??= new CoreWebView2(environment ?? new CoreWebView2Environment(), ui);
+            if (CoreWebView2 != null) return Task.CompletedTask;
+            CoreWebView2 = new CoreWebView2(environment ?? new CoreWebView2Environment(), ui);
+            CoreWebView2.NavigationCompleted += (_, e) => NavigationCompleted?.Invoke(this, e);
             return Task.CompletedTask;
         }
+
+        public Task<string> ExecuteScriptAsync(string script) => CoreWebView2.ExecuteScriptAsync(script);
 
         protected override void Dispose(bool disposing)
         {
