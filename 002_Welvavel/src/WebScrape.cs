@@ -34,7 +34,7 @@ static class WebScrape
         pages[url] = view;
         await view.EnsureCoreWebView2Async();
         var loaded = new TaskCompletionSource<bool>();
-        view.NavigationCompleted += (_, _) => loaded.TrySetResult(true);
+        view.CoreWebView2.NavigationCompleted += (_, _) => loaded.TrySetResult(true);
         view.CoreWebView2.Navigate(url);
         // A page that never reports completion is still polled: its scripts may run regardless.
         await Task.WhenAny(loaded.Task, Task.Delay(TimeSpan.FromSeconds(20)));
@@ -47,7 +47,7 @@ static class WebScrape
         while (true)
         {
             // The result arrives JSON-encoded; a string result is unwrapped once.
-            var r = await view.ExecuteScriptAsync(js);
+            var r = await view.CoreWebView2.ExecuteScriptAsync(js);
             if (r is { Length: > 0 } and not "null")
                 return JsonDocument.Parse(r).RootElement is { ValueKind: JsonValueKind.String } s ? s.GetString() : r;
             if (DateTime.UtcNow >= until) return null;

@@ -4,7 +4,7 @@ using System.IO.Compression;
 
 /// <summary>Attachments: text out of a Word and an Excel file, pictures shrunk before they are sent.</summary>
 [Collection("ai")]
-public class AiAttachmentsTests(AiHosts hosts)
+public class AiAttachmentsTests
 {
     static string Dir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-ek-" + Guid.NewGuid().ToString("N"))).FullName;
 

@@ -1,6 +1,9 @@
 using System.Collections.Concurrent;
 using Welvavel.Stubs;
 
+// SettingsStore, Paths and the services are static: test classes that change them must not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// The AI tests share one data folder, the stand-in servers (Ollama on 127.0.0.1:11434, the OpenAI
 /// and Gemini APIs on 127.0.0.1:11435) and the stand-in agents (claude, gemini, codex) on PATH.

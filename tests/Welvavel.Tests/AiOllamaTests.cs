@@ -1,6 +1,6 @@
 /// <summary>Ollama's model list, pull and delete through the stand-in server.</summary>
 [Collection("ai")]
-public class AiOllamaTests(AiHosts hosts)
+public class AiOllamaTests
 {
     [Fact]
     public async Task ModelsArePulledListedAndDeleted()

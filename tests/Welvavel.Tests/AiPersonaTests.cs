@@ -1,6 +1,6 @@
 /// <summary>The system prompt each provider gets, by its shape and by the settings it reads.</summary>
 [Collection("ai")]
-public class AiPersonaTests(AiHosts hosts)
+public class AiPersonaTests
 {
     [Fact]
     public void EachProviderGetsItsOwnShape()
@@ -38,11 +38,26 @@ public class AiPersonaTests(AiHosts hosts)
     }
 
     [Fact]
-    public void TheFreePlanHasNoHandoffAndTheDefaultTone()
+    public void ThePaidPlanBringsTheChosenToneAndTheHandoff()
     {
         SettingsStore.Update(s => s.Personality = "kanka");
-        var prompt = Persona.Prompt("openai");
-        Assert.DoesNotContain("[[devam]]", prompt);
-        Assert.DoesNotContain("Konuşma tarzın: KANKA", prompt);
+        var free = Persona.Prompt("openai");
+        Assert.DoesNotContain("[[devam]]", free);
+        Assert.DoesNotContain("Konuşma tarzın: KANKA", free);
+        Assert.Contains("Konuşma tarzın: STANDART", free);
+
+        // A paid plan only through the account stand-in, set by this test.
+        var pc = Welvavel.Tests.CloudDevice.Open("persona@example.test", """{"personality":"kanka","claudeStyle":"chat","language":"en"}""");
+        Welvavel.Tests.CloudDevice.Server.SetPlan(Welvavel.Tests.CloudDevice.Server.SignIn("persona@example.test").Uid, "yearly");
+        Assert.True(pc.PremiumAfterRefresh());
+        var paid = pc.Prompt("openai");
+        Assert.Contains("Konuşma tarzın: KANKA", paid);
+        Assert.Contains("[[devam]]", paid);
+        Assert.Contains("\"Continue in ChatGPT\"", paid);
+        Assert.Contains("\"Continue in Gemini\"", pc.Prompt("gemini"));
+        // Claude's own voice never gets the handoff, nor the local model.
+        Assert.DoesNotContain("[[devam]]", pc.Prompt("claude"));
+        Assert.DoesNotContain("[[devam]]", pc.Prompt("ollama"));
+        Assert.Contains("Konuşma tarzın: KANKA", pc.Prompt("ollama"));
     }
 }

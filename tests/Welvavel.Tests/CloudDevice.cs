@@ -61,6 +61,7 @@ public sealed class CloudDevice : MarshalByRefObject
     public string Provider => Premium.Provider;
     public string Personality => Premium.Personality;
     public string AiOrFallback(string p) => Premium.AiOrFallback(p);
+    public string Prompt(string provider) => Persona.Prompt(provider);
 
     // --- Bulut yedeği ---
     public string? CloudError => CloudSync.LastError;
