@@ -4,6 +4,8 @@
 // real services it checks the key's shape (OpenAI "sk-…", Gemini "AIza…") and rejects settings a
 // model does not take: reasoning_effort on a non-reasoning OpenAI model (gpt-4*, *-chat*), and
 // thinkingLevel on a Gemini model before gemini-3, both with HTTP 400.
+// It also serves the web search page the local model's search reads (DuckDuckGo's plain HTML
+// results, GET /html/?q=…): three results made from the query's words.
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -25,6 +27,7 @@ public sealed class CloudApiStandIn : LoopbackServer
     protected override async Task HandleAsync(HttpListenerContext c, string method, string path, JsonElement body)
     {
         Requests.Enqueue(path + " " + body.GetRawText());
+        if (path == "/html/") { await SearchPageAsync(c, c.Request.QueryString["q"] ?? ""); return; }
         if (path.StartsWith("/v1beta/models/")) { await GeminiAsync(c, path, body); return; }
         var auth = c.Request.Headers["Authorization"] ?? "";
         if (!auth.StartsWith("Bearer sk-"))
@@ -49,6 +52,21 @@ public sealed class CloudApiStandIn : LoopbackServer
             return;
         }
         await Json(c, 404, new { error = new { message = "Unknown request URL: " + method + " " + path } });
+    }
+
+    static async Task SearchPageAsync(HttpListenerContext c, string query)
+    {
+        var html = new StringBuilder("<html><body>");
+        var words = query.Split([' '], StringSplitOptions.RemoveEmptyEntries);
+        for (int i = 0; i < 3; i++)
+        {
+            var target = $"https://example.org/{i + 1}/{Uri.EscapeDataString(string.Join("-", words))}";
+            html.Append($"<div class=\"result\"><h2><a rel=\"nofollow\" class=\"result__a\" href=\"//duckduckgo.com/l/?uddg={Uri.EscapeDataString(target)}&amp;rut=x\">{WebUtility.HtmlEncode(query)} &amp; {i + 1}</a></h2>")
+                .Append($"<a class=\"result__snippet\" href=\"#\">Sonuç {i + 1}: <b>{WebUtility.HtmlEncode(words.FirstOrDefault() ?? "")}</b></a></div>");
+        }
+        var bytes = Encoding.UTF8.GetBytes(html.Append("</body></html>").ToString());
+        c.Response.ContentType = "text/html; charset=utf-8";
+        await c.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
     }
 
     static bool Reasons(string model) =>

@@ -56,16 +56,17 @@ public class AiChatTests(AiHosts hosts)
     }
 
     [Fact]
-    public async Task OllamaSearchesFirstWhenTheQuestionNeedsTheWeb()
+    public async Task OllamaSearchesTheWebFirstWhenTheQuestionNeedsIt()
     {
-        var asked = new List<string>();
-        var ollama = new OllamaChatService { Search = q => { asked.Add(q); return Task.FromResult(("1. Kur — 1 EUR = 40 TL (example.org)", new List<string> { "https://example.org/kur" })); } };
+        // As WelvavelContext.WireSearch joins them; the dock's hidden page is only the fallback.
+        var ollama = new OllamaChatService { Search = q => WebSearch.SearchAsync(null!, q) };
         var ev = new AiHosts.Events();
         await ollama.AskAsync("gemma3:4b", "euro kuru kaç lira", "", new(), ev.Emit);
-        Assert.Equal(["euro kuru kaç lira"], asked);
         Assert.Equal("WebSearch", ev.Last("tool"));
-        Assert.Equal(new List<string> { "https://example.org/kur" }, ev.Last("sources"));
-        Assert.Contains("1 EUR = 40 TL", hosts.Ollama.Chats.Last());
+        var sources = Assert.IsType<List<string>>(ev.Last("sources"));
+        Assert.Equal(["https://example.org/1/euro-kuru-ka%C3%A7-lira", "https://example.org/2/euro-kuru-ka%C3%A7-lira", "https://example.org/3/euro-kuru-ka%C3%A7-lira"], sources);
+        var sent = JsonDocument.Parse(hosts.Ollama.Chats.Last()).RootElement.GetProperty("messages").EnumerateArray().Last().GetProperty("content").GetString();
+        Assert.Contains("1. euro kuru kaç lira & 1 — Sonuç 1: euro (example.org)", sent);
         Assert.Equal("Yankı: euro kuru kaç lira", ev.Last("done"));
     }
 

@@ -28,6 +28,7 @@ public sealed class AiHosts : IDisposable
             Environment.SetEnvironmentVariable("WELVAVEL_DATA_DIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-ai-" + Guid.NewGuid().ToString("N"))).FullName);
         Environment.SetEnvironmentVariable("WELVAVEL_OPENAI_URL", "http://127.0.0.1:11435");
         Environment.SetEnvironmentVariable("WELVAVEL_GEMINI_URL", "http://127.0.0.1:11435");
+        Environment.SetEnvironmentVariable("WELVAVEL_SEARCH_URL", "http://127.0.0.1:11435/html/");
         Environment.SetEnvironmentVariable("PATH", Agents + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         SettingsStore.Update(s => s.Language = "en");
         Ollama = new OllamaStandIn(11434, "gemma3:4b");
