@@ -414,7 +414,7 @@ internal sealed partial class WelvavelContext
                     var line = text;
                     if (from != to)
                     {
-                        var local = Ollama.Installed && Ollama.Models.Any(m => m.Name == ModelOf("ollama"));
+                        var local = Ollama.Installed && Ollama.Models.Any(m => m.name == ModelOf("ollama"));
                         // Yalnız eski settings.json'ta kalmış seçim: yapay zekâ yoksa bekleyeceği çeviri de gelmeyecek
                         if (!local && Premium.Provider == "ollama")
                         { if (s.Error == null) { s.Error = L.T("Çeviri için yapay zekâ bulunamadı (Ollama ya da bağlı bir yapay zekâ gerekir).", "No AI available for translation (Ollama or a connected AI is needed)."); Ui.Post(() => Dock.Push("captions", CaptionState())); } }

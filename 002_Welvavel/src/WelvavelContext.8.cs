@@ -28,12 +28,12 @@ sealed partial class WelvavelContext : ApplicationContext
                 installed      = Ollama.Installed,
                 running        = Ollama.Running,
                 needsRepair    = Ollama.NeedsRepair,
-                models         = Ollama.Models.OrderBy(m => Ollama.Order(m.Name)).ThenBy(m => m.Name)
-                             .Select(m => new { name = m.Name, label = Ollama.Label(m.Name), size = m.Bytes }),
+                models         = Ollama.Models.OrderBy(m => Ollama.Order(m.name)).ThenBy(m => m.name)
+                             .Select(m => new { name = m.name, label = Ollama.Label(m.name), size = m.size }),
                 recommended    = Ollama.Recommended.Select(r => new
                 {
-                    name = r.Name, sizeGb = r.Gb,
-                    desc = L.T(r.TR, r.EN), note = L.T(r.NoteTR, r.NoteEN),
+                    name = r.id, sizeGb = r.gb,
+                    desc = L.T(r.wt, r.en), note = L.T(r.wr, r.er),
                 }),
                 defaultModel   = "gemma3:4b",
             },
@@ -70,8 +70,8 @@ sealed partial class WelvavelContext : ApplicationContext
             case "claude": return AiCatalog.Claude;
             case "ollama":
                 return Ollama.Models
-                    .OrderBy(m => Ollama.Order(m.Name)).ThenBy(m => m.Name)
-                    .Select(m => new ModelInfo(m.Name, Ollama.Label(m.Name))).ToList();
+                    .OrderBy(m => Ollama.Order(m.name)).ThenBy(m => m.name)
+                    .Select(m => new ModelInfo(m.name, Ollama.Label(m.name))).ToList();
             case "gemini" when AgentTools.UsesLogin(p): return GeminiModels();
             case "openai" when AgentTools.UsesLogin(p):
                 return new() { new("default", L.T("Varsayılan (ChatGPT'nin önerdiği)", "Default (ChatGPT's choice)")) };
