@@ -333,9 +333,9 @@ sealed partial class ClaudeService
 
         if (isError || !finished)
         {
-            Finish(myGen, w, false);
             var detail = answer + "\n" + err;
             Log.Write("claude", $"hata ({secs:0.0} sn, {(w.Alive ? "süreç açık" : $"çıkış {SafeExit(w.P)}")}): {Trim(detail, 400)}");
+            Finish(myGen, w, false);
             // Sign-in failures are told apart by text in the answer or stderr. The stored ClaudeOk
             // flag is set to false, and only when it differs.
             if (Regex.IsMatch(detail, @"not logged in|/login|invalid api key|oauth token|authentication|please log in|unauthorized|401", RegexOptions.IgnoreCase))
