@@ -1,6 +1,9 @@
 using System.Collections.Concurrent;
 using Welvavel.Stubs;
 
+// SettingsStore, Paths and the services are static: test classes that change them must not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// The AI tests share one data folder, the stand-in servers (Ollama on 127.0.0.1:11434, the OpenAI
 /// and Gemini APIs on 127.0.0.1:11435) and the stand-in agents (claude, gemini, codex) on PATH.
@@ -25,6 +28,7 @@ public sealed class AiHosts : IDisposable
             Environment.SetEnvironmentVariable("WELVAVEL_DATA_DIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-ai-" + Guid.NewGuid().ToString("N"))).FullName);
         Environment.SetEnvironmentVariable("WELVAVEL_OPENAI_URL", "http://127.0.0.1:11435");
         Environment.SetEnvironmentVariable("WELVAVEL_GEMINI_URL", "http://127.0.0.1:11435");
+        Environment.SetEnvironmentVariable("WELVAVEL_SEARCH_URL", "http://127.0.0.1:11435/html/");
         Environment.SetEnvironmentVariable("PATH", Agents + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         SettingsStore.Update(s => s.Language = "en");
         Ollama = new OllamaStandIn(11434, "gemma3:4b");
