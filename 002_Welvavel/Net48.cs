@@ -23,9 +23,13 @@ namespace Welvavel
             public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
 
-        extension(nint)
+        extension(nint n)
         {
             public static nint Zero => IntPtr.Zero;
+
+            public long ToInt64() => ((IntPtr)n).ToInt64();
+
+            public static int Size => IntPtr.Size;
         }
 
         extension(StringSplitOptions)
@@ -43,6 +47,15 @@ namespace Welvavel
                 var trimmed = parts.Select(p => p.Trim());
                 return ((options & StringSplitOptions.RemoveEmptyEntries) != 0 ? trimmed.Where(p => p.Length > 0) : trimmed).ToArray();
             }
+
+            /// <summary>Karşılaştırma kuralıyla her geçişi değiştirir; net48'de bu biçim yok.</summary>
+            public string Replace(string oldValue, string? newValue, StringComparison comparison)
+            {
+                var sb = new System.Text.StringBuilder();
+                int at = 0, i;
+                while ((i = s.IndexOf(oldValue, at, comparison)) >= 0) { sb.Append(s, at, i - at).Append(newValue); at = i + oldValue.Length; }
+                return at == 0 ? s : sb.Append(s, at, s.Length - at).ToString();
+            }
         }
 
         extension(CompressionLevel)
@@ -53,6 +66,8 @@ namespace Welvavel
         extension(MatchCollection m)
         {
             public Match? FirstOrDefault(Func<Match, bool> f) => m.Cast<Match>().FirstOrDefault(f);
+
+            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
         }
 
         extension(FileAttributes)
@@ -103,26 +118,22 @@ namespace Welvavel
                 var g = iid;
                 return System.Runtime.InteropServices.Marshal.QueryInterface(pUnk, ref g, out ppv);
             }
-        }
 
-        extension(nint n)
-        {
-            public long ToInt64() => ((IntPtr)n).ToInt64();
+            /// <summary>Sıfırla biten UTF-8 metni okur; net48'de yok.</summary>
+            public static string? PtrToStringUTF8(nint p)
+            {
+                if (p == 0) return null;
+                int n = 0;
+                while (System.Runtime.InteropServices.Marshal.ReadByte(p, n) != 0) n++;
+                var b = new byte[n];
+                System.Runtime.InteropServices.Marshal.Copy(p, b, 0, n);
+                return System.Text.Encoding.UTF8.GetString(b);
+            }
         }
 
         extension(Array)
         {
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
-        }
-
-        extension(MatchCollection m)
-        {
-            public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
-        }
-
-        extension(nint)
-        {
-            public static int Size => IntPtr.Size;
         }
 
         extension(System.Net.HttpStatusCode)
@@ -138,32 +149,6 @@ namespace Welvavel
                 long total = 0;
                 try { total = (long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory; } catch { }
                 return (total, total * 9 / 10);
-            }
-        }
-
-        extension(string s)
-        {
-            /// <summary>Karşılaştırma kuralıyla her geçişi değiştirir; net48'de bu biçim yok.</summary>
-            public string Replace(string oldValue, string? newValue, StringComparison comparison)
-            {
-                var sb = new System.Text.StringBuilder();
-                int at = 0, i;
-                while ((i = s.IndexOf(oldValue, at, comparison)) >= 0) { sb.Append(s, at, i - at).Append(newValue); at = i + oldValue.Length; }
-                return at == 0 ? s : sb.Append(s, at, s.Length - at).ToString();
-            }
-        }
-
-        extension(System.Runtime.InteropServices.Marshal)
-        {
-            /// <summary>Sıfırla biten UTF-8 metni okur; net48'de yok.</summary>
-            public static string? PtrToStringUTF8(nint p)
-            {
-                if (p == 0) return null;
-                int n = 0;
-                while (System.Runtime.InteropServices.Marshal.ReadByte(p, n) != 0) n++;
-                var b = new byte[n];
-                System.Runtime.InteropServices.Marshal.Copy(p, b, 0, n);
-                return System.Text.Encoding.UTF8.GetString(b);
             }
         }
 
