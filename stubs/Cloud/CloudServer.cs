@@ -1,6 +1,6 @@
 // Stand-in for the cloud services Welvavel calls by fixed addresses, served on this machine (loopback only):
 //  - Google Cloud Firestore's REST API v1 (Firestore.cs): a small working replacement for the calls the code
-//    makes (get, patch with updateMask and currentDocument preconditions, batchGet, commit, list), keeping the
+//    makes (get, patch with updateMask, batchGet, commit with currentDocument preconditions, list), keeping the
 //    documents in memory for as long as the server runs.
 //  - Firebase Authentication (SignIn.cs): the sign-in service is not rebuilt. A plain stand-in signs in local
 //    test users and issues their tokens; the account backend's entitlement in the token is always "none".

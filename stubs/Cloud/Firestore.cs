@@ -25,9 +25,6 @@ public sealed partial class CloudServer
         return new DateTime(lastTicks, DateTimeKind.Utc).ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff'Z'");
     }
 
-    /// <summary>Testler için: bu sunucuda duran belge sayısı (bir önekle).</summary>
-    internal int Count(string relPrefix) { lock (gate) return docs.Keys.Count(k => k.Contains("/documents/" + relPrefix)); }
-
     Reply Firestore(string method, string path, ILookup<string, string> query, string body, string? auth)
     {
         var at = path.IndexOf("/documents", StringComparison.Ordinal);
@@ -64,18 +61,11 @@ public sealed partial class CloudServer
                 return docs.TryGetValue(name, out var d) ? new(200, Json(name, d, null)) : Error(404, "NOT_FOUND", "Document \"" + name + "\" not found.");
             case "PATCH":
                 {
-                    var pre = new JsonObject();
-                    if (query["currentDocument.exists"].FirstOrDefault() is { } ex) pre["exists"] = ex == "true";
-                    if (query["currentDocument.updateTime"].FirstOrDefault() is { } ut) pre["updateTime"] = ut;
-                    if (Precondition(name, pre) is { } failed) return failed;
                     var mask = query["updateMask.fieldPaths"].ToList();
                     var time = Stamp();
                     Write(name, req?["fields"] as JsonObject ?? [], query.Contains("updateMask.fieldPaths") ? mask : null, time);
                     return new(200, Json(name, docs[name], null));
                 }
-            case "DELETE":
-                docs.Remove(name);
-                return new(200, new JsonObject());
         }
         return Error(400, "INVALID_ARGUMENT", "unsupported method " + method);
     }

@@ -7,7 +7,7 @@ namespace Windows.Devices.Geolocation
     public enum GeolocationAccessStatus { Unspecified = 0, Allowed = 1, Denied = 2 }
     public enum PositionAccuracy { Default = 0 }
 
-    public struct BasicGeoposition { public double Latitude, Longitude, Altitude; }
+    public struct BasicGeoposition { public double Latitude, Longitude; }
 
     public sealed class Geopoint { Geopoint() { } public BasicGeoposition Position { get; } }
     public sealed class Geocoordinate { Geocoordinate() { } public Geopoint Point { get; } = null!; }

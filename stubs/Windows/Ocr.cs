@@ -8,8 +8,7 @@ namespace Windows.Globalization
 {
     public sealed class Language
     {
-        public Language(string languageTag) => LanguageTag = languageTag;
-        public string LanguageTag { get; }
+        public Language(string languageTag) { }
     }
 }
 

@@ -41,7 +41,6 @@ namespace Windows.Services.Store
         // Yalnızca testler değiştirir (InternalsVisibleTo Welvavel.Tests); program hep varsayılanı görür.
         internal static IReadOnlyList<StorePackageUpdate> TestUpdates = Array.Empty<StorePackageUpdate>();
         internal static StorePackageUpdateState TestInstallState = StorePackageUpdateState.Canceled;
-        internal static Dictionary<string, StoreLicense> TestAddOnLicenses = new();
 
         StoreContext() { }
 
@@ -53,7 +52,7 @@ namespace Windows.Services.Store
         public IAsyncOperation<IReadOnlyList<StorePackageUpdate>> GetAppAndOptionalStorePackageUpdatesAsync() => Async.Done(TestUpdates);
 
         public IAsyncOperation<StoreAppLicense> GetAppLicenseAsync() =>
-            Async.Done(new StoreAppLicense(new Dictionary<string, StoreLicense>(TestAddOnLicenses)));
+            Async.Done(new StoreAppLicense(new Dictionary<string, StoreLicense>()));
 
         public IAsyncOperationWithProgress<StorePackageUpdateResult, StorePackageUpdateStatus> TrySilentDownloadStorePackageUpdatesAsync(IEnumerable<StorePackageUpdate> storePackageUpdates) =>
             Finish(TestInstallState);

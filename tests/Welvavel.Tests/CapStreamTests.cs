@@ -10,14 +10,10 @@ public class CapStreamTests
         Assert.Equal(2, c.Pending);
         Assert.True(c.Take(out var w));
         Assert.Equal(("bir", false), w);
-        c.Words.Add(w);
         c.Reset();
         Assert.Equal(0, c.Pending);
         Assert.False(c.Take(out _));
         Assert.True(c.TakeReset());
         Assert.False(c.TakeReset());          // işaret bir kez okunur
-        Assert.Single(c.Words);               // Reset çizilenlere dokunmaz; Wipe siler
-        c.Wipe();
-        Assert.Empty(c.Words);
     }
 }

@@ -5,7 +5,7 @@ namespace Welvavel.Tests;
 
 public class FpsTests
 {
-    const long F = 10_000_000;   // Stopwatch.Frequency, hem Windows'ta hem Mono'da
+    static readonly long F = System.Diagnostics.Stopwatch.Frequency;
 
     /// <summary>ETW EVENT_RECORD'un PresentRate'in okuduğu alanları: pid, zaman, bayraklar, yük.</summary>
     static void Present(PresentRate r, int pid, long ts, long chain)
@@ -28,7 +28,6 @@ public class FpsTests
     [Fact]
     public void Rates_take_the_fastest_chain_of_each_process_over_the_last_half_second()
     {
-        Assert.Equal(F, System.Diagnostics.Stopwatch.Frequency);
         var r = new PresentRate();
         for (var i = 0; i <= 60; i++) Present(r, 7, F + i * F / 60, chain: 1);   // 60 fps, 1 s
         for (var i = 0; i <= 30; i++) Present(r, 7, F + i * F / 30, chain: 2);   // 30 fps, same pid
@@ -39,7 +38,7 @@ public class FpsTests
         Assert.Equal(60, row.Fps, 1);
         Assert.Equal(60, row.FrameCount);
         Assert.Equal(60, row.Hist[FpsShared.Bucket(60)]);
-        Assert.Equal(1666, row.Frames[0]);  // 16,66 ms, yüzde bir ms biriminde
+        Assert.Equal((short)((F / 60) * 100000 / F), row.Frames[0]);  // 16,66 ms, yüzde bir ms biriminde
     }
 
     [Fact]

@@ -26,9 +26,10 @@ public class TodosTests
         Assert.DoesNotContain(Todos.TakeDueNow(), x => x.Id == t.Id);  // bir kez hatırlatılır
         Assert.Contains(Todos.DueToday(), x => x.Id == late.Id);         // gecikmiş olan da bugün listesinde
 
+        var before = DateTime.Now.AddMinutes(60);
         Todos.Snooze(t.Id, 60);
-        var moved = DateTime.Now.AddMinutes(60);
-        Assert.Equal((moved.ToString("yyyy-MM-dd"), moved.ToString("HH:mm")), (t.Due, t.At));
+        var after = DateTime.Now.AddMinutes(60);                          // dakika arada dönebilir
+        Assert.Contains((t.Due, t.At), new[] { before, after }.Select(m => ((string?)m.ToString("yyyy-MM-dd"), (string?)m.ToString("HH:mm"))));
         Assert.DoesNotContain(Todos.TakeDueNow(), x => x.Id == t.Id);
 
         int done = Todos.DoneCount;
