@@ -14,12 +14,12 @@ namespace Welvavel;
 static class Account
 {
     const string ApiKey = "YOUR_FIREBASE_API_KEY";
-    const string Users = "projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents/users/";
+    static string Users => CloudSync.Project + "/users/";
+    static string Firestore => CloudSync.Api;
     /// <summary>
-    /// WELVAVEL_FIRESTORE_URL and WELVAVEL_AUTH_URL point the document store and both sign-in hosts
-    /// (securetoken, identitytoolkit) at another address, e.g. a local stand-in.
+    /// WELVAVEL_AUTH_URL points both sign-in hosts (securetoken, identitytoolkit) at another address,
+    /// e.g. a local stand-in.
     /// </summary>
-    static readonly string Firestore = Environment.GetEnvironmentVariable("WELVAVEL_FIRESTORE_URL") is { Length: > 0 } f ? f : "https://firestore.googleapis.com/v1/";
     static string Auth(string host) => Environment.GetEnvironmentVariable("WELVAVEL_AUTH_URL") is { Length: > 0 } a ? a : $"https://{host}/";
 
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -48,6 +48,9 @@ static class Account
 
     /// <summary>Son kimlik belirtecindeki bir alan (ör. hesabın Premium planı); belirteç yoksa null.</summary>
     internal static JsonNode? Claim(string name) => claims?[name];
+
+    /// <summary>Oturum belirteci gerçek giriş hizmetinden değil, WELVAVEL_AUTH_URL'nin gösterdiği adresten geliyor.</summary>
+    internal static bool LocalAuth => Environment.GetEnvironmentVariable("WELVAVEL_AUTH_URL") is { Length: > 0 };
 
     /// <summary>
     /// A valid ID token, refreshed about a minute before it expires, or at once when fresh is set

@@ -56,8 +56,8 @@ static class Autostart
             using var k = Registry.CurrentUser.CreateSubKey(RunKey);
             if (!on) k.DeleteValue(Name, false);
             else if (k.GetValue(Name) as string != Command) k.SetValue(Name, Command);
-            Log.Write("autostart", on ? "açık" : "kapalı");
+            Log.Write("açılış", on ? "başlangıçta açılır" : "başlangıçta açılmaz");
         }
-        catch (Exception e) { Log.Write("autostart", e.Message); }
+        catch (Exception e) { Log.Write("açılış", "başlangıç kaydı yazılamadı: " + e.Message); }
     }
 }

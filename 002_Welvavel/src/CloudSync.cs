@@ -10,9 +10,9 @@ namespace Welvavel;
 
 static partial class CloudSync
 {
-    const string Project = "projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents";
+    internal const string Project = "projects/YOUR_FIREBASE_PROJECT/databases/(default)/documents";
     /// <summary>WELVAVEL_FIRESTORE_URL points the document store at another address (a local stand-in).</summary>
-    static readonly string Api = Environment.GetEnvironmentVariable("WELVAVEL_FIRESTORE_URL") is { Length: > 0 } u ? u : "https://firestore.googleapis.com/v1/";
+    internal static readonly string Api = Environment.GetEnvironmentVariable("WELVAVEL_FIRESTORE_URL") is { Length: > 0 } u ? u : "https://firestore.googleapis.com/v1/";
     /// <summary>
     /// Firestore caps a document near 1 MiB and stores bytes as base64, so each part stays below
     /// that limit; a 2.5 MB gzip becomes three parts of 960000, 960000 and 580000 bytes.

@@ -13,6 +13,11 @@ namespace Welvavel;
 static class Premium
 {
     static bool account, store, started;
+    /// <summary>
+    /// Belirteçteki plan imzası denetlenmeden okunur; belirteç yerel bir adresten (WELVAVEL_AUTH_URL)
+    /// geldiyse plan sayılmaz. Yalnızca testler (InternalsVisibleTo) yerel sunucunun planına güvenir.
+    /// </summary>
+    internal static bool TrustLocalAuth;
     static long checkedAt;
     static readonly SemaphoreSlim gate = new(1, 1);
 
@@ -32,7 +37,6 @@ static class Premium
     {
         if (started) return;
         started = true;
-        if (SettingsStore.Current.PremiumFirstSeen == 0) SettingsStore.Update(s => s.PremiumFirstSeen = Time.NowMs);
         Account.Changed += () => _ = RefreshQuietAsync(true);
         SteamApi.Changed += () => Ui.Post(() => Changed?.Invoke());
         _ = RefreshQuietAsync(false);
@@ -68,7 +72,7 @@ static class Premium
         if (!Account.SignedIn) return false;
         // The plan rides in the ID token, so a new plan shows only in a freshly issued one.
         if (await Account.IdTokenAsync(fresh: true) == null) return account;
-        var plan = Account.Claim("premium") is JsonValue p && p.TryGetValue<string>(out var s) ? s : "none";
+        var plan = Account.Claim("premium") is JsonValue p && p.TryGetValue<string>(out var s) && (!Account.LocalAuth || TrustLocalAuth) ? s : "none";
         var until = Ms("premiumUntil");
         var on = plan != "none" && (until == null || until > Time.NowMs);
         bool Flag(string name) => Account.Claim(name)?.GetValueKind() == JsonValueKind.True;

@@ -3,11 +3,11 @@ using System.Diagnostics;
 namespace Welvavel;
 
 /// <summary>Ekran süresi: her gün için etkin saniyeler, ön plandaki uygulamaya göre. Kayıt
-/// "ekransuresi.json"da gün anahtarıyla (yyyy-MM-dd) tutulur; bellekte birikir, dakikada bir ve
+/// "ekran-suresi.json"da gün anahtarıyla (yyyy-MM-dd) tutulur; bellekte birikir, dakikada bir ve
 /// Flush ile yazılır. Odak turları da aynı günün kaydına eklenir.</summary>
 static class ScreenTime
 {
-    const string File = "ekransuresi.json";
+    const string File = "ekran-suresi.json";
     const int KeepDays = 60;
 
     public sealed class Day

@@ -928,7 +928,7 @@ internal static class Ollama
 
     public static void Calm()
     {
-        var dir = Exe is { } exe ? Path.GetDirectoryName(exe) : null;   // net48: GetDirectoryName("") throws
+        var dir = Exe is { } exe ? Path.GetDirectoryName(exe) : null;
         if (string.IsNullOrEmpty(dir)) return;
         foreach (var p in Process.GetProcessesByName("llama-server")
             .Concat(Process.GetProcessesByName("ollama_llama_server")))

@@ -20,6 +20,9 @@ public class AccountTests
         Assert.False(pc.PremiumAfterRefresh());
 
         s.SetPlan(uid, "yearly");
+        pc.TrustLocalAuth(false);                                  // WELVAVEL_AUTH_URL'deki bir sunucu plan veremez
+        Assert.False(pc.PremiumAfterRefresh());
+        pc.TrustLocalAuth(true);
         Assert.True(pc.PremiumAfterRefresh());
         Assert.Equal("claude", pc.Provider);
         Assert.Equal("kanka", pc.Personality);

@@ -47,6 +47,7 @@ public sealed class CloudDevice : MarshalByRefObject
         try { Dir = Paths.Data; _ = Account.SignedIn; }
         finally { Environment.SetEnvironmentVariable("WELVAVEL_DATA_DIR", was); }
         SettingsStore.Load();
+        Premium.TrustLocalAuth = true;   // bu testlerin sunucusu: planını yalnızca testin kendisi koyar
     }
 
     public void Write(string file, string text) { Directory.CreateDirectory(Path.GetDirectoryName(Paths.Of(file))!); File.WriteAllText(Paths.Of(file), text); }
@@ -64,6 +65,7 @@ public sealed class CloudDevice : MarshalByRefObject
     // --- Hesap ve Premium ---
     public bool SignedIn => Account.SignedIn;
     public string? Token() => Account.IdTokenAsync(fresh: true).GetAwaiter().GetResult();
+    public void TrustLocalAuth(bool on) => Premium.TrustLocalAuth = on;
     public bool PremiumAfterRefresh() { Premium.RefreshAsync(true).GetAwaiter().GetResult(); return Premium.Active; }
     public string Provider => Premium.Provider;
     public string Personality => Premium.Personality;
