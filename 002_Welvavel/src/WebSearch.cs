@@ -25,7 +25,7 @@ static class WebSearch
         var hits = new List<(string Title, string Link, string Snippet)>();
         try { hits = Parse(await AiCatalog.Http.GetStringAsync(url)); }
         catch (Exception e) { Log.Write("arama", "sonuç sayfası alınamadı: " + e.Message); }
-        if (hits.Count == 0 && await WebScrape.EvalAsync(dock, url, PageJs, TimeSpan.FromSeconds(15)) is { } json)
+        if (hits.Count == 0 && await WebScrape.RunAsync(dock, url, PageJs, TimeSpan.FromSeconds(15), false) is { } json)
             foreach (var h in JsonDocument.Parse(json).RootElement.EnumerateArray())
                 hits.Add((Json.Str(h, "t"), Json.Str(h, "u"), Json.Str(h, "s")));
         var top = hits.Where(h => h.Link.StartsWith("http")).Take(5).ToList();
