@@ -28,7 +28,7 @@ internal static class MusicMemory
             bool dirty = Bump(d.Titles, Clean(s.Title), MaxTitles);
             foreach (var a in Artists(s.Artist)) dirty |= Bump(d.Artists, a, MaxArtists);
             // The file is written only when a list actually changed.
-            if (dirty) Store.Save(FileName, d, debounce: false);
+            if (dirty) Store.Save(FileName, d);
         }
     }
 

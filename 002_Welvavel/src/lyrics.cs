@@ -50,7 +50,9 @@ internal static class Lyrics
             var main = artist.Split(new[] { ", ", " & ", " feat", " ft." }, StringSplitOptions.None)[0].Trim();
             // Only the cleaned title and the first listed artist are sent; for "A, B & C" the
             // query uses "A".
-            var url = "https://lrclib.net/api/search?track_name=" + Uri.EscapeDataString(t)
+            // WELVAVEL_LYRICS_URL points the search at another address (a local test server).
+            var api = Environment.GetEnvironmentVariable("WELVAVEL_LYRICS_URL") is { Length: > 0 } u ? u.TrimEnd('/') : "https://lrclib.net";
+            var url = api + "/api/search?track_name=" + Uri.EscapeDataString(t)
                                                                   + "&artist_name=" + Uri.EscapeDataString(main);
             using var res = await http.GetAsync(url);
             if (res.IsSuccessStatusCode)
