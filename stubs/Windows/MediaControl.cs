@@ -154,7 +154,8 @@ namespace Windows.Media.Control
 
         internal static void Poll()
         {
-            lock (gate) timer ??= new Timer(_ => Read(), null, 0, 250);
+            lock (gate) timer ??= new Timer(_ => Read(), null, 250, 250);
+            Read();
         }
 
         static void Read()
