@@ -53,7 +53,7 @@ namespace Windows.Media.Control
         public static IAsyncOperation<GlobalSystemMediaTransportControlsSessionManager> RequestAsync()
         {
             var m = new GlobalSystemMediaTransportControlsSessionManager();
-            MediaFile.Managers.Add(new WeakReference<GlobalSystemMediaTransportControlsSessionManager>(m));
+            lock (MediaFile.Managers) MediaFile.Managers.Add(new WeakReference<GlobalSystemMediaTransportControlsSessionManager>(m));
             MediaFile.Poll();
             return Async.Done(m);
         }
@@ -184,8 +184,15 @@ namespace Windows.Media.Control
                 current = Session != sessionWas;
             }
             if (current)
-                foreach (var w in Managers.ToArray())
-                    if (w.TryGetTarget(out var m)) m.RaiseCurrent(); else Managers.Remove(w);
+            {
+                var live = new List<GlobalSystemMediaTransportControlsSessionManager>();
+                lock (Managers)
+                {
+                    Managers.RemoveAll(w => !w.TryGetTarget(out _));
+                    foreach (var w in Managers) if (w.TryGetTarget(out var m)) live.Add(m);
+                }
+                foreach (var m in live) m.RaiseCurrent();
+            }
             if (changed != null && before != null) changed.Raise(before);
         }
 

@@ -158,6 +158,37 @@ public class MediaTests : IDisposable
     }
 
     [Fact]
+    public void Caption_window_shows_the_last_two_lines_of_words_and_clears_after_silence()
+    {
+        string? error = null;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                using var w = new CaptionWindow();
+                var words = new CapStream();
+                var said = Enumerable.Range(1, 40).Select(i => "kelime" + i).ToList();
+                words.Add(said.Select((x, i) => (x, i > 0)));
+                var area = new System.Drawing.Rectangle(0, 0, 800, 600);
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (words.Pending > 0 && DateTime.UtcNow < until) { w.Tick(words, null, Environment.TickCount64, new WelvavelSettings(), area, 1f); Thread.Sleep(16); }
+                Assert.True(w.Visible);
+                Assert.Equal(2, words.Lines.Count);                                  // en çok iki satır, sonuncular
+                Assert.EndsWith("kelime40", words.Lines[1]);
+                Assert.Equal(said.Skip(40 - words.Words.Count), words.Words.Select(x => x.Item1));   // düşen satırların kelimeleri gider
+                Assert.True(w.Bottom <= area.Bottom && w.Width <= area.Width);
+                w.Tick(words, null, Environment.TickCount64 - 7000, new WelvavelSettings(), area, 1f);   // konuşma durdu
+                Assert.False(w.Visible);
+                Assert.Empty(words.Words);
+            }
+            catch (Exception e) { error = e.ToString(); }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start(); ui.Join();
+        Assert.Null(error);
+    }
+
+    [Fact]
     public void Windows_notifications_are_unavailable_when_access_is_off()
     {
         using var n = new WinNotifyWatcher();
