@@ -26,6 +26,7 @@ internal sealed class MediaWatcher : IDisposable
     GlobalSystemMediaTransportControlsSessionManager? manager;
     GlobalSystemMediaTransportControlsSession? session;
     readonly SemaphoreSlim readGate = new(1, 1);
+    readonly object hookGate = new();
     System.Threading.Timer? levelTimer;
     double lastLevel;
     bool started, disposed;
@@ -84,10 +85,17 @@ internal sealed class MediaWatcher : IDisposable
 
     async Task HookAsync()
     {
-        var next = manager?.GetCurrentSession();
-        var old = session;
-        if (!ReferenceEquals(next, old))
+        Hook(manager?.GetCurrentSession());
+        await ReadAsync();
+    }
+
+    /// <summary>Follows the session's events; the session-change event and the first read can come at once, so under a lock.</summary>
+    void Hook(GlobalSystemMediaTransportControlsSession? next)
+    {
+        lock (hookGate)
         {
+            var old = session;
+            if (ReferenceEquals(next, old)) return;
             if (old != null)
             {
                 old.MediaPropertiesChanged -= OnSessionChanged;
@@ -102,7 +110,6 @@ internal sealed class MediaWatcher : IDisposable
                 next.TimelinePropertiesChanged += OnSessionChanged;
             }
         }
-        await ReadAsync();
     }
 
     void OnSessionChanged<T>(GlobalSystemMediaTransportControlsSession s, T e) => _ = ReadAsync();
@@ -176,13 +183,6 @@ internal sealed class MediaWatcher : IDisposable
     {
         disposed = true;
         levelTimer?.Dispose();
-        var s = session;
-        if (s != null)
-        {
-            s.MediaPropertiesChanged -= OnSessionChanged;
-            s.PlaybackInfoChanged -= OnSessionChanged;
-            s.TimelinePropertiesChanged -= OnSessionChanged;
-        }
-        session = null;
+        Hook(null);
     }
 }
