@@ -20,3 +20,14 @@ internal sealed class CalendarFeed
     /// </summary>
     public string? Url { get; set; }
 }
+
+/// <summary>Takvimle ilgili açılış işleri.</summary>
+internal static class Calendar
+{
+    /// <summary>
+    /// Açılışta eski takvim arşivlerini temizlemek için çağrılır. Programda takvim arşivi yazan
+    /// bir yer yok (beslemeler yalnızca bellekte ve calendars ayarında durur), yani silinecek bir
+    /// şey de yok: iş hemen biter.
+    /// </summary>
+    public static Task PruneArchivesAsync() => Task.CompletedTask;
+}

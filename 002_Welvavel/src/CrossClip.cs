@@ -255,7 +255,7 @@ static class CrossClip
         return name.Length == 0 ? "dosya" : name.Length > 120 ? name[^120..] : name;
     }
 
-    static string Unique(string path)
+    internal static string Unique(string path)
     {
         if (!File.Exists(path)) return path;
         var dir = Path.GetDirectoryName(path)!;

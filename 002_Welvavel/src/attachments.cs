@@ -294,6 +294,28 @@ internal static class Attachments
     /// </summary>
     private static string Plain(string xml) => WebUtility.HtmlDecode(Regex.Replace(xml, "<[^>]+>", ""));
 
+    // --- PDF kırpma ve küçültme (dönüştürücü): PdfLite ile okunur, yeniden yazılır ---------
+
+    /// <summary>
+    /// Önizlemede (ilk sayfa) seçilen pencereyi, sayfanın görünen kesirleriyle (0–1, sol üstten)
+    /// her sayfaya uygular ve yeni PDF'i verir.
+    /// </summary>
+    internal static byte[] CropPdfFirstPage(byte[] data, float x0, float y0, float x1, float y1)
+    {
+        var pdf = PdfLite.Load(data);
+        if (pdf.Crop(x0, y0, x1, y1) == 0)
+            throw new InvalidOperationException(L.T("Bu PDF'te sayfa bulunamadı.", "No pages were found in this PDF."));
+        return pdf.Save();
+    }
+
+    /// <summary>Resimleri en çok maxDim piksele, JPEG kalitesi quality'ye indirip yeniden yazar.</summary>
+    internal static byte[] CompressPdf(byte[] data, int maxDim, long quality)
+    {
+        var pdf = PdfLite.Load(data);
+        pdf.Compress(maxDim, quality, CancellationToken.None);
+        return pdf.Save();
+    }
+
     internal static string Docx(string path)
     {
         using var zip = ZipFile.OpenRead(path);
