@@ -13,13 +13,13 @@ internal sealed partial class WelvavelContext : ApplicationContext
 {
     static string CapturesForAi()
     {
-        var shots = Dir(ShotsDir, [".png", ".jpg", ".jpeg"]);
-        var clips = Dir(ClipsDir, [".mp4", ".mkv", ".webm"]);
+        var shots = NewestFilesByExt(ShotsDir, [".png", ".jpg", ".jpeg"]);
+        var clips = NewestFilesByExt(ClipsDir, [".mp4", ".mkv", ".webm"]);
         // Sizes are bytes / 1048576, e.g. 3145728 bytes → "3 MB".
         string Row(FileInfo f) => $"{f.Name} ({f.LastWriteTime:yyyy-MM-dd HH:mm}, {f.Length / 1048576.0:0.#} MB)";
         StringBuilder sb = new("Kayıtlar (Ayarlar → Kayıtlar; Yakala panelinden de açılır):\n");
-        // Only the first five files in Dir's order are listed, to keep the prompt short. The
-        // totals still count every file.
+        // Only the five newest files are listed, to keep the prompt short. The totals still count
+        // every file.
         sb.AppendLine($"Ekran görüntüleri: {shots.Count} dosya, {shots.Sum(f => f.Length) / 1048576.0:0.#} MB, klasör {ShotsDir}."
             + (shots.Count > 0 ? " Son: " + string.Join("; ", shots.Take(5).Select(Row)) : ""));
         sb.AppendLine($"Video kayıtları ve oyun klipleri: {clips.Count} dosya, {clips.Sum(f => f.Length) / 1048576.0:0.#} MB, klasör {ClipsDir}."

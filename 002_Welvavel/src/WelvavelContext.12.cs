@@ -46,17 +46,17 @@ internal sealed partial class WelvavelContext : ApplicationContext
                     try { using var img = Image.FromFile(f); (pw, ph) = ResizeTo(img.Width, img.Height, preset, (int)Json.Dbl(opts, "w"), (int)Json.Dbl(opts, "h"), !Json.Has(opts, "keep") || Json.Bool(opts, "keep")); } catch { }
                     // Resized output keeps the source format, with the "jpeg" extension written as
                     // "jpg".
-                    dst = UniquePath(Path.Combine(dir, $"{baseName} ({ResizeLabel(preset, (int)Json.Dbl(opts, "w"), (int)Json.Dbl(opts, "h"), (pw, ph))}).{(src == "jpeg" ? "jpg" : src)}"));
+                    dst = CrossClip.Unique(Path.Combine(dir, $"{baseName} ({ResizeLabel(preset, (int)Json.Dbl(opts, "w"), (int)Json.Dbl(opts, "h"), (pw, ph))}).{(src == "jpeg" ? "jpg" : src)}"));
                 }
                 else if (mode == "compress")
                 {
-                    dst = UniquePath(Path.Combine(dir, baseName + " " + L.T("küçük", "compressed") + ".pdf"));
+                    dst = CrossClip.Unique(Path.Combine(dir, baseName + " " + L.T("küçük", "compressed") + ".pdf"));
                 }
                 else
                 {
-                    dst = UniquePath(Path.Combine(dir, baseName + "." + to));
+                    dst = CrossClip.Unique(Path.Combine(dir, baseName + "." + to));
                 }
-                await ConvSaveAsync(f, mode, to, opts, dst);
+                await ConvertAsync(f, mode, to, dst, opts);
                 ok++; last = dst;
             }
             catch (Exception ex) { errors.Add(Path.GetFileName(f) + ": " + ex.Message); }
@@ -69,6 +69,44 @@ internal sealed partial class WelvavelContext : ApplicationContext
         // raised.
         if (ok == 0) { Dock.Push("toast", new { text = errors.FirstOrDefault() ?? L.T("Dosya çevrilemedi.", "The file couldn't be converted.") }); return; }
         FilesDone(title, detail, last);
+    }
+
+    // The batch is done: a card on the dock; its action opens the last file written.
+    private void FilesDone(string title, string detail, string? last)
+    {
+        Log.Write("dönüştür", $"{title}: {detail}");
+        Dock.Push("notify", new Note { Source = L.N("Dönüştürücü", "Converter"), Kind = "files", Title = title, Body = detail, ActionId = last });
+    }
+
+    /// <summary>
+    /// The size a resize gives. A preset fits the picture inside its box and never enlarges it;
+    /// a typed size with keep fits inside w×h (a 0 side follows the other), without keep it is
+    /// exactly w×h (a 0 side stays as it was). For example 4000×3000 with "medium" gives 1024×768.
+    /// </summary>
+    private static (int W, int H) ResizeTo(int w, int h, string preset, int ow, int oh, bool keep)
+    {
+        if (w <= 0 || h <= 0) return (Math.Max(1, w), Math.Max(1, h));
+        double k;
+        if (ResizePresets.TryGetValue(preset ?? "", out var p))
+            k = Math.Min(1.0, Math.Min((double)p.Item1 / w, (double)p.Item2 / h));
+        else if (ow <= 0 && oh <= 0)
+            k = 1;
+        else if (!keep)
+            return (Math.Clamp(ow > 0 ? ow : w, 1, 16384), Math.Clamp(oh > 0 ? oh : h, 1, 16384));
+        else
+            k = ow <= 0 ? (double)oh / h : oh <= 0 ? (double)ow / w : Math.Min((double)ow / w, (double)oh / h);
+        return (Math.Clamp((int)Math.Round(w * k), 1, 16384), Math.Clamp((int)Math.Round(h * k), 1, 16384));
+    }
+
+    // The part of a resized file's name in brackets: the preset's name and the size it got,
+    // e.g. "Medium 1024×768" or "800×600".
+    private static string ResizeLabel(string preset, int ow, int oh, (int W, int H) got)
+    {
+        var parts = new List<string>();
+        if (ResizePresets.TryGetValue(preset ?? "", out var p)) parts.Add(L.T(p.Item3, p.Item4));
+        if (got.W > 0 && got.H > 0) parts.Add($"{got.W}×{got.H}");
+        else if (ow > 0 || oh > 0) parts.Add($"{(ow > 0 ? ow.ToString() : "?")}×{(oh > 0 ? oh.ToString() : "?")}");
+        return parts.Count > 0 ? string.Join(" ", parts) : L.T("boyutlandırılmış", "resized");
     }
 
     private static string Count(int n) => n == 1 ? L.T("1 öğe", "1 item") : L.T("{n} öğe", "{n} items").Replace("{n}", n.ToString(L.Culture));
@@ -242,6 +280,33 @@ internal sealed partial class WelvavelContext : ApplicationContext
         if (card != null) hub.Deliver(new Note { Source = L.N("Finans", "Finance"), Kind = "finance", Title = card.Title, Body = card.Body });
     }
 
+    /// <summary>
+    /// Armed price alerts are checked every fifth minute of the morning clock (the first tick
+    /// included); each one that reached its target becomes a note and stays disarmed until re-armed.
+    /// </summary>
+    private void CheckPriceAlerts()
+    {
+        if (alertTick++ % 5 != 0 || !Finance.Data.Alerts.Any(a => a.Hit == 0)) return;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                foreach (var (a, now) in await FinanceAssets.CheckAlertsAsync())
+                {
+                    string name = FinanceAssets.AlertName(a), price = FinanceAssets.Money(now, a.Cur), target = FinanceAssets.Money(a.Target, a.Cur);
+                    Log.Write("finans", $"fiyat alarmı: {a.Kind}:{a.Code} {a.Dir} {a.Target} {a.Cur}, şu an {now}");
+                    Ui.Post(() => hub.Deliver(new Note
+                    {
+                        Source = L.N("Finans", "Finance"), Kind = "priceAlert", ActionId = a.Id,
+                        Title = a.Dir == "above" ? L.N($"{name} hedefinin üstünde", $"{name} is above your target") : L.N($"{name} hedefinin altında", $"{name} is below your target"),
+                        Body = L.N($"Şu an {price} (hedef {target}).", $"It's {price} right now (target {target})."),
+                    }));
+                }
+            }
+            catch (Exception ex) { Log.Write("finans", "fiyat alarmları denetlenemedi: " + ex.Message); }
+        });
+    }
+
     private static Exception FinancePremiumOnly() => new InvalidOperationException(L.T("Ekstre aktarma, fiş okuma ve varlık takibi Welvavel Premium'a özel.", "Statement import, receipt reading and asset tracking are part of Welvavel Premium."));
 
     /// <summary>Let the user pick a bank statement and parse it.</summary>
@@ -322,6 +387,43 @@ internal sealed partial class WelvavelContext : ApplicationContext
         }
     }
 
+    /// <summary>
+    /// One overlay frame (every 250 ms): the foreground process's FPS, its session min/max and
+    /// 1% low, the frame time, and the chosen system readings (read at most once a second).
+    /// Outside games the overlay hides unless OverlayOnlyGames is off or a preview runs.
+    /// </summary>
+    private void OverlayTick()
+    {
+        var s = SettingsStore.Current;
+        bool preview = Time.NowMs < overlayPreviewUntil;
+        // The preview ran out with the setting off: OverlaySetup stops the clock and hides.
+        if (!s.GameOverlay && !preview) { OverlaySetup(); return; }
+        int pid = (int)Native.ForegroundPid();
+        bool game = pid != 0 && pid != Environment.ProcessId && GameInFront();
+        if (s.OverlayOnlyGames && !game && !preview) { overlayWin?.Hide(); return; }
+        FpsHelper.Ensure(!SensorHelper.FpsCapable);
+        var sample = pid == 0 ? null : SensorHelper.Fps(pid) ?? FpsHelper.Sample(pid);
+        double? fps = sample is { Fps: > 0 } ? sample.Fps : pid == 0 ? null : Sensors.RtssFps((uint)pid);
+        var st = FpsStats(pid, fps, sample?.Hist, game);
+        if (Time.NowMs - overlayValsAt >= 1000)
+        {
+            overlayValsAt = Time.NowMs;
+            // As in a benchmark, the CPU temperature is not read while anti-cheat runs.
+            var want = s.OverlayItems.Intersect(SysMon.All).Where(k => k != "cpuTemp" || !GameDetect.AntiCheatRunning).ToList();
+            overlayVals = want.Count == 0 ? new() : SysMon.Read(want).Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value!);
+        }
+        var vals = new Dictionary<string, object>(overlayVals);
+        if (fps is double f)
+        {
+            vals["fps"] = Math.Round(f);
+            vals["frametime"] = Math.Round(1000 / f, 1);
+        }
+        if (st.Max > 0) vals["fpsStats"] = new { min = Math.Round(st.Min), max = Math.Round(st.Max), low1 = OnePercentLow(st) is double l ? Math.Round(l) : (double?)null };
+        vals["clock"] = DateTime.Now.ToString("HH:mm", L.Culture);
+        overlayWin ??= new OverlayWindow();
+        overlayWin.Show(vals);
+    }
+
     /// <summary>The facts about who delivers what to the overlay, gathered in
     /// one place.</summary>
     private object OverlayState() => new
@@ -333,7 +435,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         sensorsFps = SensorHelper.FpsCapable,
         sensorsNeedUpdate = SensorHelper.Installed && (!SensorHelper.FpsCapable || SensorHelper.Outdated),
         cpuTempSource = SysMon.CpuTempSource,
-        gpuTemp = SysMon.Read("gpuTemp")["gpuTemp"] != null,
+        gpuTemp = SysMon.Read(["gpuTemp"])["gpuTemp"] != null,
     };
 
     private void OverlayPreview()

@@ -189,8 +189,8 @@ sealed partial class WelvavelContext : ApplicationContext
         s.Length == 0 ? s : char.ToUpper(s[0], L.Culture) + s[1..];
 
     // ================= KARAKTER KİŞİLİĞİ (yerel şablon) =================
-    LocalReply Say(string kind, string action, string? arg = null) =>
-        new(Tone(kind, arg), new() { action });
+    LocalReply Say(string kind, string action, string? note = null) =>
+        new(Tone(kind, note), new() { action });
 
     static string Tone(string kind, string? x = null)
     {

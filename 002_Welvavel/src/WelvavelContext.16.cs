@@ -211,7 +211,7 @@ sealed partial class WelvavelContext : ApplicationContext
         {
             // Installing the speech package runs in the background and does not start recording;
             // the window is refreshed when it finishes, and the user has to start again.
-            _ = Task.Run(async () => { await VoiceUpgradeAsync(); PushMeet(); });
+            _ = Task.Run(async () => { await VoiceSetupAsync(); PushMeet(); });
             return MeetState();
         }
         var m = new MeetSession { Lang = SettingsStore.Current.MeetNotesLang, App = MeetingWatch.Detect() };

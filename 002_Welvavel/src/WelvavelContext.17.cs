@@ -13,6 +13,24 @@ internal sealed partial class WelvavelContext : ApplicationContext
     // Oyun açıkken ffmpeg segment modunda sessizce çalışır ve son birkaç saniyeyi parçalar halinde tutar.
     // "Klibi kaydet" komutu bu parçaları kopyalayarak (-c copy) tek dosyada birleştirir.
 
+    /// <summary>Parça klasörleri burada; çökmeden kalan eski parçalar açılışta silinir.</summary>
+    private static string ReplayRoot => Path.Combine(Paths.Local, "gecmis-kayit");
+
+    /// <summary>Geçmiş kayıt açık (ayar) ve Premium: klip kaydetmek Premium'da, boşuna kayıt yapılmaz.</summary>
+    private static bool ReplayOn => SettingsStore.Current.ReplayOn && Premium.Active;
+
+    /// <summary>Bir oyun önde ya da dock bir oyun yüzünden gizli.</summary>
+    private bool ReplayGame => Dock.GameFront || Dock.GameHidden;
+
+    /// <summary>Saniyede bir ReplayTickAsync: kaydı oyuna göre başlatır ya da durdurur.</summary>
+    private void ReplayInit()
+    {
+        try { if (Directory.Exists(ReplayRoot)) Directory.Delete(ReplayRoot, recursive: true); } catch { }
+        replayTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        replayTimer.Tick += async (_, _) => await ReplayTickAsync();
+        replayTimer.Start();
+    }
+
     private async Task ReplayTickAsync()
     {
         // replayBusy prevents overlapping ticks while a start or stop is being awaited.
@@ -156,7 +174,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             try { Directory.Delete(dir, recursive: true); } catch { }
             throw new InvalidOperationException("ffmpeg: " + (await err).Trim());
         }
-        _ = err.ContinueWith(t => { if (t is { IsCompletedSuccessfully: true } && t.Result.Trim().Length > 0)
+        _ = err.ContinueWith(t => { if (t is { Status: TaskStatus.RanToCompletion } && t.Result.Trim().Length > 0)
                                         Log.Write("geçmiş kayıt", "ffmpeg: " + t.Result.Trim()); });
         // Alanlar EN SON atanıyor: ReplaySaveAsync replay!=null olunca dosya okuyor.
         replay = proc; replayDir = dir; replayExt = ext; replayWrap = wrap; replaySecs = secs;

@@ -8,7 +8,7 @@ sealed partial class WelvavelContext : ApplicationContext
 {
     async Task VoiceCalibPrepareAsync()
     {
-        if (!Voice.Installed) await VoiceWakeAsync(wait: true);
+        if (!Voice.Installed) await VoiceWakeAsync(on: true);
         voiceCalibrating = true;
         await VoiceEngine().CalibPrepareAsync();
     }
@@ -21,7 +21,7 @@ sealed partial class WelvavelContext : ApplicationContext
 
     async Task<object?> VoiceCalibrateAsync()
     {
-        if (!Voice.Installed) await VoiceWakeAsync(wait: true);
+        if (!Voice.Installed) await VoiceWakeAsync(on: true);
         // The previous flag is remembered so that a calibration started inside a prepare/end pair
         // does not clear the flag that pair set.
         var was = voiceCalibrating;
@@ -200,7 +200,7 @@ sealed partial class WelvavelContext : ApplicationContext
     void WeatherFxSetup()
     {
         // The timer is created once and paused until enabled. Later calls only reschedule it.
-        wxTimer ??= new System.Threading.Timer(_ => _ = WeatherFxRefreshAsync(), null, Timeout.Infinite, Timeout.Infinite);
+        wxTimer ??= new System.Threading.Timer(_ => _ = RefreshWeatherAsync(), null, Timeout.Infinite, Timeout.Infinite);
         if (SettingsStore.Current.WeatherFx)
         {
             // The first refresh runs 3 seconds after enabling, then every 15 minutes.

@@ -457,12 +457,12 @@ internal sealed partial class WelvavelContext
     /// <summary>Zaman çizelgesini dilim ortalamalarıyla en çok max noktaya indirir; değerler bir ondalığa yuvarlanır.</summary>
     private static float[] BenchShrink(List<float> t, int max)
     {
-        if (t.Count <= max) return t.Select(x => MathF.Round(x, 1)).ToArray();
+        if (t.Count <= max) return t.Select(x => (float)Math.Round(x, 1)).ToArray();
         var step = (double)t.Count / max;
         // Each of the max slices averages the source points from floor(i*step) to
         // floor((i+1)*step), with at least one point. For example, 600 points into 300 averages
         // pairs.
-        return Enumerable.Range(0, max).Select(i => MathF.Round(t.Skip((int)(i * step)).Take(Math.Max(1, (int)((i + 1) * step) - (int)(i * step))).Average(), 1)).ToArray();
+        return Enumerable.Range(0, max).Select(i => (float)Math.Round(t.Skip((int)(i * step)).Take(Math.Max(1, (int)((i + 1) * step) - (int)(i * step))).Average(), 1)).ToArray();
     }
 
     /// <summary>Sohbetten gelen performans kaydı başlat/durdur isteğini tanır; tanımazsa null.</summary>

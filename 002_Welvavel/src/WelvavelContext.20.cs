@@ -87,20 +87,23 @@ internal sealed partial class WelvavelContext : ApplicationContext
 			? e.GetDouble() : double.NaN;
 	private static double CurrentNumber(string k, ref CurrentCtx now) => Json.Obj(now.cur, k) is JsonElement e && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : 0;
 	private void PushWeather() => Dock.Push("wx", WxDto());
-	sealed class BenchRec
+	// Derleyicinin yerel işlev kapanışları: yukarıdaki yardımcıların ref ile aldığı durumlar.
+	struct EncodeArgs { public List<string> args; public int mbps; }
+	struct NumberStyle { public IFormatProvider culture; }
+	struct BlockList { public int limit; public List<string> parts; }
+	struct ReplyText { public IEnumerable<string> lines; }
+	struct DailyCtx { public JsonElement daily; public int day; }
+	struct CurrentCtx { public JsonElement cur; }
+	/// <summary>ConvInspect'in kapanışı: boyutları arka planda okuyan fhx.</summary>
+	sealed class wf
 	{
-		public string Game = ""; public string Exe = ""; public int Pid;
-		public long Started;
-		public Size? Size;
-		public double Active, SecTime, SecFrames, FrontSince = -1;
-		public long Frames;
-		public int[] Last = null!;
-		public readonly long[] Hist = new long[256];
-		public bool HasHist, SeenFps;
-		public double Min = double.MaxValue, Max;
-		public readonly List<float> Timeline = [];
-		public readonly List<double> SecFps = [];
-		public readonly Dictionary<string, (double Sum, int N, double Dt)> Sys = [];
+		public string path = "", e = "";
+		public int w, h;
+		public void fhx()
+		{
+			using var img = System.Drawing.Image.FromFile(path);
+			w = img.Width; h = img.Height;
+		}
 	}
 	sealed record Unit(Dim Dim, string Sym, decimal Factor, string? Code = null, string? Tr = null)
 	{
@@ -131,7 +134,15 @@ internal sealed partial class WelvavelContext : ApplicationContext
 		public readonly SemaphoreSlim Work = new(0);
 		public void Poke() { if (Work.CurrentCount == 0) Work.Release(); }
 	}
-	public sealed record LocalReply(string Text, List<string> Actions, string? Panel = null, string? Query = null, string? Premium = null, string? Play = null, string? Lang = null);
+	// Yerel komutlar aynı alanlara başka adlarla da verir: Cmd, Nav ve CallToAction açılacak paneldir,
+	// Note cevabın istediği Premium özelliği. Okuyan (HandleIntentAsync) Panel ve Premium'a bakar.
+	public sealed record LocalReply(string Text, List<string>? Actions = null, string? Panel = null, string? Query = null, string? Premium = null, string? Play = null, string? Lang = null,
+		string? Cmd = null, string? Note = null, string? Nav = null, string? CallToAction = null, string? ActionTab = null, string? ActionUrl = null, string? ActionLabel = null, string? ActionMessage = null)
+	{
+		public List<string> Actions { get; init; } = Actions ?? [];
+		public string? Panel { get; init; } = Panel ?? Cmd ?? Nav ?? CallToAction;
+		public string? Premium { get; init; } = Premium ?? Note;
+	}
 	sealed class MeetSession
 	{
 		public RecAudioSource? Sys, Mic;

@@ -135,7 +135,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
     /// <summary>
     /// Renders up to 500 pages, one image per page, at roughly 150 DPI. A single-page PDF writes
     /// straight to dst; otherwise files are named stem-1.ext, stem-2.ext and so on beside dst, each
-    /// passed through ConvFree. Progress runs from 0 up to 1.0 at the end.
+    /// passed through CrossClip.Unique. Progress runs from 0 up to 1.0 at the end.
     /// </summary>
     private static async Task<List<string>> ConvPdfImages(string src, string dst, CancellationToken ct, Action<double> prog, string to)
     {
@@ -176,8 +176,8 @@ internal sealed partial class WelvavelContext : ApplicationContext
                         });
                     stream.Seek(0UL);
                     // The single-page case writes to dst as given. Multi-page names are made
-                    // unique through ConvFree.
-                    string target = count == 1 ? dst : ConvFree(Path.Combine(dir, $"{stem}-{n + 1}.{to}"));
+                    // unique through CrossClip.Unique.
+                    string target = count == 1 ? dst : CrossClip.Unique(Path.Combine(dir, $"{stem}-{n + 1}.{to}"));
                     using (var ms = new MemoryStream())
                     {
                         await stream.AsStreamForRead().CopyToAsync(ms, ct);

@@ -102,8 +102,8 @@ internal sealed partial class WelvavelContext : ApplicationContext {
           else await File.WriteAllBytesAsync(dst,Vectorize.ToPdf(res),ct);
           outs=[dst];
         }else outs=[await ConvImageAsync(src,norm,to,dst,ct)];
-      }else if(kind=="video")outs=[await ConvVideoAsync(src,to,dst,p=>prog(p),ct)];
-      else if(norm=="pdf")outs=await ConvPdfPagesAsync(src,to,dst,p=>prog(p),ct);
+      }else if(kind=="video")outs=[await TranscodeFileAsync(src,dst,to,p=>prog(p),ct)];
+      else if(norm=="pdf")outs=await ConvPdfImages(src,dst,ct,p=>prog(p),to);
       else if(norm=="docx"){
         await File.WriteAllTextAsync(dst,Attachments.Docx(src),new System.Text.UTF8Encoding(true),ct);
         outs=[dst];

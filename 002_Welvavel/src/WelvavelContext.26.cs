@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -6,6 +7,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Windows.Graphics.Imaging;
@@ -54,6 +56,71 @@ internal sealed partial class WelvavelContext : ApplicationContext
         // text or actions are sent.
         if (r != null && r.Premium != null && !Premium.Active) return new { feature = r.Premium };   // ücretsiz
         return new { text = r?.Text ?? "", actions = r?.Actions ?? new List<string>(), panel = r?.Panel, query = r?.Query };
+    }
+
+    /// <summary>
+    /// "tarkan kuzu kuzu şarkısını aç", "spotify'da X çal", "youtube'da X videosunu aç", "play X on spotify":
+    /// a song or video by name. Without a song/video word or a platform it is no play request (an app to
+    /// open, for TryLocal). <paramref name="platform"/> is used when the text names none.
+    /// </summary>
+    private async Task<LocalReply?> TryPlayAsync(string text, string platform)
+    {
+        var t = Regex.Replace(text.Trim(), @"^(hey\s+)?welvavel[,\s]+", "", RegexOptions.IgnoreCase).Trim().TrimEnd('.', '!', '?');
+        if (t.Length == 0 || t.Length > 120) return null;
+        var m = Rx(t, $@"^(?:{Platform}\s+)?(?<q>.+?\s+{SongWord}|.+?\s+{VideoWord})\s+(?:{Platform}\s+)?{PlayVerb}$");
+        if (!m.Success) m = Rx(t, $@"^{Platform}\s+(?<q>.+?)\s+{PlayVerb}$|^(?<q>.+?)\s+{Platform}\s+{PlayVerb}$");
+        // "play music", "play the next song" stay TryLocal's player commands.
+        if (!m.Success) m = Rx(t, @"^play\s+(?!(the\s+)?(music|song|track|playback|next|previous|last)\b)(?<q>.+?)(?:\s+on\s+(?<p>youtube music|youtube|spotify))?$");
+        if (!m.Success) return null;
+        var (q, p) = ParseSongQuery(m);
+        if (q == null) return null;
+        await PlayAsync(q, p.Length > 0 ? p : platform);
+        return Say("play", L.T("♪ açılıyor: " + q, "♪ opening: " + q));
+    }
+
+    /// <summary>
+    /// Plays a song by name: "spotify" through the Spotify account (a search when the track isn't found),
+    /// "youtube"/"music" as the first YouTube (Music) video; otherwise on the user's own platform, the
+    /// first search hit through MusicPlayAsync, as the music panel does.
+    /// </summary>
+    private async Task PlayAsync(string query, string provider)
+    {
+        try
+        {
+            if (provider == "spotify")
+            {
+                if (await SpotifyTrackAsync(query, query) is { } id) await SpotifyPlayAsync(id);
+                else Process.Start(new ProcessStartInfo("spotify:search:" + Uri.EscapeDataString(query)) { UseShellExecute = true });
+            }
+            else if (provider is "youtube" or "music")
+            {
+                var pick = await YouTube.FirstAsync(query);
+                OpenExternal(pick is null ? YouTube.SearchUrl(query) : (provider == "music" ? "https://music.youtube.com/watch?v=" : "https://www.youtube.com/watch?v=") + pick.Id);
+            }
+            else
+            {
+                var hit = (await MusicSearchAsync(query)).FirstOrDefault();
+                await MusicPlayAsync(hit?.Url ?? "", hit?.Title ?? query, hit?.Artist ?? "");
+            }
+            Log.Write("müzik", $"çalınıyor: {query} ({(provider.Length > 0 ? provider : MusicPlatform())})");
+        }
+        catch (Exception e) { Log.Write("müzik", "çalınamadı: " + e.Message); }
+    }
+
+    /// <summary>
+    /// An app the quick paths didn't know: the apps screen is searched for a name holding every word
+    /// and the best hit is opened. Nothing found gives the not-found reply again.
+    /// </summary>
+    private async Task<LocalReply?> OpenUnknownAsync(string name)
+    {
+        var hits = await Task.Run(() => Apps.Search(name, 1));
+        if (hits.Count == 0)
+            return new LocalReply(Tone("appNotFound", name), [L.T("✗ \"" + name + "\" bulunamadı", "✗ \"" + name + "\" not found")]);
+        var (launch, shown) = hits[0];
+        try { Apps.Open(launch); }
+        catch (Exception ex) { return new LocalReply("", [$"✗ {shown}: {ex.Message}"]); }
+        Log.Write("aç", "uygulama (arama): " + shown);
+        return Say("open", L.T($"✓ {shown} açıldı", $"✓ {shown} opened"), shown);
     }
 
     // Windows yazı tanıma: küçük görüntüler büyütülür; kullanılan ölçek sonuçla birlikte döner.

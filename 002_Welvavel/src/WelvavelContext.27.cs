@@ -104,10 +104,10 @@ sealed partial class WelvavelContext : ApplicationContext
 
             // Invariant culture keeps the decimal point in latitude and longitude. A culture that
             // uses a comma would break the query.
-            var url = string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"https://api.open-meteo.com/v1/forecast?latitude={spot!.Value.Lat}&longitude={spot.Value.Lon}" +
+            var url = FormattableString.Invariant(
+                $"https://api.open-meteo.com/v1/forecast?latitude={spot!.Value.Lat}&longitude={spot.Value.Lon}") +
                 $"&current=temperature_2m,weather_code&daily=weather_code,temperature_2m_max,temperature_2m_min,precipitation_probability_max" +
-                $"&timezone=auto&forecast_days=2");
+                $"&timezone=auto&forecast_days=2";
             using var j = JsonDocument.Parse(await weatherHttp.GetStringAsync(url));
             var root = j.RootElement;
             var daily = Json.Obj(root, "daily");

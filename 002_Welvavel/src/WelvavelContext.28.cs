@@ -37,7 +37,7 @@ sealed partial class WelvavelContext : ApplicationContext
                 loc = g;
                 src = "city";
             }
-            else if (await SystemLocationAsync() is { } sys) { loc = ((string?)null, sys.lat, sys.lon); src = "windows"; }
+            else if (await SystemLocationAsync() is { } sys) { loc = ((string?)null, sys.Lat, sys.Lon); src = "windows"; }
             else if (await IpLocationAsync() is { } ip) { loc = ip; src = "ip"; }
             else if (!string.IsNullOrEmpty(s.WeatherCity))
             {
@@ -50,9 +50,9 @@ sealed partial class WelvavelContext : ApplicationContext
             // Invariant culture keeps the decimal point as '.', because a comma from a Turkish
             // locale would break the query. Coordinates are rounded to three places, so 41.01234
             // becomes 41.012.
-            string url = string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"https://api.open-meteo.com/v1/forecast?latitude={loc.Value.lat:0.###}&longitude={loc.Value.lon:0.###}" +
-                $"&current=precipitation,rain,showers,snowfall,weather_code,wind_speed_10m&timezone=auto");
+            string url = FormattableString.Invariant(
+                $"https://api.open-meteo.com/v1/forecast?latitude={loc.Value.lat:0.###}&longitude={loc.Value.lon:0.###}") +
+                $"&current=precipitation,rain,showers,snowfall,weather_code,wind_speed_10m&timezone=auto";
             string txt = await weatherHttp.GetStringAsync(url);
             using var JD = JsonDocument.Parse(txt);
             var cur = Json.Obj(JD.RootElement, "current");

@@ -97,7 +97,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
         _ = FontWebAsync(id, res);
         return new {
             target = res.Target,
-            crop = res.Crop is null ? null : Inline(res.Crop),
+            crop = res.Crop is null ? null : Thumb(res.Crop),
             matches = res.Matches.Select(FontJson),
         };
     }
@@ -118,7 +118,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
                 last = Environment.TickCount64;
                 Ui.Post(() => { if (id == fontSearch) Dock.Push("fontWeb", new { id, done = p.done, total = p.total }); });
             });
-            var web = await FontWeb.SearchAsync(res.Target, progress);
+            var web = await FontWeb.SearchAsync(res.Target, progress, CancellationToken.None);
             // Local and web matches are merged and the top 6 by score are taken. The loop below
             // then makes sure the best two web hits appear.
             var shown = res.Matches.Concat(web).OrderByDescending(m => m.Score).Take(6).ToList();

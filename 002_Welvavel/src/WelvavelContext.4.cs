@@ -152,27 +152,28 @@ internal sealed partial class WelvavelContext : ApplicationContext
             args.AddRange(["-colorspace", "bt709", "-color_primaries", "bt709", "-color_trc", "bt709", "-color_range", "tv"]);
 
         string q = codec == "h264" ? "23" : codec == "hevc" ? "26" : "30";
+        var enc = new EncodeArgs { args = args, mbps = mbps };
         if (encoder.EndsWith("_nvenc"))
         {
             args.AddRange(["-preset", "p4", "-rc", "vbr"]);
-            Quality(args, mbps, new[] { "-cq", q, "-b:v", "0" });
+            AddQualityArgs(new[] { "-cq", q, "-b:v", "0" }, ref enc);
         }
         else if (encoder.EndsWith("_amf"))
         {
             args.AddRange(["-quality", "balanced"]);
-            Quality(args, mbps, new[] { "-rc", "cqp", "-qp_i", q, "-qp_p", q });
+            AddQualityArgs(new[] { "-rc", "cqp", "-qp_i", q, "-qp_p", q }, ref enc);
         }
         else if (encoder.EndsWith("_qsv"))
         {
             args.AddRange(["-preset", "medium"]);
-            Quality(args, mbps, new[] { "-global_quality", q });
+            AddQualityArgs(new[] { "-global_quality", q }, ref enc);
         }
         else
         {
             // libx265, and any frame rate above 30, use ultrafast so the CPU can keep up in real
             // time.
             args.AddRange(["-preset", encoder == "libx265" || fps > 30 ? "ultrafast" : "veryfast"]);
-            Quality(args, mbps, new[] { "-crf", codec == "hevc" ? "26" : "23" });
+            AddQualityArgs(new[] { "-crf", codec == "hevc" ? "26" : "23" }, ref enc);
         }
         // The hvc1 tag is added for MP4/MOV but not for MKV.
         if (codec == "hevc" && format != "mkv") args.AddRange(["-tag:v", "hvc1"]);
@@ -315,7 +316,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         recorder = p;
         _ = errTask.ContinueWith(t =>
         {
-            if (t.IsCompletedSuccessfully && t.Result.Trim().Length > 0)
+            if (t.Status == TaskStatus.RanToCompletion && t.Result.Trim().Length > 0)
                 Log.Write("yakala", "ffmpeg: " + t.Result.Trim());
         });
         var me = recorder;
@@ -380,8 +381,8 @@ internal sealed partial class WelvavelContext : ApplicationContext
 
     private object CaptureList()
     {
-        var shots = FilesIn(ShotsDir, ".png", ".jpg", ".jpeg").OrderByDescending(f => f.LastWriteTime).Take(60);
-        var clips = FilesIn(ClipsDir, ".mp4", ".mkv", ".webm").OrderByDescending(f => f.LastWriteTime).Take(60);
+        var shots = FilesByExt(ShotsDir, ".png", ".jpg", ".jpeg").OrderByDescending(f => f.LastWriteTime).Take(60);
+        var clips = FilesByExt(ClipsDir, ".mp4", ".mkv", ".webm").OrderByDescending(f => f.LastWriteTime).Take(60);
         var tracks = AudioFiles().Take(60);
         return new
         {

@@ -258,15 +258,15 @@ internal sealed partial class WelvavelContext : ApplicationContext
 
     static async Task<LocalReply> ConvertReplyAsync(decimal amount, Unit a, Unit b)
     {
-        var c = L.Culture;
+        var c = new NumberStyle { culture = L.Culture };
         decimal result;
         if (a.Dim == Dim.Money)
         {
             var (r, rate) = await FinanceAssets.ConvertAsync(amount, a.Code, b.Code);
-            var text = $"{dis(amount, a, 3, ref c)} ≈ {dis(r, b, 2, ref c)}";
+            var text = $"{FormatQuantity(amount, a, 3, ref c)} ≈ {FormatQuantity(r, b, 2, ref c)}";
             // The unit rate is shown only when the amount is not 1, since it would otherwise
             // repeat the result.
-            if (amount != 1) text += $" (1 {a.Name} ≈ {diq(rate, 4, ref c)} {b.Name})";
+            if (amount != 1) text += $" (1 {a.Name} ≈ {FormatNumber(rate, 4, ref c)} {b.Name})";
             // Codes with a "gold:" or "crypto:" prefix come from Binance; plain ISO codes are
             // credited to the ECB.
             var src = a.Code.Contains(':') || b.Code.Contains(':') ? "Binance" : "ECB";
@@ -281,7 +281,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         }
         else result = amount * a.Factor / b.Factor;
         Log.Write("çevir", $"{amount} {a.Sym} → {b.Sym}");
-        return new LocalReply(dis(amount, a, 3, ref c) + " = " + dis(result, b, 3, ref c), []);
+        return new LocalReply(FormatQuantity(amount, a, 3, ref c) + " = " + FormatQuantity(result, b, 3, ref c), []);
     }
 
     // live web search for the chat service

@@ -397,7 +397,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         }, version);
     }
 
-    public void Open(string panel)
+    public void Open(string? panel = null)
     {
         if (Flavor.Rooms)
         {

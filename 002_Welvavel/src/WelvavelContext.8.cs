@@ -478,7 +478,7 @@ sealed partial class WelvavelContext : ApplicationContext
             if (!Connected("ollama"))
                 throw new Exception(L.T("Ollama henüz kurulmadı. Ayarlar → Yapay zekâ → Ollama'dan tek tıkla kurabilirsin.",
                                         "Ollama isn't set up yet. You can set it up in one click in Settings → AI → Ollama."));
-            _ = Task.Run(async () => { try { tcs.TrySetResult(await AgentTools.OllamaAsync(question, Context(), BrainModel(provider))); } catch (Exception ex) { tcs.TrySetException(ex); } });
+            _ = Task.Run(async () => { try { tcs.TrySetResult(await AgentTools.OllamaAsync(question, Context(), ModelOf(provider))); } catch (Exception ex) { tcs.TrySetException(ex); } });
         }
         else if (provider == "claude")
         {
@@ -550,9 +550,9 @@ sealed partial class WelvavelContext : ApplicationContext
             // The uid is cast to uint. The mail body is read only for this request and is put into
             // the prompt only.
             var m = await mail.ReadForAiAsync(Json.Str(a, "account"), (uint)Json.Num(a, "uid"));
-            var mailBlock = $"\n\n--- MAİL ---\nKimden: {m.From}\nTarih: {m.Date.ToLocalTime().ToString("d MMMM yyyy HH:mm", Tr)}\nKonu: {m.Subject}\n\n{m.Body}\n--- SON ---";
+            var mailBlock = $"\n\n--- MAİL ---\nKimden: {m.from}\nTarih: {m.date.ToLocalTime().ToString("d MMMM yyyy HH:mm", Tr)}\nKonu: {m.subject}\n\n{m.body}\n--- SON ---";
             q = mode == "summary" ? "Aşağıdaki maili " + Persona.LangName + " olarak 2-4 kısa maddeyle özetle. Benden bir şey isteniyorsa, tarih ya da saat varsa ayrıca belirt. Sadece özeti yaz." + mailBlock
-                : $"Aşağıdaki maile {m.Mailbox} adına bir yanıt taslağı yaz. Mail hangi dildeyse o dilde yaz. Kısa ve doğal ol; selamlama ve kapanış ekle, imza olarak \"{m.Mailbox}\" kullan. Sadece yanıtın metnini yaz (alıntı, konu satırı, açıklama ya da seçenek ekleme)." + note + mailBlock;
+                : $"Aşağıdaki maile {m.account} adına bir yanıt taslağı yaz. Mail hangi dildeyse o dilde yaz. Kısa ve doğal ol; selamlama ve kapanış ekle, imza olarak \"{m.account}\" kullan. Sadece yanıtın metnini yaz (alıntı, konu satırı, açıklama ya da seçenek ekleme)." + note + mailBlock;
         }
         // One-shot requests never write to chat history.
         return new { text = await OneShotAsync(q, Context()) };

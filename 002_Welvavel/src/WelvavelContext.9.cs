@@ -76,7 +76,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 					case "ac":
 						var app = Apps.FindByName(d);
 						if (app == null) { extras.Add(L.T($"✗ \"{d}\" bulunamadı", $"✗ \"{d}\" not found")); break; }
-						Apps.Open(app.Value.id); extras.Add(L.T($"✓ {app.Value.name} açıldı", $"✓ {app.Value.name} opened")); break;
+						Apps.Open(app.Value.path); extras.Add(L.T($"✓ {app.Value.name} açıldı", $"✓ {app.Value.name} opened")); break;
 					case "ayarlar":
 						var page = d.Trim().ToLowerInvariant().Replace("ms-settings:", "");
 						// After "ms-settings:" is stripped, only lowercase letters, digits and

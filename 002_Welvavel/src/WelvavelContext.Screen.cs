@@ -62,8 +62,8 @@ internal sealed partial class WelvavelContext
             paused = ScreenFilter.Paused,
             error = ScreenFilter.Error,
             gamePause = s.ScreenFilterGamePause,
-            screens = ScreenFilter.Screens().Select(x => new { key = x.Info.Id, i = x.Index, name = x.Info.Name, w = x.Info.Bounds.Width, h = x.Info.Bounds.Height, primary = x.Info.Primary, on = x.Enabled }),
-            opts = ScreenFilter.Defs.ToDictionary(d => d.kind, d => ScreenFilter.Options(d.kind)),
+            screens = ScreenFilter.Screens().Select(x => new { key = x.Info.Id, i = x.No, name = x.Info.Name, w = x.Info.Bounds.Width, h = x.Info.Bounds.Height, primary = x.Info.Primary, on = x.Included }),
+            opts = ScreenFilter.Defs.ToDictionary(d => d.Kind, d => ScreenFilter.Options(d.Kind)),
         };
     }
     private void FilterPush(string ev = "state") => Ui.Post(() => Dock.Push("filter", new { ev, state = FilterState() }));
@@ -91,7 +91,7 @@ internal sealed partial class WelvavelContext
         {
             var id = Json.Str(a, "screen"); var off = s.ScreenFilterOff; var scr = ScreenFilter.Screens();
             if (Json.Bool(a, "screenOn")) off.RemoveAll(x => string.Equals(x, id, StringComparison.OrdinalIgnoreCase));
-            else if (scr.Count(x => x.Enabled) > 1 && scr.Any(x => x.Info.Id == id && x.Enabled)) off.Add(id);
+            else if (scr.Count(x => x.Included) > 1 && scr.Any(x => x.Info.Id == id && x.Included)) off.Add(id);
             restart = true;
         }
         if (Json.Has(a, "gamePause")) s.ScreenFilterGamePause = Json.Bool(a, "gamePause");
@@ -291,7 +291,7 @@ internal sealed partial class WelvavelContext
         }
 
         /// <summary>Is Spotify running with a main window?</summary>
-        private static bool SpotifyRunning() => Process.GetProcessesByName("Spotify").Any(p => { using (p) return p.MainWindowHandle != 0; });
+        private static bool SpotifyRunning() => Process.GetProcessesByName("Spotify").Any(p => { using (p) return p.MainWindowHandle != IntPtr.Zero; });
         /// <summary>Is there a Spotify app on the device?</summary>
         public bool SpotifyAppHere()
         {
@@ -379,7 +379,7 @@ internal sealed partial class WelvavelContext
                 // A title/artist match counts as the same song. So does the id this method last
                 // followed while Spotify still shows the title it recorded, in case the host's
                 // name does not match the local title.
-                if (sameSong && (name.Length > 0 && Fm(st.Title, name) && (artist.Length == 0 || st.Artist.Length == 0 || Fm(st.Artist, artist))
+                if (sameSong && (name.Length > 0 && SameText(st.Title, name) && (artist.Length == 0 || st.Artist.Length == 0 || SameText(st.Artist, artist))
                     || spFollowId == id && st.Title == spFollowTitle))
                 {
                     // Same song → only play/pause and position are synced; nothing is done if already in sync.
@@ -460,5 +460,62 @@ internal sealed partial class WelvavelContext
             }
             catch (Exception e) { Log.Write("spotify", "birlikte dinle (yerel): " + e.Message); return null; }
             finally { spFollowGate.Release(); }
+        }
+
+        // ---------------- Spotify (web oturumu) ve Deezer araması ----------------
+        /// <summary>Spotify's web search page for a query, track tab; SpotifyLinks and SpotifyRows read it.</summary>
+        private static string SpotifySearchPage(string q) => "https://open.spotify.com/search/" + Uri.EscapeDataString(q) + "/tracks";
+        /// <summary>The track id for a query from the signed-in web player's search; a result whose title equals
+        /// <paramref name="title"/> wins, else the first. Null when nothing came back within 15 s.</summary>
+        private async Task<string?> SpotifyTrackAsync(string query, string title)
+        {
+            try
+            {
+                var raw = await WebScrape.RunAsync(Dock, SpotifySearchPage(query), SpotifyLinks, TimeSpan.FromSeconds(15), false);
+                if (raw is null) return null;
+                using var doc = JsonDocument.Parse(raw);
+                var links = doc.RootElement.EnumerateArray().Select(x => (id: Json.Str(x, "id"), t: Json.Str(x, "t"))).Where(x => x.id.Length == 22).ToList();
+                return links.FirstOrDefault(x => SameText(x.t, title)).id ?? links.FirstOrDefault().id;
+            }
+            catch (Exception e) { Log.Write("spotify", "şarkı aranamadı: " + e.Message); return null; }
+        }
+        /// <summary>Plays a track on the user's Spotify device through the web session; if that fails the
+        /// spotify: link goes to the shell, which hands it to the app.</summary>
+        private async Task SpotifyPlayAsync(string id)
+        {
+            var uri = "spotify:track:" + id;
+            if (await SpotifyWeb.PlayAsync(Dock, null, uri)) return;
+            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+        }
+        /// <summary>Up to 10 songs from the web player's track search (SpotifyRows), as music panel rows.</summary>
+        private async Task<List<Song>> SpotifySearchAsync(string q)
+        {
+            try
+            {
+                var raw = await WebScrape.RunAsync(Dock, SpotifySearchPage(q), SpotifyRows, TimeSpan.FromSeconds(15), false);
+                if (raw is null) return new();
+                using var doc = JsonDocument.Parse(raw);
+                return doc.RootElement.EnumerateArray().Select(x =>
+                {
+                    // "3:45" → 225 seconds; an unreadable duration is 0.
+                    var d = Json.Str(x, "dur").Split(':');
+                    int secs = d.Length == 2 && int.TryParse(d[0], out var mm) && int.TryParse(d[1], out var ss) ? mm * 60 + ss : 0;
+                    return new Song(Json.Str(x, "title"), Json.Str(x, "artist"), Json.Str(x, "album"), Json.Str(x, "img"), secs, "spotify:track:" + Json.Str(x, "id"));
+                }).Where(x => x.Title.Length > 0).ToList();
+            }
+            catch (Exception e) { Log.Write("spotify", "arama yapılamadı: " + e.Message); return new(); }
+        }
+        /// <summary>Deezer's public search API: the first track's id for a query, or null. WELVAVEL_DEEZER_URL
+        /// replaces https://api.deezer.com/ (e.g. a local test server).</summary>
+        private static async Task<string?> DeezerTrackAsync(string q)
+        {
+            var api = Environment.GetEnvironmentVariable("WELVAVEL_DEEZER_URL") is { Length: > 0 } u ? u.TrimEnd('/') + "/" : "https://api.deezer.com/";
+            try
+            {
+                using var doc = JsonDocument.Parse(await musicHttp.GetStringAsync(api + "search?limit=1&q=" + Uri.EscapeDataString(q)));
+                return AiCatalog.EnumerateArrayOrEmpty(Json.Obj(doc.RootElement, "data")).FirstOrDefault() is { ValueKind: JsonValueKind.Object } t
+                    && Json.Obj(t, "id") is { ValueKind: JsonValueKind.Number } id ? id.GetInt64().ToString() : null;
+            }
+            catch (Exception e) { Log.Write("müzik", "Deezer'da aranamadı: " + e.Message); return null; }
         }
 }

@@ -502,7 +502,7 @@ internal sealed partial class WelvavelContext
 		voice.Level += lv =>
 		{ if (voiceCalibrating || voiceListening)
 				Ui.Post(() => Dock.Push("voiceLevel", new { v = lv })); };
-		voice.NeedSetup += () => VoiceUpgradeAsync();
+		voice.NeedSetup += () => VoiceSetupAsync();
 		voice.SetPaused(Dock.GameHidden && !ReplayListens, false);
 		return voice;
 	}
@@ -517,7 +517,7 @@ internal sealed partial class WelvavelContext
 			voice?.SetWake(false);
 
 		if (on && Voice.NeedsSetup)
-			_ = VoiceUpgradeAsync();
+			_ = VoiceSetupAsync();
 	}
 
 	// Kullanıcının isteği: otomatik / normal / büyük — dinleyici anında yeniden başlar.
@@ -532,7 +532,7 @@ internal sealed partial class WelvavelContext
 		voice?.Refresh();
 
 		if (SettingsStore.Current.VoiceWake && Voice.NeedsSetup)
-			_ = VoiceUpgradeAsync();
+			_ = VoiceSetupAsync();
 	}
 
 	/// <summary>Replay açık ve kullanıcı sesli komutu açık bırakmış (ReplayVoice).</summary>

@@ -59,7 +59,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     private static readonly Regex[] ConvertRx;
 
     public static readonly string[] Costumes;
-    private static readonly (string, int, string, string)[] Gifts;
+    private static readonly (string id, int hours, string tr, string en)[] Gifts;
 
     private string? meetingApp;
     private int meetingMissedAt;
@@ -96,7 +96,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     private static ChatSetting[]? chatSettings;
     private static readonly Dictionary<string, string> LangNative;
     private static readonly Dictionary<string, string> CostumeAchv;
-    private static readonly (string, string)[] LangWords;
+    private static readonly (string code, string rx)[] LangWords;
     private static readonly Regex TidyRx;
 
     private static readonly string[] ConvImages;
@@ -174,7 +174,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     private static readonly string[] VideoSites;
     private static readonly Regex TitleSplit;
 
-    private static readonly (string, Regex)[] FilterNames;
+    private static readonly (string name, Regex rx)[] FilterNames;
     private static readonly Regex FilterWords;
     private static readonly Regex ScreenFilterWords;
     private static readonly Regex FilterOff;
