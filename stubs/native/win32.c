@@ -58,6 +58,8 @@ Z(RemoveClipboardFormatListener) Z(SendInput) Z(SendMessageW) Z(SetForegroundWin
 Z(SetWindowDisplayAffinity) Z(SetWindowPos) Z(SetWindowRgn) Z(SetWindowsHookEx) Z(ShowWindow)
 Z(ShowWindowAsync) Z(ToUnicodeEx) Z(UnhookWindowsHookEx) Z(UnregisterHotKey) Z(WindowFromPoint)
 Z(keybd_event)
+/* user32: AltMenu (window actions of the Alt + right-click menu) */
+Z(GetLayeredWindowAttributes) Z(PostMessage) Z(SetLayeredWindowAttributes) Z(SetWindowLong)
 /* kernel32: not 0 (ERROR_SUCCESS would mean "packaged"); an unpackaged process gets
  * APPMODEL_ERROR_NO_PACKAGE, as AppPackage.IsPackaged expects. */
 int GetCurrentPackageFullName(void) { return 15700; }
