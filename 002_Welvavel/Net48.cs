@@ -111,6 +111,11 @@ namespace Welvavel
             public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
         }
 
+        extension(double)
+        {
+            public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+        }
+
         extension(System.Runtime.InteropServices.Marshal)
         {
             public static int QueryInterface(nint pUnk, in Guid iid, out nint ppv)
