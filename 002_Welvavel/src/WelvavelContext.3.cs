@@ -308,9 +308,11 @@ internal sealed partial class WelvavelContext : ApplicationContext {
             // Only the first whitespace-separated token is kept, so a checksum file of the form
             // "<hex>  <name>" still yields the bare digest. A SHA-256 digest in hex is 64
             // characters, which the next line checks.
-            var sha = (await AiCatalog.Http.GetStringAsync("https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip.sha256")).Trim().Split(' ', '\n', '\r')[0];
+            // WELVAVEL_FFMPEG_URL replaces the zip's address (its checksum is read beside it, url + ".sha256").
+            var url = Environment.GetEnvironmentVariable("WELVAVEL_FFMPEG_URL") is { Length: > 0 } env ? env : "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip";
+            var sha = (await AiCatalog.Http.GetStringAsync(url + ".sha256")).Trim().Split(' ', '\n', '\r')[0];
             if (sha.Length != 64) throw new InvalidOperationException(L.T("Kayıt aracının doğrulama özeti alınamadı.", "Couldn't get the recording tool's checksum."));
-            var zip = await AgentTools.DownloadAsync("https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip", sha, L.T("Kayıt aracı (ffmpeg)", "Recording tool (ffmpeg)"), progress, CancellationToken.None);
+            var zip = await AgentTools.DownloadAsync(url, sha, L.T("Kayıt aracı (ffmpeg)", "Recording tool (ffmpeg)"), progress, CancellationToken.None);
             try {
                 progress(L.T("Kayıt aracı kuruluyor…", "Setting up the recording tool…"));
                 await Task.Run(() => AgentTools.Extract(zip, Path.Combine(Paths.Tools, "ffmpeg"), true));
