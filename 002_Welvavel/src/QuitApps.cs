@@ -55,8 +55,12 @@ static class QuitApps
     /// <summary>Bu exe adıyla (C:\…\oyun.exe ya da oyun.exe) çalışan bir süreç var mı.</summary>
     public static bool IsRunning(string exe) => Key(exe) is { Length: > 0 } k && Running().Contains(k);
 
-    // Process.ProcessName is the file name without ".exe".
-    static string Key(string exe) => Path.GetFileNameWithoutExtension(exe.Trim()).ToLowerInvariant();
+    // Process.ProcessName is the file name without ".exe"; a full Windows path is cut at its last separator.
+    static string Key(string exe)
+    {
+        var file = exe.Trim()[(exe.Trim().LastIndexOfAny(['\\', '/']) + 1)..];
+        return (file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? file[..^4] : file).ToLowerInvariant();
+    }
 
     static HashSet<string> Running()
     {
