@@ -8,6 +8,7 @@ namespace Welvavel;
 // odağı hiç almayan küçük bir pencere. Her tikte Show ile yeni satırlar gelir.
 sealed class OverlayWindow : Form
 {
+    static readonly Color Back = Color.FromArgb(16, 16, 20);
     List<Overlay.Row> rows = [];
     string layout = "list";
     int fontPx = 14, bgPct = 55;
@@ -19,7 +20,7 @@ sealed class OverlayWindow : Form
         ShowInTaskbar = false;
         TopMost = true;
         StartPosition = FormStartPosition.Manual;
-        BackColor = Color.Black;
+        BackColor = Back;
         DoubleBuffered = true;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
         Text = "Welvavel FPS";
@@ -62,9 +63,11 @@ sealed class OverlayWindow : Form
               : screen.Left + margin;
         int y = pos is "bl" or "br" or "bc" ? screen.Bottom - want.Height - margin : screen.Top + margin;
         Bounds = new Rectangle(x, y, want.Width, want.Height);
-        // The whole window is the backdrop: its opacity follows the setting (0 still leaves the
-        // text readable, the window is never fully transparent).
-        Opacity = Math.Max(0.35, 0.35 + 0.65 * bgPct / 100.0);
+        // A backdrop of 0 is no backdrop: only the text is drawn (its colour is the window's
+        // transparency key). Otherwise the whole window fades with it, never below half, so the
+        // text stays readable.
+        TransparencyKey = bgPct == 0 ? Back : Color.Empty;
+        Opacity = bgPct == 0 ? 1 : 0.5 + 0.5 * bgPct / 100.0;
         if (!Visible) base.Show();
         Invalidate();
     }
@@ -91,7 +94,7 @@ sealed class OverlayWindow : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.Clear(Color.FromArgb(16, 16, 20));
+        g.Clear(Back);
         if (font == null || small == null) return;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
