@@ -38,18 +38,17 @@ static class QuitApps
             var key = Key(app.Exe);
             if (key.Length > 0) map[key] = app.Name is { Length: > 0 } n ? n : Path.GetFileNameWithoutExtension(app.Exe);
         }
-        lock (gate)
-        {
-            watched = map;
-            ignored.IntersectWith(map.Keys);
-        }
+        lock (gate) watched = map;
     }
 
-    /// <summary>The listed apps running right now are not a reason to quit until they close.</summary>
+    /// <summary>
+    /// The programs running right now are not a reason to quit until they close: an app added to
+    /// the list while it runs (QuitAppAdd calls this before Refresh) counts from its next start.
+    /// </summary>
     public static void IgnoreRunning()
     {
         var running = Running();
-        lock (gate) foreach (var k in watched.Keys) if (running.Contains(k)) ignored.Add(k);
+        lock (gate) ignored.UnionWith(running);
     }
 
     /// <summary>Bu exe adıyla (C:\…\oyun.exe ya da oyun.exe) çalışan bir süreç var mı.</summary>

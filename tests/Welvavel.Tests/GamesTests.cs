@@ -195,7 +195,7 @@ public class GamesTests
     }
 
     [Fact]
-    public async Task Quit_apps_quit_when_a_listed_program_starts_but_not_for_one_already_running()
+    public async Task Quit_apps_quit_when_a_listed_program_starts_but_not_for_one_running_when_added()
     {
         var name = "wvq" + Process.GetCurrentProcess().Id % 100000;
         var exe = Path.Combine(Path.GetTempPath(), name);
@@ -206,11 +206,15 @@ public class GamesTests
         Ui.Init();
         try
         {
-            first = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
-            SettingsStore.Update(s => s.QuitApps = [new QuitApp { Exe = name + ".exe", Name = "Test Game", Path = @"C:\Games\" + name + ".exe" }]);
+            SettingsStore.Update(s => s.QuitApps = []);
             QuitApps.Start(n => quit.TrySetResult(n));
+            first = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            // Added while it runs, in QuitAppAdd's order (WelvavelContext.7.cs).
+            SettingsStore.Update(s => s.QuitApps = [new QuitApp { Exe = name + ".exe", Name = "Test Game", Path = @"C:\Games\" + name + ".exe" }]);
+            QuitApps.IgnoreRunning();
+            QuitApps.Refresh();
             Assert.True(QuitApps.IsRunning(@"C:\Games\" + name.ToUpperInvariant() + ".EXE"));
-            Assert.NotSame(quit.Task, await Task.WhenAny(quit.Task, Task.Delay(3000)));     // already running at start
+            Assert.NotSame(quit.Task, await Task.WhenAny(quit.Task, Task.Delay(3000)));     // already running when added
 
             first.Kill();
             first.WaitForExit();
