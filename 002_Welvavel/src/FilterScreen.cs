@@ -131,10 +131,14 @@ sealed class FilterScreen
             wake.Set();
             loop.Join(1000);
         }
-        catch (Exception e) when (!stopped)
+        catch (Exception e)
         {
-            Log.Write("filtre", "ekran " + Monitor + ": " + e.Message);
-            ScreenFilter.Fail(this, e.Message);
+            // After Stop a failing teardown is nobody's concern.
+            if (!stopped)
+            {
+                Log.Write("filtre", "ekran " + Monitor + ": " + e.Message);
+                ScreenFilter.Fail(this, e.Message);
+            }
         }
         finally
         {
@@ -197,10 +201,13 @@ sealed class FilterScreen
                 wake.WaitOne(ScreenFilter.Animated ? 33 : 500);
             }
         }
-        catch (Exception e) when (!stopped)
+        catch (Exception e)
         {
+            if (stopped) return;
             // A lost device (driver update, sleep, a GPU reset) is rebuilt; anything else ends the filter.
-            if (device.DeviceRemovedReason.Failure) { Log.Write("filtre", "aygıt kayboldu: " + e.Message); ScreenFilter.Rebuild(); }
+            bool lost;
+            try { lost = device.DeviceRemovedReason.Failure; } catch { lost = true; }
+            if (lost) { Log.Write("filtre", "aygıt kayboldu: " + e.Message); ScreenFilter.Rebuild(); }
             else ScreenFilter.Fail(this, e.Message);
         }
     }

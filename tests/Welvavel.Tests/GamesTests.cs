@@ -264,4 +264,32 @@ public class GamesTests
         }
         finally { Directory.Delete(dir, true); }
     }
+    [Fact]
+    public async Task The_screen_filter_stops_with_the_graphics_card_error_where_Direct3D_is_missing()
+    {
+        // A PC without a Direct3D 11 device: each FilterScreen fails to start and ScreenFilter's own
+        // failure path stops every screen and keeps the reason.
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        Ui.Init();
+        var changed = new TaskCompletionSource<bool>();
+        Action onChange = () => { if (ScreenFilter.Error != null) changed.TrySetResult(true); };
+        ScreenFilter.Changed += onChange;
+        try
+        {
+            ScreenFilter.Start();
+            Assert.True(ScreenFilter.On);
+            Assert.Single(ScreenFilter.Snapshot());
+            Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(5000)));
+            Assert.False(ScreenFilter.On);
+            Assert.Empty(ScreenFilter.Snapshot());
+            Assert.Contains("0x887A0004", ScreenFilter.Error);         // DXGI_ERROR_UNSUPPORTED
+        }
+        finally
+        {
+            ScreenFilter.Changed -= onChange;
+            ScreenFilter.Stop("test");
+            SynchronizationContext.SetSynchronizationContext(null);
+            Ui.Init();
+        }
+    }
 }
