@@ -60,7 +60,8 @@ static class Program
                 source += $"scale={w}:{h}:force_original_aspect_ratio=decrease,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2";
             // x11grab gives frames in memory already: hwdownload has nothing to download.
             var chain = a[fc + 1].Remove(m.Index, m.Length).Insert(m.Index, source).Replace(",hwdownload", "").Replace("hwdownload,", "");
-            a[fc + 1] = Regex.Replace(chain, @"\[(\d+:v)\],", "[$1]");
+            // "[N:v],next" loses its comma; with nothing after the source (NVENC takes it as it is) a null filter joins it to its label.
+            a[fc + 1] = Regex.Replace(Regex.Replace(chain, @"\[(\d+:v)\],", "[$1]"), @"\[(\d+:v)\](?=\[|;|$)", "[$1]null");
             if (o.TryGetValue("max_framerate", out var f)) o["framerate"] = f;
             if (o.TryGetValue("capture_cursor", out var c)) o["draw_mouse"] = c;
             var grab = X11Grab(o, display);
