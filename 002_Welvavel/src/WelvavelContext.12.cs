@@ -409,19 +409,15 @@ internal sealed partial class WelvavelContext : ApplicationContext
         {
             overlayValsAt = Time.NowMs;
             // As in a benchmark, the CPU temperature is not read while anti-cheat runs.
-            var want = s.OverlayItems.Intersect(SysMon.All).Where(k => k != "cpuTemp" || !GameDetect.AntiCheatRunning).ToList();
+            var want = Overlay.SysKeys(s.OverlayItems).Where(k => k != "cpuTemp" || !GameDetect.AntiCheatRunning).ToList();
             overlayVals = want.Count == 0 ? new() : SysMon.Read(want).Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value!);
         }
-        var vals = new Dictionary<string, object>(overlayVals);
-        if (fps is double f)
-        {
-            vals["fps"] = Math.Round(f);
-            vals["frametime"] = Math.Round(1000 / f, 1);
-        }
-        if (st.Max > 0) vals["fpsStats"] = new { min = Math.Round(st.Min), max = Math.Round(st.Max), low1 = OnePercentLow(st) is double l ? Math.Round(l) : (double?)null };
-        vals["clock"] = DateTime.Now.ToString("HH:mm", L.Culture);
+        var vals = new Overlay.Values { Fps = fps, Frames = sample?.Frames, Sys = overlayVals! };
+        if (st.Max > 0) (vals.Min, vals.Max, vals.Low1) = (st.Min, st.Max, OnePercentLow(st));
         overlayWin ??= new OverlayWindow();
-        overlayWin.Show(vals);
+        // The overlay sits on the screen of the window in front (the game's).
+        var screen = Screen.FromHandle(Native.GetForegroundWindow()).Bounds;
+        overlayWin.Show(Overlay.Rows(s.OverlayItems, vals), s.OverlayPos, s.OverlayLayout, s.OverlaySize, s.OverlayBg, screen);
     }
 
     /// <summary>The facts about who delivers what to the overlay, gathered in
