@@ -24,7 +24,7 @@ internal static class FontWeb
     private sealed record Fam(string Family, string Category, int Popularity, string[] Subsets, string[] Weights);
 
     /// <summary>Göz arama: kurulu olmayan yazı tiplerinden skor + en iyi adaylarda KALIN sürüm denemesi.</summary>
-    public static async Task<List<Match>> SearchAsync(Target target, IProgress<(int at, int of)>? progress, CancellationToken ct)
+    public static async Task<List<Match>> SearchAsync(Target target, IProgress<(int at, int of)>? progress, CancellationToken ct = default)
     {
         Directory.CreateDirectory(Dir);
         var all = await ListAsync(ct);

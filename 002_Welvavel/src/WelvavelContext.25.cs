@@ -128,7 +128,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             + $" ({sw.ElapsedMilliseconds} ms)");
         // Each scan gets a new id, even when no text was found.
         int ofId = Interlocked.Increment(ref fontSearch);
-        if (res != null) _ = Task.Run(async () => { try { await XfStream.LogFila(ofId); } catch { } });
+        if (res != null) _ = FontWebAsync(ofId, res);
         return new { id = ofId, ok = res != null, sample = res?.Sample ?? "", thumb = Thumb(crop), matches = res?.Matches.Select(FontJson) ?? Enumerable.Empty<object>() };
     }
 }

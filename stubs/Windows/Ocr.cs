@@ -34,12 +34,15 @@ namespace Windows.Media.Ocr
     public sealed class OcrResult
     {
         OcrResult() { }
+        // Yalnız testler kurar (InternalsVisibleTo Welvavel.Tests): program bir sonuç hiç görmez.
+        internal OcrResult(IReadOnlyList<OcrLine> lines) => Lines = lines;
         public IReadOnlyList<OcrLine> Lines { get; } = Array.Empty<OcrLine>();
     }
 
     public sealed class OcrLine
     {
         OcrLine() { }
+        internal OcrLine(IReadOnlyList<OcrWord> words) { Words = words; Text = string.Join(" ", words.Select(w => w.Text)); }
         public string Text { get; } = "";
         public IReadOnlyList<OcrWord> Words { get; } = Array.Empty<OcrWord>();
     }
@@ -47,6 +50,7 @@ namespace Windows.Media.Ocr
     public sealed class OcrWord
     {
         OcrWord() { }
+        internal OcrWord(string text, Rect box) { Text = text; BoundingRect = box; }
         public string Text { get; } = "";
         public Rect BoundingRect { get; }
     }
