@@ -122,8 +122,7 @@ internal static class FontFinder
                 .SelectMany(f => new[] { (f, bold: false), (f, bold: true) })
                 .Where(c => c.f.IsStyleAvailable(c.bold ? FontStyle.Bold : FontStyle.Regular)).ToList();
             var scored = new System.Collections.Concurrent.ConcurrentBag<Match>();
-            // Mono'nun GDI+'ı (libgdiplus) aynı anda birden çok iş parçacığında yazı çizemez
-            var opts = new ParallelOptions { MaxDegreeOfParallelism = Type.GetType("Mono.Runtime") is null ? Math.Max(1, Environment.ProcessorCount - 1) : 1 };
+            var opts = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
             Parallel.ForEach(candidates, opts, c =>
             {
                 try
@@ -140,8 +139,18 @@ internal static class FontFinder
         return new Result(target, matches, target.Text);
     }
 
+    /// <summary>Mono'nun GDI+'ı (libgdiplus) aynı anda birden çok iş parçacığında yazı çizemez: orada
+    /// çizimler sırayla (Windows'ta kilit yok).</summary>
+    private static readonly object? MonoGdi = Type.GetType("Mono.Runtime") is null ? null : new object();
+
     /// <summary>Yazıyı yazı tipiyle beyaz üstüne siyah çizer.</summary>
     private static Bitmap Draw(string text, Font font)
+    {
+        if (MonoGdi is null) return DrawNow(text, font);
+        lock (MonoGdi) return DrawNow(text, font);
+    }
+
+    private static Bitmap DrawNow(string text, Font font)
     {
         SizeF size;
         using (var probe = new Bitmap(1, 1))
