@@ -15,6 +15,9 @@ internal static class FontWeb
     private static readonly string Dir = Path.Combine(Paths.Local, "yazitipleri");
     private static readonly string ListFile = Path.Combine(Dir, "liste.json");
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    /// <summary>Google Fonts'un listesi ve CSS API'si; WELVAVEL_FONTS_URL / WELVAVEL_FONTS_CSS_URL başka bir adrese yöneltir.</summary>
+    private static string ListUrl => Environment.GetEnvironmentVariable("WELVAVEL_FONTS_URL") is { Length: > 0 } u ? u : "https://fonts.google.com/metadata/fonts";
+    private static string CssUrl => Environment.GetEnvironmentVariable("WELVAVEL_FONTS_CSS_URL") is { Length: > 0 } u ? u : "https://fonts.googleapis.com/css2";
     /// <summary>Taranacak aile sayısı — popülerlikle en başta olanlar (tüm liste değil).</summary>
     private const int Top = 150;
     /// <summary>Kalın sürüm denenecek aile sayısı — en iyi adaylardan.</summary>
@@ -114,7 +117,7 @@ internal static class FontWeb
             return old;
         try
         {
-            var raw = await Http.GetStringAsync("https://fonts.google.com/metadata/fonts", ct);
+            var raw = await Http.GetStringAsync(ListUrl, ct);
             // The JSON starts at the first '{'; if there is none, the range throws and the catch
             // below returns the old list or an empty one.
             using var json = JsonDocument.Parse(raw[raw.IndexOf('{')..]);   // başında var )]}' güvenlik
@@ -171,7 +174,7 @@ internal static class FontWeb
             var query = string.Join("&", part.Select(x => $"family={Uri.EscapeDataString(x.family).Replace("%20", "+")}:wght@{x.weight}"));
             try
             {
-                var css = await Http.GetStringAsync("https://fonts.googleapis.com/css2?" + query, ct);
+                var css = await Http.GetStringAsync(CssUrl + "?" + query, ct);
                 foreach (System.Text.RegularExpressions.Match m in Regex.Matches(css,
                              @"font-family:\s*'([^']+)';[^}]*?font-weight:\s*(\d+);[^}]*?src:\s*url\(([^)]+\.ttf)\)"))
                     urls[(m.Groups[1].Value, int.Parse(m.Groups[2].Value))] = m.Groups[3].Value;   // yalnız TTF adresleri

@@ -2,6 +2,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Globalization;
+using System.Net;
+using System.Text;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -83,6 +85,83 @@ public class ScreenToolsTests
         Assert.Empty(res.Matches);
         using var font = new Font("DejaVu Sans", 64, GraphicsUnit.Pixel);
         Assert.Equal(0, FontFinder.Score(font, res.Target));
+    }
+
+    // Google Fonts'un yerine: liste, CSS API'si ve TTF dosyaları (kurulu DejaVu dosyalarının kopyaları, başka adlarla)
+    sealed class GoogleFonts : IDisposable
+    {
+        readonly HttpListener http = new();
+        readonly string url;
+        public readonly List<string> Asked = new();
+        static readonly Dictionary<string, string> Files = new()
+        {
+            ["Test Sans:400"] = "DejaVuSans.ttf", ["Test Sans:700"] = "DejaVuSans-Bold.ttf",
+            ["Test Mono:400"] = "DejaVuSansMono.ttf", ["Cyr Only:400"] = "DejaVuSerif.ttf",
+        };
+        public GoogleFonts()
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            url = $"http://127.0.0.1:{port}/";
+            http.Prefixes.Add(url); http.Start();
+            Environment.SetEnvironmentVariable("WELVAVEL_FONTS_URL", url + "metadata/fonts");
+            Environment.SetEnvironmentVariable("WELVAVEL_FONTS_CSS_URL", url + "css2");
+            Task.Run(async () => { while (http.IsListening) try { Answer(await http.GetContextAsync()); } catch { } });
+        }
+        void Answer(HttpListenerContext c)
+        {
+            var path = c.Request.Url!.AbsolutePath;
+            byte[] body;
+            if (path == "/metadata/fonts")
+                body = Encoding.UTF8.GetBytes(")]}'\n" + """
+                    {"familyMetadataList":[
+                      {"family":"Test Sans","category":"Sans Serif","popularity":3,"subsets":["latin","latin-ext"],"fonts":{"400":{},"400i":{},"700":{}}},
+                      {"family":"Test Mono","category":"Monospace","popularity":5,"subsets":["latin"],"fonts":{"400":{}}},
+                      {"family":"Cyr Only","category":"Serif","popularity":1,"subsets":["cyrillic"],"fonts":{"400":{}}}]}
+                    """);
+            else if (path == "/css2")
+            {
+                var css = new StringBuilder();
+                foreach (var part in c.Request.Url.Query.TrimStart('?').Split('&'))
+                {
+                    var key = Uri.UnescapeDataString(part.Substring("family=".Length).Replace('+', ' ')).Replace(":wght@", ":");
+                    lock (Asked) Asked.Add(key);
+                    var fw = key.Split(':');
+                    css.Append($"@font-face {{\n  font-family: '{fw[0]}';\n  font-style: normal;\n  font-weight: {fw[1]};\n  src: url({url}f/{Uri.EscapeDataString(key)}.ttf) format('truetype');\n}}\n");
+                }
+                body = Encoding.UTF8.GetBytes(css.ToString());
+            }
+            else body = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/" + Files[Uri.UnescapeDataString(path.Substring(3, path.Length - 7))]);
+            c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close();
+        }
+        public void Dispose()
+        {
+            http.Stop();
+            Environment.SetEnvironmentVariable("WELVAVEL_FONTS_URL", null);
+            Environment.SetEnvironmentVariable("WELVAVEL_FONTS_CSS_URL", null);
+        }
+    }
+
+    // Puanlama burada izlenemez: Mono'nun GDI+'ı (libgdiplus) PrivateFontCollection'daki yazı tipini
+    // ölçemez, glifleri kutu çizer; FontWeb.Score onları null sayar. İstekler ve indirme izlenir.
+    [Fact]
+    public async Task Web_search_fetches_the_fonts_that_support_the_targets_script()
+    {
+        var dir = Path.Combine(Paths.Local, "yazitipleri");
+        void Clean() { if (Directory.Exists(dir)) foreach (var f in Directory.GetFiles(dir).Where(f => f.EndsWith("liste.json") || Path.GetFileName(f).StartsWith("Test-") || Path.GetFileName(f).StartsWith("Cyr-"))) File.Delete(f); }
+        Clean();
+        using var web = new GoogleFonts();
+        try
+        {
+            var (crop, ocr) = Sample(700, ("Quick brown foxes jumping", "DejaVu Sans", FontStyle.Bold, 30, 10));
+            using var _ = crop;
+            var found = await FontWeb.SearchAsync(Find(crop, ocr).Target, null);
+            Assert.Equal(new[] { "Test Mono:400", "Test Sans:400" }, web.Asked.Take(2).OrderBy(x => x));
+            Assert.True(File.Exists(Path.Combine(dir, "Test-Sans-400.ttf")) && File.Exists(Path.Combine(dir, "Test-Mono-400.ttf")));
+            Assert.False(File.Exists(Path.Combine(dir, "Cyr-Only-400.ttf")));
+            Assert.All(found, m => Assert.StartsWith("Test ", m.Name));
+        }
+        finally { Clean(); }
     }
 
     [Theory]
