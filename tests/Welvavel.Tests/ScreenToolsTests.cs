@@ -181,14 +181,14 @@ public class ScreenToolsTests
     [Fact]
     public void Bold_line_weighs_more_than_a_thin_one()
     {
+        // fonts-dejavu-core (fontconfig'in yazı tipleri) yeter: normal ve kalın
         var (bmp, ocr) = Sample(700,
-            ("Thin line of text", "DejaVu Sans Light", FontStyle.Regular, 28, 10),
-            ("Bold line of text", "DejaVu Sans", FontStyle.Bold, 28, 70),
-            ("Some line of text", "DejaVu Sans", FontStyle.Regular, 28, 130));
+            ("Thin line of text", "DejaVu Sans", FontStyle.Regular, 28, 10),
+            ("Bold line of text", "DejaVu Sans", FontStyle.Bold, 28, 70));
         using var _ = bmp;
         var w = OcrWeights.WeightsAsync(bmp, ocr).Result;
-        Assert.Equal(3, w.Length);
-        Assert.True(w[1] > w[2] && w[2] > w[0], string.Join(", ", w));
+        Assert.Equal(2, w.Length);
+        Assert.True(w[1] > w[0] + 0.15, string.Join(", ", w));
         Assert.All(w, x => Assert.InRange(x, 0, 1));
     }
 
