@@ -170,19 +170,20 @@ internal sealed class RecAudioSource : IDisposable
         public void Dispose() => cap.Dispose();
     }
 
-    /// <summary>Paketleri 16 kHz tek kanal float'a çevirir (kanallar ortalanır, doğrusal ara değer).</summary>
+    /// <summary>Paketleri 16 kHz tek kanal float'a çevirir: kanallar ortalanır, pencereli sinc ile (7,2 kHz'de
+    /// kesen alçak geçiren süzgeç) yeniden örneklenir; süzgeçsiz seyreltme konuşmayı bozar.</summary>
     sealed class Pcm16k(int rate, int channels)
     {
         readonly double step = rate / 16000.0;
-        double pos;         // sıradaki çıkış örneğinin, önceki paketin son örneğinden sonraki yeri
-        float last;
+        readonly double fc = Math.Min(1.0, 16000.0 / rate) * 0.9;
+        readonly int half = (int)Math.Ceiling(8 / Math.Min(1.0, 16000.0 / rate));   // süzgecin yarı genişliği (giriş örneği)
+        readonly List<float> hist = [];   // henüz tümüyle kullanılmamış giriş örnekleri
+        double pos;                        // sıradaki çıkış örneğinin hist içindeki yeri
 
         public float[] Convert(byte[] buf, int n, int bits, bool isFloat)
         {
             var width = bits / 8;
             var frames = n / (width * channels);
-            var mono = new float[frames + 1];
-            mono[0] = last;
             for (var f = 0; f < frames; f++)
             {
                 float sum = 0;
@@ -191,17 +192,28 @@ internal sealed class RecAudioSource : IDisposable
                     var o = (f * channels + c) * width;
                     sum += isFloat ? BitConverter.ToSingle(buf, o) : bits == 16 ? BitConverter.ToInt16(buf, o) / 32768f : BitConverter.ToInt32(buf, o) / 2147483648f;
                 }
-                mono[f + 1] = sum / channels;
+                hist.Add(sum / channels);
             }
             var outp = new List<float>(frames * 16000 / Math.Max(1, rate) + 2);
-            for (; pos + 1 <= frames; pos += step)
+            while (pos + half < hist.Count)
             {
-                var a = (int)pos; var t = (float)(pos - a);
-                outp.Add(mono[a] * (1 - t) + mono[a + 1] * t);
+                var c = (int)Math.Floor(pos);
+                double sum = 0;
+                for (var k = Math.Max(0, c - half + 1); k <= c + half; k++) sum += hist[k] * Kernel(pos - k);
+                outp.Add((float)sum);
+                pos += step;
             }
-            pos -= frames;
-            if (frames > 0) last = mono[frames];
+            var drop = Math.Max(0, (int)Math.Floor(pos) - half);
+            hist.RemoveRange(0, drop);
+            pos -= drop;
             return outp.ToArray();
+        }
+
+        double Kernel(double t)
+        {
+            if (Math.Abs(t) >= half) return 0;
+            var x = Math.PI * t * fc;
+            return fc * (x == 0 ? 1 : Math.Sin(x) / x) * (0.5 + 0.5 * Math.Cos(Math.PI * t / half));
         }
     }
 }

@@ -244,7 +244,7 @@ sealed partial class Voice : IDisposable
         close?.Dispose();
         if (open)
         {
-            lock (gate) { speech = null; frame.Clear(); preroll.Clear(); }
+            lock (gate) { speech = null; frame.Clear(); preroll.Clear(); noise = 0.01f; }
             var m = RecAudioSource.OpenPcm(false, OnAudio);
             lock (gate)
             {
