@@ -353,8 +353,8 @@ sealed partial class Voice : IDisposable
         {
             var t = known ?? await TranscribeAsync(await ServerAsync(true), pcm, Lang, "Hey Welvavel. " + Hint(), CancellationToken.None);
             if (t == null) return;
-            // Baştaki "Hey Welvavel" komuta girmez
-            var text = (AfterWake(t.Text, SettingsStore.Current.VoiceWakeWords, Sensitivity) ?? t.Text).Trim();
+            // Baştaki "Hey Welvavel" komuta girmez (uyandırma sözünü bulan okuma onu zaten ayırdı)
+            var text = (known != null ? t.Text : AfterWake(t.Text, SettingsStore.Current.VoiceWakeWords, Sensitivity) ?? t.Text).Trim();
             if (Fold(text).Length == 0) return;
             Command?.Invoke(new Heard(text, t.Lang, alt is { Length: > 0 } && Fold(alt) != Fold(text) ? alt : null));
         }

@@ -55,7 +55,7 @@ public class VoiceTests : IDisposable
     }
 
     /// <summary>Kurulum dosyalarını veren yerel sunucu (WELVAVEL_VOICE_URL): sunucu zip'i ve model.</summary>
-    sealed class Downloads : IDisposable
+    internal sealed class Downloads : IDisposable
     {
         readonly HttpListener http = new();
         public readonly string Url;
@@ -85,7 +85,7 @@ public class VoiceTests : IDisposable
         public void Dispose() => http.Close();
     }
 
-    static byte[] EngineZip()
+    internal static byte[] EngineZip()
     {
         using var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
