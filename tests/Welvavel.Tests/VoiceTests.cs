@@ -154,13 +154,15 @@ public class VoiceTests : IDisposable
         try
         {
             var r = AudioRecorder.Start("", wav, true);
+            var clock = Stopwatch.StartNew();
             await Task.Delay(1500);
             Assert.True(r.TakePeak() > 0.05f);
             r.Paused = true;
+            var recorded = clock.ElapsedMilliseconds;
             await Task.Delay(500);
             r.Dispose();
             // Duraklamadaki yarım saniye kayda girmez
-            Assert.InRange(r.Elapsed.TotalMilliseconds, 1300, 1700);
+            Assert.InRange(r.Elapsed.TotalMilliseconds, recorded - 250, recorded + 50);
             Assert.Equal(r.Elapsed.TotalMilliseconds, WavMs(wav), 0);
             Assert.Equal(mp3, await AudioRecorder.ToMp3Async(r.Path, mp3, r.Rate, r.Channels));
             var probe = Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,sample_rate", "-of", "csv=p=0", mp3).Trim();
