@@ -30,7 +30,7 @@ public static class Devices
         Wav("WELVAVEL_LOOPBACK_WAV") is { } p ? Of("speakers", "Hoparlör (" + Path.GetFileNameWithoutExtension(p) + ")", p) : null;
 
     /// <summary>Ses oturumu açık süreçler: WELVAVEL_AUDIO_APPS'te adı geçen ve çalışanlar.</summary>
-    public static List<(int Pid, string Name)> Sessions()
+    internal static List<(int Pid, string Name)> Sessions()
     {
         var list = new List<(int, string)>();
         foreach (var name in (Environment.GetEnvironmentVariable("WELVAVEL_AUDIO_APPS") ?? "").Split([','], StringSplitOptions.RemoveEmptyEntries))
