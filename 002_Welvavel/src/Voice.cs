@@ -34,7 +34,7 @@ sealed partial class Voice : IDisposable
     readonly SemaphoreSlim servers = new(1, 1);
     WhisperServer? wakeServer, mainServer;
     RecAudioSource? mic;
-    volatile bool wake, paused, busy, live, thinking, disposed, calibPrepared, calibRunning, setupAsked;
+    volatile bool wake, paused, live, thinking, disposed, calibPrepared, calibRunning, setupAsked;
     long armedUntil;                            // bu andan önce başlayan söz komuttur (uyandırma sözünden, Dinle'den sonra)
     int pending;                                // sırada ya da işlenmekte olan söz
     TaskCompletionSource<bool>? once;           // ListenOnceAsync
@@ -68,7 +68,7 @@ sealed partial class Voice : IDisposable
     /// <summary>Oyunda ya da toplantıda dinleme durur; kayıt (busy) sürmüyorsa sunucular da kapanır, ekran kartı boşalsın.</summary>
     public void SetPaused(bool paused, bool busy)
     {
-        this.paused = paused; this.busy = busy;
+        this.paused = paused;
         Update();
         if (paused && !busy) _ = StopServersAsync(true);
         else if (!paused && wake && Installed) _ = WarmAsync(false);
