@@ -225,12 +225,12 @@ sealed class RoomCapture : IDisposable
         // size.
         maxW = Math.Clamp(w & ~1, 160, 4096); maxH = Math.Clamp(h & ~1, 90, 2304);
 
-        // Doğrusal ölçek: 80 nitlik SDR beyazı, ekranın tepe parlaklığına oranlanır.
-        var (hdr, peak, white) = HdrVideoSource.Probe(mon);
-        // With a peak of 400 nits, scale is 0.2, so SDR white maps to 80 nits.
-        scale = 80f / peak;
-        // Beyaz noktası tepe parlaklığa oranla 2× ile 16× arasında tutulur.
-        this.white = Math.Clamp(white / peak, 2f, 16f);
+        // Doğrusal ölçek: 80 nit, ekranın SDR beyazına oranlanır.
+        var (hdr, sdrWhite, peak) = HdrVideoSource.Probe(mon);
+        // With an SDR white of 400 nits, scale is 0.2, so SDR white maps to 80 nits.
+        scale = 80f / sdrWhite;
+        // Beyaz noktası, tepe parlaklığın SDR beyazına oranıdır; 2× ile 16× arasında tutulur.
+        this.white = Math.Clamp(peak / sdrWhite, 2f, 16f);
 
         D3D11.D3D11CreateDevice((IDXGIAdapter?)null, DriverType.Hardware,
             DeviceCreationFlags.BgraSupport,

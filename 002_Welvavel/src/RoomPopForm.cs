@@ -41,6 +41,9 @@ internal sealed class RoomPopForm : Form
         get { var p = base.CreateParams; p.ExStyle |= 0x00200000; return p; }
     }
 
+    /// <summary>The DPI of the window's screen (Mono's Control has no DeviceDpi).</summary>
+    public new int DeviceDpi => (int)Math.Round(96 * Native.ScaleAt(new Point(Bounds.X + Bounds.Width / 2, Bounds.Y + Bounds.Height / 2)));
+
     public CoreWebView2 Core => web.CoreWebView2;
     public void ApplyZoom()
     {

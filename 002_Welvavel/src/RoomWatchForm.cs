@@ -21,6 +21,9 @@ internal sealed class RoomWatchForm : Form
     private bool chatMin;
     private bool closing;
 
+    /// <summary>The DPI of the window's screen (Mono's Control has no DeviceDpi).</summary>
+    public new int DeviceDpi => (int)Math.Round(96 * Native.ScaleAt(new Point(Bounds.X + Bounds.Width / 2, Bounds.Y + Bounds.Height / 2)));
+
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
     /// <summary>
@@ -111,7 +114,7 @@ internal sealed class RoomWatchForm : Form
                 // negatives to 0, so the room only ever sees finite non-negative times.
                 double Num(string k) =>
                     m.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
-                        && double.IsFinite(v.GetDouble()) ? v.GetDouble() : 0;
+                        && !double.IsNaN(v.GetDouble()) && !double.IsInfinity(v.GetDouble()) ? v.GetDouble() : 0;
                 owner.Push("watchEv", new
                 {
                     k = kind,

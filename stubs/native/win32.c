@@ -53,7 +53,7 @@ Z(GetMessage) Z(GetMonitorInfo) Z(GetShellWindow) Z(GetWindow) Z(GetWindowDispla
 Z(GetWindowLong) Z(GetWindowPlacement) Z(GetWindowRect) Z(GetWindowText) Z(GetWindowTextLength)
 Z(GetWindowThreadProcessId) Z(IsChild) Z(IsIconic) Z(IsWindow) Z(IsWindowVisible) Z(IsZoomed)
 Z(KillTimer) Z(LockSetForegroundWindow) Z(MonitorFromPoint) Z(MonitorFromWindow) Z(PeekMessage)
-Z(PostThreadMessage) Z(PrintWindow) Z(QueryDisplayConfig) Z(RegisterHotKey) Z(ReleaseDC)
+Z(PostThreadMessage) Z(PrintWindow) Z(QueryDisplayConfig) Z(RegisterHotKey) Z(ReleaseCapture) Z(ReleaseDC)
 Z(RemoveClipboardFormatListener) Z(SendInput) Z(SendMessageW) Z(SetForegroundWindow) Z(SetTimer)
 Z(SetWindowDisplayAffinity) Z(SetWindowPos) Z(SetWindowRgn) Z(SetWindowsHookEx) Z(ShowWindow)
 Z(ShowWindowAsync) Z(ToUnicodeEx) Z(UnhookWindowsHookEx) Z(UnregisterHotKey) Z(WindowFromPoint)
