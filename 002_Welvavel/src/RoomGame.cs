@@ -27,6 +27,11 @@ internal static class RoomGame
     private static bool scanned;
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(8) };
 
+    /// <summary>WELVAVEL_STEAM_URL doluysa Steam istekleri aynı yol ve sorguyla oraya gider (yerel deneme
+    /// sunucusu); boşsa Steam'e.</summary>
+    internal static string At(string url) =>
+        Environment.GetEnvironmentVariable("WELVAVEL_STEAM_URL") is { Length: > 0 } u ? u.TrimEnd('/') + new Uri(url).PathAndQuery : url;
+
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern uint QueryDosDevice(string device, StringBuilder target, int max);
 
@@ -186,7 +191,7 @@ internal static class RoomGame
             // Mağaza API'sinin iki resmi: kütüphane kapsülü ve başlık.
             string input = "{\"ids\":[{\"appid\":" + app + "}],\"context\":{\"language\":\"english\",\"country_code\":\"US\"},\"data_request\":{\"include_assets\":true}}";
             // The JSON input is escaped so its braces and quotes survive in the query string.
-            using var api = JsonDocument.Parse(await http.GetStringAsync("https://api.steampowered.com/IStoreBrowseService/GetItems/v1/?input_json=" + Uri.EscapeDataString(input)));
+            using var api = JsonDocument.Parse(await http.GetStringAsync(At("https://api.steampowered.com/IStoreBrowseService/GetItems/v1/?input_json=" + Uri.EscapeDataString(input))));
             if (api.RootElement.TryGetProperty("response", out var r) && r.TryGetProperty("store_items", out var items)
                 && items.ValueKind == JsonValueKind.Array && items.GetArrayLength() > 0
                 && items[0].TryGetProperty("assets", out var as_))
@@ -210,7 +215,7 @@ internal static class RoomGame
             try
             {
                 // This second endpoint is called only when the first one gave no header image.
-                using var doc = JsonDocument.Parse(await http.GetStringAsync($"https://store.steampowered.com/api/appdetails?appids={app}&filters=basic&cc=US"));
+                using var doc = JsonDocument.Parse(await http.GetStringAsync(At($"https://store.steampowered.com/api/appdetails?appids={app}&filters=basic&cc=US")));
                 if (doc.RootElement.TryGetProperty(app.ToString(), out var obj) && obj.TryGetProperty("data", out var d))
                     img = SteamImg(Json.Str(d, "header_image"));
             }
@@ -280,7 +285,7 @@ internal static class RoomGame
         var ids = new HashSet<uint>();
         try
         {
-            using var doc = JsonDocument.Parse(await http.GetStringAsync("https://store.steampowered.com/api/featuredcategories?cc=US&l=english"));
+            using var doc = JsonDocument.Parse(await http.GetStringAsync(At("https://store.steampowered.com/api/featuredcategories?cc=US&l=english")));
             // Raftaki üç liste: en çok satanlar, yeni çıkanlar ve indirimdekiler.
             // Oyun olmayanlar (ambalaj, DLC) karışmıyor.
             foreach (string cat in new[] { "top_sellers", "new_releases", "specials" })
@@ -321,7 +326,7 @@ internal static class RoomGame
         try
         {
             string url = $"https://store.steampowered.com/api/storesearch/?term={Uri.EscapeDataString(q)}&l=english&cc=US";
-            using var doc = JsonDocument.Parse(await http.GetStringAsync(url));
+            using var doc = JsonDocument.Parse(await http.GetStringAsync(At(url)));
             if (doc.RootElement.TryGetProperty("items", out var arr) && arr.ValueKind == JsonValueKind.Array)
                 foreach (var it in arr.EnumerateArray())
                 {

@@ -384,7 +384,7 @@ internal sealed class RoomWindow : Form
         inVoice = InVoice,
         voiceRoom = VoiceRoom,
         lang = L.Code,
-        rooms_only = Flavor.Rooms,
+        roomsOnly = Flavor.Rooms,
     };
 
     /// <summary>An answer that can't be had here (no P-256 key under Mono) is logged and left out.</summary>
@@ -431,6 +431,7 @@ internal sealed class RoomWindow : Form
         var env = web.CoreWebView2.Environment;
         await w.InitAsync(env);
         var chat = await w.ChatCoreAsync(env);
+        w.FormClosed += (_, _) => views.Remove(chat);
         chat.Navigate(PageUrl("watch"));
         return new { open = true };
     }
@@ -445,7 +446,9 @@ internal sealed class RoomWindow : Form
         var p = pop = new RoomPopForm(app, this);
         p.FormClosed += (_, _) => { if (pop == p) pop = null; Push("popClosed", new { room = rid }); };
         await p.InitAsync(web.CoreWebView2.Environment);
-        p.Core.Navigate(PageUrl("pop") + "&room=" + Uri.EscapeDataString(rid));
+        var core = p.Core;
+        p.FormClosed += (_, _) => views.Remove(core);
+        core.Navigate(PageUrl("pop") + "&room=" + Uri.EscapeDataString(rid));
         p.ShowAt(Bounds);
         return new { open = true };
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -138,5 +140,46 @@ public class RoomRulesTests
         Assert.Equal("yeni", merged["rooms"]![1]!["name"]!.GetValue<string>());
         Assert.Equal(["m2", "m3"], merged["msgs"]!.AsArray().Select(x => x!["id"]!.GetValue<string>()));
         Assert.Equal(["p2"], merged["pages"]!.AsArray().Select(x => x!["id"]!.GetValue<string>()));
+    }
+    [Fact]
+    public async Task Steam_search_keeps_games_once_mends_mis_decoded_names_and_takes_images_only_from_steam()
+    {
+        var asked = new List<string>();
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/"); http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+                try
+                {
+                    var c = await http.GetContextAsync();
+                    lock (asked) asked.Add(c.Request.Url!.PathAndQuery);
+                    var b = Encoding.UTF8.GetBytes("""
+                        {"items":[
+                          {"type":"app","id":10,"name":"CafÃ©","tiny_image":"https://shared.akamai.steamstatic.com/store_item_assets/steam/apps/10/capsule.jpg"},
+                          {"type":"dlc","id":11,"name":"Pack"},
+                          {"type":"app","id":12,"name":"café"},
+                          {"id":13,"name":"Other","tiny_image":"https://evil.example/x.jpg"},
+                          {"type":"app","id":10,"name":"Again"}]}
+                        """);
+                    c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
+                }
+                catch { }
+        });
+        Environment.SetEnvironmentVariable("WELVAVEL_STEAM_URL", $"http://127.0.0.1:{port}");
+        try
+        {
+            Assert.Empty(await RoomGame.SearchAsync(" a "));                   // too short: nothing is asked
+            Assert.Empty(asked);
+            var found = JsonSerializer.SerializeToElement(await RoomGame.SearchAsync("cafe")).EnumerateArray().ToList();
+            Assert.Equal(["Café", "Other"], found.Select(x => x.Str("name")));
+            Assert.Equal([10L, 13L], found.Select(x => x.Num("app")));
+            Assert.StartsWith("https://shared.akamai.steamstatic.com/", found[0].Str("img"));
+            Assert.Equal(JsonValueKind.Null, found[1].GetProperty("img").ValueKind);
+            Assert.StartsWith("/api/storesearch/?term=cafe&", Assert.Single(asked));
+        }
+        finally { http.Stop(); Environment.SetEnvironmentVariable("WELVAVEL_STEAM_URL", null); }
     }
 }
