@@ -184,15 +184,20 @@ public class RoomsTests : IClassFixture<RoomsApp>
     }
 
     [Fact]
-    public void A_screen_share_reports_that_it_could_not_start_without_direct3d()
+    public void A_screen_share_lists_the_screens_and_reports_that_it_could_not_start_without_direct3d()
     {
-        var log = Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"capStart","args":{"id":"m:0","w":1280,"h":720,"fps":30}}""");
+        var log = Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"capSources"}""",
+            """{"id":3,"cmd":"capStart","args":{"id":"m:0","w":1280,"h":720,"fps":30}}""");
         app.Run(async () =>
         {
             var w = RoomWindow.Ensure(app.App);
             try
             {
-                var r = await Reply(log, 2);
+                // The screens to choose from, each with a picture of it, come through GDI.
+                var screen = (await Reply(log, 2)).GetProperty("data")[0];
+                Assert.Equal(("m:0", "screen"), (screen.Str("id"), screen.Str("type")));
+                Assert.StartsWith("data:image/jpeg;base64,", screen.Str("thumb"));
+                var r = await Reply(log, 3);
                 Assert.False(r.Bool("ok"));
                 Assert.Contains("DXGI_ERROR_UNSUPPORTED", r.Str("error"));
             }
