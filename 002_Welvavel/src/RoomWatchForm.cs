@@ -114,7 +114,7 @@ internal sealed class RoomWatchForm : Form
                 // negatives to 0, so the room only ever sees finite non-negative times.
                 double Num(string k) =>
                     m.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
-                        && !double.IsNaN(v.GetDouble()) && !double.IsInfinity(v.GetDouble()) ? v.GetDouble() : 0;
+                        && double.IsFinite(v.GetDouble()) ? v.GetDouble() : 0;
                 owner.Push("watchEv", new
                 {
                     k = kind,
