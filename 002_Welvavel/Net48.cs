@@ -70,6 +70,22 @@ namespace Welvavel
             public IEnumerable<T> Select<T>(Func<Match, T> f) => m.Cast<Match>().Select(f);
         }
 
+        extension(System.Net.Sockets.TcpListener l)
+        {
+            /// <summary>net48'in AcceptTcpClientAsync'i belirteç almaz: iptalde bekleyen kabul bırakılır
+            /// (dinleyici durunca o da biter; gelen olursa kapatılır) ve OperationCanceledException atılır.</summary>
+            public async ValueTask<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken ct)
+            {
+                var accept = l.AcceptTcpClientAsync();
+                if (await Task.WhenAny(accept, Task.Delay(Timeout.Infinite, ct)) != accept)
+                {
+                    _ = accept.ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    ct.ThrowIfCancellationRequested();
+                }
+                return await accept;
+            }
+        }
+
         extension(FileAttributes)
         {
             public static FileAttributes None => 0;

@@ -33,8 +33,8 @@ internal static class MailOAuth
     {
         "google"    => SettingsStore.Current is { MailGoogleClientId: { Length: > 0 } id } a
             ? new Provider("Google",
-                "https://accounts.google.com/o/oauth2/v2/auth",
-                "https://oauth2.googleapis.com/token",
+                At("https://accounts.google.com/o/oauth2/v2/auth"),
+                At("https://oauth2.googleapis.com/token"),
                 id,
                 Secret.Unprotect(a.MailGoogleClientSecret) ?? "",
                 "openid email profile https://mail.google.com/",
@@ -42,14 +42,20 @@ internal static class MailOAuth
             : null,
         "microsoft" => SettingsStore.Current is { MailMicrosoftClientId: { Length: > 0 } id }
             ? new Provider("Microsoft",
-                "https://login.microsoftonline.com/common/oauth2/v2.0/authorize",
-                "https://login.microsoftonline.com/common/oauth2/v2.0/token",
+                At("https://login.microsoftonline.com/common/oauth2/v2.0/authorize"),
+                At("https://login.microsoftonline.com/common/oauth2/v2.0/token"),
                 id, null,
                 "offline_access openid email profile https://outlook.office.com/IMAP.AccessAsUser.All https://outlook.office.com/SMTP.Send",
                 "localhost")
             : null,
         _ => null,
     };
+
+    // WELVAVEL_OAUTH_URL (e.g. a local sign-in stand-in) replaces the scheme and host of each
+    // provider's address; the path stays.
+    private static string At(string url) =>
+        Environment.GetEnvironmentVariable("WELVAVEL_OAUTH_URL") is { Length: > 0 } local
+            ? local.TrimEnd('/') + new Uri(url).PathAndQuery : url;
 
     /// Whether a one-click sign-in is available for this provider right now (the button is disabled otherwise).
     public static bool Ready(string kind) => For(kind) is not null;
@@ -168,8 +174,8 @@ internal static class MailOAuth
         try
         {
             var provider = new Provider("Google",
-                "https://accounts.google.com/o/oauth2/v2/auth",
-                "https://oauth2.googleapis.com/token",
+                At("https://accounts.google.com/o/oauth2/v2/auth"),
+                At("https://oauth2.googleapis.com/token"),
                 clientId, secret, "openid email profile", "127.0.0.1");
             using var server = new Loopback();
             var redirect = $"http://{provider.Host}:{server.Port}/";

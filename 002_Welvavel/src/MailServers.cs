@@ -89,8 +89,9 @@ internal static class MailServers
             // The lookup stops when the caller cancels or after 6 seconds, whichever comes first.
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(6));
-            var xml = await AiCatalog.Http.GetStringAsync(
-                "https://autoconfig.thunderbird.net/v1.1/" + Uri.EscapeDataString(domain), cts.Token);
+            // WELVAVEL_ISPDB_URL replaces the ISPDB address (a local server in a test run).
+            var ispdb = Environment.GetEnvironmentVariable("WELVAVEL_ISPDB_URL") is { Length: > 0 } url ? url : "https://autoconfig.thunderbird.net/v1.1/";
+            var xml = await AiCatalog.Http.GetStringAsync(ispdb + Uri.EscapeDataString(domain), cts.Token);
 
             var doc = XDocument.Parse(xml);
             // Prefers an IMAP server with SSL and otherwise takes the first IMAP entry.
