@@ -15,7 +15,10 @@ internal static class LoginWindow
     {
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+            // Mono's shell execute finds xdg-open but doesn't start it: outside Windows xdg-open is run itself.
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception e)
         {

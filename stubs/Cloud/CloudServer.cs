@@ -4,10 +4,12 @@
 //    documents in memory for as long as the server runs.
 //  - Firebase Authentication (SignIn.cs): the sign-in service is not rebuilt. A plain stand-in signs in local
 //    test users and issues their tokens; the account backend's entitlement in the token is always "none".
+//  - Google's and Microsoft's OAuth sign-in for mail (OAuth.cs): a plain stand-in that signs in the local test
+//    account named by the sign-in's login_hint and issues its tokens.
 //  - The Apps Script endpoints (Script.cs): a plain stand-in that keeps the bug reports it accepts and answers
 //    the invite-code actions from its own records; it grants nothing.
-// The program is pointed here by WELVAVEL_FIRESTORE_URL, WELVAVEL_AUTH_URL, WELVAVEL_REPORT_URL and
-// WELVAVEL_SCRIPT_URL (README). Run alone: Welvavel.Stubs.Cloud.exe [--port N] [--user EMAIL --data DIR].
+// The program is pointed here by WELVAVEL_FIRESTORE_URL, WELVAVEL_AUTH_URL, WELVAVEL_REPORT_URL,
+// WELVAVEL_SCRIPT_URL and WELVAVEL_OAUTH_URL (README). Run alone: Welvavel.Stubs.Cloud.exe [--port N] [--user EMAIL --data DIR].
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -55,6 +57,7 @@ public sealed partial class CloudServer : IDisposable
     {
         public int Status => status;
         public JsonNode? Body => body;
+        public string? Location { get; set; }
     }
 
     static Reply Error(int status, string code, string message) =>
@@ -75,6 +78,8 @@ public sealed partial class CloudServer : IDisposable
                     : path == "v1/token" ? Refresh(Form(body))
                     : path == "v1/accounts:signInWithPassword" ? SignInReply(JsonNode.Parse(body) as JsonObject)
                     : path.StartsWith("macros/") && method == "POST" ? Script(path, JsonNode.Parse(body) as JsonObject)
+                    : IsAuthorize(path) ? Authorize(query)
+                    : IsToken(path) && method == "POST" ? OAuthToken(path, Form(body))
                     : Error(404, "NOT_FOUND", "unknown path " + path);
         }
         catch (Exception e) { r = Error(400, "INVALID_ARGUMENT", e.Message); }
@@ -82,6 +87,7 @@ public sealed partial class CloudServer : IDisposable
         {
             var bytes = Encoding.UTF8.GetBytes(r.Body?.ToJsonString() ?? "{}");
             c.Response.StatusCode = r.Status;
+            if (r.Location != null) c.Response.RedirectLocation = r.Location;
             c.Response.ContentType = "application/json; charset=utf-8";
             c.Response.OutputStream.Write(bytes, 0, bytes.Length);
             c.Response.Close();
