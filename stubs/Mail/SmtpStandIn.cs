@@ -3,7 +3,9 @@
 // error") and offers AUTH only after TLS, so this small SMTP receiver takes its place: STARTTLS with the
 // folder's server certificate, AUTH PLAIN/LOGIN against dovecot's passwd-file, MAIL/RCPT/DATA; each accepted
 // message is handed to dovecot's own delivery agent (dovecot-lda) for every recipient that is a user here.
-//   mono SmtpStandIn.exe PORT DIR      (DIR as mailserver.sh made it: users, server.pfx, dovecot.conf)
+// It also answers for Thunderbird's ISPDB (autoconfig) when given a port for it: the users' domains get this
+// server (localhost, the IMAP and SMTP ports, STARTTLS), other domains 404 as the real ISPDB does.
+//   mono SmtpStandIn.exe PORT DIR [ISPDB_PORT IMAP_PORT]   (DIR as mailserver.sh made it: users, server.pfx, dovecot.conf)
 using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
@@ -24,6 +26,7 @@ static class SmtpStandIn
         var port = int.Parse(args[0]);
         dir = Path.GetFullPath(args[1]);
         certificate = new X509Certificate2(Path.Combine(dir, "server.pfx"), "");
+        if (args.Length > 3) Ispdb(int.Parse(args[2]), int.Parse(args[3]), port);
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine($"SMTP 127.0.0.1:{port}");
@@ -32,6 +35,36 @@ static class SmtpStandIn
             var client = listener.AcceptTcpClient();
             Task.Run(() => Serve(client));
         }
+    }
+
+    // GET /v1.1/{domain} → the clientConfig of a served domain.
+    static void Ispdb(int port, int imapPort, int smtpPort)
+    {
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        Console.WriteLine($"ISPDB http://127.0.0.1:{port}/v1.1/");
+        Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var c = await http.GetContextAsync();
+                var domain = c.Request.Url!.AbsolutePath.Split('/').Last().ToLowerInvariant();
+                var known = Users().Keys.Any(a => a.EndsWith("@" + domain, StringComparison.OrdinalIgnoreCase));
+                var xml = $"""
+                    <?xml version="1.0"?>
+                    <clientConfig version="1.1"><emailProvider id="{domain}"><domain>{domain}</domain>
+                    <incomingServer type="imap"><hostname>localhost</hostname><port>{imapPort}</port><socketType>STARTTLS</socketType><username>%EMAILADDRESS%</username></incomingServer>
+                    <outgoingServer type="smtp"><hostname>localhost</hostname><port>{smtpPort}</port><socketType>STARTTLS</socketType><username>%EMAILADDRESS%</username></outgoingServer>
+                    </emailProvider></clientConfig>
+                    """;
+                var b = Encoding.UTF8.GetBytes(known ? xml : "");
+                c.Response.StatusCode = known ? 200 : 404;
+                c.Response.ContentType = "text/xml";
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            }
+        });
     }
 
     // address → password, from dovecot's passwd-file ("address:{PLAIN}password").

@@ -2,7 +2,8 @@
 # A real mail server for runs and tests: IMAP from Debian's dovecot (dovecot-imapd) and SMTP submission, on
 # loopback ports, with plain-password test users, all in one folder.
 #
-#   mailserver.sh start DIR [IMAP_PORT [SMTP_PORT [ADDRESS:PASSWORD ...]]]   (defaults 1143 1587 me@example.test:secret)
+#   mailserver.sh start DIR [IMAP_PORT [SMTP_PORT [ISPDB_PORT [ADDRESS:PASSWORD ...]]]]
+#                                           (defaults 1143 1587 1180 me@example.test:secret)
 #   mailserver.sh stop DIR
 #
 # Both take STARTTLS (MailHub connects so to ports other than 993/465) with a certificate for
@@ -11,11 +12,13 @@
 # and password (dovecot's passwd-file). SMTP is SmtpStandIn.exe beside this script (Debian 12's OpenSMTPD
 # fails its TLS handshakes under OpenSSL 3; see SmtpStandIn.cs): it hands each message for a user here to
 # dovecot-lda, which files it into the maildir that dovecot serves (DIR/mail/ADDRESS). Everything runs as
-# the current user; as root the mail belongs to `nobody`. Logs: DIR/dovecot.log, DIR/smtp.log.
+# the current user; as root the mail belongs to `nobody`. The receiver also answers for Thunderbird's ISPDB
+# (WELVAVEL_ISPDB_URL=http://127.0.0.1:ISPDB_PORT/v1.1/) with this server for the users' domains.
+# Logs: DIR/dovecot.log, DIR/smtp.log.
 set -euo pipefail
 
 cmd=${1:-}; dir=${2:-}
-[ -n "$cmd" ] && [ -n "$dir" ] || { sed -n '4,5p' "$0" | sed 's/^# *//' >&2; exit 2; }
+[ -n "$cmd" ] && [ -n "$dir" ] || { sed -n '5,7p' "$0" | sed 's/^# *//' >&2; exit 2; }
 mkdir -p "$dir"; dir=$(cd "$dir" && pwd)
 
 # Ends a process by its pid file and waits (at most 5 s) until it is gone.
@@ -40,8 +43,8 @@ case "$cmd" in
   *) echo "unknown command: $cmd" >&2; exit 2 ;;
 esac
 
-imap_port=${3:-1143}; smtp_port=${4:-1587}
-shift $(( $# < 4 ? $# : 4 ))
+imap_port=${3:-1143}; smtp_port=${4:-1587}; ispdb_port=${5:-1180}
+shift $(( $# < 5 ? $# : 5 ))
 users=("$@"); [ ${#users[@]} -gt 0 ] || users=("me@example.test:secret")
 stop
 
@@ -136,13 +139,13 @@ dovecot -c "$dir/dovecot.conf" </dev/null >>"$dir/dovecot.log" 2>&1
 
 smtp=$(dirname "$0")/bin/Debug/net48/SmtpStandIn.exe
 [ -f "$smtp" ] || dotnet build "$(dirname "$0")/Mail.csproj" -nologo -v:q >/dev/null
-mono "$smtp" "$smtp_port" "$dir" </dev/null >"$dir/smtp.log" 2>&1 &
+mono "$smtp" "$smtp_port" "$dir" "$ispdb_port" "$imap_port" </dev/null >"$dir/smtp.log" 2>&1 &
 echo $! > "$dir/smtp.pid"
 
 # Ready when both answer.
 for _ in $(seq 50); do
   if (exec 3<>"/dev/tcp/127.0.0.1/$imap_port") 2>/dev/null && (exec 3<>"/dev/tcp/127.0.0.1/$smtp_port") 2>/dev/null; then
-    echo "IMAP 127.0.0.1:$imap_port, SMTP 127.0.0.1:$smtp_port (STARTTLS), users: ${users[*]%%:*}"; exit 0
+    echo "IMAP 127.0.0.1:$imap_port, SMTP 127.0.0.1:$smtp_port (STARTTLS), ISPDB http://127.0.0.1:$ispdb_port/v1.1/, users: ${users[*]%%:*}"; exit 0
   fi
   sleep 0.2
 done

@@ -10,40 +10,20 @@ namespace Welvavel.Tests;
 
 /// <summary>
 /// The mail server of stubs/Mail/mailserver.sh (dovecot's IMAP and the SMTP receiver) with two test
-/// users, and a local ISPDB that answers with its ports, shared by the mail tests.
+/// users (and its ISPDB answer), shared by the mail tests.
 /// </summary>
 public sealed class MailServer : IDisposable
 {
     public readonly int ImapPort = FreePort(), SmtpPort = FreePort();
     public readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-mail-" + Guid.NewGuid().ToString("N"))).FullName;
     public static readonly string Stubs = Repo("stubs");
-    readonly HttpListener ispdb = new();
 
     public MailServer()
     {
-        Run("start", Dir, ImapPort.ToString(), SmtpPort.ToString(), "me@example.test:secret", "you@example.test:secret2");
-        // Thunderbird's ISPDB for any domain: this server, IMAP and SMTP with STARTTLS.
-        var port = FreePort();
-        ispdb.Prefixes.Add($"http://127.0.0.1:{port}/");
-        ispdb.Start();
-        Environment.SetEnvironmentVariable("WELVAVEL_ISPDB_URL", $"http://127.0.0.1:{port}/v1.1/");
-        _ = Task.Run(async () =>
-        {
-            while (ispdb.IsListening)
-            {
-                var c = await ispdb.GetContextAsync();
-                var domain = c.Request.Url!.AbsolutePath.Split('/').Last();
-                var xml = $"""
-                    <clientConfig version="1.1"><emailProvider id="{domain}"><domain>{domain}</domain>
-                    <incomingServer type="imap"><hostname>localhost</hostname><port>{ImapPort}</port><socketType>STARTTLS</socketType></incomingServer>
-                    <outgoingServer type="smtp"><hostname>localhost</hostname><port>{SmtpPort}</port><socketType>STARTTLS</socketType></outgoingServer>
-                    </emailProvider></clientConfig>
-                    """;
-                var b = System.Text.Encoding.UTF8.GetBytes(xml);
-                c.Response.OutputStream.Write(b, 0, b.Length);
-                c.Response.Close();
-            }
-        });
+        // Its SMTP receiver answers for Thunderbird's ISPDB too.
+        var ispdb = FreePort();
+        Run("start", Dir, ImapPort.ToString(), SmtpPort.ToString(), ispdb.ToString(), "me@example.test:secret", "you@example.test:secret2");
+        Environment.SetEnvironmentVariable("WELVAVEL_ISPDB_URL", $"http://127.0.0.1:{ispdb}/v1.1/");
     }
 
     static string Repo(string name)
@@ -87,7 +67,6 @@ public sealed class MailServer : IDisposable
 
     public void Dispose()
     {
-        ispdb.Close();
         Run("stop", Dir);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
