@@ -42,14 +42,19 @@ public sealed class MailServer : IDisposable
         return p;
     }
 
-    static void Run(params string[] args)
+    static void Run(params string[] args) => Exec("bash", new[] { Path.Combine(Stubs, "Mail", "mailserver.sh") }.Concat(args).ToArray());
+
+    /// <summary>The server drops the user's connections (dovecot's doveadm kick).</summary>
+    public void Kick(string user) => Exec("doveadm", "-c", Path.Combine(Dir, "dovecot.conf"), "kick", user);
+
+    static void Exec(string program, params string[] args)
     {
-        var psi = new System.Diagnostics.ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardError = true };
-        psi.Arguments = string.Join(" ", new[] { Path.Combine(Stubs, "Mail", "mailserver.sh") }.Concat(args).Select(a => "\"" + a + "\""));
+        var psi = new System.Diagnostics.ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardError = true };
+        psi.Arguments = string.Join(" ", args.Select(a => "\"" + a + "\""));
         using var p = System.Diagnostics.Process.Start(psi)!;
         var error = p.StandardError.ReadToEnd();
         p.WaitForExit();
-        if (p.ExitCode != 0) throw new InvalidOperationException("mailserver.sh " + args[0] + ": " + error);
+        if (p.ExitCode != 0) throw new InvalidOperationException(program + " " + string.Join(" ", args) + ": " + error);
     }
 
     /// <summary>A look at a mailbox from outside the program.</summary>
@@ -140,6 +145,8 @@ public class MailTests : IClassFixture<MailServer>, IDisposable
         Assert.Equal(MessageFlags.Answered | MessageFlags.Flagged, await Flags());
         Assert.Contains("you@example.test", SettingsStore.Current.StarredSenders);
 
+        // The worker connection dropped under it: the next job connects again and goes through.
+        server.Kick("me@example.test");
         await mail.DeleteAsync(me.Id, item.Uid);
         Assert.Equal((0, 1), (await server.On("me@example.test", "secret", "INBOX", f => Task.FromResult(f.Count)),
                               await server.On("me@example.test", "secret", "Trash", f => Task.FromResult(f.Count))));
