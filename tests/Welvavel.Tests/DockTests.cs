@@ -1,0 +1,297 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json;
+using System.Windows.Forms;
+using Welvavel.Stubs;
+
+namespace Welvavel.Tests;
+
+/// <summary>
+/// The program as Main starts it: the context on an STA WinForms thread with its dock, signed in to
+/// the cloud stand-in (a test's own SetPlan gives Premium), Ollama's stand-in on its port. Page
+/// messages go through the dock's web view: each Send reloads the page with a WELVAVEL_PAGE file of
+/// "ready" and the command, and reads the reply and the pushed events from WELVAVEL_PAGE_LOG.
+/// </summary>
+public sealed class DockApp : IDisposable
+{
+    readonly CloudServer cloud = new();
+    readonly OllamaStandIn ollama = new(11434, "gemma3:4b");
+    readonly string log = Path.Combine(Path.GetTempPath(), "welvavel-page-" + Guid.NewGuid().ToString("N") + ".log");
+    readonly Thread ui;
+    readonly string uid;
+    int nextId, mark;
+    internal WelvavelContext App = null!;
+
+    public DockApp()
+    {
+        Environment.SetEnvironmentVariable("WELVAVEL_PAGE_LOG", log);
+        Environment.SetEnvironmentVariable("WELVAVEL_AUTH_URL", cloud.Url);
+        Environment.SetEnvironmentVariable("WELVAVEL_FIRESTORE_URL", cloud.Url + "v1/");
+        var u = cloud.SignIn("dock@example.test");
+        uid = u.Uid;
+        SettingsStore.Update(s =>
+        {
+            s.AccountId = u.Uid; s.AccountEmail = u.Email; s.AccountProvider = "password"; s.AccountRefresh = u.Refresh; s.AccountVerified = true;
+            s.Language = "en"; s.AiModels["ollama"] = "gemma3:4b";
+        });
+        global::Welvavel.Premium.TrustLocalAuth = true;
+        Exception? error = null;
+        var started = new ManualResetEventSlim();
+        ui = new Thread(() =>
+        {
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Ui.Init();
+                App = new WelvavelContext(devTools: false, demo: false);
+            }
+            catch (Exception e) { error = e; }
+            started.Set();
+            if (error == null) Application.Run(App);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.IsBackground = true;
+        ui.Start();
+        started.Wait();
+        if (error != null) throw error;
+    }
+
+    public T OnUi<T>(Func<T> f) => (T)App.Dock.Invoke(f);
+
+    /// <summary>Sends one page message and returns its reply (ok, data, error).</summary>
+    public JsonElement Send(string cmd, object? args = null)
+    {
+        int ready = ++nextId, id = ++nextId;
+        var page = Path.Combine(Path.GetTempPath(), "welvavel-page-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllLines(page, new[] { JsonSerializer.Serialize(new { id = ready, cmd = "ready" }), JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }) });
+        mark = Lines().Count;
+        Environment.SetEnvironmentVariable("WELVAVEL_PAGE", page);
+        OnUi(() => { App.Dock.ReloadUi(); return 0; });
+        return Wait(e => Json.Str(e, "event") == "reply" && Json.Num(e, "id") == id, 60) ?? throw new TimeoutException(cmd);
+    }
+
+    /// <summary>An event the program pushed since the last Send.</summary>
+    public JsonElement? Pushed(string name, Func<JsonElement, bool>? match = null, int seconds = 10)
+        => Wait(e => Json.Str(e, "event") == "event" && Json.Str(e, "name") == name && (match == null || match(Json.Obj(e, "data"))), seconds);
+
+    /// <summary>A window message to the dock, as Windows sends it (hotkey, clipboard change).</summary>
+    public void WindowMessage(int msg, int wParam) => OnUi(() =>
+    {
+        var m = Message.Create(App.Dock.Handle, msg, (IntPtr)wParam, IntPtr.Zero);
+        typeof(DockForm).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(App.Dock, [m]);
+        return 0;
+    });
+
+    public void Premium(bool on)
+    {
+        cloud.SetPlan(uid, on ? "yearly" : "none");
+        global::Welvavel.Premium.RefreshAsync(true).GetAwaiter().GetResult();
+        Assert.Equal(on, global::Welvavel.Premium.Active);
+    }
+
+    JsonElement? Wait(Func<JsonElement, bool> match, int seconds)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        do
+        {
+            foreach (var line in Lines().Skip(mark))
+                if (JsonDocument.Parse(line).RootElement is var e && match(e)) return e.Clone();
+            Thread.Sleep(100);
+        } while (DateTime.UtcNow < until);
+        return null;
+    }
+
+    List<string> Lines()
+    {
+        try { return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Length > 0).ToList() : []; }
+        catch (IOException) { return []; }
+    }
+
+    public void Dispose()
+    {
+        Premium(false);
+        OnUi(() => { App.ExitApp(); return 0; });
+        ui.Join(TimeSpan.FromSeconds(20));
+        SettingsStore.Update(s => { s.AccountId = null; s.AccountRefresh = null; });
+        global::Welvavel.Premium.TrustLocalAuth = false;
+        foreach (var v in new[] { "WELVAVEL_PAGE", "WELVAVEL_PAGE_LOG", "WELVAVEL_AUTH_URL", "WELVAVEL_FIRESTORE_URL" }) Environment.SetEnvironmentVariable(v, null);
+        ollama.Dispose();
+        cloud.Dispose();
+    }
+}
+
+/// <summary>Each page-driven job once, through the dock's web view and Handle, and the dispatcher's rules.</summary>
+public class DockTests(DockApp fx) : IClassFixture<DockApp>
+{
+    static string Temp(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-dock-" + Guid.NewGuid().ToString("N"))).FullName, name);
+    static JsonElement Ok(JsonElement reply) { Assert.True(Json.Bool(reply, "ok"), Json.Str(reply, "error")); return Json.Obj(reply, "data"); }
+
+    [Fact]
+    public void Settings_from_the_page_are_stored_and_answered()
+    {
+        var data = Ok(fx.Send("settings", new { dnd = true, volume = 40 }));
+        Assert.True(Json.Bool(data, "dnd"));
+        Assert.True(SettingsStore.Current.Dnd);
+        Assert.Equal(40, SettingsStore.Current.Volume);
+        fx.Send("dnd", new { on = false });
+        Assert.False(SettingsStore.Current.Dnd);
+    }
+
+    [Fact]
+    public void Chat_goes_to_the_chosen_provider_and_local_commands_answer_first()
+    {
+        fx.Premium(false);
+        Assert.Equal("ollama", Json.Str(Ok(fx.Send("chatSend", new { text = "Explain photosynthesis in one sentence" })), "provider"));
+        Assert.NotNull(fx.Pushed("claude", d => Json.Str(d, "type") == "done" && Json.Str(d, "text").Contains("photosynthesis"), 60));
+
+        Assert.True(Json.Bool(Ok(fx.Send("chatSend", new { text = "what time is it" })), "local"));
+        Assert.NotNull(fx.Pushed("claude", d => Json.Bool(d, "local") && Json.Str(d, "text").Length > 0));
+    }
+
+    [Fact]
+    public void Todos_are_added_listed_and_pushed()
+    {
+        Ok(fx.Send("todoAdd", new { text = "Pay the electricity bill" }));
+        Assert.Contains(JsonSerializer.Serialize(Ok(fx.Send("todoList"))), "Pay the electricity bill");
+        Assert.NotNull(fx.Pushed("todoChanged"));
+    }
+
+    [Fact]
+    public void A_note_is_saved_with_its_attachment()
+    {
+        var id = Json.Str(Ok(fx.Send("noteNew")), "id");
+        Ok(fx.Send("noteSave", new { id, html = "<p>shopping</p>" }));
+        var file = Temp("list.txt");
+        File.WriteAllText(file, "milk");
+        Assert.Contains("list.txt", JsonSerializer.Serialize(Ok(fx.Send("noteAttach", new { id, paths = new[] { file } }))));
+        Assert.Contains("shopping", NoteStore.Get(id)!.Html);
+    }
+
+    [Fact]
+    public void A_calendar_feed_added_from_the_page_gives_its_events()
+    {
+        fx.Premium(true);
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var start = DateTime.Today.AddHours(15).ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'");
+        var ics = $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:d1\r\nDTSTART:{start}\r\nSUMMARY:Dentist\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var c = await http.GetContextAsync();
+                var b = System.Text.Encoding.UTF8.GetBytes(ics);
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            }
+        });
+        Ok(fx.Send("calendarAdd", new { url = $"http://127.0.0.1:{port}/cal.ics", name = "test" }));
+        Assert.Contains("Dentist", JsonSerializer.Serialize(Ok(fx.Send("calendarEvents", new { from = DateTime.Today.ToString("yyyy-MM-dd") }))));
+    }
+
+    [Fact]
+    public void Money_added_from_the_page_is_kept()
+    {
+        Ok(fx.Send("finAdd", new { type = "out", amount = 12.5, cat = "market", note = "bread", date = DateTime.Today.ToString("yyyy-MM-dd") }));
+        Assert.Contains(Finance.Data.Items, m => m.Note == "bread" && m.Amount == 12.5m);
+    }
+
+    [Fact]
+    public void A_copy_reaches_the_clipboard_history_the_page_lists()
+    {
+        fx.OnUi(() => { Clipboard.SetText("copied from the dock test"); return 0; });
+        fx.WindowMessage(Native.WM_CLIPBOARDUPDATE, 0);
+        Assert.NotNull(fx.Pushed("clipsChanged"));
+        Assert.Contains("copied from the dock test", JsonSerializer.Serialize(Ok(fx.Send("clipsList"))));
+    }
+
+    [Fact]
+    public void An_image_is_converted_from_the_page()
+    {
+        fx.Premium(true);
+        var src = Temp("pic.png");
+        using (var b = new Bitmap(20, 10)) b.Save(src, System.Drawing.Imaging.ImageFormat.Png);
+        var dst = Path.ChangeExtension(src, ".jpg");
+        Ok(fx.Send("convert", new { src, mode = "convert", to = "jpg", dst }));
+        using var img = Image.FromFile(dst);
+        Assert.Equal(20, img.Width);
+    }
+
+    [Fact]
+    public void The_bench_hotkey_answers_on_the_page()
+    {
+        fx.Send("benchState");
+        fx.WindowMessage(Native.WM_HOTKEY, Hotkeys.All.First(d => d.Key == "bench").Id);
+        Assert.NotNull(fx.Pushed("hotkeyDown", d => Json.Str(d, "key") == "bench"));
+        Assert.NotNull(fx.Pushed("bench"));
+    }
+
+    [Fact]
+    public void Downloads_are_tidied_into_folders_and_back()
+    {
+        var dir = Path.GetDirectoryName(Temp("x"))!;
+        File.WriteAllText(Path.Combine(dir, "report.pdf"), "pdf");
+        Environment.SetEnvironmentVariable("WELVAVEL_DOWNLOADS_DIR", dir);
+        try
+        {
+            var kinds = Json.Obj(Ok(fx.Send("tidyScan")), "orderable").EnumerateArray().Select(k => Json.Str(k, "kind")).ToArray();
+            Assert.NotEmpty(kinds);
+            Assert.Equal(1, Ok(fx.Send("tidyOrganize", new { kinds })).GetInt32());
+            Assert.False(File.Exists(Path.Combine(dir, "report.pdf")));
+            Ok(fx.Send("tidyUndo"));
+            Assert.True(File.Exists(Path.Combine(dir, "report.pdf")));
+        }
+        finally { Environment.SetEnvironmentVariable("WELVAVEL_DOWNLOADS_DIR", null); }
+    }
+
+    [Fact]
+    public void A_git_repository_is_added_and_committed_to()
+    {
+        fx.Premium(true);
+        var repo = Path.GetDirectoryName(Temp("x"))!;
+        foreach (var a in new[] { "init -q", "config user.email t@example.test", "config user.name T" })
+            Process.Start(new ProcessStartInfo("git", a) { WorkingDirectory = repo, UseShellExecute = false })!.WaitForExit();
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "one");
+        Assert.Equal(repo, Json.Str(Ok(fx.Send("gitAdd", new { path = repo })), "current"));
+        Assert.Contains("first commit", JsonSerializer.Serialize(Ok(fx.Send("gitCommit", new { message = "first commit" }))));
+    }
+
+    [Fact]
+    public void Routines_and_page_achievements_are_kept()
+    {
+        Assert.Contains("good night", JsonSerializer.Serialize(Ok(fx.Send("routineSave", new { name = "Night", phrases = new[] { "good night" }, steps = new[] { new { type = "dnd", arg = "on" } } }))));
+        fx.Send("achvHit", new { key = "panels" });
+        Assert.Contains("panels", JsonSerializer.Serialize(Ok(fx.Send("achv"))));
+    }
+
+    [Fact]
+    public void A_panel_is_detached_into_its_own_window()
+    {
+        Ok(fx.Send("detach", new { panel = "notes", x = 10, y = 10, w = 400, h = 300 }));
+        Assert.True(Detach.IsDetached("notes"));
+        Assert.NotNull(fx.Pushed("detached", d => JsonSerializer.Serialize(d).Contains("notes")));
+        fx.OnUi(() => { Detach.Attach(fx.App, "notes"); return 0; });
+        Assert.False(Detach.IsDetached("notes"));
+    }
+
+    [Fact]
+    public void The_dispatcher_refuses_premium_commands_unknown_ones_and_answers_errors()
+    {
+        fx.Premium(false);
+        var refused = fx.Send("calendarRefresh");
+        Assert.False(Json.Bool(refused, "ok"));
+        Assert.Contains("Premium", Json.Str(refused, "error"));
+        Assert.NotNull(fx.Pushed("premiumNeed", d => Json.Str(d, "feature") == "calendarRefresh"));
+
+        Assert.Contains("nosuch", Json.Str(fx.Send("nosuch"), "error"));
+
+        var bad = fx.Send("quitAppAdd", new { exe = "notes.txt" });
+        Assert.False(Json.Bool(bad, "ok"));
+        Assert.Equal("Choose a program (.exe).", Json.Str(bad, "error"));
+    }
+}
