@@ -182,7 +182,8 @@ internal sealed class DockForm : Form
             {
                 case "ready":
                     data = app.SnapshotFor(); ready = true;
-                    webReady.TrySetResult(true);
+                    // The panels left detached last time come back with the page's first boot.
+                    if (webReady.TrySetResult(true)) foreach (var panel in Detach.List()) Detach.Show(app, panel, activate: false);
                     break;
                 case "region": SetRegion(args); break;
                 case "focus": if (Json.Bool(args, "on")) FocusForTyping(); else ReleaseFocus(Json.Bool(args, "back")); break;
