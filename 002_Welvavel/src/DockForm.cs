@@ -383,6 +383,8 @@ internal sealed class DockForm : Form
             if (clipListening) Native.RemoveClipboardFormatListener(Handle);
         }
         webReady.TrySetResult(false);
+        // The detached panels are the dock's own windows: they close with it.
+        Detach.CloseAll();
         base.OnFormClosed(e);
     }
 
