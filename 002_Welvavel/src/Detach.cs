@@ -240,7 +240,7 @@ internal sealed class DetachForm : Form
         Task.Run(() => GameLibrary.Image(key)).ContinueWith(t => BeginInvoke((Action)(() => {
             try
             {
-                e.Response = t.IsCompletedSuccessfully && t.Result is (var bytes, var ct)
+                e.Response = t.Status == TaskStatus.RanToCompletion && t.Result is (var bytes, var ct)
                     ? env.CreateWebResourceResponse(new MemoryStream(bytes), 200, "OK", "Content-Type: " + ct + "\r\nCache-Control: max-age=86400")
                     : env.CreateWebResourceResponse(null, 404, "Not Found", "");
             }
