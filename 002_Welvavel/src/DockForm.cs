@@ -204,7 +204,7 @@ internal sealed class DockForm : Form
             web.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(
                 new { @event = "reply", id, ok = error == null, data, error }, Json.Options));
         }
-        catch { }
+        catch (Exception ex) { Log.Write("komut", $"{cmd}: yanıt gönderilemedi: {ex.Message}"); }
     }
 
     /// <summary>Sayfanın çizdiği alanlar (CSS pikseli): pencere yalnızca onlarda tıklanır, gerisi alttaki pencereye kalır.</summary>

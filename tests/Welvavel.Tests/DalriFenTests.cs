@@ -2,10 +2,12 @@ extern alias DalriFen;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using Installer = DalriFen::DalriFen.Installer;
-using Program = DalriFen::DalriFen.Program;
 
 namespace Welvavel.Tests;
+
+// Inside the namespace, so that DalriFen's Program wins over Welvavel's (Program.2.cs).
+using Installer = DalriFen::DalriFen.Installer;
+using Program = DalriFen::DalriFen.Program;
 
 public class DalriFenTests
 {

@@ -98,7 +98,11 @@ public sealed class DockApp : IDisposable
         do
         {
             foreach (var line in Lines().Skip(mark))
-                if (JsonDocument.Parse(line).RootElement is var e && match(e)) return e.Clone();
+            {
+                JsonElement e;
+                try { e = JsonDocument.Parse(line).RootElement; } catch (JsonException) { continue; }   // a line still being written
+                if (match(e)) return e.Clone();
+            }
             Thread.Sleep(100);
         } while (DateTime.UtcNow < until);
         return null;
@@ -106,8 +110,10 @@ public sealed class DockApp : IDisposable
 
     List<string> Lines()
     {
-        try { return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Length > 0).ToList() : []; }
-        catch (IOException) { return []; }
+        if (!File.Exists(log)) return [];
+        // Shared for writing: the web view stand-in appends while this reads.
+        using var r = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return r.ReadToEnd().Split('\n').Where(l => l.Length > 0).ToList();
     }
 
     public void Dispose()
@@ -155,8 +161,8 @@ public class DockTests(DockApp fx) : IClassFixture<DockApp>
     public void Todos_are_added_listed_and_pushed()
     {
         Ok(fx.Send("todoAdd", new { text = "Pay the electricity bill" }));
-        Assert.Contains(JsonSerializer.Serialize(Ok(fx.Send("todoList"))), "Pay the electricity bill");
-        Assert.NotNull(fx.Pushed("todoChanged"));
+        Assert.NotNull(fx.Pushed("todoChanged", d => JsonSerializer.Serialize(d).Contains("Pay the electricity bill")));
+        Assert.Contains("Pay the electricity bill", JsonSerializer.Serialize(Ok(fx.Send("todoList"))));
     }
 
     [Fact]
@@ -171,7 +177,7 @@ public class DockTests(DockApp fx) : IClassFixture<DockApp>
     }
 
     [Fact]
-    public void A_calendar_feed_added_from_the_page_gives_its_events()
+    public void A_calendar_feed_is_read_and_its_events_listed_for_the_page()
     {
         fx.Premium(true);
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
@@ -190,8 +196,15 @@ public class DockTests(DockApp fx) : IClassFixture<DockApp>
                 c.Response.Close();
             }
         });
-        Ok(fx.Send("calendarAdd", new { url = $"http://127.0.0.1:{port}/cal.ics", name = "test" }));
-        Assert.Contains("Dentist", JsonSerializer.Serialize(Ok(fx.Send("calendarEvents", new { from = DateTime.Today.ToString("yyyy-MM-dd") }))));
+        // calendarAdd takes https/webcal addresses only: the loopback feed is put in the settings as CalendarTests do.
+        var feed = new CalendarFeed { Name = "test", Url = Secret.Protect($"http://127.0.0.1:{port}/cal.ics") };
+        SettingsStore.Update(s => s.Calendars.Add(feed));
+        try
+        {
+            Ok(fx.Send("calendarRefresh"));
+            Assert.Contains("Dentist", JsonSerializer.Serialize(Ok(fx.Send("calendarEvents", new { from = DateTime.Today.ToString("yyyy-MM-dd") }))));
+        }
+        finally { fx.Send("calendarRemove", new { id = feed.Id }); }
     }
 
     [Fact]
@@ -265,8 +278,8 @@ public class DockTests(DockApp fx) : IClassFixture<DockApp>
     public void Routines_and_page_achievements_are_kept()
     {
         Assert.Contains("good night", JsonSerializer.Serialize(Ok(fx.Send("routineSave", new { name = "Night", phrases = new[] { "good night" }, steps = new[] { new { type = "dnd", arg = "on" } } }))));
-        fx.Send("achvHit", new { key = "panels" });
-        Assert.Contains("panels", JsonSerializer.Serialize(Ok(fx.Send("achv"))));
+        fx.Send("achvHit", new { key = "tickle" });
+        Assert.Contains(Ok(fx.Send("achv")).EnumerateArray(), a => Json.Str(a, "id") == "tickle" && Json.Num(a, "progress") == 1);
     }
 
     [Fact]
