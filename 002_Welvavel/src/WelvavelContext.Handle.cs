@@ -220,6 +220,8 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "recStop": return await RecordStopAsync();
             case "recState": return RecState();
             case "captureList": return CaptureList();
+            case "captureThumb": return Apps.ThumbOf(Json.Str(a, "path"), Json.Num(a, "size", 320));
+            case "preview": return Apps.PreviewOf(Json.Str(a, "path"), Json.Num(a, "size", 640));
             case "replayState": return ReplayState();
             case "replaySave": return await ReplaySaveAsync();
             case "arecOptions": return ArecOptions();
