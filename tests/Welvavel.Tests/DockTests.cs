@@ -22,11 +22,13 @@ public sealed class DockApp : IDisposable
     readonly string log = Path.Combine(Path.GetTempPath(), "welvavel-page-" + Guid.NewGuid().ToString("N") + ".log");
     readonly Thread ui;
     readonly string uid;
-    int nextId, mark;
+    // Ids of their own, apart from any other page file a test plays in this process.
+    int nextId = 700_000, mark;
     internal WelvavelContext App = null!;
 
     public DockApp()
     {
+        Environment.SetEnvironmentVariable("WELVAVEL_PAGE", null);   // the dock's first page plays nothing
         Environment.SetEnvironmentVariable("WELVAVEL_PAGE_LOG", log);
         Environment.SetEnvironmentVariable("WELVAVEL_AUTH_URL", cloud.Url);
         Environment.SetEnvironmentVariable("WELVAVEL_FIRESTORE_URL", cloud.Url + "v1/");
@@ -44,7 +46,12 @@ public sealed class DockApp : IDisposable
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // Mono's WindowsFormsSynchronizationContext posts through one static control, made on the
+                // first thread that used one (maybe an earlier test's, gone): this thread posts through its own.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                var pump = new Control();
+                pump.CreateControl();
+                SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
                 Ui.Init();
                 App = new WelvavelContext(devTools: false, demo: false);
             }
@@ -57,6 +64,13 @@ public sealed class DockApp : IDisposable
         ui.Start();
         started.Wait();
         if (error != null) throw error;
+    }
+
+    sealed class ControlContext(Control pump) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => pump.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => pump.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public T OnUi<T>(Func<T> f) => (T)App.Dock.Invoke(f);
@@ -121,6 +135,7 @@ public sealed class DockApp : IDisposable
         Premium(false);
         OnUi(() => { App.ExitApp(); return 0; });
         ui.Join(TimeSpan.FromSeconds(20));
+        WindowsFormsSynchronizationContext.AutoInstall = true;
         SettingsStore.Update(s => { s.AccountId = null; s.AccountRefresh = null; });
         global::Welvavel.Premium.TrustLocalAuth = false;
         foreach (var v in new[] { "WELVAVEL_PAGE", "WELVAVEL_PAGE_LOG", "WELVAVEL_AUTH_URL", "WELVAVEL_FIRESTORE_URL" }) Environment.SetEnvironmentVariable(v, null);
