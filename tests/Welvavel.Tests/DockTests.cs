@@ -31,6 +31,10 @@ public sealed class DockApp : IDisposable
         Environment.SetEnvironmentVariable("WELVAVEL_PAGE", null);   // the dock's first page plays nothing
         Environment.SetEnvironmentVariable("WELVAVEL_PAGE_LOG", log);
         Environment.SetEnvironmentVariable("WELVAVEL_AUTH_URL", cloud.Url);
+        // The AI addresses AiHosts gives (read once, into statics, by whichever test starts the services first).
+        Environment.SetEnvironmentVariable("WELVAVEL_OPENAI_URL", "http://127.0.0.1:11435");
+        Environment.SetEnvironmentVariable("WELVAVEL_GEMINI_URL", "http://127.0.0.1:11435");
+        Environment.SetEnvironmentVariable("WELVAVEL_SEARCH_URL", "http://127.0.0.1:11435/html/");
         Environment.SetEnvironmentVariable("WELVAVEL_FIRESTORE_URL", cloud.Url + "v1/");
         var u = cloud.SignIn("dock@example.test");
         uid = u.Uid;
