@@ -148,8 +148,13 @@ public sealed class DockApp : IDisposable
     }
 }
 
+/// <summary>One program for every test that drives it: a second WelvavelContext in the process would share its statics.</summary>
+[CollectionDefinition("program")]
+public class ProgramCollection : ICollectionFixture<DockApp> { }
+
 /// <summary>Each page-driven job once, through the dock's web view and Handle, and the dispatcher's rules.</summary>
-public class DockTests(DockApp fx) : IClassFixture<DockApp>
+[Collection("program")]
+public class DockTests(DockApp fx)
 {
     static string Temp(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-dock-" + Guid.NewGuid().ToString("N"))).FullName, name);
     static JsonElement Ok(JsonElement reply) { Assert.True(Json.Bool(reply, "ok"), Json.Str(reply, "error")); return Json.Obj(reply, "data"); }
