@@ -1,68 +1,127 @@
 using System.Drawing;
 using System.Reflection;
+using System.Text.Json;
 using System.Windows.Forms;
 
 namespace Welvavel.Tests;
 
-// Ekran araçlarının WelvavelContext üzerinden zincirleri: ekran görüntüsü → renk seçici, ekrandan
-// yazı tipi. WelvavelContext derlenene dek Welvavel.Tests.csproj'daki <Compile Remove> bu dosyayı dışarıda tutar.
-// Premium kapısı Handle'dadır (PremiumCommands); burada işin kendisi çağrılır.
-public class ScreenContextTests
+// Ekran araçlarının sayfadan zincirleri: ekran görüntüsü, renk seçici, ekrandan yazı tipi, QR yap/oku.
+// Hepsi Premium (PremiumCommands); Xvfb ekranına konan bir pencere görüntülenir.
+[Collection("program")]
+public class ScreenContextTests(DockApp fx)
 {
-    // Xvfb ekranında renkli bir pencere açar, bağlamı kurar ve işi UI iş parçacığında yürütür.
-    static T OnScreen<T>(Color color, Func<WelvavelContext, Task<T>> job, Action<Form>? picker = null)
+    static JsonElement Ok(JsonElement reply) { Assert.True(Json.Bool(reply, "ok"), Json.Str(reply, "error")); return Json.Obj(reply, "data"); }
+
+    static readonly Rectangle Spot = new(100, 100, 320, 320);
+
+    // Programın UI iş parçacığında ekrana bir pencere koyar: düz renk ya da bir resim
+    Form Show(Color color, Image? image = null) => fx.OnUi(() =>
     {
-        T result = default!;
-        Exception? error = null;
-        var t = new Thread(() =>
+        var f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Spot, BackColor = color, TopMost = true, ShowInTaskbar = false };
+        if (image != null) f.Controls.Add(new PictureBox { Dock = DockStyle.Fill, Image = image, SizeMode = PictureBoxSizeMode.CenterImage });
+        f.Show();
+        Application.DoEvents();
+        Cursor.Position = new Point(Spot.X + Spot.Width / 2, Spot.Y + Spot.Height / 2);
+        return f;
+    });
+
+    void Close(Form f) => fx.OnUi(() => { f.Dispose(); return 0; });
+
+    // Sayfa mesajı arka planda gider; açılan seçici (ColorPicker, RegionPicker) UI iş parçacığında bulunup sürülür
+    JsonElement WithPicker<T>(string cmd, Action<T> drive) where T : Form
+    {
+        var reply = Task.Run(() => fx.Send(cmd));
+        T? form = null;
+        for (int i = 0; i < 300 && form == null && !reply.IsCompleted; i++, Thread.Sleep(100))
+            form = fx.OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
+        Assert.True(form != null, cmd + ": no " + typeof(T).Name + (reply.IsCompleted ? " " + reply.Result : ""));
+        fx.OnUi(() => { drive(form); return 0; });
+        return reply.GetAwaiter().GetResult();
+    }
+
+    static void Mouse(Form f, string method, MouseButtons button, int x, int y) =>
+        typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(MouseEventArgs)], null)!
+            .Invoke(f, [new MouseEventArgs(button, button == MouseButtons.None ? 0 : 1, x, y, 0)]);
+
+    [Fact]
+    public void A_screenshot_of_the_screen_is_saved_as_a_png()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-shots-" + Guid.NewGuid().ToString("N"))).FullName;
+        SettingsStore.Update(s => s.ShotsFolder = dir);
+        var window = Show(Color.FromArgb(30, 160, 90));
+        fx.Premium(true);
+        try
         {
-            using var window = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(0, 0, 400, 300), BackColor = color, TopMost = true };
-            try
+            var path = Json.Str(Ok(fx.Send("screenshot")), "path");
+            Assert.Equal(dir, Path.GetDirectoryName(path));
+            using var png = new Bitmap(path);
+            Assert.Equal(fx.OnUi(() => Screen.PrimaryScreen.Bounds.Size), png.Size);
+            Assert.Equal(Color.FromArgb(30, 160, 90).ToArgb(), png.GetPixel(Spot.X + 10, Spot.Y + 10).ToArgb());
+        }
+        finally { fx.Premium(false); Close(window); SettingsStore.Update(s => s.ShotsFolder = null); }
+    }
+
+    [Fact]
+    public void A_colour_is_picked_from_the_screen_and_kept_as_recent()
+    {
+        var window = Show(Color.FromArgb(200, 40, 120));
+        fx.Premium(true);
+        try
+        {
+            var data = Ok(WithPicker<ColorPicker>("pickColor", f =>
             {
-                window.Show();
-                Application.DoEvents();
-                Cursor.Position = new Point(200, 150);
-                var ctx = new WelvavelContext(devTools: false, demo: false);
-                var task = job(ctx);
-                // Seçici açılınca tıklanır; iş bitene dek mesajlar işlenir
-                for (int i = 0; i < 500 && !task.IsCompleted; i++, Thread.Sleep(10))
-                {
-                    Application.DoEvents();
-                    if (picker != null && Application.OpenForms.OfType<ColorPicker>().FirstOrDefault() is { } f) { picker(f); picker = null; }
-                }
-                result = task.GetAwaiter().GetResult();
+                Mouse(f, "OnMouseMove", MouseButtons.None, Spot.X + 20, Spot.Y + 20);
+                Mouse(f, "OnMouseDown", MouseButtons.Left, Spot.X + 20, Spot.Y + 20);
+                Mouse(f, "OnMouseUp", MouseButtons.Left, Spot.X + 20, Spot.Y + 20);
+            }));
+            Assert.Equal("#C82878", Json.Str(data, "hex"));
+            Assert.Equal("#C82878", SettingsStore.Current.RecentColors[0]);
+        }
+        finally { fx.Premium(false); Close(window); }
+    }
+
+    [Fact]
+    public void Finding_a_font_answers_that_text_recognition_is_unavailable()
+    {
+        // Windows OCR'ının yerine geçen burada dil bulamaz: FontFinder.Identify bunu sayfaya hata olarak söyler
+        fx.Premium(true);
+        try
+        {
+            var reply = fx.Send("findFont");
+            Assert.False(Json.Bool(reply, "ok"));
+            Assert.Contains("Text recognition isn't available", Json.Str(reply, "error"));
+        }
+        finally { fx.Premium(false); }
+    }
+
+    [Fact]
+    public void A_qr_code_made_on_the_page_is_read_back_from_the_screen()
+    {
+        fx.Premium(true);
+        Form? window = null;
+        try
+        {
+            // Sayfa matrisi çizer: 0/1 satırları, 4 hücre kenar boşluğu, hücre 6 piksel
+            var qr = Ok(fx.Send("qrMake", new { text = "https://example.test/welvavel" }));
+            int size = (int)Json.Num(qr, "size"), cell = 6;
+            var rows = Json.Str(qr, "rows");
+            Assert.Equal(size * size, rows.Length);
+            var image = new Bitmap((size + 8) * cell, (size + 8) * cell);
+            using (var g = Graphics.FromImage(image))
+            {
+                g.Clear(Color.White);
+                for (int i = 0; i < rows.Length; i++)
+                    if (rows[i] == '1') g.FillRectangle(Brushes.Black, (i % size + 4) * cell, (i / size + 4) * cell, cell, cell);
             }
-            catch (Exception e) { error = e; }
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (error != null) throw new Exception("screen", error);
-        return result;
-    }
-
-    static Task<object?> Call(WelvavelContext ctx, string method) =>
-        (Task<object?>)typeof(WelvavelContext).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null)!.Invoke(ctx, null)!;
-
-    static void Click(Form f, int x, int y)
-    {
-        foreach (var (name, args) in new[] { ("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)), ("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)) })
-            typeof(Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(MouseEventArgs)], null)!.Invoke(f, [args]);
-    }
-
-    [Fact]
-    public void Colour_is_picked_from_a_screenshot_of_a_window()
-    {
-        var r = OnScreen(Color.FromArgb(30, 160, 90), ctx => Call(ctx, "PickColorAsync"), f => Click(f, 200, 150));
-        Assert.Equal("#1EA05A", r!.GetType().GetProperty("hex")!.GetValue(r));
-        Assert.Equal("#1EA05A", SettingsStore.Current.RecentColors[0]);
-    }
-
-    [Fact]
-    public void Font_under_the_cursor_needs_windows_text_recognition()
-    {
-        // Windows OCR'ının yerine geçen burada dil bulamaz: FontFinder.Identify bunu açıkça söyler
-        var e = Assert.Throws<Exception>(() => OnScreen(Color.White, ctx => Call(ctx, "FindFontAsync")));
-        Assert.IsType<InvalidOperationException>(e.InnerException);
+            window = Show(Color.White, image);
+            var data = Ok(WithPicker<RegionPicker>("readQr", f =>
+            {
+                Mouse(f, "OnMouseDown", MouseButtons.Left, Spot.Left + 2, Spot.Top + 2);
+                Mouse(f, "OnMouseMove", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
+                Mouse(f, "OnMouseUp", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
+            }));
+            Assert.Equal(new[] { "https://example.test/welvavel" }, Json.Obj(data, "texts").EnumerateArray().Select(t => t.GetString()));
+        }
+        finally { fx.Premium(false); if (window != null) Close(window); }
     }
 }
