@@ -343,6 +343,8 @@ sealed partial class WelvavelContext : ApplicationContext
             // payload.
             if (Json.Has(a, "provider") || Json.Has(a, "model")) s.RememberModelNow();
             if (Json.Has(a, "cloudKeywords")) s.CloudKeywords = Json.Bool(a, "cloudKeywords");
+            if (Json.Has(a, "gameOverlay")) s.GameOverlay = Json.Bool(a, "gameOverlay");
+            if (Json.Has(a, "overlayOnlyGames")) s.OverlayOnlyGames = Json.Bool(a, "overlayOnlyGames");
             if (Json.Has(a, "hotkeyMeta") || Json.Has(a, "hotkeys") || Json.Has(a, "hotkeyText") || Json.Has(a, "hotkeyClip") || Json.Has(a, "overlayToggle") || Json.Has(a, "overlayClear") || Json.Has(a, "gameOverlay") || Json.Has(a, "overlayItems") || Json.Has(a, "overlayPos") || Json.Has(a, "overlayOnlyGames") || Json.Has(a, "tempAlert") || Json.Has(a, "weatherFx") || Json.Has(a, "weatherPlace") || Json.Has(a, "quickMenu") || Json.Has(a, "dockHide") || Json.Has(a, "edgeOnly") || Json.Has(a, "edgeReveal") || Json.Has(a, "ticker") || Json.Has(a, "tickerWidth") || Json.Has(a, "tickerClock") || Json.Has(a, "cameraOn") || Json.Has(a, "chatHotkey") || Json.Has(a, "calcKey") || Json.Has(a, "phonebookKey")) hotkey = true;
             if (Json.Has(a, "labels") || Json.Has(a, "iconLayout") || Json.Has(a, "dockHide") || Json.Has(a, "dockStyle")
                 || Json.Has(a, "dockFrame") || Json.Has(a, "dockRadius") || Json.Has(a, "dockShadow") || Json.Has(a, "dockGlow")
