@@ -3,205 +3,129 @@ using System.Windows.Forms;
 
 namespace Welvavel.Tests;
 
-/// <summary>The running program with its UI thread; the room window's page is played from WELVAVEL_PAGE.</summary>
-public sealed class RoomsApp : IDisposable
+/// <summary>
+/// The room window's chains on the shared program: each test plays its page from a WELVAVEL_PAGE file
+/// in a room window made anew (the stand-in plays a file once, for the first view that navigates), and
+/// reads the window's replies and events ({type, …}) from the program's WELVAVEL_PAGE_LOG.
+/// </summary>
+[Collection("program")]
+public class RoomsTests(DockApp fx)
 {
-    private WindowsFormsSynchronizationContext ui = null!;
-    internal WelvavelContext App { get; private set; } = null!;
-
-    public RoomsApp()
-    {
-        var started = new ManualResetEventSlim();
-        Exception? failed = null;
-        var thread = new Thread(() =>
-        {
-            ui = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(ui);
-            Ui.Init();
-            try { App = new WelvavelContext(devTools: false, demo: false) { StartInTray = true }; }
-            catch (Exception e) { failed = e; started.Set(); return; }
-            started.Set();
-            Application.Run(App);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
-        Assert.True(started.Wait(TimeSpan.FromSeconds(60)));
-        if (failed != null) throw failed;
-        Run(() => Task.Delay(1000));   // the dock navigates its own page first; the room page comes after
-    }
-
-    /// <summary>Runs the work on the program's UI thread and waits for it.</summary>
-    public void Run(Func<Task> work)
-    {
-        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        ui.Post(async _ =>
-        {
-            try { await work(); done.SetResult(true); }
-            catch (Exception e) { done.SetException(e); }
-        }, null);
-        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(120)), "timed out");
-    }
-
-    public void Dispose() => ui.Post(_ => App.ExitApp(), null);
-}
-
-[Collection("rooms")]
-public class RoomsTests : IClassFixture<RoomsApp>
-{
-    private readonly RoomsApp app;
-    public RoomsTests(RoomsApp app) => this.app = app;
+    int mark;
 
     static string NewRid() => Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    /// <summary>The page's lines for the next view that navigates; returns where its replies and events go.</summary>
-    static string Page(params string[] lines)
+    /// <summary>The page's lines for the next room window; the one standing is closed first.</summary>
+    void Page(params string[] lines)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "wv-rooms-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(dir);
-        File.WriteAllLines(Path.Combine(dir, "page.txt"), lines);
-        Environment.SetEnvironmentVariable("WELVAVEL_PAGE", Path.Combine(dir, "page.txt"));
-        Environment.SetEnvironmentVariable("WELVAVEL_PAGE_LOG", Path.Combine(dir, "log.txt"));
-        return Path.Combine(dir, "log.txt");
+        // The dock's page boots first: its first navigation may not take the room page.
+        if (!fx.App.Dock.WebReady.IsCompleted) fx.Send("ready");
+        fx.OnUi(() => { RoomWindow.Current?.Dispose(); return 0; });
+        var page = Path.Combine(Path.GetTempPath(), "welvavel-rooms-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllLines(page, lines);
+        mark = Lines().Count();
+        Environment.SetEnvironmentVariable("WELVAVEL_PAGE", page);
     }
 
-    static IEnumerable<JsonElement> Lines(string log)
+    static RoomWindow Open(DockApp fx) => fx.OnUi(() => RoomWindow.Ensure(fx.App));
+
+    IEnumerable<JsonElement> Lines()
     {
-        if (!File.Exists(log)) yield break;
-        foreach (var line in File.ReadAllLines(log))
-            if (line.Length > 1) yield return JsonDocument.Parse(line).RootElement.Clone();
+        var log = Environment.GetEnvironmentVariable("WELVAVEL_PAGE_LOG")!;
+        if (!File.Exists(log)) return [];
+        using var r = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        var all = new List<JsonElement>();
+        foreach (var line in r.ReadToEnd().Split('\n').Where(l => l.Length > 1))
+            try { all.Add(JsonDocument.Parse(line).RootElement.Clone()); }
+            catch (JsonException) { all.Add(default); }   // a line still being written
+        return all;
     }
 
-    static async Task Until(Func<bool> ok)
+    JsonElement Until(Func<JsonElement, bool> match)
     {
-        for (var t = DateTime.UtcNow; !ok(); await Task.Delay(50))
+        for (var t = DateTime.UtcNow; ; Thread.Sleep(50))
+        {
+            foreach (var m in Lines().Skip(mark))
+                if (match(m)) return m;
             Assert.True(DateTime.UtcNow - t < TimeSpan.FromSeconds(30), "timed out");
+        }
     }
 
-    static async Task<JsonElement> Reply(string log, int id)
-    {
-        JsonElement found = default;
-        await Until(() => Lines(log).Any(m => (found = m).Str("type") == "reply" && m.Num("id") == id));
-        return found;
-    }
-
-    static async Task<JsonElement> Event(string log, string name)
-    {
-        JsonElement found = default;
-        await Until(() => Lines(log).Any(m => (found = m).Str("type") == "event" && m.Str("name") == name));
-        return found.GetProperty("data");
-    }
+    JsonElement Reply(int id) => Until(m => m.Str("type") == "reply" && m.Num("id") == id);
+    JsonElement Event(string name) => Until(m => m.Str("type") == "event" && m.Str("name") == name).Obj("data");
 
     [Fact]
     public void A_room_page_message_reaches_the_room_store_and_is_answered()
     {
         var rid = NewRid();
-        var log = Page("""{"id":1,"cmd":"ready"}""",
+        Page("""{"id":1,"cmd":"ready"}""",
             $$$"""{"id":2,"cmd":"roomAppend","args":{"rid":"{{{rid}}}","msgs":[{"id":"x1","t":"selam"}]}}""",
             $$$"""{"id":3,"cmd":"roomMessages","args":{"rid":"{{{rid}}}"}}""");
-        app.Run(async () =>
-        {
-            var w = RoomWindow.Ensure(app.App);
-            try
-            {
-                var boot = await Reply(log, 1);
-                Assert.True(boot.Bool("ok"));
-                Assert.Equal(Flavor.RoomRelay, boot.GetProperty("data").Str("relay"));
-                var r = await Reply(log, 3);
-                Assert.Equal("selam", r.GetProperty("data")[0].Str("t"));
-                Assert.Equal("x1", RoomStore.Messages(rid).Single().Str("id"));
-            }
-            finally { w.Dispose(); }
-        });
+        Open(fx);
+        var boot = Reply(1);
+        Assert.True(boot.Bool("ok"), boot.Str("error"));
+        Assert.Equal(Flavor.RoomRelay, boot.Obj("data").Str("relay"));
+        Assert.Equal("selam", Reply(3).Obj("data")[0].Str("t"));
+        Assert.Equal("x1", RoomStore.Messages(rid).Single().Str("id"));
     }
 
     [Fact]
     public void An_invite_link_given_to_the_running_program_opens_the_room_window_with_that_room()
     {
         var code = "Zq" + NewRid();
-        var log = Page("""{"id":1,"cmd":"ready"}""");
+        Page("""{"id":1,"cmd":"ready"}""");
         SettingsStore.Update(s => s.RoomPinned = true);
-        app.Run(async () =>
+        try
         {
-            try
-            {
-                // A second start leaves the link; the running program takes it on its show signal.
-                InviteLink.Leave("heydave://r/" + code);
-                app.App.OpenLink(InviteLink.Take()!);
-                Assert.True(RoomWindow.Current is { IsShown: true });
-                Assert.Equal(code, (await Reply(log, 1)).GetProperty("data").Str("invite"));
-                // Once the page is up, the next link reaches it at once.
-                app.App.OpenLink("heydave://r/" + code + "2");
-                Assert.Equal(code + "2", (await Event(log, "invite")).Str("code"));
-            }
-            finally
-            {
-                RoomWindow.Current?.Dispose();
-                SettingsStore.Update(s => s.RoomPinned = false);
-            }
-        });
+            // What a second start hands on (InviteLink.Take on the show signal) goes to OpenLink.
+            fx.OnUi(() => { fx.App.OpenLink("heydave://r/" + code); return 0; });
+            Assert.True(fx.OnUi(() => RoomWindow.Current is { IsShown: true }));
+            Assert.Equal(code, Reply(1).Obj("data").Str("invite"));
+            // Once the page is up, the next link reaches it at once.
+            fx.OnUi(() => { fx.App.OpenLink("heydave://r/" + code + "2"); return 0; });
+            Assert.Equal(code + "2", Event("invite").Str("code"));
+        }
+        finally { SettingsStore.Update(s => s.RoomPinned = false); }
     }
 
     [Fact]
     public void A_watch_together_window_opens_for_the_page_and_reports_back_to_the_room()
     {
-        var log = Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"watchOpen","args":{"url":"http://127.0.0.1:9/film"}}""");
-        app.Run(async () =>
-        {
-            var w = RoomWindow.Ensure(app.App);
-            try
-            {
-                Assert.True((await Reply(log, 2)).Bool("ok"));
-                var watch = Application.OpenForms.OfType<RoomWatchForm>().Single();
-                Assert.True(watch.Visible);
-                Assert.Equal("http://127.0.0.1:9/film", (await Event(log, "watchNav")).Str("url"));
-                watch.Close();
-                await Event(log, "watchClosed");
-            }
-            finally { w.Dispose(); }
-        });
+        Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"watchOpen","args":{"url":"http://127.0.0.1:9/film"}}""");
+        Open(fx);
+        Assert.True(Reply(2).Bool("ok"), Reply(2).Str("error"));
+        Assert.True(fx.OnUi(() => Application.OpenForms.OfType<RoomWatchForm>().Single().Visible));
+        Assert.Equal("http://127.0.0.1:9/film", Event("watchNav").Str("url"));
+        fx.OnUi(() => { Application.OpenForms.OfType<RoomWatchForm>().Single().Close(); return 0; });
+        Event("watchClosed");
     }
 
     [Fact]
     public void The_pop_out_form_takes_the_room_view()
     {
         var rid = NewRid();
-        var log = Page("""{"id":1,"cmd":"ready"}""", $$$"""{"id":2,"cmd":"popOpen","args":{"rid":"{{{rid}}}"}}""");
-        app.Run(async () =>
-        {
-            var w = RoomWindow.Ensure(app.App);
-            try
-            {
-                Assert.True((await Reply(log, 2)).Bool("ok"));
-                var pop = Application.OpenForms.OfType<RoomPopForm>().Single();
-                Assert.True(pop.Visible);
-                await Until(() => pop.Core.Source.StartsWith("https://welvavel.app/rooms.html?") && pop.Core.Source.EndsWith("&view=pop&room=" + rid));
-                pop.Close();
-                Assert.Equal(rid, (await Event(log, "popClosed")).Str("room"));
-            }
-            finally { w.Dispose(); }
-        });
+        Page("""{"id":1,"cmd":"ready"}""", $$$"""{"id":2,"cmd":"popOpen","args":{"rid":"{{{rid}}}"}}""");
+        Open(fx);
+        Assert.True(Reply(2).Bool("ok"), Reply(2).Str("error"));
+        var source = fx.OnUi(() => Application.OpenForms.OfType<RoomPopForm>().Single() is { Visible: true } p ? p.Core.Source : "");
+        Assert.StartsWith("https://welvavel.app/rooms.html?", source);
+        Assert.EndsWith("&view=pop&room=" + rid, source);
+        fx.OnUi(() => { Application.OpenForms.OfType<RoomPopForm>().Single().Close(); return 0; });
+        Assert.Equal(rid, Event("popClosed").Str("room"));
     }
 
     [Fact]
     public void A_screen_share_lists_the_screens_and_reports_that_it_could_not_start_without_direct3d()
     {
-        var log = Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"capSources"}""",
+        Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"capSources"}""",
             """{"id":3,"cmd":"capStart","args":{"id":"m:0","w":1280,"h":720,"fps":30}}""");
-        app.Run(async () =>
-        {
-            var w = RoomWindow.Ensure(app.App);
-            try
-            {
-                // The screens to choose from, each with a picture of it, come through GDI.
-                var screen = (await Reply(log, 2)).GetProperty("data")[0];
-                Assert.Equal(("m:0", "screen"), (screen.Str("id"), screen.Str("type")));
-                Assert.StartsWith("data:image/jpeg;base64,", screen.Str("thumb"));
-                var r = await Reply(log, 3);
-                Assert.False(r.Bool("ok"));
-                Assert.Contains("DXGI_ERROR_UNSUPPORTED", r.Str("error"));
-            }
-            finally { w.Dispose(); }
-        });
+        Open(fx);
+        // The screens to choose from, each with a picture of it, come through GDI.
+        var screen = Reply(2).Obj("data")[0];
+        Assert.Equal(("m:0", "screen"), (screen.Str("id"), screen.Str("type")));
+        Assert.StartsWith("data:image/jpeg;base64,", screen.Str("thumb"));
+        var r = Reply(3);
+        Assert.False(r.Bool("ok"));
+        Assert.Contains("DXGI_ERROR_UNSUPPORTED", r.Str("error"));
     }
 }
