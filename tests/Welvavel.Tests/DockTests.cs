@@ -143,6 +143,8 @@ public sealed class DockApp : IDisposable
         SettingsStore.Update(s => { s.AccountId = null; s.AccountRefresh = null; });
         global::Welvavel.Premium.TrustLocalAuth = false;
         foreach (var v in new[] { "WELVAVEL_PAGE", "WELVAVEL_PAGE_LOG", "WELVAVEL_AUTH_URL", "WELVAVEL_FIRESTORE_URL" }) Environment.SetEnvironmentVariable(v, null);
+        // The program's handlers on static events outlive it in this process (a real exit ends the process).
+        typeof(ScreenFilter).GetField("Changed", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
         ollama.Dispose();
         cloud.Dispose();
     }
