@@ -156,7 +156,7 @@ sealed partial class WelvavelContext : ApplicationContext
     async Task VoiceSetupAsync()
     {
         // The flag stops a second setup from starting while one is already running.
-        if (voiceSetup || !Voice.NeedsSetup)
+        if (voiceSetup || (Voice.Installed && !Voice.NeedsSetup))
             return;
         voiceSetup = true;
         try

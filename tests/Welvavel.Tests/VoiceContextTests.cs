@@ -1,49 +1,58 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Text.Json.Nodes;
-using System.Windows.Forms;
+using System.Text.Json;
 
 namespace Welvavel.Tests;
 
 /// <summary>
-/// Toplantı notu ve canlı altyazı, programın kendi yolundan (WelvavelContext): bilgisayarın sesi yerine
-/// espeak-ng'nin konuşması (stubs/Audio), konuşma motoru yerine stubs/SpeechStandIn, özet için Ollama'nın
-/// yerine AiStandIn. Premium bir hesapla, kendi AppDomain'inde (CloudDevice gibi).
+/// Toplantı notu ve canlı altyazı, paylaşılan programın sayfa komutlarıyla: bilgisayarın sesi ve mikrofon
+/// yerine espeak-ng'nin konuşması (stubs/Audio), konuşma motoru yerine stubs/SpeechStandIn (VoiceTests gibi
+/// yerel bir sunucudan kurulur), özet için DockApp'teki Ollama stand-in'i. İkisi de Premium.
 /// </summary>
-[Collection("ai")]
-public class VoiceContextTests : IDisposable
+[Collection("program")]
+public class VoiceContextTests(DockApp fx) : IDisposable
 {
     readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-toplanti-" + Guid.NewGuid().ToString("N"))).FullName;
-    readonly Process app;   // "uygulamaların sesi" bu süreçten gelir (WELVAVEL_AUDIO_APPS)
-    readonly VoiceTests.Downloads engine = new(new() { ["whisper-bin-x64.zip"] = VoiceTests.EngineZip(), ["ggml-base.bin"] = [1, 2, 3] });
+    readonly VoiceTests.Downloads engine = NoEngine();
 
-    public VoiceContextTests()
+    /// <summary>Motor kurulu değil: sayfa komutu onu WELVAVEL_VOICE_URL'deki sunucudan kurar.</summary>
+    static VoiceTests.Downloads NoEngine()
     {
-        app = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false })!;
-        Environment.SetEnvironmentVariable("WELVAVEL_AUDIO_APPS", "sleep");
-        Environment.SetEnvironmentVariable("WELVAVEL_VOICE_URL", engine.Url);
+        var dir = Path.Combine(Paths.Tools, "whisper");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        var d = new VoiceTests.Downloads(new() { ["whisper-bin-x64.zip"] = VoiceTests.EngineZip(), ["ggml-base.bin"] = [1, 2, 3] });
+        Environment.SetEnvironmentVariable("WELVAVEL_VOICE_URL", d.Url);
+        return d;
     }
 
     public void Dispose()
     {
-        try { app.Kill(); } catch { }
+        fx.Premium(false);
         engine.Dispose();
-        Environment.SetEnvironmentVariable("WELVAVEL_VOICE_URL", null);
-        Environment.SetEnvironmentVariable("WELVAVEL_AUDIO_APPS", null);
-        Environment.SetEnvironmentVariable("WELVAVEL_LOOPBACK_WAV", null);
+        foreach (var v in new[] { "WELVAVEL_VOICE_URL", "WELVAVEL_AUDIO_APPS", "WELVAVEL_LOOPBACK_WAV", "WELVAVEL_MIC_WAV" }) Environment.SetEnvironmentVariable(v, null);
         try { Directory.Delete(work, true); } catch { }
     }
 
-    string Speech(params string[] sentences)
+    static JsonElement Ok(JsonElement reply) { Assert.True(Json.Bool(reply, "ok"), Json.Str(reply, "error")); return Json.Obj(reply, "data"); }
+
+    /// <summary>espeak-ng'nin konuşması (cümleler arasında 1,2 sn sessizlik) ve süresi (sn).</summary>
+    (string, double) Speech(params string[] sentences)
     {
+        var parts = new List<string>();
+        for (var i = 0; i < sentences.Length; i++)
+        {
+            parts.Add(Path.Combine(work, $"cumle-{i}.wav"));
+            Run("espeak-ng", $"-v en-us -s 140 -w \"{parts[i]}\" \"{sentences[i]}\"");
+        }
         var wav = Path.Combine(work, "konusma.wav");
-        Run("espeak-ng", "-v", "en-us", "-s", "140", "-w", wav, string.Join(". ", sentences));
-        return wav;
+        Run("sox", string.Join(" \"|sox -n -r 22050 -c 1 -p trim 0 1.2\" ", parts.Select(p => $"\"{p}\"")) + $" \"{wav}\"");
+        var b = File.ReadAllBytes(wav);
+        return (wav, (b.Length - 44) / (double)(BitConverter.ToInt32(b, 28)));
     }
 
-    static void Run(string exe, params string[] args)
+    static void Run(string exe, string args)
     {
-        using var p = Process.Start(new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false })!;
+        using var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false })!;
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
     }
@@ -51,111 +60,62 @@ public class VoiceContextTests : IDisposable
     [Fact]
     public void A_recorded_meeting_is_transcribed_summarised_and_saved()
     {
-        Environment.SetEnvironmentVariable("WELVAVEL_LOOPBACK_WAV", Speech(
-            "Good morning everyone", "The budget is due on Friday", "Please send the report to the team before the meeting",
-            "We will meet again next week"));
-        var pc = VoiceDevice.Open("meeting@example.test");
-        var note = pc.Meeting();
-        Assert.Contains("budget", note.Transcript);
-        Assert.True(note.Summary.Length > 0);   // AiStandIn özeti sorunun son satırından yazar
+        fx.Premium(true);
+        var (wav, seconds) = Speech("Good morning everyone", "The budget is due on Friday", "Please send the report to the team before the meeting",
+            "We will meet again next week");
+        // Bilgisayarın sesi: Welvavel dışındaki bir uygulamanın (sleep) çaldığı loopback WAV'ı
+        using var app = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false })!;
+        Environment.SetEnvironmentVariable("WELVAVEL_AUDIO_APPS", "sleep");
+        Environment.SetEnvironmentVariable("WELVAVEL_LOOPBACK_WAV", wav);
+        try
+        {
+            // İlk başlatma motoru kurar; kayıt ikinci başlatmada başlar
+            Assert.Equal("idle", Json.Str(Ok(fx.Send("meetStart", new { mic = false, lang = "en" })), "state"));
+            Assert.NotNull(fx.Pushed("meetNotes", d => Json.Bool(d, "installed"), 60));
+            Assert.Equal("recording", Json.Str(Ok(fx.Send("meetStart", new { mic = false, lang = "en" })), "state"));
+            Thread.Sleep(TimeSpan.FromSeconds(seconds + 1));
+            Ok(fx.Send("meetStop"));
+            var done = fx.Pushed("meetNotes", d => Json.Str(d, "state") is "done" or "error", 120);
+            Assert.NotNull(done);
+            var note = MeetStore.Get(Json.Str(Json.Obj(done!.Value, "data"), "noteId"));
+            Assert.NotNull(note);
+            // pocketsphinx 16 kHz'e indirilmiş sesten sözlerin bir kısmını doğru yazar
+            var heard = string.Join(" ", note!.Lines.Select(l => l.Text)).ToLowerInvariant();
+            string[] spoken = ["morning", "everyone", "budget", "friday", "please", "send", "report", "team", "before", "meeting", "will", "meet", "again", "next", "week"];
+            Assert.True(heard.Split(' ').Intersect(spoken).Count() >= 3, heard);
+            Assert.StartsWith("Yankı:", note.Summary);   // özet Ollama'nın stand-in'inden
+        }
+        finally { try { app.Kill(); } catch { } }
     }
 
     [Fact]
     public void Live_caption_words_reach_the_caption_stream()
     {
-        Environment.SetEnvironmentVariable("WELVAVEL_LOOPBACK_WAV", Speech("stop the music", "open the calculator"));
-        var pc = VoiceDevice.Open("captions@example.test");
-        Assert.Contains("music", pc.Captions());
-    }
-}
-
-/// <summary>Premium hesaplı bir bilgisayar: WelvavelContext kendi UI iş parçacığında açılır.</summary>
-public sealed class VoiceDevice : MarshalByRefObject
-{
-    [Serializable] public sealed record Note(string Transcript, string Summary);
-
-    internal static VoiceDevice Open(string email)
-    {
-        var server = CloudDevice.Server;
-        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-ses-pc-" + Guid.NewGuid().ToString("N"))).FullName;
-        var u = server.SignIn(email);
-        server.SetPlan(u.Uid, "yearly");
-        var s = new JsonObject
+        fx.Premium(true);
+        Environment.SetEnvironmentVariable("WELVAVEL_MIC_WAV", Speech("stop the music", "open the calculator").Item1);
+        Ok(fx.Send("captionsSet", new { source = "mic" }));
+        try
         {
-            ["accountId"] = u.Uid, ["accountEmail"] = u.Email, ["accountProvider"] = "password", ["accountRefresh"] = u.Refresh,
-            ["accountVerified"] = true, ["language"] = "en", ["aiProvider"] = "ollama", ["captionSource"] = "sys", ["captionLang"] = "en",
-        };
-        File.WriteAllText(Path.Combine(dir, "settings.json"), s.ToJsonString());
-        var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
-        var domain = AppDomain.CreateDomain("ses-" + email, null, setup);
-        var d = (VoiceDevice)domain.CreateInstanceAndUnwrap(typeof(VoiceDevice).Assembly.FullName!, typeof(VoiceDevice).FullName!);
-        d.Init(dir, server.Url);
-        return d;
-    }
-
-    WelvavelContext ctx = null!;
-    Thread ui = null!;
-
-    public void Init(string dir, string url)
-    {
-        Environment.SetEnvironmentVariable("WELVAVEL_DATA_DIR", dir);
-        Environment.SetEnvironmentVariable("WELVAVEL_FIRESTORE_URL", url + "v1/");
-        Environment.SetEnvironmentVariable("WELVAVEL_AUTH_URL", url);
-        _ = Paths.Data;
-        SettingsStore.Load();
-        Premium.TrustLocalAuth = true;
-        Premium.RefreshAsync(true).GetAwaiter().GetResult();
-        Assert.True(Premium.Active);
-        // Konuşma motoru: VoiceTests gibi sunucunun yerine stand-in kurulu olmalı
-        Voice.EnsureAsync().GetAwaiter().GetResult();
-        var ready = new ManualResetEventSlim();
-        ui = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            Ui.Init();
-            ctx = new WelvavelContext(false, false);
-            ready.Set();
-            Application.Run(ctx);
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ready.Wait();
-    }
-
-    object Call(string name, params object?[] args) =>
-        Ui.Send(() => typeof(WelvavelContext).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(ctx, args)!);
-
-    public Note Meeting()
-    {
-        Call("MeetStart", false, "en", (bool?)false);
-        Thread.Sleep(12_000);   // konuşma bilgisayarın sesinden gerçek zamanlı gelir
-        Call("MeetStop");
-        for (var i = 0; i < 120 && MeetStore.Count == 0; i++) Thread.Sleep(500);
-        var id = (string)JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(Call("MeetState")))!["noteId"]!.GetValue<string>();
-        var n = MeetStore.Get(id)!;
-        return new Note(string.Join(" ", n.Lines.Select(l => l.Text)), n.Summary);
-    }
-
-    public string Captions()
-    {
-        Call("CaptionsToggle", true);
-        var caps = typeof(WelvavelContext).GetField("caps", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var text = "";
-        for (var i = 0; i < 60 && !text.Contains("music"); i++)
-        {
-            Thread.Sleep(250);
-            // Kesinleşen sözler: oturumun geçmişi ve bekleyen kelimeleri (altyazı penceresi aynı sözleri çizer)
-            try
+            Assert.False(Json.Bool(Ok(fx.Send("captions", new { on = true })), "active"));
+            Assert.NotNull(fx.Pushed("captions", d => Json.Bool(d, "installed") && !Json.Bool(d, "setup"), 60));
+            Assert.True(Json.Bool(Ok(fx.Send("captions", new { on = true })), "active"));
+            // Altyazı penceresinin gösterdiği sözler (CapStream.Words): sessizlikte silinir, bu yüzden biriktirilir
+            var caps = typeof(WelvavelContext).GetField("caps", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            var shown = new HashSet<string>();
+            string[] spoken = ["stop", "music", "open", "calculator"];
+            for (var i = 0; i < 150 && shown.Intersect(spoken).Count() < 2; i++)
             {
-                var s = caps.GetValue(ctx);
-                if (s == null) continue;
-                var t = s.GetType();
-                var done = ((IEnumerable<Voice.CapWord>)t.GetField("BufDone")!.GetValue(s)!).ToList();
-                text = t.GetField("History")!.GetValue(s) + " " + string.Join(" ", done.Select(w => w.Text));
+                Thread.Sleep(200);
+                foreach (var w in fx.OnUi(() => caps.GetValue(fx.App) is { } s
+                    ? ((CapStream)s.GetType().GetField("Orig")!.GetValue(s)!).Words.Select(w => w.Item1.Trim('.', ',').ToLowerInvariant()).ToList() : []))
+                    shown.Add(w);
             }
-            catch (InvalidOperationException) { }   // liste okunurken değişti: bir sonraki turda
+            Assert.True(shown.Intersect(spoken).Count() >= 2, string.Join(" ", shown));
         }
-        Call("CaptionsToggle", false);
-        return text;
+        finally
+        {
+            fx.Send("captions", new { on = false });
+            fx.Send("captionsSet", new { source = "sys" });
+        }
     }
 }
