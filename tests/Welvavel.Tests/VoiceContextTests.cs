@@ -92,13 +92,14 @@ public class VoiceContextTests(DockApp fx) : IDisposable
     public void Live_caption_words_reach_the_caption_stream()
     {
         fx.Premium(true);
-        Environment.SetEnvironmentVariable("WELVAVEL_MIC_WAV", Speech("stop the music", "open the calculator").Item1);
+        Environment.SetEnvironmentVariable("WELVAVEL_MIC_WAV", Speech("stop the music", "open the calculator", "stop the music", "open the calculator").Item1);
         Ok(fx.Send("captionsSet", new { source = "mic" }));
         try
         {
             Assert.False(Json.Bool(Ok(fx.Send("captions", new { on = true })), "active"));
             Assert.NotNull(fx.Pushed("captions", d => Json.Bool(d, "installed") && !Json.Bool(d, "setup"), 60));
             Assert.True(Json.Bool(Ok(fx.Send("captions", new { on = true })), "active"));
+            // Kısa pencerelerden okuyan pocketsphinx sözlerin bir kısmını doğru yazar (cümleler bu yüzden iki kez).
             // Altyazı penceresinin gösterdiği sözler (CapStream.Words): sessizlikte silinir, bu yüzden biriktirilir
             var caps = typeof(WelvavelContext).GetField("caps", BindingFlags.Instance | BindingFlags.NonPublic)!;
             var shown = new HashSet<string>();
