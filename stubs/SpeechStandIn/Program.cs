@@ -84,10 +84,11 @@ static class Program
             var wav = Path.Combine(dir, "16k.wav");
             File.WriteAllBytes(src, audio);
             // Önce float'a: 16 bit'e inerken sox'un kattığı titreşim (dither) tam sıfır sessizliği bozar;
-            // pocketsphinx sayısal sessizlikte (gerçek mikrofonda olmaz) sözü yanlış okuyor
+            // pocketsphinx sayısal sessizlikte (gerçek mikrofonda olmaz) sözü yanlış okuyor.
+            // -R: titreşim sabit tohumla; aynı ses her seferinde aynı okunur
             var flt = Path.Combine(dir, "float.wav");
             Run("sox", [src, "-e", "floating-point", "-b", "32", flt]);
-            Run("sox", [flt, "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav]);
+            Run("sox", ["-R", flt, "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav]);
             var lines = Run("pocketsphinx_continuous", ["-infile", wav, "-time", "yes", "-logfn", "/dev/null"])
                 .Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
             var segs = new List<Segment>();

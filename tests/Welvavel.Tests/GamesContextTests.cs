@@ -106,8 +106,10 @@ public class GamesContextTests(DockApp fx)
             Assert.True(ffmpeg.Installed);                              // downloaded, checksum checked, unpacked
             Assert.NotNull(fx.Pushed("capture"));                       // the download's progress on the page
             Thread.Sleep(2500);
-            var done = Ok(fx.Send("recStop"));
-            var path = Json.Str(done, "path");
+            Ok(fx.Send("recStop"));
+            // ffmpeg's exit may finish the recording before recStop does: its "rec" event carries the file either way.
+            var done = fx.Pushed("rec", d => !Json.Bool(d, "recording")) ?? throw new TimeoutException("rec");
+            var path = Json.Str(Json.Obj(done, "data"), "path");
             Assert.Equal(clips, Path.GetDirectoryName(path));
             var probe = Probe(path);
             Assert.Equal("h264", probe[0]);

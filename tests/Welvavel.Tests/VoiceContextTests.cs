@@ -45,7 +45,7 @@ public class VoiceContextTests(DockApp fx) : IDisposable
             Run("espeak-ng", $"-v en-us -s 140 -w \"{parts[i]}\" \"{sentences[i]}\"");
         }
         var wav = Path.Combine(work, "konusma.wav");
-        Run("sox", string.Join(" \"|sox -n -r 22050 -c 1 -p trim 0 1.2\" ", parts.Select(p => $"\"{p}\"")) + $" \"{wav}\"");
+        Run("sox", "-R " + string.Join(" \"|sox -n -r 22050 -c 1 -p trim 0 1.2\" ", parts.Select(p => $"\"{p}\"")) + $" \"{wav}\"");
         var b = File.ReadAllBytes(wav);
         return (wav, (b.Length - 44) / (double)(BitConverter.ToInt32(b, 28)));
     }

@@ -31,9 +31,9 @@ public class VoiceTests : IDisposable
     string Speech(string name, params string[] sentences)
     {
         var parts = new List<string> { Path.Combine(Work, "bos.wav") };
-        Run("sox", "-n", "-r", "22050", "-c", "1", "-b", "16", parts[0], "trim", "0", "0.5");
+        Run("sox", "-R", "-n", "-r", "22050", "-c", "1", "-b", "16", parts[0], "trim", "0", "0.5");   // -R: titreşim her çalışmada aynı
         var gap = Path.Combine(Work, "ara.wav");
-        Run("sox", "-n", "-r", "22050", "-c", "1", "-b", "16", gap, "trim", "0", "1.2");
+        Run("sox", "-R", "-n", "-r", "22050", "-c", "1", "-b", "16", gap, "trim", "0", "1.2");
         for (var i = 0; i < sentences.Length; i++)
         {
             var s = Path.Combine(Work, $"{name}-{i}.wav");
@@ -42,7 +42,7 @@ public class VoiceTests : IDisposable
             parts.Add(s);
         }
         var wav = Path.Combine(Work, name + ".wav");
-        Run("sox", [.. parts, wav]);
+        Run("sox", ["-R", .. parts, wav]);
         return wav;
     }
 
