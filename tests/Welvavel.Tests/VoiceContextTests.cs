@@ -61,6 +61,7 @@ public class VoiceContextTests(DockApp fx) : IDisposable
     public void A_recorded_meeting_is_transcribed_summarised_and_saved()
     {
         fx.Premium(true);
+        Ok(fx.Send("ollamaRefresh"));   // özeti yazacak Ollama'nın modelleri (sohbet açmadan)
         var (wav, seconds) = Speech("Good morning everyone", "The budget is due on Friday", "Please send the report to the team before the meeting",
             "We will meet again next week");
         // Bilgisayarın sesi: Welvavel dışındaki bir uygulamanın (sleep) çaldığı loopback WAV'ı
