@@ -69,6 +69,18 @@ static class ScreenTime
         return label;
     }
 
+    /// <summary>Biten bir odak turunu (<paramref name="minutes"/> dakika) bugünün kaydına yazar.</summary>
+    public static void Tour(int minutes)
+    {
+        lock (gate)
+        {
+            var d = Days.TryGetValue(Key(DateTime.Today), out var x) ? x : Days[Key(DateTime.Today)] = new Day();
+            d.Tours++;
+            d.TourMin += minutes;
+            Store.Save(File, Days);
+        }
+    }
+
     /// <summary>Biriken süreyi yazar; KeepDays'ten eski günler silinir.</summary>
     public static void Flush()
     {

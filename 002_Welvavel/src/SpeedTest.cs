@@ -24,6 +24,10 @@ static class SpeedTest
     /// <summary>Metin hız testi başlatma isteği mi ("hız testi yap", "run a speed test").</summary>
     public static bool Asked(string raw) => AskRx.IsMatch(raw.Trim().TrimEnd('.', '!'));
 
+    /// <summary>Sayfada biten testin sonucu, zamanıyla; ForAi bunu okur.</summary>
+    public static void Save(double down, double up, double ping)
+        => Store.Save(File, new Result { Down = down, Up = up, Ping = ping, At = Time.Now });
+
     public static string ForAi()
     {
         if (!Store.TryLoad<Result>(File, out var r) || r.At == 0)

@@ -280,6 +280,7 @@ sealed partial class WelvavelContext : ApplicationContext
             }
             if (Json.Has(a, "offsetTop")) { s.DockOffsetTop = Json.Num(a, "offsetTop", 0); placeAgain = true; }
             if (Json.Has(a, "videoRec") || Json.Has(a, "replayBuffer") || Json.Has(a, "replaySeconds")
+                || Json.Has(a, "replayOn") || Json.Has(a, "replayAlways") || Json.Has(a, "replayVoice")
                 || Json.Has(a, "recAudio") || Json.Has(a, "replayUi") || Json.Has(a, "overlayClock")
                 || Json.Has(a, "openGrab") || Json.Has(a, "openGrabClip"))
                 replayChanged = true;
@@ -345,6 +346,82 @@ sealed partial class WelvavelContext : ApplicationContext
             if (Json.Has(a, "cloudKeywords")) s.CloudKeywords = Json.Bool(a, "cloudKeywords");
             if (Json.Has(a, "gameOverlay")) s.GameOverlay = Json.Bool(a, "gameOverlay");
             if (Json.Has(a, "overlayOnlyGames")) s.OverlayOnlyGames = Json.Bool(a, "overlayOnlyGames");
+            // Sayfanın ve sohbetin değiştirdiği diğer ayarlar; sayılar sohbetteki sınırlarda kalır
+            if (Json.Has(a, "allowActions")) s.AllowActions = Json.Bool(a, "allowActions");
+            if (Json.Has(a, "allowCommands")) s.AllowCommands = Json.Bool(a, "allowCommands");
+            if (Json.Has(a, "claudePath")) s.ClaudePath = Json.Str(a, "claudePath");
+            if (Json.Has(a, "claudeStyle")) s.ClaudeStyle = Json.Str(a, "claudeStyle", "chat");
+            if (Json.Has(a, "chatMemoryMinutes")) s.ChatMemoryMinutes = Json.Num(a, "chatMemoryMinutes", 1440);
+            if (Json.Has(a, "nickname")) s.Nickname = Json.Str(a, "nickname");
+            if (Json.Has(a, "birthday")) s.Birthday = Json.Str(a, "birthday");
+            if (Json.Has(a, "costume")) s.Costume = Json.Str(a, "costume") is { Length: > 0 } co && co != "none" ? co : null;
+            if (Json.Has(a, "missYou")) s.MissYou = Json.Bool(a, "missYou");
+            if (Json.Has(a, "missYouHours")) s.MissYouHours = Json.Num(a, "missYouHours", 4);
+            if (Json.Has(a, "missWhenAway")) s.MissWhenAway = Json.Bool(a, "missWhenAway");
+            if (Json.Has(a, "soundPack")) s.SoundPack = Json.Str(a, "soundPack", "classic");
+            if (Json.Has(a, "specialSounds")) s.SpecialSounds = Json.Bool(a, "specialSounds");
+            if (Json.Has(a, "timerAlarm")) s.TimerAlarm = Json.Bool(a, "timerAlarm");
+            if (Json.Has(a, "danceWithMusic")) s.DanceWithMusic = Json.Bool(a, "danceWithMusic");
+            if (Json.Has(a, "quietInFullscreen")) s.QuietInFullscreen = Json.Bool(a, "quietInFullscreen");
+            if (Json.Has(a, "notifySeconds")) s.NotifySeconds = Math.Clamp(Json.Num(a, "notifySeconds", 8), 3, 60);
+            if (Json.Has(a, "notesFrom")) s.NotesFrom = Json.Str(a, "notesFrom");
+            if (Json.Has(a, "hoverOpen")) s.HoverOpen = Json.Bool(a, "hoverOpen");
+            if (Json.Has(a, "dockPinned")) s.DockPinned = Json.Bool(a, "dockPinned");
+            if (Json.Has(a, "altMode")) s.AltMode = Json.Str(a, "altMode", "normal");
+            if (Json.Has(a, "hideDistance")) s.HideDistance = Json.Num(a, "hideDistance", 150);
+            if (Json.Has(a, "uiZoom")) { s.UiZoom = Math.Clamp(Json.Num(a, "uiZoom", 100), 50, 200); rezoom = true; }
+            if (Json.Has(a, "convPinned")) s.ConvPinned = Json.Bool(a, "convPinned");
+            if (Json.Has(a, "sysItems")) s.SysItems = Strings(a, "sysItems");
+            if (Json.Has(a, "finTabOrder")) s.FinTabOrder = Strings(a, "finTabOrder");
+            if (Json.Has(a, "finTabHidden")) s.FinTabHidden = Strings(a, "finTabHidden");
+            if (Json.Has(a, "autoGameMode")) s.AutoGameMode = Json.Bool(a, "autoGameMode");
+            if (Json.Has(a, "gameSummon")) s.GameSummon = Json.Str(a, "gameSummon", "hotkey");
+            if (Json.Has(a, "gpuShare")) s.GpuShare = Json.Num(a, "gpuShare", 50);
+            if (Json.Has(a, "drawFps")) s.DrawFps = Json.Num(a, "drawFps", 0);
+            if (Json.Has(a, "drawInGames")) s.DrawInGames = Json.Bool(a, "drawInGames");
+            if (Json.Has(a, "hotkeyZoomOn")) s.HotkeyZoomOn = Json.Bool(a, "hotkeyZoomOn");
+            if (Json.Has(a, "benchSeconds")) s.BenchSeconds = Json.Num(a, "benchSeconds", 60);
+            if (Json.Has(a, "overlayItems")) s.OverlayItems = Strings(a, "overlayItems");
+            if (Json.Has(a, "overlayPos")) s.OverlayPos = Json.Str(a, "overlayPos", "tl");
+            if (Json.Has(a, "overlayLayout")) s.OverlayLayout = Json.Str(a, "overlayLayout", "list");
+            if (Json.Has(a, "overlaySize")) s.OverlaySize = Json.Num(a, "overlaySize", 14);
+            if (Json.Has(a, "overlayBg")) s.OverlayBg = Json.Num(a, "overlayBg", 55);
+            if (Json.Has(a, "replayOn")) s.ReplayOn = Json.Bool(a, "replayOn");
+            if (Json.Has(a, "replayAlways")) s.ReplayAlways = Json.Bool(a, "replayAlways");
+            if (Json.Has(a, "replayVoice")) s.ReplayVoice = Json.Bool(a, "replayVoice");
+            if (Json.Has(a, "replaySeconds")) s.ReplaySeconds = Json.Num(a, "replaySeconds", 30);
+            if (Json.Has(a, "tempAlert")) s.TempAlert = Json.Bool(a, "tempAlert");
+            if (Json.Has(a, "tempAlertCpu")) s.TempAlertCpu = Json.Num(a, "tempAlertCpu", 95);
+            if (Json.Has(a, "tempAlertGpu")) s.TempAlertGpu = Json.Num(a, "tempAlertGpu", 87);
+            if (Json.Has(a, "restReminder")) s.RestReminder = Json.Bool(a, "restReminder");
+            if (Json.Has(a, "restMinutes")) s.RestMinutes = Math.Clamp(Json.Num(a, "restMinutes", 90), 20, 600);
+            if (Json.Has(a, "screenTime")) s.ScreenTime = Json.Bool(a, "screenTime");
+            if (Json.Has(a, "weeklySummary")) s.WeeklySummary = Json.Bool(a, "weeklySummary");
+            if (Json.Has(a, "morningSummary")) s.MorningSummary = Json.Bool(a, "morningSummary");
+            if (Json.Has(a, "calendarRemindMinutes")) s.CalendarRemindMinutes = Json.Num(a, "calendarRemindMinutes", 10);
+            if (Json.Has(a, "mailNotify")) s.MailNotify = Json.Bool(a, "mailNotify");
+            if (Json.Has(a, "winNotify")) s.WinNotify = Json.Bool(a, "winNotify");
+            if (Json.Has(a, "updateNotify")) s.UpdateNotify = Json.Bool(a, "updateNotify");
+            if (Json.Has(a, "autoUpdate")) s.AutoUpdate = Json.Bool(a, "autoUpdate");
+            if (Json.Has(a, "meetingMode")) s.MeetingMode = Json.Bool(a, "meetingMode");
+            if (Json.Has(a, "meetingHide")) s.MeetingHide = Json.Bool(a, "meetingHide");
+            if (Json.Has(a, "clipHistory")) s.ClipHistory = Json.Bool(a, "clipHistory");
+            if (Json.Has(a, "crossClip")) s.CrossClip = Json.Bool(a, "crossClip");
+            if (Json.Has(a, "textShortcuts")) s.TextShortcuts = Json.Bool(a, "textShortcuts");
+            if (Json.Has(a, "quickLook")) s.QuickLook = Json.Bool(a, "quickLook");
+            if (Json.Has(a, "tidySuggest")) s.TidySuggest = Json.Bool(a, "tidySuggest");
+            if (Json.Has(a, "weatherFx")) s.WeatherFx = Json.Bool(a, "weatherFx");
+            if (Json.Has(a, "weatherPlace")) s.WeatherPlace = Json.Str(a, "weatherPlace");
+            if (Json.Has(a, "voiceLanguage")) s.VoiceLanguage = Json.Str(a, "voiceLanguage", "dock");
+            if (Json.Has(a, "voiceSensitivity")) s.VoiceSensitivity = Json.Num(a, "voiceSensitivity", 1);
+            if (Json.Has(a, "roomPinned")) s.RoomPinned = Json.Bool(a, "roomPinned");
+            if (Json.Has(a, "roomSize")) s.RoomSize = Json.Str(a, "roomSize", "m");
+            if (Json.Has(a, "roomOpacity")) s.RoomOpacity = Json.Num(a, "roomOpacity", 100);
+            if (Json.Has(a, "roomNotify")) s.RoomNotify = Json.Bool(a, "roomNotify");
+            if (Json.Has(a, "roomOverlay")) s.RoomOverlay = Json.Bool(a, "roomOverlay");
+            if (Json.Has(a, "roomOverlayGames")) s.RoomOverlayGames = Json.Bool(a, "roomOverlayGames");
+            if (Json.Has(a, "roomOverlayPos")) s.RoomOverlayPos = Json.Str(a, "roomOverlayPos", "lt");
+            if (Json.Has(a, "roomOverlayDim")) s.RoomOverlayDim = Json.Num(a, "roomOverlayDim", 25);
             if (Json.Has(a, "hotkeyMeta") || Json.Has(a, "hotkeys") || Json.Has(a, "hotkeyText") || Json.Has(a, "hotkeyClip") || Json.Has(a, "overlayToggle") || Json.Has(a, "overlayClear") || Json.Has(a, "gameOverlay") || Json.Has(a, "overlayItems") || Json.Has(a, "overlayPos") || Json.Has(a, "overlayOnlyGames") || Json.Has(a, "tempAlert") || Json.Has(a, "weatherFx") || Json.Has(a, "weatherPlace") || Json.Has(a, "quickMenu") || Json.Has(a, "dockHide") || Json.Has(a, "edgeOnly") || Json.Has(a, "edgeReveal") || Json.Has(a, "ticker") || Json.Has(a, "tickerWidth") || Json.Has(a, "tickerClock") || Json.Has(a, "cameraOn") || Json.Has(a, "chatHotkey") || Json.Has(a, "calcKey") || Json.Has(a, "phonebookKey")) hotkey = true;
             if (Json.Has(a, "labels") || Json.Has(a, "iconLayout") || Json.Has(a, "dockHide") || Json.Has(a, "dockStyle")
                 || Json.Has(a, "dockFrame") || Json.Has(a, "dockRadius") || Json.Has(a, "dockShadow") || Json.Has(a, "dockGlow")
@@ -391,6 +468,8 @@ sealed partial class WelvavelContext : ApplicationContext
             Dock.RegisterHotkeys();
             Dock.Push("hotkeys", Dock.HotkeyList());
         }
+        if (Json.Has(a, "textShortcuts") || Json.Has(a, "quickLook")) TextShortcuts.Refresh();
+        if (Json.Has(a, "hotkeyZoomOn") || Json.Has(a, "drawInGames")) InputHooks.Refresh();
         if (Json.Has(a, "winNotify")) { if (SettingsStore.Current.WinNotify) winNotify.Start(); else winNotify.Stop(); }
         if (Json.Has(a, "meetingMode")) CheckMeeting();
         if (Json.Has(a, "meetingHide")) ApplyCaptureAffinity();

@@ -55,7 +55,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "steamBuy": SteamApi.Buy(); return null;
 
             // ---- AI chat
-            case "chatSend": return await ChatSendAsync(a);
+            case "chatSend": return await ChatSendAsync(a, routines: true);
             case "chatStop": claude.Cancel(); api.Cancel(); cli.Cancel(); ollama.Cancel(); return null;
             case "chatNew": claude.NewChat(); api.NewChat(); cli.NewChat(); ollama.Cancel(); return null;
             case "chatSave": Store.Save(ChatsFile, Json.Obj(a, "chats")); return null;
@@ -88,7 +88,10 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "todoList": return Todos.Snapshot();
             case "todoAdd": Todos.Add(Json.Str(a, "text"), Opt(a, "due"), Opt(a, "at")); return Todos.Snapshot();
             case "todoEdit": Todos.Edit(Json.Str(a, "id"), Opt(a, "text"), Opt(a, "due"), Opt(a, "at"), Json.Has(a, "due")); return Todos.Snapshot();
-            case "todoDone": Todos.SetDone(Json.Str(a, "id"), Json.Bool(a, "done")); return Todos.Snapshot();
+            case "todoDone":
+                Todos.SetDone(Json.Str(a, "id"), Json.Bool(a, "done"));
+                if (Json.Bool(a, "done")) Achievements.Hit("todo");
+                return Todos.Snapshot();
             case "todoSnooze": Todos.Snooze(Json.Str(a, "id"), Json.Num(a, "minutes", 60)); return Todos.Snapshot();
             case "todoDelete": Todos.Delete(Json.Str(a, "id")); return Todos.Snapshot();
             case "todoClearDone": Todos.ClearDone(); return Todos.Snapshot();
@@ -96,7 +99,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             // ---- notes
             case "notesList": return NoteStore.List();
             case "noteGet": return NoteStore.Get(Json.Str(a, "id"));
-            case "noteNew": return NoteStore.New();
+            case "noteNew": Achievements.Hit("memo"); return NoteStore.New();
             case "noteSave": NoteStore.Save(Json.Str(a, "id"), Json.Str(a, "html")); return null;
             case "noteDelete": NoteStore.Delete(Json.Str(a, "id")); return NoteStore.List();
             case "noteAttach": return NoteStore.Attach(Json.Str(a, "id"), Strings(a, "paths"));
@@ -240,6 +243,8 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "statsGet":
                 var (total, top, tours, tourMin, days) = ScreenTime.Totals(Json.Num(a, "days", 7));
                 return new { total, top = top.Select(x => new { x.label, x.sec }), tours, tourMin, days };
+            case "focusDone": ScreenTime.Tour((int)Json.Num(a, "minutes")); Achievements.Hit("focus"); return null;
+            case "speedTestDone": SpeedTest.Save(Json.Dbl(a, "down"), Json.Dbl(a, "up"), Json.Dbl(a, "ping")); return null;
 
             // ---- file converter
             case "convertPick": return await ConvPickAsync();
@@ -335,6 +340,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "gitSelect": SettingsStore.Update(s => s.GitCurrent = Json.Str(a, "path")); return await GitState();
             case "gitDiff": return new { diff = await GitAsync("diff", "HEAD", "--", Json.Str(a, "file")) };
             case "gitCommit":
+                if (string.IsNullOrWhiteSpace(Json.Str(a, "message"))) throw new Exception(L.T("Commit mesajı boş.", "The commit message is empty."));
                 await GitAsync("add", "-A");
                 await GitAsync("commit", "-m", Json.Str(a, "message"));
                 return await GitState();
@@ -343,7 +349,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             case "gitFetch": await GitAsync("fetch"); return await GitState();
             case "gitSwitch": await GitAsync("switch", Json.Str(a, "branch")); return await GitState();
             case "gitBranchNew": await GitAsync("switch", "-c", Json.Str(a, "branch")); return await GitState();
-            case "gitDiscard": await GitAsync("checkout", "--", Json.Str(a, "file")); return await GitState();
+            case "gitDiscard": await GitAsync("checkout", "HEAD", "--", Json.Str(a, "file")); return await GitState();
 
             // ---- routines, achievements
             case "routines": return Routines.Snapshot();
@@ -378,7 +384,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 
     /// <summary>A money amount: a number, or a string the page passed as typed.</summary>
     private static decimal Dec(JsonElement a, string name) => Json.Obj(a, name) is var v && v.ValueKind == JsonValueKind.Number
-        ? v.GetDecimal() : decimal.TryParse(Json.Str(a, name), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
+        ? v.GetDecimal() : ParseMoney(Json.Str(a, name), null) ?? 0m;
 
     private static uint Uid(JsonElement a) => (uint)Json.Num(a, "uid");
 
@@ -390,7 +396,9 @@ internal sealed partial class WelvavelContext : ApplicationContext
         var key = Json.Str(a, "key");
         var def = Hotkeys.All.FirstOrDefault(d => d.Key == key) ?? throw new Exception(L.T("Bilinmeyen kısayol.", "Unknown shortcut."));
         string? combo = null;
-        if (Opt(a, "combo") is { } c && (combo = Hotkeys.Norm(c)) == null) throw new Exception(L.T("Bu tuş birleşimi kullanılamaz.", "That key combination can't be used."));
+        // Custom'ın kuralı: eylemin alamayacağı birleşim (move yalnızca fare; draw sol tık değil) de reddedilir
+        if (Opt(a, "combo") is { } c && ((combo = Hotkeys.Norm(c)) == null
+                || Hotkeys.Custom(new WelvavelSettings { HotkeyCombos = { [def.Key] = combo } }, def.Key) == null)) throw new Exception(L.T("Bu tuş birleşimi kullanılamaz.", "That key combination can't be used."));
         SettingsStore.Update(s =>
         {
             if (Json.Has(a, "combo")) { if (combo == null) s.HotkeyCombos.Remove(def.Key); else s.HotkeyCombos[def.Key] = combo; }
@@ -406,11 +414,17 @@ internal sealed partial class WelvavelContext : ApplicationContext
     /// local assistant), as WelvavelContext.26 orders them; anything else goes to the chosen
     /// provider's streaming service, whose events reach the page as "claude" pushes.
     /// </summary>
-    private async Task<object?> ChatSendAsync(JsonElement a)
+    private async Task<object?> ChatSendAsync(JsonElement a, bool routines)
     {
         var text = Json.Str(a, "text").Trim();
         if (text.Length == 0) throw new Exception(L.T("Soru boş.", "The question is empty."));
         Achievements.Chat();
+        // Sözü bir rutine uyuyorsa rutin çalışır (bekleme adımları arka planda sürer)
+        if (routines && Routines.Find(text) is { } routine)
+        {
+            _ = RunRoutineAsync(routine);
+            return new { local = true, routine = routine.Name };
+        }
         var r = TryCapture(text) ?? TryQrMake(text) ?? TryBench(text) ?? TryReplay(text) ?? TryFilter(text)
             ?? await TryHoldingsAsync(text) ?? await TryConvertAsync(text) ?? await WeatherAskAsync(text)
             ?? await TryPlayAsync(text, "") ?? TryLocal(text);
@@ -422,8 +436,9 @@ internal sealed partial class WelvavelContext : ApplicationContext
                 Dock.Push("premiumNeed", new { feature = r.Premium });
                 return new { local = true, feature = r.Premium };
             }
-            Dock.Push("claude", new { type = "done", text = r.Text, extras = r.Actions, commands = new List<string>(), choices = new List<string>(),
-                handoff = (string?)null, local = true, panel = r.Panel, query = r.Query });
+            PushLocal(r.Text, r.Actions, r.Panel, r.Query);
+            // Sohbetten dil değişimi: sayfa chatLang ile geçer (ApplyChatSetting'teki gibi)
+            if (r.Lang != null) Dock.Push("chatLang", new { code = r.Lang });
             return new { local = true };
         }
 
@@ -454,6 +469,43 @@ internal sealed partial class WelvavelContext : ApplicationContext
         }
         _ = AskAsync();
         return new { provider };
+    }
+
+    /// <summary>A local answer reaches the page as the chat's finished answer.</summary>
+    private void PushLocal(string text, object actions, string? panel, string? query)
+        => Dock.Push("claude", new { type = "done", text, extras = actions, commands = new List<string>(), choices = new List<string>(),
+            handoff = (string?)null, local = true, panel, query });
+
+    /// <summary>
+    /// Bir rutinin adımları sırayla: open, music, volume, dnd, focus, timer ve command sayfanın
+    /// intent mesajı gibi HandleIntentAsync'ten geçer; wait Num saniye bekler; say metnini yerel
+    /// cevap olarak söyler; ask metnini sohbete sorar. Her adımın cevabı sayfaya yerel cevap gibi gider.
+    /// </summary>
+    private async Task RunRoutineAsync(Routine routine)
+    {
+        Log.Write("rutin", "çalışıyor: " + routine.Name);
+        try
+        {
+            foreach (var step in routine.Steps)
+            {
+                switch (step.Type)
+                {
+                    case "wait": await Task.Delay(step.Num * 1000); break;
+                    case "say": PushLocal(step.Text, new List<string>(), null, null); break;
+                    case "ask": await ChatSendAsync(JsonSerializer.SerializeToElement(new { text = step.Text }), routines: false); break;
+                    default:
+                        var o = JsonSerializer.SerializeToElement(await HandleIntentAsync(JsonSerializer.SerializeToElement(
+                            new { type = step.Type, text = step.Text, arg = step.Arg, num = step.Num })), Json.Options);
+                        if (Opt(o, "feature") is { } feature) Dock.Push("premiumNeed", new { feature });
+                        else if (Json.Str(o, "text").Length > 0 || Json.Arr(o, "actions").Length > 0)
+                            PushLocal(Json.Str(o, "text"), Json.Obj(o, "actions"), Opt(o, "panel"), Opt(o, "query"));
+                        break;
+                }
+            }
+        }
+        catch (Exception e) { Log.Write("rutin", routine.Name + ": " + e.Message); }
+        Routines.Ran(routine.Id);
+        Achievements.Hit("routine");
     }
 
     /// <summary>Runs git in the chosen repository; its output, or its error as the exception.</summary>

@@ -238,6 +238,9 @@ public class DockTests(DockApp fx)
     {
         Ok(fx.Send("finAdd", new { type = "out", amount = 12.5, cat = "market", note = "bread", date = DateTime.Today.ToString("yyyy-MM-dd") }));
         Assert.Contains(Finance.Data.Items, m => m.Note == "bread" && m.Amount == 12.5m);
+        // An amount as typed, with the decimal comma.
+        Ok(fx.Send("finAdd", new { type = "out", amount = "12,50", cat = "market", note = "milk", date = DateTime.Today.ToString("yyyy-MM-dd") }));
+        Assert.Contains(Finance.Data.Items, m => m.Note == "milk" && m.Amount == 12.5m);
     }
 
     [Fact]
@@ -298,6 +301,20 @@ public class DockTests(DockApp fx)
         File.WriteAllText(Path.Combine(repo, "a.txt"), "one");
         Assert.Equal(repo, Json.Str(Ok(fx.Send("gitAdd", new { path = repo })), "current"));
         Assert.Contains("first commit", JsonSerializer.Serialize(Ok(fx.Send("gitCommit", new { message = "first commit" }))));
+        string Git(string a)
+        {
+            var p = Process.Start(new ProcessStartInfo("git", a) { WorkingDirectory = repo, UseShellExecute = false, RedirectStandardOutput = true })!;
+            var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
+        }
+        // An empty message is refused before anything is staged.
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "two");
+        Assert.False(Json.Bool(fx.Send("gitCommit", new { message = " " }), "ok"));
+        Assert.Equal("", Git("diff --cached --name-only"));
+        // A staged change is discarded too.
+        Git("add a.txt");
+        Ok(fx.Send("gitDiscard", new { file = "a.txt" }));
+        Assert.Equal("one", File.ReadAllText(Path.Combine(repo, "a.txt")));
+        Assert.Equal("", Git("status --porcelain"));
     }
 
     [Fact]
