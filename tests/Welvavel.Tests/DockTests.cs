@@ -36,6 +36,7 @@ public sealed class DockApp : IDisposable
         Environment.SetEnvironmentVariable("WELVAVEL_GEMINI_URL", "http://127.0.0.1:11435");
         Environment.SetEnvironmentVariable("WELVAVEL_SEARCH_URL", "http://127.0.0.1:11435/html/");
         Environment.SetEnvironmentVariable("WELVAVEL_FIRESTORE_URL", cloud.Url + "v1/");
+        SettingsStore.Load();   // as Main does: from here on the settings are saved to the data folder
         var u = cloud.SignIn("dock@example.test");
         uid = u.Uid;
         SettingsStore.Update(s =>
@@ -164,12 +165,31 @@ public class DockTests(DockApp fx)
     [Fact]
     public void Settings_from_the_page_are_stored_and_answered()
     {
-        var data = Ok(fx.Send("settings", new { dnd = true, volume = 40 }));
+        var data = Ok(fx.Send("settings", new { dnd = true, volume = 40, restReminder = false, restMinutes = 5, nickname = "Ayse", roomSize = "l", replayOn = true }));
         Assert.True(Json.Bool(data, "dnd"));
-        Assert.True(SettingsStore.Current.Dnd);
-        Assert.Equal(40, SettingsStore.Current.Volume);
+        Assert.Equal(20, Json.Num(data, "restMinutes"));   // clamped to the chat's 20-600
+        SettingsStore.Load();   // read again from disk
+        var s = SettingsStore.Current;
+        Assert.Equal((40, false, 20, "Ayse", "l", true), (s.Volume, s.RestReminder, s.RestMinutes, s.Nickname, s.RoomSize, s.ReplayOn));
+        fx.Send("settings", new { restReminder = true, replayOn = false });
         fx.Send("dnd", new { on = false });
         Assert.False(SettingsStore.Current.Dnd);
+    }
+
+    [Fact]
+    public void The_chat_changes_a_setting_and_the_language_and_a_shortcut_takes_only_a_usable_combo()
+    {
+        fx.Premium(false);
+        Ok(fx.Send("chatSend", new { text = "[[ayar|restMinutes|45]]" }));
+        Assert.NotNull(fx.Pushed("claude", d => Json.Str(d, "type") == "done" && JsonSerializer.Serialize(d).Contains("45"), 60));
+        Assert.Equal(45, SettingsStore.Current.RestMinutes);
+
+        Ok(fx.Send("chatSend", new { text = "change your language to German" }));
+        Assert.NotNull(fx.Pushed("chatLang", d => Json.Str(d, "code") == "de"));
+
+        // "move" takes mouse combos only.
+        Assert.False(Json.Bool(fx.Send("hotkeySet", new { key = "move", combo = "Ctrl+J" }), "ok"));
+        Assert.DoesNotContain("move", SettingsStore.Current.HotkeyCombos.Keys);
     }
 
     [Fact]
@@ -318,9 +338,28 @@ public class DockTests(DockApp fx)
     }
 
     [Fact]
-    public void Routines_and_page_achievements_are_kept()
+    public void Routines_run_from_their_phrase_and_achievements_are_counted()
     {
-        Assert.Contains("good night", JsonSerializer.Serialize(Ok(fx.Send("routineSave", new { name = "Night", phrases = new[] { "good night" }, steps = new[] { new { type = "dnd", arg = "on" } } }))));
+        fx.Premium(true);
+        var steps = new object[] { new { type = "dnd", arg = "on" }, new { type = "timer", num = 5, text = "Sleep" }, new { type = "say", text = "Sweet dreams" } };
+        Assert.Contains("good night", JsonSerializer.Serialize(Ok(fx.Send("routineSave", new { name = "Night", phrases = new[] { "good night" }, steps }))));
+        Assert.True(Json.Bool(Ok(fx.Send("chatSend", new { text = "Good night" })), "local"));
+        Assert.NotNull(fx.Pushed("claude", d => JsonSerializer.Serialize(d).Contains("reminder in 5 minutes")));
+        Assert.NotNull(fx.Pushed("claude", d => Json.Str(d, "text") == "Sweet dreams"));
+        Assert.True(SettingsStore.Current.Dnd);
+        Assert.True(Routines.AnyRun);
+        fx.Send("dnd", new { on = false });
+
+        // A finished focus round shows in the statistics, a todo done counts toward todo10.
+        int tours = (int)Json.Num(Ok(fx.Send("statsGet", new { days = 1 })), "tours");
+        fx.Send("focusDone", new { minutes = 25 });
+        Assert.Equal(tours + 1, Json.Num(Ok(fx.Send("statsGet", new { days = 1 })), "tours"));
+        int Todo10() => (int)Json.Num(Ok(fx.Send("achv")).EnumerateArray().First(a => Json.Str(a, "id") == "todo10"), "progress");
+        int before = Todo10();
+        var id = Json.Str(Json.Obj(Ok(fx.Send("todoAdd", new { text = "Water the plants" })), "items").EnumerateArray().First(t => Json.Str(t, "text") == "Water the plants"), "id");
+        fx.Send("todoDone", new { id, done = true });
+        Assert.Equal(Math.Min(10, before + 1), Todo10());
+
         fx.Send("achvHit", new { key = "tickle" });
         Assert.Contains(Ok(fx.Send("achv")).EnumerateArray(), a => Json.Str(a, "id") == "tickle" && Json.Num(a, "progress") == 1);
     }
