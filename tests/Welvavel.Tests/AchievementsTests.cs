@@ -16,7 +16,9 @@ public class AchievementsTests
             Achievements.Hit("panels", "panel5");
             Achievements.Hit("panels", "panel6");
             for (int i = 0; i < 10; i++) Achievements.Hit("focus");
-            Assert.Equal(["explorer", "focus1", "focus10"], got.Where(x => x is "explorer" or "focus1" or "focus10"));
+            // focus1 may have opened already: the program's tests finish focus rounds in this process.
+            Assert.Equal(["explorer", "focus10"], got.Where(x => x is "explorer" or "focus10"));
+            Assert.True(Achievements.Has("focus1"));
         }
         finally { Achievements.Unlocked -= on; }
         var file = File.ReadAllText(Paths.Of("basarimlar.json"));
