@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.Web.WebView2.Core (the environment, settings, shared buffers, web resource
 // responses, cookies, event arguments and enums the program calls): the Edge WebView2 runtime can't run on
 // this machine. Nothing is rendered; settings, virtual-host mappings and filters are accepted, shared
-// buffers are real memory, and the page's part is played by CoreWebView2 from WELVAVEL_PAGE.
+// buffers are real memory, and the page's part is played by CoreWebView2 from the page's WELVAVEL_PAGE* file.
 using System.Runtime.InteropServices;
 
 namespace Microsoft.Web.WebView2.Core

@@ -1,12 +1,15 @@
 // Stand-in for Microsoft.Web.WebView2.Core.CoreWebView2, the browser engine behind a WebView2 control: the
 // Edge runtime can't run on this machine, so no page loads or renders. It plays the page's part instead:
-// when WELVAVEL_PAGE names a file, after Navigate it sends each line (a JSON message such as
-// {"id":1,"cmd":"ready"}) through WebMessageReceived with Source set to the navigated address, in order,
-// waiting for the reply that carries the same id (at most 60 s) before the next; a line without an id (or
-// id 0) expects no reply. Every PostWebMessageAsJson is appended as one line to the file named by
-// WELVAVEL_PAGE_LOG (else standard output). A file is played once per process, by the first view that
-// navigates while it is named, so a reload or a second window does not repeat its commands.
-// Events are raised on the UI thread, as the real engine does.
+// after Navigate to one of the program's pages, the file that the page's variable names is played:
+// WELVAVEL_PAGE for the dock's index.html, WELVAVEL_PAGE_DETACH for a detached panel (index.html with
+// detach= in its address), WELVAVEL_PAGE_ROOMS for rooms.html, WELVAVEL_PAGE_ZOOM for zoom.html; other
+// addresses play nothing. Each line (a JSON message such as {"id":1,"cmd":"ready"}) goes through
+// WebMessageReceived with Source set to the navigated address, in order, waiting for the reply that
+// carries the same id (at most 60 s) before the next; a line without an id (or id 0) expects no reply.
+// Every PostWebMessageAsJson is appended as one line to the file named by WELVAVEL_PAGE_LOG (else
+// standard output). A file is played once per process, by the first view of its page that navigates
+// while it is named, so a reload or a second window does not repeat its commands; a file not played
+// before is played. Events are raised on the UI thread, as the real engine does.
 using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core
@@ -54,8 +57,8 @@ namespace Microsoft.Web.WebView2.Core
             if (starting.Cancel) { NavigationCompleted?.Invoke(this, new(false)); return; }
             if (Source != uri) { Source = uri; SourceChanged?.Invoke(this, new()); }
             NavigationCompleted?.Invoke(this, new(true));
-            var page = System.Environment.GetEnvironmentVariable("WELVAVEL_PAGE");
-            if (string.IsNullOrEmpty(page) || uri == "about:blank") return;
+            var page = PageVariable(uri) is { } name ? System.Environment.GetEnvironmentVariable(name) : null;
+            if (string.IsNullOrEmpty(page)) return;
             lock (Played) if (!Played.Add(Path.GetFullPath(page))) return;
             Play(File.ReadAllLines(page), uri);
         }, null);
@@ -74,6 +77,15 @@ namespace Microsoft.Web.WebView2.Core
                 await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(60)));
                 lock (waiting) waiting.Remove(id);
             }
+        }
+
+        /// <summary>The variable naming the file that plays the page at this address; null for any other address.</summary>
+        private static string? PageVariable(string uri)
+        {
+            if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)) return null;
+            return u.AbsolutePath.EndsWith("/index.html") ? (u.Query.Contains("detach=") ? "WELVAVEL_PAGE_DETACH" : "WELVAVEL_PAGE")
+                : u.AbsolutePath.EndsWith("/rooms.html") ? "WELVAVEL_PAGE_ROOMS"
+                : u.AbsolutePath.EndsWith("/zoom.html") ? "WELVAVEL_PAGE_ZOOM" : null;
         }
 
         /// <summary>A message's top-level numeric "id"; 0 when it has none or is not JSON.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Web.WebView2.WinForms.WebView2: the Edge WebView2 runtime can't run on this
 // machine. This is a real WinForms Control (it docks, sizes and paints its background colour) whose
-// CoreWebView2 plays the page's part from WELVAVEL_PAGE instead of rendering one (see CoreWebView2.cs).
+// CoreWebView2 plays the page's part from the page's WELVAVEL_PAGE* file instead of rendering one (see CoreWebView2.cs).
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;

@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace Welvavel.Tests;
 
 /// <summary>
-/// The room window's chains on the shared program: each test plays its page from a WELVAVEL_PAGE file
-/// in a room window made anew (the stand-in plays a file once, for the first view that navigates), and
+/// The room window's chains on the shared program: each test plays its page from a WELVAVEL_PAGE_ROOMS file
+/// in a room window made anew (the stand-in plays a file once, for the first rooms view that navigates), and
 /// reads the window's replies and events ({type, …}) from the program's WELVAVEL_PAGE_LOG.
 /// </summary>
 [Collection("program")]
@@ -18,13 +18,13 @@ public class RoomsTests(DockApp fx)
     /// <summary>The page's lines for the next room window; the one standing is closed first.</summary>
     void Page(params string[] lines)
     {
-        // The dock's page boots first: its first navigation may not take the room page.
+        // The dock's page boots first: the room window the program then makes itself may not take this page.
         if (!fx.App.Dock.WebReady.IsCompleted) fx.Send("ready");
         fx.OnUi(() => { RoomWindow.Current?.Dispose(); return 0; });
         var page = Path.Combine(Path.GetTempPath(), "welvavel-rooms-" + Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllLines(page, lines);
         mark = Lines().Count();
-        Environment.SetEnvironmentVariable("WELVAVEL_PAGE", page);
+        Environment.SetEnvironmentVariable("WELVAVEL_PAGE_ROOMS", page);
     }
 
     static RoomWindow Open(DockApp fx) => fx.OnUi(() => RoomWindow.Ensure(fx.App));
@@ -67,6 +67,14 @@ public class RoomsTests(DockApp fx)
         Assert.Equal(Flavor.RoomRelay, boot.Obj("data").Str("relay"));
         Assert.Equal("selam", Reply(3).Obj("data")[0].Str("t"));
         Assert.Equal("x1", RoomStore.Messages(rid).Single().Str("id"));
+    }
+
+    [Fact]
+    public void The_room_window_the_dock_page_opens_plays_its_own_page()
+    {
+        Page("""{"id":1,"cmd":"ready"}""", """{"id":2,"cmd":"roomMessages","args":{"rid":"AAAAAAAAAAAAAAAAAAAAAA"}}""");
+        Assert.True(fx.Send("rooms").Bool("ok"));   // from the dock's own page (WELVAVEL_PAGE)
+        Assert.True(Reply(2).Bool("ok"), Reply(2).Str("error"));
     }
 
     [Fact]
