@@ -325,7 +325,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         // catalogue.
         if (MusicPlatform() == "spotify" && await SpotifySearchAsync(q) is { Count: > 0 } mine) return mine;
         var country = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
-        using var doc = System.Text.Json.JsonDocument.Parse(await musicHttp.GetStringAsync($"https://itunes.apple.com/search?term={Uri.EscapeDataString(q)}&media=music&entity=song&limit=10&country={country}"));
+        using var doc = System.Text.Json.JsonDocument.Parse(await musicHttp.GetStringAsync(At("WELVAVEL_ITUNES_URL", $"https://itunes.apple.com/search?term={Uri.EscapeDataString(q)}&media=music&entity=song&limit=10&country={country}")));
         var all = new List<Song>();
         foreach (var it in AiCatalog.EnumerateArrayOrEmpty(Json.Obj(doc.RootElement, "results")))
         {

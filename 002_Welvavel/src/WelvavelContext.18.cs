@@ -169,11 +169,16 @@ sealed partial class WelvavelContext : ApplicationContext
         return new[] { (c, "zh"), (c + "市", "zh"), (c + "市", "ja"), (c + "都", "ja") };
     }
 
+    /// <summary>Değişken (WELVAVEL_WEATHER_URL, WELVAVEL_ITUNES_URL) doluysa istek aynı yol ve sorguyla oraya gider
+    /// (yerel deneme sunucusu); boşsa kendi servisine.</summary>
+    static string At(string variable, string url) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } u ? u.TrimEnd('/') + new Uri(url).PathAndQuery : url;
+
     static async Task<(string Name, double Lat, double Lon)?> GeocodeAsync(string city, string? lang = null)
     {
         lang ??= L.Code;
         var gurl = "https://geocoding-api.open-meteo.com/v1/search?name=" + Uri.EscapeDataString(city) + "&count=1&format=json&language=" + lang;
-        using var gj = JsonDocument.Parse(await weatherHttp.GetStringAsync(gurl));
+        using var gj = JsonDocument.Parse(await weatherHttp.GetStringAsync(At("WELVAVEL_WEATHER_URL", gurl)));
         // A missing or empty "results" array yields a default element, which leads to null.
         var first = AiCatalog.EnumerateArrayOrEmpty(Json.Obj(gj.RootElement, "results")).FirstOrDefault();
         return first.ValueKind != JsonValueKind.Object ? null
@@ -247,7 +252,7 @@ sealed partial class WelvavelContext : ApplicationContext
     {
         try
         {
-            using var j = JsonDocument.Parse(await weatherHttp.GetStringAsync("https://geo-service.example/api/where"));
+            using var j = JsonDocument.Parse(await weatherHttp.GetStringAsync(At("WELVAVEL_WEATHER_URL", "https://geo-service.example/api/where")));
             var r = j.RootElement;
             // Both coordinates must be numbers. Otherwise no location is returned.
             if (Json.Obj(r, "lat").ValueKind != JsonValueKind.Number || Json.Obj(r, "lon").ValueKind != JsonValueKind.Number)

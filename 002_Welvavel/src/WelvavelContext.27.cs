@@ -108,7 +108,7 @@ sealed partial class WelvavelContext : ApplicationContext
                 $"https://api.open-meteo.com/v1/forecast?latitude={spot!.Value.Lat}&longitude={spot.Value.Lon}") +
                 $"&current=temperature_2m,weather_code&daily=weather_code,temperature_2m_max,temperature_2m_min,precipitation_probability_max" +
                 $"&timezone=auto&forecast_days=2";
-            using var j = JsonDocument.Parse(await weatherHttp.GetStringAsync(url));
+            using var j = JsonDocument.Parse(await weatherHttp.GetStringAsync(At("WELVAVEL_WEATHER_URL", url)));
             var root = j.RootElement;
             var daily = Json.Obj(root, "daily");
             int idx = forTomorrow ? 1 : 0;

@@ -53,7 +53,7 @@ sealed partial class WelvavelContext : ApplicationContext
             string url = FormattableString.Invariant(
                 $"https://api.open-meteo.com/v1/forecast?latitude={loc.Value.lat:0.###}&longitude={loc.Value.lon:0.###}") +
                 $"&current=precipitation,rain,showers,snowfall,weather_code,wind_speed_10m&timezone=auto";
-            string txt = await weatherHttp.GetStringAsync(url);
+            string txt = await weatherHttp.GetStringAsync(At("WELVAVEL_WEATHER_URL", url));
             using var JD = JsonDocument.Parse(txt);
             var cur = Json.Obj(JD.RootElement, "current");
             int kod = (int)dmr("weather_code");

@@ -161,6 +161,26 @@ public class DockTests(DockApp fx)
     static string Temp(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvavel-dock-" + Guid.NewGuid().ToString("N"))).FullName, name);
     static JsonElement Ok(JsonElement reply) { Assert.True(Json.Bool(reply, "ok"), Json.Str(reply, "error")); return Json.Obj(reply, "data"); }
 
+    /// <summary>A local server on a free loopback port answering each request with the text for its path.</summary>
+    static HttpListener Serve(Func<string, string> answer, out string url)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/"; l.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add(url);
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var c = await http.GetContextAsync();
+                var b = System.Text.Encoding.UTF8.GetBytes(answer(c.Request.Url!.AbsolutePath));
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            }
+        });
+        return http;
+    }
+
     [Fact]
     public void Settings_from_the_page_are_stored_and_answered()
     {
@@ -206,24 +226,11 @@ public class DockTests(DockApp fx)
     public void A_calendar_feed_is_read_and_its_events_listed_for_the_page()
     {
         fx.Premium(true);
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
         var start = DateTime.Today.AddHours(15).ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'");
         var ics = $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:d1\r\nDTSTART:{start}\r\nSUMMARY:Dentist\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
-        _ = Task.Run(async () =>
-        {
-            while (http.IsListening)
-            {
-                var c = await http.GetContextAsync();
-                var b = System.Text.Encoding.UTF8.GetBytes(ics);
-                c.Response.OutputStream.Write(b, 0, b.Length);
-                c.Response.Close();
-            }
-        });
+        using var http = Serve(_ => ics, out var url);
         // calendarAdd takes https/webcal addresses only: the loopback feed is put in the settings as CalendarTests do.
-        var feed = new CalendarFeed { Name = "test", Url = Secret.Protect($"http://127.0.0.1:{port}/cal.ics") };
+        var feed = new CalendarFeed { Name = "test", Url = Secret.Protect(url + "cal.ics") };
         SettingsStore.Update(s => s.Calendars.Add(feed));
         try
         {
@@ -231,6 +238,21 @@ public class DockTests(DockApp fx)
             Assert.Contains("Dentist", JsonSerializer.Serialize(Ok(fx.Send("calendarEvents", new { from = DateTime.Today.ToString("yyyy-MM-dd") }))));
         }
         finally { fx.Send("calendarRemove", new { id = feed.Id }); }
+    }
+
+    [Fact]
+    public void The_weather_in_a_city_is_read_from_the_weather_services()
+    {
+        // The geocoder's and the forecast's answers, in the shapes GeocodeAsync and WeatherAskAsync read.
+        using var http = Serve(path => path == "/v1/search" ? """{"results":[{"name":"Ankara","latitude":39.93,"longitude":32.86}]}"""
+            : """{"current":{"temperature_2m":7,"weather_code":3},"daily":{"weather_code":[3,3],"temperature_2m_max":[11,12],"temperature_2m_min":[2,3],"precipitation_probability_max":[10,20]}}""", out var url);
+        Environment.SetEnvironmentVariable("WELVAVEL_WEATHER_URL", url);
+        try
+        {
+            Assert.True(Json.Bool(Ok(fx.Send("chatSend", new { text = "weather in Ankara" })), "local"));
+            Assert.NotNull(fx.Pushed("claude", d => Json.Str(d, "text").StartsWith("It's 7°C in Ankara right now, cloudy.")));
+        }
+        finally { Environment.SetEnvironmentVariable("WELVAVEL_WEATHER_URL", null); }
     }
 
     [Fact]
