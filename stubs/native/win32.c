@@ -1,17 +1,24 @@
 /* Stand-in for the Win32 DLLs that Welvavel and DalriFen call through DllImport (user32, kernel32,
  * advapi32, gdi32, comctl32, dwmapi, ...): they can't run here. It exports every entry point
  * that the two programs' DllImports name, each returning 0, so a call reads as "failed /
- * nothing" instead of Mono throwing DllNotFoundException. test.sh builds it:
+ * nothing" instead of Mono throwing DllNotFoundException. The event-tracing (ETW) calls, for which
+ * 0 is success, answer an error instead, as on a machine where tracing can't start. test.sh builds it:
  *     gcc -shared -fPIC -o stubs/native/libwin32.so stubs/native/win32.c
  * and the <dllmap> entries of DalriFen.exe.config and Welvavel.exe.config (their App.config)
  * point the Windows DLL names at it. kernel32's RtlMoveMemory is left to Mono, which has it. */
+#include <errno.h>
 #include <stdint.h>
 
 #define Z(name) intptr_t name(void) { return 0; }
 
 /* advapi32 */
-Z(CloseTrace) Z(ControlTraceW) Z(EnableTraceEx2) Z(GetSidSubAuthority) Z(GetSidSubAuthorityCount)
-Z(GetTokenInformation) Z(OpenProcessToken) Z(OpenTraceW) Z(ProcessTrace) Z(StartTraceW)
+Z(GetSidSubAuthority) Z(GetSidSubAuthorityCount) Z(GetTokenInformation) Z(OpenProcessToken)
+/* advapi32 event tracing: ERROR_NOT_SUPPORTED (50); OpenTraceW gives INVALID_PROCESSTRACE_HANDLE
+ * (all ones, 64-bit) with 50 as the last error (Mono reads errno for SetLastError). */
+#define ERROR_NOT_SUPPORTED 50
+#define E(name) uint32_t name(void) { return ERROR_NOT_SUPPORTED; }
+E(CloseTrace) E(ControlTraceW) E(EnableTraceEx2) E(ProcessTrace) E(StartTraceW)
+uint64_t OpenTraceW(void) { errno = ERROR_NOT_SUPPORTED; return UINT64_MAX; }
 /* combase */
 Z(RoGetActivationFactory) Z(WindowsCreateString) Z(WindowsDeleteString)
 /* comctl32 */
