@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Welvavel.Tests;
 
-// Ekran araçlarının sayfadan zincirleri: ekran görüntüsü, renk seçici, ekrandan yazı tipi, QR yap/oku.
+// Ekran araçlarının sayfadan zincirleri: ekran görüntüsü, renk seçici, ekrandan yazı, QR yap/oku.
 // Hepsi Premium (PremiumCommands); Xvfb ekranına konan bir pencere görüntülenir.
 [Collection("program")]
 public class ScreenContextTests(DockApp fx)
@@ -42,6 +42,14 @@ public class ScreenContextTests(DockApp fx)
     static void Mouse(Form f, string method, MouseButtons button, int x, int y) =>
         typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(MouseEventArgs)], null)!
             .Invoke(f, [new MouseEventArgs(button, button == MouseButtons.None ? 0 : 1, x, y, 0)]);
+
+    // Seçicide pencerenin alanı sürüklenir
+    static void PickSpot(RegionPicker f)
+    {
+        Mouse(f, "OnMouseDown", MouseButtons.Left, Spot.Left + 2, Spot.Top + 2);
+        Mouse(f, "OnMouseMove", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
+        Mouse(f, "OnMouseUp", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
+    }
 
     [Fact]
     public void A_screenshot_of_the_screen_is_saved_as_a_png()
@@ -81,17 +89,23 @@ public class ScreenContextTests(DockApp fx)
     }
 
     [Fact]
-    public void Finding_a_font_answers_that_text_recognition_is_unavailable()
+    public void Text_on_the_screen_is_read_and_copied()
     {
-        // Windows OCR'ının yerine geçen burada dil bulamaz: FontFinder.Identify bunu sayfaya hata olarak söyler
+        // Tesseract okur (Windows OCR'ının yerine geçen): seçilen alandaki yazı sayfaya ve panoya gider
+        var image = new Bitmap(300, 120);
+        using (var g = Graphics.FromImage(image))
+        {
+            g.Clear(Color.White);
+            g.DrawString("Read me", new Font(FontFamily.GenericSansSerif, 40, GraphicsUnit.Pixel), Brushes.Black, 10, 30);
+        }
+        var window = Show(Color.White, image);
         fx.Premium(true);
         try
         {
-            var reply = fx.Send("findFont");
-            Assert.False(Json.Bool(reply, "ok"));
-            Assert.Contains("Text recognition isn't available", Json.Str(reply, "error"));
+            Assert.Equal("Read me", Json.Str(Ok(WithPicker<RegionPicker>("ocr", PickSpot)), "text"));
+            Assert.Equal("Read me", fx.OnUi(Clipboard.GetText));
         }
-        finally { fx.Premium(false); }
+        finally { fx.Premium(false); Close(window); }
     }
 
     [Fact]
@@ -114,12 +128,7 @@ public class ScreenContextTests(DockApp fx)
                     if (rows[i] == '1') g.FillRectangle(Brushes.Black, (i % size + 4) * cell, (i / size + 4) * cell, cell, cell);
             }
             window = Show(Color.White, image);
-            var data = Ok(WithPicker<RegionPicker>("readQr", f =>
-            {
-                Mouse(f, "OnMouseDown", MouseButtons.Left, Spot.Left + 2, Spot.Top + 2);
-                Mouse(f, "OnMouseMove", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
-                Mouse(f, "OnMouseUp", MouseButtons.Left, Spot.Right - 2, Spot.Bottom - 2);
-            }));
+            var data = Ok(WithPicker<RegionPicker>("readQr", PickSpot));
             Assert.Equal(new[] { "https://example.test/welvavel" }, Json.Obj(data, "texts").EnumerateArray().Select(t => t.GetString()));
         }
         finally { fx.Premium(false); if (window != null) Close(window); }
