@@ -26,7 +26,7 @@ namespace Windows
                 line?.Invoke(l);
             }
             p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException($"{exe}: {err.Result.Trim()}");
+            if (p.ExitCode != 0) throw new Exception($"{exe}: {err.Result.Trim()}");
             return output.ToString();
         }
     }

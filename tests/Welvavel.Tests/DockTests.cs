@@ -264,6 +264,23 @@ public class DockTests(DockApp fx)
         Assert.Equal(20, img.Width);
     }
 
+    static string Tool(string exe, string args)
+    {
+        var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
+    }
+
+    [Fact]
+    public void A_video_is_converted_from_the_page()
+    {
+        fx.Premium(true);
+        var src = Temp("clip.mkv");
+        Tool("ffmpeg", $"-v error -f lavfi -i testsrc=duration=2:size=160x120:rate=10 \"{src}\"");
+        var dst = Path.ChangeExtension(src, ".mp4");
+        Ok(fx.Send("convert", new { src, mode = "convert", to = "mp4", dst }));
+        Assert.Equal("h264,160,120\n2.000000\n", Tool("ffprobe", $"-v error -show_entries stream=codec_name,width,height:format=duration -of csv=p=0 \"{dst}\""));
+    }
+
     [Fact]
     public void The_bench_hotkey_answers_on_the_page()
     {
