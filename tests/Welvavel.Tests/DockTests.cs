@@ -282,6 +282,18 @@ public class DockTests(DockApp fx)
     }
 
     [Fact]
+    public void A_pdf_is_converted_to_pictures_of_its_pages()
+    {
+        fx.Premium(true);
+        var src = Temp("doc.pdf");
+        using (Bitmap a = new(400, 200), b = new(200, 400))   // 96 DPI: 300×150 and 150×300 pt
+            typeof(WelvavelContext).GetMethod("ConvWritePdf", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [new[] { a, b }, src]);
+        var data = Ok(fx.Send("convert", new { src, mode = "convert", to = "png", dst = Path.ChangeExtension(src, ".png") }));
+        // 150 DPI
+        Assert.Equal(["625x313", "312x624"], Json.Obj(data, "outputs").EnumerateArray().Select(p => { using var i = Image.FromFile(p.GetString()!); return $"{i.Width}x{i.Height}"; }));
+    }
+
+    [Fact]
     public void The_bench_hotkey_answers_on_the_page()
     {
         fx.Send("benchState");
