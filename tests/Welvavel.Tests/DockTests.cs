@@ -306,6 +306,35 @@ public class DockTests(DockApp fx)
         Assert.Equal(20, img.Width);
     }
 
+    static string Tool(string exe, string args)
+    {
+        var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
+    }
+
+    [Fact]
+    public void A_video_is_converted_from_the_page()
+    {
+        fx.Premium(true);
+        var src = Temp("clip.mkv");
+        Tool("ffmpeg", $"-v error -f lavfi -i testsrc=duration=2:size=160x120:rate=10 \"{src}\"");
+        var dst = Path.ChangeExtension(src, ".mp4");
+        Ok(fx.Send("convert", new { src, mode = "convert", to = "mp4", dst }));
+        Assert.Equal("h264,160,120\n2.000000\n", Tool("ffprobe", $"-v error -show_entries stream=codec_name,width,height:format=duration -of csv=p=0 \"{dst}\""));
+    }
+
+    [Fact]
+    public void A_pdf_is_converted_to_pictures_of_its_pages()
+    {
+        fx.Premium(true);
+        var src = Temp("doc.pdf");
+        using (Bitmap a = new(400, 200), b = new(200, 400))   // 96 DPI: 300×150 and 150×300 pt
+            typeof(WelvavelContext).GetMethod("ConvWritePdf", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [new[] { a, b }, src]);
+        var data = Ok(fx.Send("convert", new { src, mode = "convert", to = "png", dst = Path.ChangeExtension(src, ".png") }));
+        // 150 DPI
+        Assert.Equal(["625x313", "312x624"], Json.Obj(data, "outputs").EnumerateArray().Select(p => { using var i = Image.FromFile(p.GetString()!); return $"{i.Width}x{i.Height}"; }));
+    }
+
     [Fact]
     public void The_bench_hotkey_answers_on_the_page()
     {
