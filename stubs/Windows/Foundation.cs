@@ -38,6 +38,8 @@ namespace Windows.Foundation
     class AsyncOp<T> : IHasTask, IAsyncAction, IAsyncOperation<T>
     {
         internal readonly Task<T> Work;
+        // İptal edilen beklemede işin kendisini durduran (WinRT'de IAsyncInfo.Cancel); yoksa iş sürer.
+        internal Action? OnCancel;
         internal AsyncOp(Task<T> work) => Work = work;
         public Task Task => Work;
     }
@@ -78,21 +80,21 @@ namespace System
         public static Task AsTask(this IAsyncAction op) => Of(op);
         public static Task<T> AsTask<T>(this IAsyncOperation<T> op) => (Task<T>)Of(op);
         public static Task<T> AsTask<T, P>(this IAsyncOperationWithProgress<T, P> op) => (Task<T>)Of(op);
-        public static Task AsTask<P>(this IAsyncActionWithProgress<P> op, CancellationToken ct) => Cancellable(Of(op), ct);
+        public static Task AsTask<P>(this IAsyncActionWithProgress<P> op, CancellationToken ct) => Cancellable(Of(op), ct, () => (op as AsyncOp<bool>)?.OnCancel?.Invoke());
 
         public static TaskAwaiter GetAwaiter(this IAsyncAction op) => Of(op).GetAwaiter();
         public static TaskAwaiter<T> GetAwaiter<T>(this IAsyncOperation<T> op) => op.AsTask().GetAwaiter();
         public static TaskAwaiter<T> GetAwaiter<T, P>(this IAsyncOperationWithProgress<T, P> op) => op.AsTask().GetAwaiter();
         public static TaskAwaiter GetAwaiter<P>(this IAsyncActionWithProgress<P> op) => Of(op).GetAwaiter();
 
-        // İptal, beklemeyi OperationCanceledException ile bitirir; işlem kendi başına sürer.
-        static async Task Cancellable(Task t, CancellationToken ct)
+        // İptal, beklemeyi OperationCanceledException ile bitirir; işlemin durdurucusu varsa işlem de durur.
+        static async Task Cancellable(Task t, CancellationToken ct, Action cancel)
         {
             if (ct.CanBeCanceled)
             {
                 var cancelled = new TaskCompletionSource<bool>();
                 using (ct.Register(() => cancelled.TrySetResult(true)))
-                    if (await Task.WhenAny(t, cancelled.Task) != t) throw new OperationCanceledException(ct);
+                    if (await Task.WhenAny(t, cancelled.Task) != t) { cancel(); throw new OperationCanceledException(ct); }
             }
             await t;
         }

@@ -3,7 +3,9 @@
 // muxer and encoders for its container (MP4: H.264/AAC, WMV: WMV8/WMA2, AVI: MPEG-4/MP3, MP3) and keeps the
 // video's size, frame rate and bit rate (0: the source's own, as the Auto quality asks). A source file ffprobe
 // can't read can't be transcoded (CodecNotFound, as Windows says for a format it has no codec for);
-// TranscodeAsync runs ffmpeg and reports its progress from 0 to 100.
+// a video profile of odd size (the profile's, or the source's when it gives none) is refused (InvalidProfile), as
+// 4:2:0 encoders refuse it; TranscodeAsync runs ffmpeg and reports its progress from 0 to 100, and a cancelled
+// wait (AsTask with a token) stops ffmpeg.
 using System.Globalization;
 using System.Text.Json;
 using Windows.Foundation;
@@ -115,7 +117,7 @@ namespace Windows.Media.Transcoding
                     {
                         if (seconds > 0 && l.StartsWith("out_time_us=") && long.TryParse(l.Substring(12), out var us))
                             op.Report(Math.Min(100, us / 1e4 / seconds));
-                    });
+                    }, ffmpeg => op.OnCancel = () => { try { ffmpeg.Kill(); } catch (InvalidOperationException) { } });
                     done.SetResult(true);
                 }
                 catch (Exception e) { done.SetException(e); }
@@ -136,6 +138,11 @@ namespace Windows.Media.Transcoding
             catch (Exception) { return new PrepareTranscodeResult(TranscodeFailureReason.CodecNotFound); }
             var seconds = info.TryGetProperty("format", out var f) && f.TryGetProperty("duration", out var d)
                 ? double.Parse(d.GetString()!, CultureInfo.InvariantCulture) : 0;
+            // 4:2:0 kodlayıcılar tek sayılı boyut almaz: profil (boyutu yoksa kaynağın boyutu) tekse profil geçersiz
+            var video = info.GetProperty("streams").EnumerateArray().FirstOrDefault(s => s.GetProperty("codec_type").GetString() == "video");
+            if (profile.Video is { } v && video.ValueKind == JsonValueKind.Object
+                && ((v.Width > 0 ? v.Width : video.GetProperty("width").GetUInt32()) % 2 == 1 || (v.Height > 0 ? v.Height : video.GetProperty("height").GetUInt32()) % 2 == 1))
+                return new PrepareTranscodeResult(TranscodeFailureReason.InvalidProfile);
             return new PrepareTranscodeResult(source.Path, destination.Path, profile, seconds);
         });
     }

@@ -9,7 +9,7 @@ namespace Windows
     {
         /// <summary>Programı argümanlarla çalıştırır, standart çıktısını döndürür (satır satır da verir);
         /// sıfırdan farklı çıkış kodunda hata mesajı aracın standart hatasıdır.</summary>
-        internal static string Run(string exe, IEnumerable<string> args, Action<string>? line = null)
+        internal static string Run(string exe, IEnumerable<string> args, Action<string>? line = null, Action<Process>? started = null)
         {
             // Mono komut satırını kabuk gibi böler: her argüman çift tırnakta, \ ve " kaçırılmış.
             var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")))
@@ -18,6 +18,7 @@ namespace Windows
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
             };
             using var p = Process.Start(psi)!;
+            started?.Invoke(p);
             var err = p.StandardError.ReadToEndAsync();
             var output = new StringBuilder();
             for (string? l; (l = p.StandardOutput.ReadLine()) != null;)
