@@ -104,7 +104,7 @@ static const struct { int flag, id; const char *label; } common[] = {
 
 static intptr_t dialog;   /* the open dialog's handle */
 static int clicked;       /* a button clicked through TDM_CLICK_BUTTON, not yet handed on */
-static struct { int id; char *label; } shown[64];
+static struct { int id; char *label; } shown[64 + 6];   /* the custom buttons, then the common ones */
 static int count;
 
 /* UTF-16 → UTF-8 (freed by the caller); NULL for no string or a resource id */
