@@ -209,6 +209,8 @@ public class GamesTests
             SettingsStore.Update(s => s.QuitApps = []);
             QuitApps.Start(n => quit.TrySetResult(n));
             first = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            // Until its exec is done, Mono lists a process just started under the parent's name (mono-sgen).
+            SpinWait.SpinUntil(() => QuitApps.IsRunning(name + ".exe"), 10000);
             // Added while it runs, in QuitAppAdd's order (WelvavelContext.7.cs).
             SettingsStore.Update(s => s.QuitApps = [new QuitApp { Exe = name + ".exe", Name = "Test Game", Path = @"C:\Games\" + name + ".exe" }]);
             QuitApps.IgnoreRunning();
