@@ -108,7 +108,14 @@ namespace Microsoft.Web.WebView2.Core
             lock (LogLock)
             {
                 if (string.IsNullOrEmpty(log)) { Console.Out.WriteLine(line); Console.Out.Flush(); }
-                else File.AppendAllText(log, line + "\n");
+                else
+                {
+                    // Shared for writing too: under Mono an append that shares only reading fails
+                    // ("Sharing violation") while a reader has the log open.
+                    using var fs = new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(line + "\n");
+                    fs.Write(bytes, 0, bytes.Length);
+                }
             }
             var id = IdOf(line);
             TaskCompletionSource<bool>? reply = null;
