@@ -167,6 +167,7 @@ static class Apps
             var folder = new PinnedApp { Name = name, Items = [] };
             var at = target is null ? s.Apps.Count : s.Apps.FindIndex(a => a.Id == target);
             if (at < 0) at = s.Apps.Count;
+            if (moving is not null && s.Apps.FindIndex(a => a.Id == moving && a.Items is null) is var mi and >= 0 && mi < at) at--;
             // Dropping onto empty space adds a new top-level slot, so it is refused when the dock
             // is full. Dropping onto a target reuses the target's slot, so no check is made then.
             if (target is null && s.Apps.Count >= MaxDock) throw new InvalidOperationException(L.T("Dock'ta yer kalmadı (en çok 10 öğe).", "The dock is full (10 items max)."));
