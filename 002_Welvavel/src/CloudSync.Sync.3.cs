@@ -115,9 +115,11 @@ static partial class CloudSync
         catch (CloudException ex) when (ex.Conflict)
         {
             Log.Write("bulut", "özet aynı anda değişti, yeniden deneniyor");
-            // The parts just uploaded will never be referenced after a conflict, so they are
-            // deleted on a best-effort basis before the retry.
-            var orphans = writes.Select(w => w["update"]!["name"]!.GetValue<string>()).Where(n => n.Contains("/yedek/")).ToList();
+            // The parts just uploaded are deleted on a best-effort basis before the retry, except
+            // names that the manifest now in the cloud references.
+            var (current, _) = await ReadManifestAsync();
+            var live = Map(current?["slots"]).SelectMany(e => Enumerable.Range(0, (int)Num(e.Value["n"])).Select(i => Name($"yedek/{e.Key}.{Num(e.Value["v"])}.{i}"))).ToHashSet();
+            var orphans = writes.Select(w => w["update"]!["name"]!.GetValue<string>()).Where(n => n.Contains("/yedek/") && !live.Contains(n)).ToList();
             foreach (var part in orphans.Chunk(400))
             {
                 try { await CommitAsync(new JsonArray(part.Select(n => (JsonNode)new JsonObject { ["delete"] = n }).ToArray())); }
