@@ -249,7 +249,7 @@ static class CrossClip
     {
         name = Path.GetFileName(name);
         foreach (var c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
-        name = name.Trim().TrimStart('.');
+        name = name.Trim().TrimStart('.').TrimEnd('.', ' ');
         // A long name keeps its last 120 characters so the extension survives. An empty result
         // becomes "dosya".
         return name.Length == 0 ? "dosya" : name.Length > 120 ? name[^120..] : name;
