@@ -27,6 +27,7 @@ internal sealed partial class FileIndex : IDisposable {
   private readonly List<(string Full, string Name, string Lw, bool Dir)> added = [];
   private readonly HashSet<string> addedSet = new(StringComparer.OrdinalIgnoreCase);
   private readonly HashSet<string> removed = new(StringComparer.OrdinalIgnoreCase);
+  private HashSet<string>? touched;
   private readonly List<FileSystemWatcher> watchers = [];
   private readonly CancellationTokenSource stop = new();
 
@@ -111,6 +112,7 @@ internal sealed partial class FileIndex : IDisposable {
   bool Rescan() {
     if (State != "ready") { State = "scanning"; Changed?.Invoke(); }
     var sw = Stopwatch.StartNew();
+    lock (deltaGate) touched = new(StringComparer.OrdinalIgnoreCase);
     var drives = Drives().ToList();
     var result = new Volume?[drives.Count];
     // With no index yet, nothing would be searchable, so the first pass never hands over to a
@@ -124,12 +126,17 @@ internal sealed partial class FileIndex : IDisposable {
     // A pass that gave way to a game must NOT install a partial index as if it were a
     // baseline: keep the previous index (or none) and let the retry do its job.
     if (result.Any(v => v == null)) {
+      lock (deltaGate) touched = null;
       Log.Write("dosya bulucu", "oyun başladı: tarama oyundan sonraya kaldı");
       return false;
     }
-    // Cleared before the swap, so any change seen during the walk and already reflected in the
-    // scan is not counted twice.
-    lock (deltaGate) { added.Clear(); addedSet.Clear(); removed.Clear(); }   // baseline absorbs the deltas
+    // Deltas from before the walk are cleared before the swap; paths changed during the walk
+    // stay, since the walk may have enumerated their directory before the change.
+    lock (deltaGate) {                                         // baseline absorbs the earlier deltas
+      var keep = touched ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      added.RemoveAll(a => !keep.Contains(a.Full)); addedSet.IntersectWith(keep); removed.IntersectWith(keep);
+      touched = null;
+    }
     var nv = result.Select(v => v!).ToArray();
     // Trim shrinks the arrays to their used lengths; SaveAll and EntryAt rely on Count and the
     // lengths matching the data.
@@ -279,6 +286,7 @@ internal sealed partial class FileIndex : IDisposable {
       // A path recreated after deletion must stop counting as removed, or IsRemoved would hide its
       // new entry.
       removed.Remove(path);
+      touched?.Add(path);
       if (addedSet.Count < 200_000 && addedSet.Add(path))      // capped: a copy bomb mustn't eat RAM (next baseline absorbs the rest)
         added.Add((path, name, Lower(name), dir));
     }
@@ -288,6 +296,7 @@ internal sealed partial class FileIndex : IDisposable {
     if (IsNoisy(path)) return;
     lock (deltaGate) {
       addedSet.Remove(path);
+      touched?.Add(path);
       // Compaction only runs once dead rows clearly outnumber live ones, keeping repeated
       // deletions from costing a full list pass each time.
       if (added.Count > 2 * addedSet.Count + 1000)             // compact undone entries so queries don't scan dead rows
@@ -358,6 +367,8 @@ internal sealed partial class FileIndex : IDisposable {
     lock (deltaGate)
       dl = [.. added.Where(a => addedSet.Contains(a.Full) && terms.All(t => a.Lw.Contains(t))).Take(max)];
     dl.RemoveAll(a => IsRemoved(a.Full));                    // a file created then deleted: both deltas must agree
+    // A path changed during the last walk may also stand in the baseline; it is listed once.
+    dl.RemoveAll(a => hits.Any(h => h.Path.Equals(a.Full, StringComparison.OrdinalIgnoreCase)));
     foreach (var a in dl) {
       var ld = a.Lw == primary ? 0 : a.Lw.StartsWith(primary) ? 1 : 2;
       hits.Add(new Hit(a.Name, a.Full, a.Dir, ld * 100_000 + a.Lw.Length * 10));
