@@ -387,10 +387,15 @@ internal static class FinanceAssets
     /// <summary>Uyarı kuruluşunda fiyat: alarmın kendi dövizinde, mümkün olduğunca canlı.</summary>
     private static async Task<decimal> AlertPriceAsync(string kind, string code, string cur)
     {
-        if (kind == "fx") return await LiveFxAsync(code, cur);
-        var (p, pcur) = await QuoteAsync(kind, code, TimeSpan.FromSeconds(90)); // 10 dk'lık önbellek uyarının vurgularını geciktirirdi
-        // The quote is converted from its own currency into the alert's currency at the live rate.
-        return p * await LiveFxAsync(pcur, cur);
+        await gate.WaitAsync();
+        try
+        {
+            if (kind == "fx") return await LiveFxAsync(code, cur);
+            var (p, pcur) = await QuoteAsync(kind, code, TimeSpan.FromSeconds(90)); // 10 dk'lık önbellek uyarının vurgularını geciktirirdi
+            // The quote is converted from its own currency into the alert's currency at the live rate.
+            return p * await LiveFxAsync(pcur, cur);
+        }
+        finally { gate.Release(); }
     }
 
     public static async Task<object> AlertAddAsync(string kind, string code, string dir, decimal target, string cur)
