@@ -87,14 +87,14 @@ static class FinanceImport
             using var s = styles.Open();
             var doc = XDocument.Load(s);
             var dateFmts = doc.Root!.Element(ns + "numFmts")?.Elements(ns + "numFmt")
-                .Where(f => Regex.IsMatch((string?)f.Attribute("formatCode") ?? "", "[dy]", RegexOptions.IgnoreCase))
+                .Where(f => Regex.IsMatch(Regex.Replace((string?)f.Attribute("formatCode") ?? "", @"\[[^\]]*\]|""[^""]*""", ""), "[dy]", RegexOptions.IgnoreCase))
                 .Select(f => (int)f.Attribute("numFmtId")!).ToHashSet() ?? new HashSet<int>();
             int ix = 0;
             foreach (var xf in doc.Root.Element(ns + "cellXfs")?.Elements(ns + "xf") ?? Enumerable.Empty<XElement>()) {
                 var id = (int?)xf.Attribute("numFmtId") ?? 0;
                 // Built-in number formats 14–22 are the standard date and time formats. Custom
-                // formats count as dates if their code contains a d or y, so a currency code with
-                // either letter would also match.
+                // formats count as dates if their code contains a d or y outside brackets and
+                // quotes, so a colour tag or a currency code with either letter does not match.
                 if (id is (>= 14 and <= 22) || dateFmts.Contains(id)) dateCells.Add(ix);
                 ix++;
             }
@@ -152,7 +152,8 @@ static class FinanceImport
         // 1) Başlık satırı ara
         for (int i = 0; i < Math.Min(30, t.Count) && date < 0; i++) {
             var h = t[i].Select(x => x.ToLower(Tr)).ToArray();
-            int Find(string rx) => Array.FindIndex(h, x => Regex.IsMatch(x, rx));
+            var hi = t[i].Select(x => x.ToLowerInvariant()).ToArray();
+            int Find(string rx) => Enumerable.Range(0, h.Length).FirstOrDefault(j => Regex.IsMatch(h[j], rx) || Regex.IsMatch(hi[j], rx), -1);
             int d = Find("^(i[şs]lem tarihi|tarih|date|transaction date|posting date|booking date|val[öo]r)");
             int am = Find("^(i[şs]lem tutar|tutar|amount|miktar|toplam|sum)");
             int db = Find("^(bor[çc]|debit|withdrawal|[çc][ıi]k[ıi][şs]|harcama)");

@@ -100,6 +100,10 @@ public class FinanceTests
         var plain = Path.Combine(dir, "liste.csv");                          // başlıksız: içerikten tahmin; hepsi pozitif → gider
         File.WriteAllText(plain, "20/03/2001,\"KITAP EVI\",\"45,90\"\n21/03/2001,\"MARKET\",\"12,00\"\n");
         Assert.Equal(("2001-03-20", 45.90m, "out", "Eğitim"), rows2(plain)[0]);
+        var upper = Path.Combine(dir, "statement.csv");                    // büyük harfli İngilizce başlık
+        File.WriteAllText(upper, "DATE;DESCRIPTION;DEBIT;CREDIT\r\n22.03.2001;BOOK SHOP;45,90;\r\n23.03.2001;REFUND;;12,00\r\n");
+        Assert.Equal([("2001-03-22", 45.90m, "out", "BOOK SHOP"), ("2001-03-23", 12m, "in", "REFUND")],
+            FinanceImport.Parse(upper).Select(r => (r.Date, r.Amount, r.Type, r.Note)));
         Assert.Throws<Exception>(() => FinanceImport.Parse(Path.Combine(dir, "x.pdf")));
         Directory.Delete(dir, true);
 
