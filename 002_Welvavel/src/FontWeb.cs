@@ -140,7 +140,7 @@ internal static class FontWeb
             Log.Write("yakala", $"Google Fonts listesi: {list.Count} yazı tipi");
             return list;
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             Log.Write("yakala", $"Google Fonts listesi alınamadı: {e.Message}");
             return old ?? new();   // eski liste varsa o, yoksa boş
@@ -179,7 +179,7 @@ internal static class FontWeb
                              @"font-family:\s*'([^']+)';[^}]*?font-weight:\s*(\d+);[^}]*?src:\s*url\(([^)]+\.ttf)\)"))
                     urls[(m.Groups[1].Value, int.Parse(m.Groups[2].Value))] = m.Groups[3].Value;   // yalnız TTF adresleri
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 Log.Write("yakala", $"Google Fonts adresleri alınamadı: {e.Message}");
             }
@@ -205,7 +205,7 @@ internal static class FontWeb
                 // disk.
                 lock (lockObj) { have[x] = path; progress?.Report((++done, total)); }
             }
-            catch (Exception e) when (e is not OperationCanceledException) { }   // inenler kullanılır
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) { }   // inenler kullanılır
             finally { gate.Release(); }
         }));
         return have;
