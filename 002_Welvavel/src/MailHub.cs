@@ -545,6 +545,7 @@ internal sealed partial class MailHub : IDisposable
             foreach (var s in head)
             {
                 var flags = s.Flags ?? MessageFlags.None;
+                if (flags.HasFlag(MessageFlags.Deleted)) continue;
                 if (full.TryGetValue(s.UniqueId.Id, out var x))
                     items.Add(ToItem(b.Account.Id, x));
                 else if (known.TryGetValue(s.UniqueId.Id, out var k))
@@ -1026,8 +1027,13 @@ internal sealed partial class MailHub : IDisposable
         html = Regex.Replace(html, @"<(script|iframe|object|embed|frameset|frame|applet)\b[^>]*>.*?</\1\s*>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         html = Regex.Replace(html, @"<(script|iframe|object|embed|frame|base|link|meta)\b[^>]*>", m =>
             m.Groups[1].Value.Equals("meta", StringComparison.OrdinalIgnoreCase) && !Regex.IsMatch(m.Value, "http-equiv", RegexOptions.IgnoreCase) ? m.Value : "", RegexOptions.IgnoreCase);
-        html = Regex.Replace(html, @"\son[a-z]+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", "", RegexOptions.IgnoreCase);
-        html = Regex.Replace(html, @"(href|src)\s*=\s*([""'])\s*javascript:[^""']*\2", "$1=$2#$2", RegexOptions.IgnoreCase);
+        html = Regex.Replace(html, @"(?<=[\s/""'])on[a-z]+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", "", RegexOptions.IgnoreCase);
+        html = Regex.Replace(html, @"(?<=[\s/""'])(href|src|action|formaction|xlink:href)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", m =>
+        {
+            var v = Regex.Replace(m.Groups[2].Value.Trim('"', '\''), @"&#(x[0-9a-f]+|[0-9]+);?", "&#$1;", RegexOptions.IgnoreCase);
+            v = Regex.Replace(System.Net.WebUtility.HtmlDecode(v), @"[\x00-\x20]", "");
+            return Regex.IsMatch(v, @"^(java|vb)script(:|&)", RegexOptions.IgnoreCase) ? m.Groups[1].Value + "=\"#\"" : m.Value;
+        }, RegexOptions.IgnoreCase);
         return html;
     }
 
