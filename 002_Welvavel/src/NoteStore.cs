@@ -176,8 +176,15 @@ static class NoteStore
     static string Clean(string html)
     {
         html = Regex.Replace(html, "<(script|style|iframe|object|embed)\\b[^>]*>.*?</\\1\\s*>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        html = Regex.Replace(html, "\\son[a-z]+\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>]+)", "", RegexOptions.IgnoreCase);
-        html = Regex.Replace(html, "(href|src)\\s*=\\s*([\"'])\\s*javascript:[^\"']*\\2", "", RegexOptions.IgnoreCase);
+        html = Regex.Replace(html, "</?(script|style|iframe|object|embed)\\b[^>]*>", "", RegexOptions.IgnoreCase);
+        html = Regex.Replace(html, "(?<=[\\s/\"'])on[a-z]+\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>]+)", "", RegexOptions.IgnoreCase);
+        // A link's value is read as the browser reads it (entities decoded, control characters
+        // and spaces dropped) before its scheme is checked.
+        html = Regex.Replace(html, "(?<=[\\s/\"'])(href|src)\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>]+)", m =>
+        {
+            var v = Regex.Replace(m.Groups[2].Value.Trim('"', '\''), "&#(x[0-9a-f]+|[0-9]+);?", "&#$1;", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(Regex.Replace(WebUtility.HtmlDecode(v), "[\\x00-\\x20]", ""), "^javascript:", RegexOptions.IgnoreCase) ? "" : m.Value;
+        }, RegexOptions.IgnoreCase);
         // Stored HTML is cut to 2,000,000 characters, which may split a tag.
         return html.Length > 2_000_000 ? html[..2_000_000] : html;
     }
