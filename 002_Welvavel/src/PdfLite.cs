@@ -428,11 +428,12 @@ sealed class PdfLite
                 // A zero-width type field defaults to 1 (in use), and zero-width offset fields
                 // default to 0, following the W array rule.
                 long type = get(w[0], 1), f1 = get(w[1], 0), f2 = get(w[2], 0);
-                // Entries already known from a newer section are skipped; the fields are still
-                // read first so the cursor stays aligned with the stride.
-                if (off1.ContainsKey(num) || off2.ContainsKey(num)) continue;
+                // Entries already known from a newer section are skipped, except free marks, which
+                // an in-use entry replaces; the fields are still read first so the cursor stays
+                // aligned with the stride.
+                if (off2.ContainsKey(num) || off1.TryGetValue(num, out long known) && (known != -1 || type is not (1 or 2))) continue;
                 if (type == 1) off1[num] = f1;
-                else if (type == 2) off2[num] = ((int)f1, (int)f2);
+                else if (type == 2) { off1.Remove(num); off2[num] = ((int)f1, (int)f2); }
                 else off1[num] = -1;
             }
         return s.D;
