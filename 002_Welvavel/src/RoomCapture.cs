@@ -394,7 +394,7 @@ sealed class RoomCapture : IDisposable
             // Without a new frame, the last one is resent at most once a second so the page keeps
             // seeing a heartbeat; nothing is sent before the first frame, or after a resize until
             // a frame of the new size arrives.
-            if (!got && !keepBeat && (shown == 0 || ms - lastSent < 1000 || shown != w)) continue; // yeni kare yoksa en çok saniyede bir yinelenir
+            if (!got && !keepBeat && (shown == 0 || ms - lastSent < 1000 || shown != w || lh != h)) continue; // yeni kare yoksa en çok saniyede bir yinelenir
             if (got) { shown = w; lh = h; }
             nint p = vptr;
             if (p == 0) break;
