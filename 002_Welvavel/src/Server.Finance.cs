@@ -550,8 +550,8 @@ internal static class Finance
         lock (Gate)
         {
             var it = Data.Items.FirstOrDefault(x => x.Id == id) ?? throw new Exception(L.T("Kayıt bulunamadı.", "Couldn't find that entry."));
-            it.Account = AccountOrNull(account);
-            it.Type = type == "in" ? "in" : "out"; it.Amount = decimal.Round(amount, 2);
+            if (it.Type != "move") it.Account = AccountOrNull(account);
+            it.Type = it.Type == "move" ? "move" : type == "in" ? "in" : "out"; it.Amount = decimal.Round(amount, 2);
             it.Cat = cat.Length > 40 ? cat[..40] : cat; it.Note = note.Length > 120 ? note[..120] : note;
             if (DateTime.TryParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out _)) it.Date = date;

@@ -31,6 +31,10 @@ public class FinanceTests
         Assert.Equal(card.Id, saved.Items.Single(i => i.Type == "move" && i.Date == "2001-02-15").To);
         Assert.Equal(31, saved.Accounts.Single(a => a.Id == card.Id).DueDay);
 
+        var move = saved.Items.Single(i => i.Type == "move" && i.Date == "2001-02-15");
+        Finance.Edit(move.Id, "move", 250, "", "kart borcu", "2001-02-15");   // düzeltilen transfer transfer kalır
+        Assert.Equal((1550m, 250m, 200m), (Finance.Balance(bank), Finance.Balance(card), Finance.Sums("2001-02").Item2));
+
         Finance.DeleteAccount(card.Id);                                      // transfer düşer, bakiye geri gelir
         Assert.Equal(1800m, Finance.Balance(bank));
     }
