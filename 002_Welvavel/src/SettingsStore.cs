@@ -12,22 +12,25 @@ static class SettingsStore
 
     public static void Load()
     {
-        // Set first, so saves are allowed even when both files fail and defaults are used.
-        loaded = true;
-        if (Store.TryLoad<WelvavelSettings>(File, out var s))
-        { Current = s; return; }
-
-        // Ana dosya okunamazsa yedeğe düşülür.
-        if (Store.TryLoad<WelvavelSettings>("settings.bak.json", out var yedek))
+        lock (updateGate)
         {
-            Current = yedek;
-            Log.Write("ayarlar", "yedekten yüklendi");
-            return;
-        }
+            // Set first, so saves are allowed even when both files fail and defaults are used.
+            loaded = true;
+            if (Store.TryLoad<WelvavelSettings>(File, out var s))
+            { Current = s; return; }
 
-        // With both files unreadable, defaults are used and the next Update overwrites the main
-        // file.
-        Current = new WelvavelSettings();
+            // Ana dosya okunamazsa yedeğe düşülür.
+            if (Store.TryLoad<WelvavelSettings>("settings.bak.json", out var yedek))
+            {
+                Current = yedek;
+                Log.Write("ayarlar", "yedekten yüklendi");
+                return;
+            }
+
+            // With both files unreadable, defaults are used and the next Update overwrites the main
+            // file.
+            Current = new WelvavelSettings();
+        }
     }
 
     /// <summary>
