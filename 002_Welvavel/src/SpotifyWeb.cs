@@ -295,16 +295,16 @@ const ms = Math.max(0, playing ? p0 + (Date.now() - at) : p0);
 // 10-20 sn sürebiliyor, birlikte dinlemeye katılan o sırada ""cevap vermedi"" sanıyordu
 const md = (ps.track && ps.track.metadata) || {};
 const imgOf = u => { const m = /^spotify:image:([A-Za-z0-9]+)$/.exec(u || ''); return m ? 'https://i.scdn.co/image/' + m[1] : ''; };
-let name = String(md.title || ''), artist = String(md.artist_name || ''), img = imgOf(md.image_url) || imgOf(md.image_large_url) || imgOf(md.image_small_url);
+let name = String(md.title || ''), artist = String(md.artist_name || ''), cover = imgOf(md.image_url) || imgOf(md.image_large_url) || imgOf(md.image_small_url);
 let album = /^spotify:album:[A-Za-z0-9]{22}$/.test(md.album_uri || '') ? md.album_uri : '', dur = +ps.duration || 0;
 // ad yoksa her zaman; yalnızca sanatçı eksikse işlem kodları zaten hazırsa (sorgu o zaman hızlı) oynatıcıdan tamamlanır
 if ((!name || (!artist && window.__welvavelOps && Object.keys(window.__welvavelOps).length)) && /^spotify:(track|episode):/.test(uri)) {
   try {
     const d = await gql('decorateContextTracks', { uris: [uri] }); const t = d.tracks && d.tracks[0];
-    if (t && t.name) { const meta = tr(t, uri); name = name || meta.name; artist = artist || meta.artist; img = img || meta.img; dur = dur || meta.ms; album = album || (t.albumOfTrack && t.albumOfTrack.uri) || ''; }
+    if (t && t.name) { const meta = tr(t, uri); name = name || meta.name; artist = artist || meta.artist; cover = cover || meta.img; dur = dur || meta.ms; album = album || (t.albumOfTrack && t.albumOfTrack.uri) || ''; }
   } catch { }
 }
-return { uri, ms, play: playing, dur, name, artist, img, album };", 35);
+return { uri, ms, play: playing, dur, name, artist, img: cover, album };", 35);
 
     /// <summary>Birlikte dinle: kullanıcının cihazını verilen şarkıya, yere ve çalma durumuna getirir; sonucu
     /// (ya da hata kodunu) döner.</summary>
