@@ -275,6 +275,13 @@ internal static class SysMon
 
     private static readonly Queue<double> zoneHistory = new();
 
+    private static string AdapterKey(string name)
+    {
+        string prefix = name.Split("_phys")[0];
+        int i = prefix.IndexOf("luid_", StringComparison.Ordinal);
+        return i >= 0 ? prefix.Substring(i) : prefix;
+    }
+
     public static readonly string[] All = { "cpu", "cpuTemp", "gpu", "gpuTemp", "ram", "disk" };
     private static readonly object gate = new();
 
@@ -308,10 +315,10 @@ internal static class SysMon
         if (q.Contains("gpu"))
         {
             var gpu = Array(gpuCounter);
-            // Sum the engines of each adapter (the instance name before "_phys")
+            // Sum the engines of each adapter (the "luid_" part of the instance name, before "_phys")
             // and report the busiest adapter.
             result["gpu"] = gpu == null ? null
-                : Math.Clamp(gpu.GroupBy(x => x.name.Split("_phys")[0])
+                : Math.Clamp(gpu.GroupBy(x => AdapterKey(x.name))
                     .Select(g => g.Sum(x => x.value))
                     .DefaultIfEmpty(0).Max(), 0, 100);
         }
