@@ -60,7 +60,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             // segment directory mid-save.
             if (active && replay is null) await ReplayBeginAsync();
             else if (!active && replay is not null && !replaySaving) ReplayStop();
-            else if (replay is not null && !replaySaving && replaySecs != SettingsStore.Current.ReplaySeconds)
+            else if (replay is not null && !replaySaving && replaySecs != (SettingsStore.Current.ReplaySeconds is 15 or 30 or 60 or 120 or 300 or 600 ? SettingsStore.Current.ReplaySeconds : 30))
             {   // ayar değişti: bufferın süresi başlangıçta sabitleniyor, yeniden başlat
                 ReplayStop();
                 await ReplayBeginAsync();
