@@ -174,9 +174,9 @@ internal static class FinanceAssets
             var r = await RatesAsync(cur);
             var items = new List<object>();
             decimal total = 0;
-            // Despite its name, this converts into cur, not USD. An unknown currency throws, so
-            // that holding is listed with null values and is left out of the total.
-            decimal Usd(decimal v, string from) => from == cur ? v : v * (r.TryGetValue(from, out var x) ? x : throw new Exception(from));
+            // Converts into cur. An unknown currency throws, so that holding is listed with null
+            // values and is left out of the total.
+            decimal InCur(decimal v, string from) => from == cur ? v : v * (r.TryGetValue(from, out var x) ? x : throw new Exception(from));
             foreach (var h in Finance.Data.Holdings.ToList())
             {
                 try
@@ -184,7 +184,7 @@ internal static class FinanceAssets
                     var (p, pcur) = await QuoteAsync(h.Kind, h.Code);
                     // The unit price is rounded to 4 places before multiplying, and the value to
                     // 2. Totals are therefore sums of rounded values.
-                    var unit = Math.Round(Usd(p, pcur), 4);
+                    var unit = Math.Round(InCur(p, pcur), 4);
                     var v = Math.Round(unit * h.Amount, 2);
                     total += v;
                     items.Add(new { id = h.Id, h.Kind, h.Code, h.Amount, unit, value = v });
@@ -196,7 +196,7 @@ internal static class FinanceAssets
             // Binance portföyü (API anahtarı varsa) - hata olursa sessizce atlanır.
             decimal? binance = null;
             if (Finance.Data.BinanceKey != null)
-                try { if (await Finance.PortfolioUsdAsync() is { } bu) binance = Math.Round(Usd(bu, "USD"), 2); } catch { }
+                try { if (await Finance.PortfolioUsdAsync() is { } bu) binance = Math.Round(InCur(bu, "USD"), 2); } catch { }
             var grand = total + accounts + (binance ?? 0m);
             return new { currency = cur, fetched = Time.Now, items, total, accounts, binance, grand };
         }
