@@ -141,8 +141,7 @@ static partial class CloudSync
         var o = ReadJson(Path.Combine("rooms", "ozel.json")) as JsonObject ?? [];
         var rooms = o["rooms"] as JsonArray ?? [];
         // The set holds rooms that are not marked for sync, so they are kept locally as they are.
-        // Despite the name, nothing is deleted here.
-        var removed = new HashSet<string>(rooms.Where(x => !PvSync(x)).Select(PvId).OfType<string>());
+        var localOnly = new HashSet<string>(rooms.Where(x => !PvSync(x)).Select(PvId).OfType<string>());
         var c = new JsonObject { ["v"] = 1 };
         foreach (var k in PvLists)
         {
@@ -152,7 +151,7 @@ static partial class CloudSync
             {
                 // Local entries are kept only if they belong to non-synced rooms; `seen` makes the
                 // first occurrence of each id win.
-                if (PvId(x) is not { } id || !(k == "rooms" ? removed.Contains(id) : (PvRoomOf(x) is { } r && removed.Contains(r))) || !seen.Add(id)) continue;
+                if (PvId(x) is not { } id || !(k == "rooms" ? localOnly.Contains(id) : (PvRoomOf(x) is { } r && localOnly.Contains(r))) || !seen.Add(id)) continue;
                 a.Add(x!.DeepClone());
             }
             // Local items indexed by id, first one wins, so a cloud item carrying only the "big"
@@ -162,7 +161,7 @@ static partial class CloudSync
             {
                 // Cloud items that belong to a local non-synced room are skipped, so the local
                 // copy of that room is not overwritten.
-                if (x is not JsonObject j || PvId(x) is not { } id || (k != "rooms" && PvRoomOf(x) is { } room && removed.Contains(room)) || !seen.Add(id)) continue;
+                if (x is not JsonObject j || PvId(x) is not { } id || (k != "rooms" && PvRoomOf(x) is { } room && localOnly.Contains(room)) || !seen.Add(id)) continue;
                 var d = (JsonObject)j.DeepClone();
                 // The body is restored only when the local copy still has a real body; otherwise
                 // the marker is written as it is.
