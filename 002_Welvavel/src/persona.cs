@@ -355,19 +355,19 @@ internal static class Persona
     /// <param name="full">whether the long version of the persona prompt is being built</param>
     private static string LangHint(bool full)
     {
-        // Despite its name, code holds a Turkish language name such as "Almanca", not an ISO code.
-        // An unmapped L.Code falls back to "İngilizce".
-        string code = LangName;
+        // The Turkish name of the language, such as "Almanca"; an unmapped L.Code falls back to
+        // "İngilizce".
+        string language = LangName;
         if (full)
         {
             string hint =
-                $"Kullanıcı hangi dilde yazarsa ya da konuşursa o dilde cevap ver; Welvavel'in arayüzü {code}, kullanıcı çoğunlukla {code} yazar (emin değilsen {code} cevap ver).";
+                $"Kullanıcı hangi dilde yazarsa ya da konuşursa o dilde cevap ver; Welvavel'in arayüzü {language}, kullanıcı çoğunlukla {language} yazar (emin değilsen {language} cevap ver).";
             // The chosen tone carries over when the conversation is in another language.
             return L.Code == "tr"
                 ? hint + " Konuşma tarzını o dilde de koru."
                 : hint + " Konuşma tarzını o dilde de koru (ör. KANKA tarzı o dilde \"buddy\" gibi hitap eden, çok rahat bir arkadaştır; RESMİ tarz kibar ve ölçülüdür).";
         }
-        return $"Kullanıcı hangi dilde yazarsa o dilde cevap ver (çoğunlukla {code}).";
+        return $"Kullanıcı hangi dilde yazarsa o dilde cevap ver (çoğunlukla {language}).";
     }
 
     /// <summary>The personality block (Premium) — the tone the user picked for chat.</summary>
