@@ -7,11 +7,11 @@ using Ical.Net.CalendarComponents;
 namespace Welvavel;
 
 /// <summary>
-/// ICS takvim aboneliği (#31): herhangi bir sağlayıcının "gizli iCal adresi"
+/// ICS takvim aboneliği: herhangi bir sağlayıcının "gizli iCal adresi"
 /// (https://.../basic.ics) — Procore, Google, Outlook — periyodik çekilip okunur, yerelde
 /// tutulur. Welvavel etkinlikleri okur ve AI bağlamına verir;
 /// yaklaşan bir etkinlik için haber verir (Upcoming). Sadece okur — etkinlik
-/// oluşturmaz, silmez (#36).
+/// oluşturmaz, silmez.
 /// </summary>
 sealed class CalendarHub : IDisposable
 {
@@ -134,7 +134,7 @@ sealed class CalendarHub : IDisposable
         var until = DateTime.Now.Date.AddDays(21);
         var list = new List<CalEvent>();
         // Ical.Net tekrarlayanları (FREQ/INTERVAL/UNTIL/COUNT, günlük/haftalık/aylık/yıllık) kendisi
-        // genişletir (#36).
+        // genişletir.
         foreach (var occ in cal.GetOccurrences(new Ical.Net.DataTypes.CalDateTime(from.ToUniversalTime(), true)).TakeWhile(o => Local(o.Period.StartTime) < until))
         {
             // Cancelled occurrences are dropped here, so they never reach reminders or the AI
