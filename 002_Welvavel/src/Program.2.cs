@@ -9,7 +9,7 @@ static class Program
     static void Main(string[] args)
     {
         // Helper modes run first and exit with their own code, before any mutex or UI exists.
-        if (args is ["--fps", var patchPath, ..]) Environment.Exit(FpsHelper.Run(patchPath));
+        if (args is ["--fps", var parentPid, ..]) Environment.Exit(FpsHelper.Run(parentPid));
         if (SteamApi.Build && args.Contains("--steam-sync")) Environment.Exit(SteamApi.RunSync());
         if (SteamApi.Build && args is ["--steam-relaunch", var from]) { SteamApi.RelaunchAfter(from); return; }
         if (SteamApi.Build && args.Contains("--steam-start") && SteamApi.StartViaSteam()) return;
