@@ -377,7 +377,7 @@ sealed class HdrToSdr : IDisposable
 
     // Converts one rgba16f frame (sw x sh, four floats per pixel) on a new hardware device and
     // returns the NV12 bytes at w x h and the final gain. frames > 1 lets the gain settle.
-    public static System.ValueTuple<byte[], float> Test(float[] rgba, int sw, int sh, int w, int h,
+    public static (byte[], float) Test(float[] rgba, int sw, int sh, int w, int h,
                                            float scale, float white, int frames = 1)
     {
         D3D11.D3D11CreateDevice((IDXGIAdapter)null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
