@@ -110,7 +110,7 @@ sealed partial class ClaudeService
         }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
     }
 
-    private ClaudeService.Worker? Spawn(string exe, string session, bool fresh)
+    private Worker? Spawn(string exe, string session, bool fresh)
     {
         var s = SettingsStore.Current;
         var dir = Paths.Of("claude");
@@ -146,7 +146,7 @@ sealed partial class ClaudeService
 
         // The key is built the same way as KeyNow(), so Warm and AskAsync can compare it to decide
         // on reuse.
-        var w = new ClaudeService.Worker { P = p, Session = session, Key = s.ModelFor("claude") + "\n" + prompt, Fresh = fresh };
+        var w = new Worker { P = p, Session = session, Key = s.ModelFor("claude") + "\n" + prompt, Fresh = fresh };
         _ = Task.Run(async () =>   // stdout: olayları satır satır okuyan arka plan görevi
         {
             // Only lines that start with '{' are queued as events. Any other text on stdout is
@@ -206,7 +206,7 @@ sealed partial class ClaudeService
         }
     }
 
-    private void Finish(int myGen, ClaudeService.Worker w, bool ok)
+    private void Finish(int myGen, Worker w, bool ok)
     {
         lock (gate)
         {
