@@ -56,7 +56,7 @@ sealed partial class WelvavelContext : ApplicationContext
     readonly System.Windows.Forms.Timer tempClock = new() { Interval = 5000 };
     long tempToldAt = long.MinValue / 2;
     DateTime weatherAsked = DateTime.MinValue;
-    WxState wx = new("", 0, 0d, "", "", 0L, "");
+    WxState wx = new("", 0, 0, "", "", 0, "");
 
     public WelvavelContext(bool devTools, bool demo)
     {
