@@ -1,5 +1,4 @@
 #pragma warning disable CA2109
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -28,7 +27,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 			size = f.Length,
 			mtime = new DateTimeOffset(f.LastWriteTime).ToUnixTimeMilliseconds()
 		};
-	private static string FormatNumber(decimal v, [Optional, DefaultParameterValue(3)] int dec, ref NumberStyle fmt)
+	private static string FormatNumber(decimal v, int dec, ref NumberStyle fmt)
 	{
 		decimal x = Math.Abs(v);
 		if (x == 0) return "0";
@@ -37,7 +36,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 		int keep = Math.Min(12, 4 - (int)Math.Floor(Math.Log10((double)x)) - 1);
 		return Math.Round(v, keep).ToString("0.############", fmt.culture);
 	}
-	private static string FormatQuantity(decimal v, Unit u, [Optional, DefaultParameterValue(3)] int dec, ref NumberStyle fmt)
+	private static string FormatQuantity(decimal v, Unit u, int dec, ref NumberStyle fmt)
 	{
 		bool g = u.Code?.StartsWith("gold:") == true && L.Code != "tr";
 		return FormatNumber(v, dec, ref fmt) + (g ? " × " : " ") + u.Name;
