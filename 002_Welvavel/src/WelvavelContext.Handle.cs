@@ -411,7 +411,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 
     /// <summary>
     /// Chat send: the local commands answer first (capture, play, the phrase handlers, then the
-    /// local assistant), as WelvavelContext.26 orders them; anything else goes to the chosen
+    /// local assistant), as WelvavelContext.Intents.cs orders them; anything else goes to the chosen
     /// provider's streaming service, whose events reach the page as "claude" pushes.
     /// </summary>
     private async Task<object?> ChatSendAsync(JsonElement a, bool routines)

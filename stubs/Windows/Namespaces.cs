@@ -1,4 +1,4 @@
-// Stand-in for WinRT namespaces that WelvavelContext.19.cs imports without using any of their types
+// Stand-in for WinRT namespaces that WelvavelContext.StaticTables.cs imports without using any of their types
 // (data transfer, sensors, media capture and frames, speech recognition, Windows.System, file pickers): one
 // empty internal marker each, so the using directives resolve. Nothing of these services is provided.
 namespace Windows.ApplicationModel.DataTransfer { static class Namespace { } }

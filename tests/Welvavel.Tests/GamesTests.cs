@@ -133,7 +133,7 @@ public class GamesTests
         Assert.Equal(5, rows.Single(r => r.Key == "frametime").Graph!.Length);
     }
 
-    // WelvavelContext.19.cs sets OverlayAll to these keys, in this order.
+    // WelvavelContext.StaticTables.cs sets OverlayAll to these keys, in this order.
     static readonly string[] WelvavelContextKeys = ["fps", "fpsStats", "frametime", "cpu", "cpuTemp", "gpu", "gpuTemp", "ram", "clock"];
 
     static void Git(string dir, params string[] args)
@@ -211,7 +211,7 @@ public class GamesTests
             first = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
             // Until its exec is done, Mono lists a process just started under the parent's name (mono-sgen).
             SpinWait.SpinUntil(() => QuitApps.IsRunning(name + ".exe"), 10000);
-            // Added while it runs, in QuitAppAdd's order (WelvavelContext.7.cs).
+            // Added while it runs, in QuitAppAdd's order (WelvavelContext.Events.cs).
             SettingsStore.Update(s => s.QuitApps = [new QuitApp { Exe = name + ".exe", Name = "Test Game", Path = @"C:\Games\" + name + ".exe" }]);
             QuitApps.IgnoreRunning();
             QuitApps.Refresh();
@@ -244,7 +244,7 @@ public class GamesTests
         var path = Path.Combine(dir, "rec.mp4");
         try
         {
-            // RecArgsGdi's shape without audio (WelvavelContext.4.cs), started as StartFfmpeg starts it.
+            // RecArgsGdi's shape without audio (WelvavelContext.ScreenRecording.cs), started as StartFfmpeg starts it.
             var psi = new ProcessStartInfo(exe, Args(new[] { "-hide_banner", "-loglevel", "error", "-f", "gdigrab", "-framerate", "30", "-draw_mouse", "1",
                          "-offset_x", "8", "-offset_y", "16", "-video_size", "320x240", "-i", "desktop", "-map", "0:v",
                          "-c:v", "libx264", "-preset", "veryfast", "-crf", "23", "-pix_fmt", "yuv420p",
