@@ -6,7 +6,7 @@ using System.Net.Sockets;
 
 namespace Welvavel.Tests;
 
-// Inside the namespace, so that DalriFen's Program wins over Welvavel's (Program.2.cs).
+// Inside the namespace, so that DalriFen's Program wins over Welvavel's (Program.cs).
 using Installer = DalriFen::DalriFen.Installer;
 using Program = DalriFen::DalriFen.Program;
 
