@@ -8,7 +8,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
     /// <summary>
     /// Waits three minutes after start, then refreshes the agent tool every six hours.
     /// </summary>
-    private async Task WatchMemoryAsync()
+    private async Task KeepAgyUpdatedAsync()
     {
         // The first refresh is held back three minutes, so it does not compete with startup work.
         await Task.Delay(TimeSpan.FromMinutes(3));
