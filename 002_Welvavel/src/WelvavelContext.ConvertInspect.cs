@@ -9,7 +9,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 {
     private static async Task<object> ConvInspect(string path)
     {
-        var s = new wf();
+        var s = new InspectState();
         s.path = path;
         ConvPremium();
         if (!File.Exists(s.path))
@@ -19,7 +19,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
         if (kind == null)
             throw new InvalidOperationException(L.T("Bu dosya türü çevrilemiyor. Resim, video ya da belge (PDF, TXT, Markdown, HTML, Word) seç.", "This file type can't be converted. Pick an image, a video or a document (PDF, TXT, Markdown, HTML, Word)."));
         var info = new FileInfo(s.path);
-        s.e = ConvNorm(ext);
+        s.format = ConvNorm(ext);
         string thumb = null;
         string text = null;
         s.w = 0;
@@ -29,13 +29,13 @@ internal sealed partial class WelvavelContext : ApplicationContext
         {
             if (kind == "image")
             {
-                string d = s.e;
+                string d = s.format;
                 bool c = d == "png" || d == "jpg" || d == "webp" || d == "gif" || d == "bmp" || d == "ico";
                 // Formats a browser can show directly, up to 15 MiB (15728640 bytes), are embedded
                 // whole as a data URI. Anything else falls back to a 512-pixel shell thumbnail.
                 if (c && info.Length <= 15728640L)
                 {
-                    string mime = ConvMime(s.e);
+                    string mime = ConvMime(s.format);
                     byte[] bytes = await File.ReadAllBytesAsync(s.path);
                     thumb = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
                 }
@@ -45,16 +45,16 @@ internal sealed partial class WelvavelContext : ApplicationContext
                 }
                 // Dimensions are read off the UI thread, and never for WebP, so w and h stay 0 for
                 // those files.
-                if (s.e != "webp")
+                if (s.format != "webp")
                 {
-                    await Task.Run(new Action(s.fhx));
+                    await Task.Run(s.ReadSize);
                 }
             }
             else if (kind == "video")
             {
                 thumb = Apps.ThumbOf(s.path, 512);
             }
-            else if (s.e == "pdf")
+            else if (s.format == "pdf")
             {
                 var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(s.path);
                 Windows.Data.Pdf.PdfDocument doc = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
@@ -89,8 +89,8 @@ internal sealed partial class WelvavelContext : ApplicationContext
             }
             else
             {
-                string m = s.e == "docx" ? Attachments.Docx(s.path) : File.ReadAllText(s.path);
-                if (s.e == "html")
+                string m = s.format == "docx" ? Attachments.Docx(s.path) : File.ReadAllText(s.path);
+                if (s.format == "html")
                 {
                     // Script and style blocks are removed together with their contents before the
                     // other tags, so their code never shows up in the excerpt. Tags are replaced
@@ -106,7 +106,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
                 }
             }
         }
-        catch (Exception ex) when (s.e == "pdf")
+        catch (Exception ex) when (s.format == "pdf")
         {
             Log.Write("dönüştür", "PDF açılamadı: " + ex.Message);
             throw new InvalidOperationException(L.T("Bu PDF açılamadı (şifreli ya da bozuk olabilir).", "This PDF couldn't be opened (it may be password-protected or damaged)."));
@@ -120,7 +120,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
             path = s.path,
             name = info.Name,
             category = kind,
-            ext = s.e,
+            ext = s.format,
             size = info.Length,
             w = s.w,
             h = s.h,

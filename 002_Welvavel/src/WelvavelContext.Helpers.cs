@@ -93,12 +93,12 @@ internal sealed partial class WelvavelContext : ApplicationContext
 	struct ReplyText { public IEnumerable<string> lines; }
 	struct DailyCtx { public JsonElement daily; public int day; }
 	struct CurrentCtx { public JsonElement cur; }
-	/// <summary>ConvInspect'in kapanışı: boyutları arka planda okuyan fhx.</summary>
-	sealed class wf
+	/// <summary>ConvInspect'in kapanışı: boyutları arka planda okuyan ReadSize.</summary>
+	sealed class InspectState
 	{
-		public string path = "", e = "";
+		public string path = "", format = "";
 		public int w, h;
-		public void fhx()
+		public void ReadSize()
 		{
 			using var img = System.Drawing.Image.FromFile(path);
 			w = img.Width; h = img.Height;
