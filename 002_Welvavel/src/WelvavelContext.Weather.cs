@@ -54,17 +54,17 @@ sealed partial class WelvavelContext : ApplicationContext
                 $"https://api.open-meteo.com/v1/forecast?latitude={loc.Value.lat:0.###}&longitude={loc.Value.lon:0.###}") +
                 $"&current=precipitation,rain,showers,snowfall,weather_code,wind_speed_10m&timezone=auto";
             string txt = await weatherHttp.GetStringAsync(At("WELVAVEL_WEATHER_URL", url));
-            using var JD = JsonDocument.Parse(txt);
-            var cur = Json.Obj(JD.RootElement, "current");
-            int kod = (int)dmr("weather_code");
+            using var doc = JsonDocument.Parse(txt);
+            var cur = Json.Obj(doc.RootElement, "current");
+            int kod = (int)Reading("weather_code");
             var (kind, level) = WxKind(kod,
-                dmr("rain") + dmr("showers"), dmr("snowfall"), dmr("precipitation"));
+                Reading("rain") + Reading("showers"), Reading("snowfall"), Reading("precipitation"));
             wx = new WxState(kind, level,
-                Math.Round(dmr("wind_speed_10m"), 1),
+                Math.Round(Reading("wind_speed_10m"), 1),
                 loc.Value.how ?? "", src, Time.Now, "");
             Log.Write("hava", $"efekt: {(kind.Length > 0 ? kind + " " + level : "yağış yok")} (kod {kod}, {src})");
             // Keys missing from "current" read as 0.
-            double dmr(string key) => Json.Dbl(cur, key);
+            double Reading(string key) => Json.Dbl(cur, key);
         }
         catch (Exception x)
         {
