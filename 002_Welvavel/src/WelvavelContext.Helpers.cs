@@ -109,7 +109,7 @@ internal sealed partial class WelvavelContext : ApplicationContext
 		public string Name => Tr is null ? Sym : L.T(Tr, Sym);
 	}
 	sealed record ChatSetting(string Key, string Kind, string[] Values, string Desc, string Tr, string En, string? Premium = null);
-	sealed class FpsSession { public double Min = double.MaxValue, Max; public long ActiveSince; public int[] Last = null!; public readonly long[] Hist = new long[256]; }
+	sealed class FpsSession { public double Min = double.MaxValue, Max; public long ActiveSince; public int[] Last = null!; public readonly long[] Hist = new long[FpsShared.Buckets]; }
 	sealed class CapSession
 	{
 		public RecAudioSource? Src;
