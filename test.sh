@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 if [ -z "${DISPLAY:-}" ] && [ -z "${WV_XVFB:-}" ] && command -v xvfb-run >/dev/null; then WV_XVFB=1 exec xvfb-run -a bash "$0" "$@"; fi
 # The native Win32 stand-in that the programs' .exe.config dllmap entries name.
 gcc -shared -fPIC -O2 -o stubs/native/libwin32.so stubs/native/win32.c
-dotnet build 001_DalriFen/DalriFen.csproj -nologo -v:q
+dotnet build DalriFen/DalriFen.csproj -nologo -v:q
 # Yerel yedek (Mono'da Windows çağrıları için): stubs/native
 gcc -shared -fPIC -O2 -o stubs/native/libwin32io.so stubs/native/win32io.c
 dotnet build tests/Welvavel.Tests -nologo -v:q

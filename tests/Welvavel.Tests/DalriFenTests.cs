@@ -71,8 +71,8 @@ public class DalriFenTests
     {
         var exe = "";
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null && exe == ""; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "001_DalriFen", "bin", "Debug", "net48", "DalriFen.exe")))
-                exe = Path.Combine(d.FullName, "001_DalriFen", "bin", "Debug", "net48", "DalriFen.exe");
+            if (File.Exists(Path.Combine(d.FullName, "DalriFen", "bin", "Debug", "net48", "DalriFen.exe")))
+                exe = Path.Combine(d.FullName, "DalriFen", "bin", "Debug", "net48", "DalriFen.exe");
         var psi = new ProcessStartInfo("mono", $"\"{exe}\"")
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
         psi.EnvironmentVariables["LANG"] = "en_US.UTF-8";

@@ -15,8 +15,8 @@ public class ProgramStartTests
         get
         {
             for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, "002_Welvavel", "bin", "Debug", "net48", "Welvavel.exe")))
-                    return Path.Combine(d.FullName, "002_Welvavel", "bin", "Debug", "net48", "Welvavel.exe");
+                if (File.Exists(Path.Combine(d.FullName, "Welvavel", "bin", "Debug", "net48", "Welvavel.exe")))
+                    return Path.Combine(d.FullName, "Welvavel", "bin", "Debug", "net48", "Welvavel.exe");
             throw new FileNotFoundException("Welvavel.exe");
         }
     }

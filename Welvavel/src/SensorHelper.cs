@@ -8,7 +8,7 @@ namespace Welvavel;
 // kurulu sürümü ve yeni sürümü.
 static class SensorHelper
 {
-    // DalriFen'ın yayınladığı iki bölge (001_DalriFen/src/DalriFen: Program.TempMap, Fps.MapName).
+    // DalriFen'ın yayınladığı iki bölge (DalriFen/src/DalriFen: Program.TempMap, Fps.MapName).
     const string TempMap = @"Global\WelvavelTemp", FpsMap = @"Global\WelvavelFps";
 
     /// <summary>
