@@ -51,8 +51,8 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     // always clears it, so one failure never blocks later conversions.
     convBusy=true;convCts=new CancellationTokenSource();
     var ct=convCts.Token;
-    long src0=new FileInfo(src).Length;
     try{
+      long src0=new FileInfo(src).Length;
       List<string> outs;
       if(mode=="crop"){
         // modal'daki seçim görselin pikseline çevriliyor — sonuç tam bıraktığın kare
