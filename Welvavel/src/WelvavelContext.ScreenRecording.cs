@@ -271,62 +271,67 @@ internal sealed partial class WelvavelContext : ApplicationContext
         await HwEncodersAsync(exe);
         await HdrVideoSource.BorderlessAsync();
         // The awaits above can yield, so a second start may have created a recorder in the
-        // meantime. Checking again here stops two ffmpeg processes from running.
-        if (recorder != null) return RecState();
-
-        var at = Cursor.Position;
-        var b = Screen.FromPoint(at).Bounds;
-        Directory.CreateDirectory(ClipsDir);
-        var audio = OpenRecAudio();
-        nint monitor = Native.MonitorAt(at);
-        recHdr = OpenHdr(b, monitor);
-        var args = RecArgs(b, monitor, Path.Combine(ClipsDir, L.T("Ekran kaydı ", "Screen recording ") + Stamp + ".mp4"), audio, out string desc, recHdr);
-        recPath = args[^1];
-        if (!SettingsStore.Current.RecShowWelvavel)
+        // meantime, or may still be waiting for its ffmpeg to settle. Checking again here stops two
+        // ffmpeg processes from running.
+        if (recorder != null || recStarting) return RecState();
+        recStarting = true;
+        try
         {
-            // This hides the dock window from screen capture while recording. RecordFinished
-            // restores the setting through ApplyCaptureAffinity.
-            const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
-            Native.SetWindowDisplayAffinity(Dock.Handle, WDA_EXCLUDEFROMCAPTURE);
-        }
+            var at = Cursor.Position;
+            var b = Screen.FromPoint(at).Bounds;
+            Directory.CreateDirectory(ClipsDir);
+            var audio = OpenRecAudio();
+            nint monitor = Native.MonitorAt(at);
+            recHdr = OpenHdr(b, monitor);
+            var args = RecArgs(b, monitor, Path.Combine(ClipsDir, L.T("Ekran kaydı ", "Screen recording ") + Stamp + ".mp4"), audio, out string desc, recHdr);
+            recPath = args[^1];
+            if (!SettingsStore.Current.RecShowWelvavel)
+            {
+                // This hides the dock window from screen capture while recording. RecordFinished
+                // restores the setting through ApplyCaptureAffinity.
+                const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
+                Native.SetWindowDisplayAffinity(Dock.Handle, WDA_EXCLUDEFROMCAPTURE);
+            }
 
-        var p = StartFfmpeg(exe, args);
-        recSince = DateTime.Now;
-        var errTask = p.StandardError.ReadToEndAsync();
-        // If ffmpeg exits within 1.5 s, graphics capture is taken to have failed, and the
-        // recording falls back to gdigrab.
-        await Task.WhenAny(p.WaitForExitAsync(), Task.Delay(1500));
-        if (p.HasExited)
-        {
-            Log.Write("yakala", "grafik yakalama açılamadı, GDI ile kaydediliyor: " + (await errTask).Trim());
-            p.Dispose();
-            recHdr?.Dispose();
-            recHdr = null;
-            // The GDI arguments always encode libx264 into a fragmented MP4, so the extension is
-            // forced back to .mp4.
-            recPath = Path.ChangeExtension(recPath, ".mp4");
-            // OpenRecAudio disposes the current sources first, so the fallback process gets newly
-            // opened audio sources.
-            audio = OpenRecAudio();
-            p = StartFfmpeg(exe, RecArgsGdi(b, recPath, audio));
-            errTask = p.StandardError.ReadToEndAsync();
-            desc = $"{b.Width}×{b.Height} 30 FPS, gdigrab + libx264" + AudioDesc(audio);
+            var p = StartFfmpeg(exe, args);
             recSince = DateTime.Now;
+            var errTask = p.StandardError.ReadToEndAsync();
+            // If ffmpeg exits within 1.5 s, graphics capture is taken to have failed, and the
+            // recording falls back to gdigrab.
+            await Task.WhenAny(p.WaitForExitAsync(), Task.Delay(1500));
+            if (p.HasExited)
+            {
+                Log.Write("yakala", "grafik yakalama açılamadı, GDI ile kaydediliyor: " + (await errTask).Trim());
+                p.Dispose();
+                recHdr?.Dispose();
+                recHdr = null;
+                // The GDI arguments always encode libx264 into a fragmented MP4, so the extension is
+                // forced back to .mp4.
+                recPath = Path.ChangeExtension(recPath, ".mp4");
+                // OpenRecAudio disposes the current sources first, so the fallback process gets newly
+                // opened audio sources.
+                audio = OpenRecAudio();
+                p = StartFfmpeg(exe, RecArgsGdi(b, recPath, audio));
+                errTask = p.StandardError.ReadToEndAsync();
+                desc = $"{b.Width}×{b.Height} 30 FPS, gdigrab + libx264" + AudioDesc(audio);
+                recSince = DateTime.Now;
+            }
+            recorder = p;
+            _ = errTask.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion && t.Result.Trim().Length > 0)
+                    Log.Write("yakala", "ffmpeg: " + t.Result.Trim());
+            });
+            var me = recorder;
+            // The exit handler only finishes the recording if this process is still the current one.
+            // Otherwise a late exit from an older process would tear down a newer recording.
+            _ = me.WaitForExitAsync().ContinueWith(_ => Ui.Post(() =>
+            {
+                if (recorder == me) RecordFinished();
+            }));
+            Log.Write("yakala", "ekran kaydı başladı (" + desc + ")");
         }
-        recorder = p;
-        _ = errTask.ContinueWith(t =>
-        {
-            if (t.Status == TaskStatus.RanToCompletion && t.Result.Trim().Length > 0)
-                Log.Write("yakala", "ffmpeg: " + t.Result.Trim());
-        });
-        var me = recorder;
-        // The exit handler only finishes the recording if this process is still the current one.
-        // Otherwise a late exit from an older process would tear down a newer recording.
-        _ = me.WaitForExitAsync().ContinueWith(_ => Ui.Post(() =>
-        {
-            if (recorder == me) RecordFinished();
-        }));
-        Log.Write("yakala", "ekran kaydı başladı (" + desc + ")");
+        finally { recStarting = false; }
         return RecState();
     }
 

@@ -44,6 +44,8 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     private int fontSearch;
 
     private Process? recorder;
+    // Set while a start is between its last check and the recorder field being set.
+    private bool recStarting;
     private HdrVideoSource? recHdr;
     private RecAudioSource? recSys;
     private RecAudioSource? recMic;

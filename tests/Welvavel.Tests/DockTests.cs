@@ -80,12 +80,13 @@ public sealed class DockApp : IDisposable
 
     public T OnUi<T>(Func<T> f) => (T)App.Dock.Invoke(f);
 
-    /// <summary>Sends one page message and returns its reply (ok, data, error).</summary>
-    public JsonElement Send(string cmd, object? args = null)
+    /// <summary>Sends one page message and returns its reply (ok, data, error); twice: the same message goes first without an id, so the two run together.</summary>
+    public JsonElement Send(string cmd, object? args = null, bool twice = false)
     {
         int ready = ++nextId, id = ++nextId;
         var page = Path.Combine(Path.GetTempPath(), "welvavel-page-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllLines(page, new[] { JsonSerializer.Serialize(new { id = ready, cmd = "ready" }), JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }) });
+        var first = twice ? new[] { JsonSerializer.Serialize(new { cmd, args = args ?? new { } }) } : [];
+        File.WriteAllLines(page, [JsonSerializer.Serialize(new { id = ready, cmd = "ready" }), .. first, JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } })]);
         mark = Lines().Count;
         Environment.SetEnvironmentVariable("WELVAVEL_PAGE", page);
         OnUi(() => { App.Dock.ReloadUi(); return 0; });

@@ -114,6 +114,15 @@ public class GamesContextTests(DockApp fx)
             var probe = Probe(path);
             Assert.Equal("h264", probe[0]);
             Assert.True(double.Parse(probe[1], System.Globalization.CultureInfo.InvariantCulture) >= 1, string.Join(" ", probe));
+
+            // Two starts at once make one recording: recStop ends it and no ffmpeg is left writing into the folder.
+            fx.Send("recStart", twice: true);
+            Thread.Sleep(2500);
+            Assert.True(Json.Bool(Ok(fx.Send("recState")), "recording"));
+            Ok(fx.Send("recStop"));
+            var left = 0;
+            for (var i = 0; i < 50 && (left = Directory.GetDirectories("/proc").Count(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(clips); } catch { return false; } })) > 0; i++) Thread.Sleep(100);
+            Assert.Equal(0, left);
         }
         finally
         {
