@@ -44,7 +44,7 @@ internal sealed partial class WelvavelContext : ApplicationContext {
     private int fontSearch;
 
     private Process? recorder;
-    // Set while a start is between its last check and the recorder field being set.
+    // Set from a recording start's second check until that start ends.
     private bool recStarting;
     private HdrVideoSource? recHdr;
     private RecAudioSource? recSys;

@@ -120,9 +120,9 @@ public class GamesContextTests(DockApp fx)
             Thread.Sleep(2500);
             Assert.True(Json.Bool(Ok(fx.Send("recState")), "recording"));
             Ok(fx.Send("recStop"));
-            var left = 0;
-            for (var i = 0; i < 50 && (left = Directory.GetDirectories("/proc").Count(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(clips); } catch { return false; } })) > 0; i++) Thread.Sleep(100);
-            Assert.Equal(0, left);
+            int Writers() => Directory.GetDirectories("/proc").Count(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(clips); } catch { return false; } });
+            for (var i = 0; i < 50 && Writers() > 0; i++) Thread.Sleep(100);
+            Assert.Equal(0, Writers());
         }
         finally
         {
